@@ -123,7 +123,7 @@ namespace FENVALIN.Lib
     /// <summary>
     /// This class handles cases where we need to substitute a command for a long running process that has incompatibilities or dependencies with the command line that don't reinvoke or function well.
     /// </summary>
-    public class AQCadEventsCommandSubstitute
+    public static class AQCadEventsCommandSubstitute
     {
         static readonly object __delayed_lockObject = new();
         static bool __delayed_runningSub = false;
@@ -136,7 +136,7 @@ namespace FENVALIN.Lib
         /// Execute this like
         /// `AQCadEventsCommandSubstitute.ExecuteCommandSubstitute(Application.DocumentManager.MdiActiveDocument, () => DoMethod(args));`
         /// </summary>
-        public static void ExecuteCommandSubstitute(Document doc, Action commandMethod)
+        public static void ExecuteCommandSubstitute(this Document doc, Action commandMethod)
         {
             // All state below is static and shared across documents; one substitute runs at a
             // time, at most one more waits, and later calls only replace the waiting document and
@@ -249,5 +249,157 @@ namespace FENVALIN.Lib
             }
         }
 
+    }
+
+    /// <summary>
+    /// Watches one document's drawing for items the user adds, erases or renumbers, and reports
+    /// them together when the command doing it ends, so the linked project can follow. Also
+    /// reports each save of the drawing. Changes made while a block is being created, or dropped
+    /// with CancelChangeEvents, are not reported.
+    /// </summary>
+    public class AQCadEvents
+    {
+        static readonly object __lockObject = new();
+        static readonly Dictionary<Document, AQCadEvents> __documentEvents = new();
+
+        readonly Document __doc;
+        readonly List<long> __added = new();
+        readonly List<long> __renumbered = new();
+        readonly List<long> __removed = new();
+
+        public Guid DrawingId { get; private set; }
+
+        public bool IsCreatingBlock { get; set; }
+
+        /// <summary>
+        /// Raised when the drawing may differ from the project in ways not known item by item,
+        /// e.g. after an undo or redo.
+        /// </summary>
+        public event EventHandler NeedsSync;
+        public event EventHandler<AQCadDrawingItemChangeEventArgs> DrawingItemsChanged;
+        public event EventHandler<AQCadDrawingSavedEventArgs> DocumentSaved;
+
+        /// <summary>
+        /// One tracker per document; asking again with another drawing id moves the tracker to
+        /// that id and keeps its handlers.
+        /// </summary>
+        public static AQCadEvents GetAQCadEvents(Document doc, Guid drawingId)
+        {
+            lock (__lockObject)
+            {
+                if (!__documentEvents.TryGetValue(doc, out var events))
+                {
+                    events = new AQCadEvents(doc);
+                    __documentEvents[doc] = events;
+                }
+                events.DrawingId = drawingId;
+                return events;
+            }
+        }
+
+        AQCadEvents(Document doc)
+        {
+            __doc = doc;
+            __doc.Database.ObjectAppended += Database_ObjectAppended;
+            __doc.Database.ObjectErased += Database_ObjectErased;
+            __doc.Database.ObjectModified += Database_ObjectModified;
+            __doc.Database.SaveComplete += Database_SaveComplete;
+            __doc.CommandEnded += Document_CommandEnded;
+        }
+
+        /// <summary>
+        /// Drops the changes gathered so far, e.g. after the plug-in made them itself.
+        /// </summary>
+        public void CancelChangeEvents()
+        {
+            lock (__lockObject)
+            {
+                __added.Clear();
+                __renumbered.Clear();
+                __removed.Clear();
+            }
+        }
+
+        public T LockAndDoTransaction<T>(string logName, Func<Transaction, T> work)
+        {
+            return __doc.LockAndDoTransaction(logName, work);
+        }
+
+        void Track(List<long> list, DBObject obj)
+        {
+            if (IsCreatingBlock || obj?.ObjectId.ToHandle() is not long handle)
+                return;
+
+            lock (__lockObject)
+            {
+                list.Add(handle);
+            }
+        }
+
+        void Database_ObjectAppended(object sender, ObjectEventArgs e)
+        {
+            if (e.DBObject is BlockReference)
+                Track(__added, e.DBObject);
+        }
+
+        void Database_ObjectErased(object sender, ObjectErasedEventArgs e)
+        {
+            // An unerase, as by undo, brings the item back.
+            if (e.DBObject is BlockReference)
+                Track(e.Erased ? __removed : __added, e.DBObject);
+        }
+
+        /// <summary>
+        /// A changed structural leader may carry a new number; its block is reported renumbered.
+        /// </summary>
+        void Database_ObjectModified(object sender, ObjectEventArgs e)
+        {
+            if (e.DBObject is MLeader ml && !ml.IsErased)
+            {
+                var data = Controllers.BRANONODrawingDataController.DrawingData[DrawingId];
+                var handle = ml.ObjectId.ToHandle() ?? -1;
+                if (data?.GetMLeaderData(handle)?.LeaderPlanType == LeaderPlanTypes.Structural && data.GetProjectDataForLeader(handle) is BRANONOProjectData pd && !IsCreatingBlock)
+                {
+                    lock (__lockObject)
+                    {
+                        __renumbered.Add(pd.Handle);
+                    }
+                }
+            }
+        }
+
+        void Database_SaveComplete(object sender, DatabaseIOEventArgs e)
+        {
+            DocumentSaved?.Invoke(this, new AQCadDrawingSavedEventArgs(__doc, e.FileName));
+        }
+
+        void Document_CommandEnded(object sender, CommandEventArgs e)
+        {
+            if (IsCreatingBlock)
+                return;
+
+            if (e.GlobalCommandName is "U" or "UNDO" or "REDO" or "MREDO")
+            {
+                CancelChangeEvents();
+                NeedsSync?.Invoke(this, EventArgs.Empty);
+                return;
+            }
+
+            List<long> added, renumbered, removed;
+            lock (__lockObject)
+            {
+                if (!__added.Any() && !__renumbered.Any() && !__removed.Any())
+                    return;
+
+                added = __added.Distinct().ToList();
+                renumbered = __renumbered.Distinct().ToList();
+                removed = __removed.Distinct().ToList();
+                CancelChangeEvents();
+            }
+
+            var data = Controllers.BRANONODrawingDataController.DrawingData[DrawingId];
+            if (data != null)
+                DrawingItemsChanged?.Invoke(this, new AQCadDrawingItemChangeEventArgs(added, renumbered, removed, data));
+        }
     }
 }

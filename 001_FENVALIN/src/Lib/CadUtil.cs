@@ -87,7 +87,7 @@ public static class CadUtil {
     /// Returns an empty string for a null id, an id without a database, or an object that is not a
     /// layer.
     /// </summary>
-    public static string GetLayerName(ObjectId layerId, Transaction tr) {
+    public static string GetLayerName(this ObjectId layerId, Transaction tr) {
         return layerId == ObjectId.Null ||
                layerId.Database == null ||
                tr.GetObject(layerId, OpenMode.ForRead) is not LayerTableRecord layer
@@ -100,7 +100,7 @@ public static class CadUtil {
     /// Every dimension is scaled by size/0.5 and the unit factor. For example, a 0.5 size in inches
     /// gives a bubble radius of 0.125 and a centre spacing of 0.25.
     /// </summary>
-    public static ObjectId GetNewTagOval(Database db, Transaction tr, TagSizeInches tagSize) {
+    public static ObjectId GetNewTagOval(this Database db, Transaction tr, TagSizeInches tagSize) {
         var btrId = ReadOrCreateBlockTableRecord(db, $"AQSL-NewTagOval_{tagSize.GetDBText(db.IsMetric())}", tr, btr => {
             var convertedsize = tagSize.GetSize(db.IsMetric());
             var bubbleCenterDistance = (convertedsize / 0.5) * 0.25 * UnitOfMeasurementConversionLib.GetConversionFactor(db.Insunits);
@@ -177,7 +177,7 @@ public static class CadUtil {
         return btrId;
     }
 
-    public static ObjectId GetNewTagCircle(Database db, Transaction tr, TagSizeInches tagSize) {
+    public static ObjectId GetNewTagCircle(this Database db, Transaction tr, TagSizeInches tagSize) {
         var btrId = ReadOrCreateBlockTableRecord(db, $"AQSL-NewTagCircle_{tagSize.GetDBText(db.IsMetric())}", tr, btr => {
             var convertedsize = tagSize.GetSize(db.IsMetric());
             var bubbleRadius = (convertedsize / 0.5) * 0.25 * UnitOfMeasurementConversionLib.GetConversionFactor(db.Insunits);
@@ -210,7 +210,7 @@ public static class CadUtil {
         return btrId;
     }
 
-    public static ObjectId GetNewTagHexagon(Database db, Transaction tr, TagSizeInches tagSize) {
+    public static ObjectId GetNewTagHexagon(this Database db, Transaction tr, TagSizeInches tagSize) {
         var btrId = ReadOrCreateBlockTableRecord(db, $"AQSL-NewTagHexagon_{tagSize.GetDBText(db.IsMetric())}", tr, btr => {
             var convertedsize = tagSize.GetSize(db.IsMetric());
             var width = (convertedsize / 0.5) * 0.25 * UnitOfMeasurementConversionLib.GetConversionFactor(db.Insunits);
@@ -247,7 +247,7 @@ public static class CadUtil {
         return btrId;
     }
 
-    public static ObjectId GetNewTagSquare(Database db, Transaction tr, TagSizeInches tagSize) {
+    public static ObjectId GetNewTagSquare(this Database db, Transaction tr, TagSizeInches tagSize) {
         var btrId = ReadOrCreateBlockTableRecord(db, $"AQSL-NewTagSquare_{tagSize.GetDBText(db.IsMetric())}", tr, btr => {
             var convertedsize = tagSize.GetSize(db.IsMetric());
             var sizeOfBubble = (convertedsize / 0.5) * 0.375 * UnitOfMeasurementConversionLib.GetConversionFactor(db.Insunits) / 2;
@@ -279,7 +279,7 @@ public static class CadUtil {
         return btrId;
     }
 
-    public static ObjectId GetNewTagRectangle(Database db, Transaction tr, TagSizeInches tagSize) {
+    public static ObjectId GetNewTagRectangle(this Database db, Transaction tr, TagSizeInches tagSize) {
         var btrId = ReadOrCreateBlockTableRecord(db, $"AQSL-NewTagRectangle_{tagSize.GetDBText(db.IsMetric())}", tr, btr => {
             var convertedsize = tagSize.GetSize(db.IsMetric());
             var heightOfBubble = (convertedsize / 0.5) * 0.375 * UnitOfMeasurementConversionLib.GetConversionFactor(db.Insunits);
@@ -315,7 +315,7 @@ public static class CadUtil {
         return btrId;
     }
 
-    public static ObjectId GetNewTagTriangle(Database db, Transaction tr, TagSizeInches tagSize) {
+    public static ObjectId GetNewTagTriangle(this Database db, Transaction tr, TagSizeInches tagSize) {
         var btrId = ReadOrCreateBlockTableRecord(db, $"AQSL-NewTagTriangle_{tagSize.GetDBText(db.IsMetric())}", tr, btr => {
             var convertedsize = tagSize.GetSize(db.IsMetric());
             var bubbleWidth = (convertedsize / 0.5) * 0.375 * UnitOfMeasurementConversionLib.GetConversionFactor(db.Insunits);
@@ -381,7 +381,7 @@ public static class CadUtil {
     /// Gets or creates the MLeader style for the plan type, points it at the tag block for the
     /// chosen shape and size, and then makes sure the style's block matches the current settings.
     /// </summary>
-    public static ObjectId GetAQMLeaderStyle(Database db, BRANONOPlanSettings planSettings, Transaction tr) {
+    public static ObjectId GetAQMLeaderStyle(this Database db, BRANONOPlanSettings planSettings, Transaction tr) {
         if (planSettings == null)
             planSettings = new BRANONOPlanSettings();
 
@@ -448,7 +448,7 @@ public static class CadUtil {
         return styleId;
     }
 
-    public static ObjectId GetDefaultPlanOrTagLayer(Database db, Transaction tr, LeaderPlanTypes plan, bool tagLayer) {
+    public static ObjectId GetDefaultPlanOrTagLayer(this Database db, Transaction tr, LeaderPlanTypes plan, bool tagLayer) {
         switch (plan) {
             case LeaderPlanTypes.Conditions:
                 return !tagLayer ? GetDefaultConditionsLayer(db, tr) : GetDefaultConditionsLeaderLayer(db, tr);
@@ -466,84 +466,84 @@ public static class CadUtil {
         }
     }
 
-    public static ObjectId GetDefaultStructureLayer(Database db, Transaction tr) {
+    public static ObjectId GetDefaultStructureLayer(this Database db, Transaction tr) {
         return CreateLayerTableRecord(db, tr, "AQSL-PlanView", ltr => {
             ltr.Description = "Structure Layer for FenviVia Blocks";
             ltr.Color = Color.FromColorIndex(ColorMethod.ByColor, 7);
         });
     }
 
-    public static ObjectId GetDefaultStructureLeaderLayer(Database db, Transaction tr) {
+    public static ObjectId GetDefaultStructureLeaderLayer(this Database db, Transaction tr) {
         return CreateLayerTableRecord(db, tr, "AQSL-PlanViewTag", ltr => {
             ltr.Description = "Layer for Structure MLeaders";
             ltr.Color = Color.FromColorIndex(ColorMethod.ByColor, 7);
         });
     }
 
-    public static ObjectId GetDefaultElectricalLayer(Database db, Transaction tr) {
+    public static ObjectId GetDefaultElectricalLayer(this Database db, Transaction tr) {
         return CreateLayerTableRecord(db, tr, "AQSL-Electrical", ltr => {
             ltr.Description = "Electrical";
             ltr.Color = Color.FromColorIndex(ColorMethod.ByColor, 3);
         });
     }
 
-    public static ObjectId GetDefaultElectricalLeaderLayer(Database db, Transaction tr) {
+    public static ObjectId GetDefaultElectricalLeaderLayer(this Database db, Transaction tr) {
         return CreateLayerTableRecord(db, tr, "AQSL-ElectricalTag", ltr => {
             ltr.Description = "Layer for Electrical MLeaders";
             ltr.Color = Color.FromColorIndex(ColorMethod.ByColor, 3);
         });
     }
 
-    public static ObjectId GetDefaultPlumbingMechanicalLayer(Database db, Transaction tr) {
+    public static ObjectId GetDefaultPlumbingMechanicalLayer(this Database db, Transaction tr) {
         return CreateLayerTableRecord(db, tr, "AQSL-PlumbingMechanical", ltr => {
             ltr.Description = "Plumbing and Mechanical";
             ltr.Color = Color.FromColorIndex(ColorMethod.ByColor, 4);
         });
     }
 
-    public static ObjectId GetDefaultPlumbingMechanicalLeaderLayer(Database db, Transaction tr) {
+    public static ObjectId GetDefaultPlumbingMechanicalLeaderLayer(this Database db, Transaction tr) {
         return CreateLayerTableRecord(db, tr, "AQSL-PlumbingMechanicalTag", ltr => {
             ltr.Description = "Layer for Plumbing and Mechanical MLeaders";
             ltr.Color = Color.FromColorIndex(ColorMethod.ByColor, 4);
         });
     }
 
-    public static ObjectId GetDefaultConditionsLayer(Database db, Transaction tr) {
+    public static ObjectId GetDefaultConditionsLayer(this Database db, Transaction tr) {
         return CreateLayerTableRecord(db, tr, "AQSL-Conditions", ltr => {
             ltr.Description = "Conditions";
             ltr.Color = Color.FromColorIndex(ColorMethod.ByColor, 2);
         });
     }
 
-    public static ObjectId GetDefaultConditionsLeaderLayer(Database db, Transaction tr) {
+    public static ObjectId GetDefaultConditionsLeaderLayer(this Database db, Transaction tr) {
         return CreateLayerTableRecord(db, tr, "AQSL-ConditionsTag", ltr => {
             ltr.Description = "Layer for Conditions MLeaders";
             ltr.Color = Color.FromColorIndex(ColorMethod.ByColor, 2);
         });
     }
 
-    public static ObjectId GetDefaultElevationLayer(Database db, Transaction tr) {
+    public static ObjectId GetDefaultElevationLayer(this Database db, Transaction tr) {
         return CreateLayerTableRecord(db, tr, "AQSL-Elevation", ltr => {
             ltr.Description = "Elevation";
             ltr.Color = Color.FromColorIndex(ColorMethod.ByColor, 31);
         });
     }
 
-    public static ObjectId GetDefaultElevationLeaderLayer(Database db, Transaction tr) {
+    public static ObjectId GetDefaultElevationLeaderLayer(this Database db, Transaction tr) {
         return CreateLayerTableRecord(db, tr, "AQSL-ElevationTag", ltr => {
             ltr.Description = "Elevation Tags";
             ltr.Color = Color.FromColorIndex(ColorMethod.ByColor, 31);
         });
     }
 
-    public static ObjectId GetDefaultSideViewLayer(Database db, Transaction tr) {
+    public static ObjectId GetDefaultSideViewLayer(this Database db, Transaction tr) {
         return CreateLayerTableRecord(db, tr, "AQSL-SideView", ltr => {
             ltr.Description = "Side View";
             ltr.Color = Color.FromColorIndex(ColorMethod.ByColor, 30);
         });
     }
 
-    public static ObjectId GetDefaultSideViewLeaderLayer(Database db, Transaction tr) {
+    public static ObjectId GetDefaultSideViewLeaderLayer(this Database db, Transaction tr) {
         return CreateLayerTableRecord(db, tr, "AQSL-SideViewTag", ltr => {
             ltr.Description = "Side View Tags";
             ltr.Color = Color.FromColorIndex(ColorMethod.ByColor, 30);
@@ -579,7 +579,7 @@ public static class CadUtil {
         return returnValue;
     }
 
-    public static ObjectId InsertBlock(Document doc, string dwgPath, string blockName, ObjectId blockLayer,
+    public static ObjectId InsertBlock(this Document doc, string dwgPath, string blockName, ObjectId blockLayer,
         Dictionary<string, object> dynamicProperties, string toolTipModelText, Transaction tr) {
         var db = doc.Database;
 
@@ -590,7 +590,7 @@ public static class CadUtil {
 
             // If the block already exists, only the source file's units are read, so the existing
             // definition is reused rather than reloaded.
-            var blockSource = db.GetBlockFromDatabase(blockName, tr);
+            var blockSource = doc.GetBlockId(tr, blockName);
             // Blocks will be purged when the drawing is initialized, so this will always be false outside of that scenario
             if (blockSource.IsNull) {
                 blockSource = db.InsertBlockIntoDatabase(tr, dwgPath, blockName, out sourceunits, false);
@@ -670,7 +670,7 @@ public static class CadUtil {
     /// its auto-tag records, removes the handles from the drawing data and erases the objects.
     /// Per-item failures are swallowed, and the result is always true.
     /// </summary>
-    public static bool DeleteAQTagsAndSymbols(Document doc, BRANONODrawingData data, List<ObjectId> objects, Transaction tr) {
+    public static bool DeleteAQTagsAndSymbols(this Document doc, BRANONODrawingData data, List<ObjectId> objects, Transaction tr) {
         var handlesToRemove = new List<long>();
         for (var i = 0; i < objects.Count; i++) {
             try {
@@ -764,7 +764,7 @@ public static class CadUtil {
     /// Rewrites each auto-tag's text to the text generated from its current plan settings. Only
     /// model-space leaders whose text differs are touched.
     /// </summary>
-    public static void SetTagsToProjectData(Document doc, BRANONODrawingData data, BRANONODrawingSettings settings, Transaction tr) {
+    public static void SetTagsToProjectData(this Document doc, BRANONODrawingData data, BRANONODrawingSettings settings, Transaction tr) {
         var modelSpace = doc.Database.GetModelSpace(tr);
 
         List<AQXMLeaderData> cleaners = data.GetAllLeaderData(true);
@@ -1392,7 +1392,7 @@ public static class CadUtil {
         // A layer stays retained once any entity on it was kept, because of the OR with the
         // earlier value. It only counts as unused if every entity seen on it was moved off.
         void SetRetainValue(ObjectId handle, bool keep) {
-            RetainLayer[handle] = keep || RetainLayer.GetOrDefault(handle);
+            RetainLayer[handle] = keep || RetainLayer.GetOrDefault(handle, false);
         }
 
         void SetLayer(Entity e, ObjectId newLayer, List<ObjectId>? mappable) {
@@ -1687,7 +1687,7 @@ public static class CadUtil {
         return layersToRemove;
     }
 
-    public static List<ObjectId> GetBlocksFromSelection(this Editor ed, bool canPreselect, string optionsText, string rejectMessage, bool allowMultiple, IEnumerable<Type>? allowedTypes = null) {
+    public static List<ObjectId> GetBlocksFromSelection(this Editor ed, bool canPreselect, string optionsText, string rejectMessage = "", bool allowMultiple = true, IEnumerable<Type>? allowedTypes = null) {
 
         var selectedIds = new List<ObjectId>();
 

@@ -40,7 +40,7 @@ namespace FENVALIN.Lib
             bool hasXrefEntities = false;
             // if we're looking for doors, windows or walls we're going to be referencing in xrefs
             // we need to add these to the quadtree too
-            if (tr != null && e is BlockReference && (e as BlockReference).BlockTableRecord.IsValid())
+            if (tr != null && e is BlockReference && (e as BlockReference).BlockTableRecord.IsValid)
             {
                 var bt = tr.GetObject((e as BlockReference).BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
                 if (bt != null && bt.IsFromExternalReference)

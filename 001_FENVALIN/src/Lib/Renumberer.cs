@@ -149,7 +149,7 @@ namespace FENVALIN.Lib
 
                 // Other plan leaders for the same block get text regenerated from their own plan
                 // settings, so they follow the new number in their own format.
-                foreach (var ld in __data.GetNonStructuralLeaders(pd.Handle))
+                foreach (var ld in __data.GetNonStructuralLeaders(pd.Handle, false))
                 {
                     tagBlock(ld, tr);
                 }
@@ -276,7 +276,7 @@ namespace FENVALIN.Lib
             curDb.DisableUndoRecording(true);
             try
             {
-                var ldbli = __data.GetLeaderDataBySubLineItemId();
+                var ldbli = __data.GetLeaderDataBySubLineItemId(false);
                 string nextTag;
 
                 // A resumed session continues from the tag saved by the previous round rather than
@@ -387,7 +387,7 @@ namespace FENVALIN.Lib
                                     sLine = tr.GetObject(newLeaderId, OpenMode.ForRead) as MLeader;
                                     // Tagging created a new leader, so the lookup by sub line item
                                     // is rebuilt to include it.
-                                    ldbli = __data.GetLeaderDataBySubLineItemId();
+                                    ldbli = __data.GetLeaderDataBySubLineItemId(false);
                                 }
                             }
 

@@ -5,9 +5,9 @@ namespace FENVALIN.Lib;
 /// <summary>
 /// Factors are expressed per inch: a factor multiplies a length in inches to give the target unit.
 /// </summary>
-public class UnitOfMeasurementConversionLib
+public static class UnitOfMeasurementConversionLib
 {
-    public static double GetConversionFactor(UnitsValue targetUnit)
+    public static double GetConversionFactor(this UnitsValue targetUnit)
     {
         return ConversionFactorFromInches(targetUnit);
     }
