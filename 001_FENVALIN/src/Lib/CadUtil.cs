@@ -1392,7 +1392,7 @@ public static class CadUtil {
         // A layer stays retained once any entity on it was kept, because of the OR with the
         // earlier value. It only counts as unused if every entity seen on it was moved off.
         void SetRetainValue(ObjectId handle, bool keep) {
-            RetainLayer[handle] = keep || RetainLayer.GetOrDefault(handle, false);
+            RetainLayer[handle] = keep || RetainLayer.GetOrDefault(handle);
         }
 
         void SetLayer(Entity e, ObjectId newLayer, List<ObjectId>? mappable) {

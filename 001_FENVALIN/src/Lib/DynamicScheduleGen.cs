@@ -292,7 +292,7 @@ namespace FENVALIN.Lib
                 // they need at least a title row and a header row.
                 if (table.ObjectId.ToHandle() is long handle && handle != -1)
                 {
-                    if (data?.AdvancedScheduleDataDictionary.GetOrDefault(handle, null) is BRANONOAdvancedScheduleData schedule && schedule != null && table.Rows.Count >= 2)
+                    if (data?.AdvancedScheduleDataDictionary.GetOrDefault(handle) is BRANONOAdvancedScheduleData schedule && schedule != null && table.Rows.Count >= 2)
                     {
                         // Nothing is changed on a locked or frozen layer; the method returns
                         // false.

@@ -1,6 +1,3 @@
-using FENVALIN.Settings;
-using Shared.Cad;
-
 namespace FENVALIN.Lib
 {
     /// <summary>
