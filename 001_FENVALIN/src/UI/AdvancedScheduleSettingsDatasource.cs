@@ -489,7 +489,7 @@ namespace FENVALIN.UI
 
         public string DisplayText { get; set; }
 
-        public CellOverrideSelectionTypeWrapper() : this(CellOverrideSelectionType.SameCell, "Any Match")
+        public CellOverrideSelectionTypeWrapper() : this(CellOverrideSelectionType.AnyTextMatch, "Any Match")
         {
 
         }
@@ -581,10 +581,10 @@ namespace FENVALIN.UI
 
         public static List<CellOverrideSelectionTypeWrapper> CellOverrideSelectionTypes { get; } = new List<CellOverrideSelectionTypeWrapper>()
         {
-            new CellOverrideSelectionTypeWrapper(CellOverrideSelectionType.SameCell, "Any Match"),
-            new CellOverrideSelectionTypeWrapper(CellOverrideSelectionType.SameColumn, "Match in column"),
-            new CellOverrideSelectionTypeWrapper(CellOverrideSelectionType.SameRow, "Match in row"),
-            new CellOverrideSelectionTypeWrapper(CellOverrideSelectionType.SameSpecificCell, "Match in cell")
+            new CellOverrideSelectionTypeWrapper(CellOverrideSelectionType.AnyTextMatch, "Any Match"),
+            new CellOverrideSelectionTypeWrapper(CellOverrideSelectionType.TextByColumn, "Match in column"),
+            new CellOverrideSelectionTypeWrapper(CellOverrideSelectionType.TextByRow, "Match in row"),
+            new CellOverrideSelectionTypeWrapper(CellOverrideSelectionType.TextByCell, "Match in cell")
         };
     }
 }

@@ -159,7 +159,7 @@ public partial class LayerSettingsControl : UserControl
                 // again for the same symbol overwrites the path.
                 __controller.UnsavedSymbols[symSetting] = dwgFile;
                 symSetting.SetSymbol(__controller.Doc, __controller.Tr,
-                    dwgFile, true);
+                    dwgFile);
                 __controller.RefreshSymbolSettings();
                 Databind();
             }

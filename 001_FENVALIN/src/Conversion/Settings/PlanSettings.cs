@@ -1,7 +1,7 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using FENVALIN.Conversion.Data;
 using FENVALIN.Lib;
+using FENVALIN.Settings;
 using System.Collections.ObjectModel;
 
 namespace FENVALIN.Conversion.Settings
@@ -14,7 +14,7 @@ namespace FENVALIN.Conversion.Settings
         public string Name { get; set; }
         public string MLeaderStyleName { get; set; }
         public string TagPrefix { get; set; }
-        public ObservableCollection<ConnectionSettings> Connections { get; set; } = new ObservableCollection<ConnectionSettings>();
+        public ObservableCollection<BRANONOConnectionSettings> Connections { get; set; } = new ObservableCollection<BRANONOConnectionSettings>();
         public ObjectId LayerId { get; set; } = ObjectId.Null;
         public ObjectId MLeaderLayerId { get; set; } = ObjectId.Null;
         public LeaderPlanTypes LeaderPlanType { get; set; }

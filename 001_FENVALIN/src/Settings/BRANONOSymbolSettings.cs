@@ -2,12 +2,24 @@ using System.IO;
 using System.Reflection;
 using Autodesk.AutoCAD.DatabaseServices;
 using FENVALIN.Lib;
+using FENVALIN.Serialization;
+using System.Xml.Serialization;
 
-namespace FENVALIN.Conversion.Settings;
+namespace FENVALIN.Settings;
 
-public class SymbolSettings
+public class BRANONOSymbolSettings : DrawingDataBase
 {
     public string? Name { get; set; }
+
+    /// <summary>
+    /// The name shown for the symbol; the block name until it is given another.
+    /// </summary>
+    public string? EditableName
+    {
+        get => __editableName ?? Name;
+        set => __editableName = value;
+    }
+    private string? __editableName;
 
     public bool IsNameEditable { get; set; } = true;
 
@@ -22,7 +34,13 @@ public class SymbolSettings
 
     public string? ConnectionType { get; set; }
 
+    /// <summary>
+    /// The block definition found or loaded by GetSymbol; not stored, as ids last one session.
+    /// </summary>
+    [XmlIgnore]
     public ObjectId SymbolId { get; set; } = ObjectId.Null;
+
+    public bool HasSymbol => !SymbolId.IsNull && SymbolId.IsValid && !SymbolId.IsErased;
 
     public string? LayerName { get; set; }
 
@@ -31,10 +49,10 @@ public class SymbolSettings
     /// <summary>
     /// Chains to the named constructor with an empty name, which LoadObjectIds skips as whitespace.
     /// </summary>
-    public SymbolSettings() : this("")
+    public BRANONOSymbolSettings() : this("")
     {
     } //end default initialization
-    public SymbolSettings(string name)
+    public BRANONOSymbolSettings(string name)
     {
         Name = name;
     }
@@ -54,6 +72,17 @@ public class SymbolSettings
         } //end if we have a valid name
     }//end LoadObjectIds
 
+    /// <summary>
+    /// The symbol's block definition in the drawing, loaded from the installed Drawings folder
+    /// when the drawing has none yet; ObjectId.Null when neither has it.
+    /// </summary>
+    public ObjectId GetSymbol(Autodesk.AutoCAD.ApplicationServices.Document doc, Transaction tr)
+    {
+        LoadObjectIds(doc, tr);
+        SymbolId = string.IsNullOrWhiteSpace(Name) ? ObjectId.Null : doc.GetBlockId(tr, Name);
+        return SymbolId;
+    }
+
     public ObjectId SetSymbol(Autodesk.AutoCAD.ApplicationServices.Document doc, Transaction tr, string symbolPath)
     {
         ObjectId retVal = ObjectId.Null;
@@ -61,14 +90,20 @@ public class SymbolSettings
         if (File.Exists(symbolPath))
         {
             retVal = doc.Database.InsertBlockIntoDatabase(tr, symbolPath, Name, out _, true);
-            using var ms = new MemoryStream();
-            // The drawing is read again into a separate database only to get its preview bitmap as
-            // PNG bytes.
-            using var db = new Database();
-            db.ReadDwgFile(symbolPath, FileShare.Read, true, "");
-            db.ThumbnailBitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-            Thumbnail = ms.ToArray();
+            SetThumbnail(symbolPath);
         }
         return retVal;
+    }
+
+    /// <summary>
+    /// Keeps the drawing's preview bitmap as PNG bytes, read into a separate database.
+    /// </summary>
+    public void SetThumbnail(string symbolPath)
+    {
+        using var ms = new MemoryStream();
+        using var db = new Database();
+        db.ReadDwgFile(symbolPath, FileShare.Read, true, "");
+        db.ThumbnailBitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+        Thumbnail = ms.ToArray();
     }
 }

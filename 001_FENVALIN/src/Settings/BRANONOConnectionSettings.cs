@@ -7,10 +7,12 @@ using Autodesk.AutoCAD.EditorInput;
 using Exception = System.Exception;
 using System.Xml.Serialization;
 using Autodesk.AutoCAD.Colors;
+using FENVALIN.Serialization;
+using System.Linq;
 
-namespace FENVALIN.Conversion.Settings
+namespace FENVALIN.Settings
 {
-    public class ConnectionSettings
+    public class BRANONOConnectionSettings : DrawingDataBase
     {
         /// <summary>
         /// Prefixes for the attributes of each utility connection type.
@@ -43,23 +45,30 @@ namespace FENVALIN.Conversion.Settings
         /// Defaults to true unless set otherwise.
         /// </summary>
         public bool MoveToWall { get; set; } = true;
-        public ObservableCollection<SymbolSettings> Symbols { get; set; } = new ObservableCollection<SymbolSettings>();
+        public ObservableCollection<BRANONOSymbolSettings> Symbols { get; set; } = new ObservableCollection<BRANONOSymbolSettings>();
+        public LeaderPlanTypes PlanType { get; set; }
 
-        public ConnectionSettings()
+        public BRANONOConnectionSettings()
         {
+        }
+
+        public BRANONOConnectionSettings(string name)
+        {
+            Name = name;
         }
 
         /// <summary>
         /// Runs the five-argument constructor first, then sets the synonyms. With no extra
         /// arguments this is an empty array.
         /// </summary>
-        public ConnectionSettings(string name, string attributePrefix, bool allowSymbolsToBeAdded, bool showSymbolsConnectionTypes, SymbolSettings symbol, params string[] synonymousAttributePrefixes) : this(name, attributePrefix, allowSymbolsToBeAdded, showSymbolsConnectionTypes, symbol)
+        public BRANONOConnectionSettings(LeaderPlanTypes planType, string name, string attributePrefix, bool allowSymbolsToBeAdded, bool showSymbolsConnectionTypes, BRANONOSymbolSettings symbol, params string[] synonymousAttributePrefixes) : this(name, attributePrefix, allowSymbolsToBeAdded, showSymbolsConnectionTypes, symbol)
         {
+            PlanType = planType;
             SynonymousAttributePrefixes = synonymousAttributePrefixes;
         }
 
 
-        public ConnectionSettings(string name, string attributePrefix, bool allowSymbolsToBeAdded, bool showSymbolsConnectionTypes, SymbolSettings symbol)
+        public BRANONOConnectionSettings(string name, string attributePrefix, bool allowSymbolsToBeAdded, bool showSymbolsConnectionTypes, BRANONOSymbolSettings symbol)
         {
             Name = name;
             AttributePrefix = attributePrefix;
@@ -71,6 +80,16 @@ namespace FENVALIN.Conversion.Settings
             {
                 Symbols.Add(symbol);
             }
+        }
+
+        /// <summary>
+        /// True when an attribute tag names this connection: its prefix or one of its synonyms,
+        /// ignoring case. A tag such as AQSL-CWHWDW names every connection that lists it.
+        /// </summary>
+        public bool DoesAttributeMatch(string tag)
+        {
+            return string.Equals(tag, AttributePrefix, StringComparison.OrdinalIgnoreCase)
+                || (SynonymousAttributePrefixes?.Any(p => string.Equals(tag, p, StringComparison.OrdinalIgnoreCase)) ?? false);
         }
     }
 }
