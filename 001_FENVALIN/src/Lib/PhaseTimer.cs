@@ -31,7 +31,7 @@ namespace FENVALIN.Lib
             long elapsed = __phase.ElapsedMilliseconds;
             __phases.Add(new KeyValuePair<string, long>(phase, elapsed));
             if (elapsed >= SlowStepMs)
-                DebugTELVIRENLogging.Instance.Log($"{__scope}: slow step {phase} took {elapsed} ms");
+                DebugAQDLogging.Instance.Log($"{__scope}: slow step {phase} took {elapsed} ms");
             // Restart after logging, so each mark measures from the previous mark, or from
             // construction for the first.
             __phase.Restart();
@@ -39,7 +39,7 @@ namespace FENVALIN.Lib
 
         public void End()
         {
-            var logger = DebugTELVIRENLogging.Instance;
+            var logger = DebugAQDLogging.Instance;
             // Total runs from construction, so it includes time after the last mark.
             logger.Log($"{__scope}: total {__total.ElapsedMilliseconds} ms ({string.Join(", ", __phases.Select(p => $"{p.Key} {p.Value}"))})");
         }
