@@ -1,0 +1,151 @@
+// Part of the AutoCAD stand-in (stubs/AutoCAD): stands in for Autodesk.AutoCAD.ApplicationServices.Core.Application
+// and Autodesk.AutoCAD.ApplicationServices.Application: the documents, system variables and application events.
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace Autodesk.AutoCAD.ApplicationServices
+{
+    public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
+
+    public class SystemVariableChangedEventArgs : EventArgs
+    {
+        internal SystemVariableChangedEventArgs(string name, bool changed)
+        {
+            Name = name;
+            Changed = changed;
+        }
+
+        public string Name { get; }
+        public bool Changed { get; }
+    }
+
+    /// <summary>The application as the acmgd assembly shows it; it is the same application as Core.Application.</summary>
+    public static class Application
+    {
+        public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
+        public static Windows.Window MainWindow => Core.Application.MainWindow;
+        public static Version Version => Core.Application.Version;
+        public static bool IsInPlaceServer => Core.Application.IsInPlaceServer;
+
+        public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
+
+        public static void SetSystemVariable(string name, object value) => Core.Application.SetSystemVariable(name, value);
+
+        public static event SystemVariableChangedEventHandler SystemVariableChanged
+        {
+            add => Core.Application.SystemVariableChanged += value;
+            remove => Core.Application.SystemVariableChanged -= value;
+        }
+
+        public static event EventHandler Idle
+        {
+            add => Core.Application.Idle += value;
+            remove => Core.Application.Idle -= value;
+        }
+
+        /// <summary>Reloads the customization files. The stand-in loads no menus: it has none to reload.</summary>
+        public static void ReloadAllMenus()
+        {
+        }
+    }
+}
+
+namespace Autodesk.AutoCAD.ApplicationServices.Core
+{
+    /// <summary>
+    /// The running application: its documents (it starts with one new drawing), system variables and events.
+    /// </summary>
+    public static class Application
+    {
+        private static readonly object Sync = new object();
+        private static DocumentCollection _documentManager;
+
+        // System variables the stand-in knows, with their values; read-only ones cannot be set.
+        private static readonly Dictionary<string, object> Variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["BLOCKEDITOR"] = (short)0,
+            ["CVPORT"] = (short)2,
+            ["MENUNAME"] = Path.Combine(Path.GetTempPath(), "acad"),
+            ["TEMPPREFIX"] = Path.GetTempPath(),
+            ["WSCURRENT"] = "Drafting & Annotation",
+            ["FILEDIA"] = (short)1,
+            ["CMDECHO"] = (short)1,
+        };
+
+        private static readonly HashSet<string> ReadOnlyVariables = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "BLOCKEDITOR", "CDATE", "MENUNAME", "TEMPPREFIX",
+        };
+
+        /// <summary>The open documents; made on first use with one new drawing in it, as AutoCAD starts.</summary>
+        public static DocumentCollection DocumentManager
+        {
+            get
+            {
+                lock (Sync)
+                {
+                    if (_documentManager == null)
+                    {
+                        _documentManager = new DocumentCollection();
+                        _documentManager.AddNewDocument(null);
+                    }
+                    return _documentManager;
+                }
+            }
+        }
+
+        /// <summary>The main window. The stand-in shows no window: it has no handle and no size.</summary>
+        public static Windows.Window MainWindow { get; } = new Windows.Window();
+
+        /// <summary>The version of the AutoCAD stood in for (AutoCAD 2025, release 25.0).</summary>
+        public static Version Version { get; } = new Version(25, 0);
+
+        /// <summary>AutoCAD is not running inside another program's window.</summary>
+        public static bool IsInPlaceServer => false;
+
+        public static event SystemVariableChangedEventHandler SystemVariableChanged;
+
+        public static event EventHandler Idle;
+
+        /// <summary>The variable's value; CDATE is the current date and time. Unknown names give eInvalidInput.</summary>
+        public static object GetSystemVariable(string name)
+        {
+            if (string.Equals(name, "CDATE", StringComparison.OrdinalIgnoreCase))
+            {
+                DateTime now = DateTime.Now;
+                return double.Parse(now.ToString("yyyyMMdd.HHmmssfff"), System.Globalization.CultureInfo.InvariantCulture);
+            }
+            lock (Sync)
+            {
+                if (Variables.TryGetValue(name, out object value))
+                {
+                    return value;
+                }
+            }
+            throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "Unknown system variable " + name);
+        }
+
+        /// <summary>Sets a variable the stand-in knows (not a read-only one) and raises SystemVariableChanged.</summary>
+        public static void SetSystemVariable(string name, object value)
+        {
+            lock (Sync)
+            {
+                if (ReadOnlyVariables.Contains(name) || !Variables.ContainsKey(name))
+                {
+                    throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "Cannot set system variable " + name);
+                }
+                object old = Variables[name];
+                if (old != null && value != null && old.GetType() != value.GetType())
+                {
+                    value = Convert.ChangeType(value, old.GetType(), System.Globalization.CultureInfo.InvariantCulture);
+                }
+                Variables[name] = value;
+            }
+            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name, true));
+        }
+
+        /// <summary>Tells the plug-in that AutoCAD has gone idle (done after each command the stand-in runs).</summary>
+        internal static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
+    }
+}

@@ -1,0 +1,331 @@
+// Part of the AutoCAD stand-in (stubs/AutoCAD): stands in for Autodesk.AutoCAD.ApplicationServices Document,
+// DocumentCollection, DocumentLock, their events and the DocumentCollectionExtension/DocumentExtension methods.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+
+namespace Autodesk.AutoCAD.ApplicationServices
+{
+    public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
+
+    public class DocumentCollectionEventArgs : EventArgs
+    {
+        internal DocumentCollectionEventArgs(Document document)
+        {
+            Document = document;
+        }
+
+        public Document Document { get; }
+    }
+
+    public delegate void CommandEventHandler(object sender, CommandEventArgs e);
+
+    public class CommandEventArgs : EventArgs
+    {
+        internal CommandEventArgs(string globalCommandName)
+        {
+            GlobalCommandName = globalCommandName;
+        }
+
+        public string GlobalCommandName { get; }
+    }
+
+    public delegate void LispWillStartEventHandler(object sender, LispWillStartEventArgs e);
+
+    public class LispWillStartEventArgs : EventArgs
+    {
+        internal LispWillStartEventArgs(string firstLine)
+        {
+            FirstLine = firstLine;
+        }
+
+        public string FirstLine { get; }
+    }
+
+    public enum DocumentLockMode
+    {
+        NotLocked = 0,
+        Read = 1,
+        ProtectedAutoWrite = 2,
+        AutoWrite = 4,
+        Write = 8,
+        ExclusiveWrite = 16,
+    }
+
+    /// <summary>A lock on a document, held until disposed; locks nest.</summary>
+    public sealed class DocumentLock : IDisposable
+    {
+        private readonly Document _document;
+        private bool _released;
+
+        internal DocumentLock(Document document, DocumentLockMode mode)
+        {
+            _document = document;
+            Mode = mode;
+            _document.LockCount++;
+        }
+
+        public DocumentLockMode Mode { get; }
+
+        public void Dispose()
+        {
+            if (!_released)
+            {
+                _released = true;
+                _document.LockCount--;
+            }
+        }
+    }
+
+    /// <summary>An open drawing: its database, editor, locks, queued input and command events.</summary>
+    public sealed class Document
+    {
+        private readonly Queue<string> _queued = new Queue<string>();
+
+        internal Document(DocumentCollection owner, Database database, string name, bool isNamed, bool isReadOnly)
+        {
+            Owner = owner;
+            Database = database;
+            Name = name;
+            IsNamedDrawing = isNamed;
+            IsReadOnly = isReadOnly;
+            Editor = new Editor(this);
+        }
+
+        internal DocumentCollection Owner { get; }
+        internal int LockCount { get; set; }
+
+        public Database Database { get; }
+        public Editor Editor { get; }
+
+        /// <summary>The drawing's name: its full path once named, else DrawingN.dwg.</summary>
+        public string Name { get; internal set; }
+
+        public bool IsNamedDrawing { get; internal set; }
+        public bool IsReadOnly { get; }
+        public bool IsActive => Owner.MdiActiveDocument == this;
+        public bool IsDisposed { get; internal set; }
+
+        /// <summary>The name of the command running, or "" when none is.</summary>
+        public string CommandInProgress { get; private set; } = "";
+
+        public Hashtable UserData { get; } = new Hashtable();
+
+        public DatabaseServices.TransactionManager TransactionManager => Database.TransactionManager;
+
+        public DocumentLockMode LockMode(bool includeMyLocks = false) => LockCount > 0 ? DocumentLockMode.Write : DocumentLockMode.NotLocked;
+
+        public DocumentLock LockDocument() => new DocumentLock(this, DocumentLockMode.Write);
+
+        public DocumentLock LockDocument(DocumentLockMode lockMode, string globalCommandName, string localCommandName, bool promptIfFails) =>
+            new DocumentLock(this, lockMode);
+
+        public event CommandEventHandler CommandWillStart;
+        public event CommandEventHandler CommandEnded;
+        public event CommandEventHandler CommandCancelled;
+        public event CommandEventHandler CommandFailed;
+        public event LispWillStartEventHandler LispWillStart;
+        public event EventHandler LispEnded;
+        public event EventHandler LispCancelled;
+        public event DocumentBeginCloseEventHandler BeginDocumentClose;
+
+        /// <summary>Queues text to be run as if typed at the command line, once the current command is done.</summary>
+        public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand)
+        {
+            if (command == null)
+            {
+                throw new ArgumentNullException(nameof(command));
+            }
+            _queued.Enqueue(command);
+        }
+
+        /// <summary>
+        /// STAND-IN ONLY, not part of the AutoCAD API: for the host. Takes the oldest text queued by
+        /// SendStringToExecute for this document, or null when none is queued.
+        /// </summary>
+        public string StandInTakeQueuedString() => _queued.Count == 0 ? null : _queued.Dequeue();
+
+        /// <summary>
+        /// STAND-IN ONLY, not part of the AutoCAD API: for the host. Runs a command in this document as AutoCAD
+        /// does: CommandWillStart, the command (CommandInProgress set meanwhile), then CommandEnded - or
+        /// CommandFailed when it throws, the exception passed on - and then the application goes idle.
+        /// </summary>
+        public void StandInRunCommand(string globalCommandName, Action command)
+        {
+            CommandWillStart?.Invoke(this, new CommandEventArgs(globalCommandName));
+            CommandInProgress = globalCommandName;
+            try
+            {
+                command();
+            }
+            catch
+            {
+                CommandInProgress = "";
+                CommandFailed?.Invoke(this, new CommandEventArgs(globalCommandName));
+                Core.Application.RaiseIdle();
+                throw;
+            }
+            CommandInProgress = "";
+            CommandEnded?.Invoke(this, new CommandEventArgs(globalCommandName));
+            Core.Application.RaiseIdle();
+        }
+
+        internal void RaiseBeginDocumentClose() => BeginDocumentClose?.Invoke(this, new DocumentBeginCloseEventArgs());
+    }
+
+    public delegate void DocumentBeginCloseEventHandler(object sender, DocumentBeginCloseEventArgs e);
+
+    public class DocumentBeginCloseEventArgs : EventArgs
+    {
+        internal DocumentBeginCloseEventArgs()
+        {
+        }
+    }
+
+    /// <summary>The open documents, one of them active.</summary>
+    public sealed class DocumentCollection : IEnumerable
+    {
+        private readonly List<Document> _documents = new List<Document>();
+        private Document _active;
+        private int _newDrawingCounter;
+
+        internal DocumentCollection()
+        {
+        }
+
+        public int Count => _documents.Count;
+
+        /// <summary>The active document; activating another raises DocumentActivated.</summary>
+        public Document MdiActiveDocument
+        {
+            get => _active;
+            set
+            {
+                if (value != null && !_documents.Contains(value))
+                {
+                    throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "The document is not open.");
+                }
+                if (value == _active)
+                {
+                    return;
+                }
+                Document old = _active;
+                if (old != null)
+                {
+                    DocumentToBeDeactivated?.Invoke(this, new DocumentCollectionEventArgs(old));
+                }
+                _active = value;
+                if (value != null)
+                {
+                    DocumentBecameCurrent?.Invoke(this, new DocumentCollectionEventArgs(value));
+                    DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(value));
+                }
+            }
+        }
+
+        public Document CurrentDocument => _active;
+
+        public event DocumentCollectionEventHandler DocumentCreateStarted;
+        public event DocumentCollectionEventHandler DocumentCreated;
+        public event DocumentCollectionEventHandler DocumentToBeDestroyed;
+        public event DocumentDestroyedEventHandler DocumentDestroyed;
+        public event DocumentCollectionEventHandler DocumentActivated;
+        public event DocumentCollectionEventHandler DocumentBecameCurrent;
+        public event DocumentCollectionEventHandler DocumentToBeDeactivated;
+
+        public IEnumerator GetEnumerator() => _documents.ToList().GetEnumerator();
+
+        public Document GetDocument(Database database) => _documents.FirstOrDefault(d => d.Database == database);
+
+        /// <summary>A new drawing (DrawingN.dwg), from the template when it names a drawing file the stand-in can read.</summary>
+        internal Document AddNewDocument(string templateFileName)
+        {
+            var database = new Database(string.IsNullOrEmpty(templateFileName) || !File.Exists(templateFileName), false);
+            if (!string.IsNullOrEmpty(templateFileName) && File.Exists(templateFileName))
+            {
+                database.ReadDwgFile(templateFileName, FileShare.Read, true, "");
+                database.ForgetFilename();
+            }
+            var document = new Document(this, database, "Drawing" + (++_newDrawingCounter) + ".dwg", false, false);
+            Open(document);
+            return document;
+        }
+
+        internal Document OpenDocument(string fileName, bool forReadOnly)
+        {
+            string path = Path.GetFullPath(fileName);
+            var database = new Database(false, false);
+            database.ReadDwgFile(path, FileShare.Read, true, "");
+            var document = new Document(this, database, path, true, forReadOnly);
+            Open(document);
+            return document;
+        }
+
+        internal void Close(Document document)
+        {
+            if (!_documents.Contains(document))
+            {
+                return;
+            }
+            document.RaiseBeginDocumentClose();
+            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(document));
+            _documents.Remove(document);
+            document.IsDisposed = true;
+            if (_active == document)
+            {
+                _active = null;
+                MdiActiveDocument = _documents.LastOrDefault();
+            }
+            DocumentDestroyed?.Invoke(this, new DocumentDestroyedEventArgs(document.Name));
+            document.Database.Dispose();
+        }
+
+        private void Open(Document document)
+        {
+            DocumentCreateStarted?.Invoke(this, new DocumentCollectionEventArgs(document));
+            _documents.Add(document);
+            DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(document));
+            MdiActiveDocument = document;
+        }
+    }
+
+    public delegate void DocumentDestroyedEventHandler(object sender, DocumentDestroyedEventArgs e);
+
+    public class DocumentDestroyedEventArgs : EventArgs
+    {
+        internal DocumentDestroyedEventArgs(string fileName)
+        {
+            FileName = fileName;
+        }
+
+        public string FileName { get; }
+    }
+
+    public static class DocumentCollectionExtension
+    {
+        /// <summary>Makes a new drawing and makes it the active document.</summary>
+        public static Document Add(this DocumentCollection docCol, string templateFileName) => docCol.AddNewDocument(templateFileName);
+
+        /// <summary>Opens a drawing file (one the stand-in saved) and makes it the active document.</summary>
+        public static Document Open(this DocumentCollection docCol, string fileName, bool forReadOnly) => docCol.OpenDocument(fileName, forReadOnly);
+
+        public static Document Open(this DocumentCollection docCol, string fileName) => docCol.OpenDocument(fileName, false);
+    }
+
+    public static class DocumentExtension
+    {
+        /// <summary>Closes the document without saving it.</summary>
+        public static void CloseAndDiscard(this Document doc) => doc.Owner.Close(doc);
+
+        /// <summary>Saves the document under the file name, then closes it.</summary>
+        public static void CloseAndSave(this Document doc, string fileName)
+        {
+            doc.Database.SaveAs(fileName, DwgVersion.Current);
+            doc.Owner.Close(doc);
+        }
+    }
+}

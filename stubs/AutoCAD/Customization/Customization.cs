@@ -1,0 +1,184 @@
+// Part of the AutoCAD stand-in (stubs/AutoCAD): stands in for Autodesk.AutoCAD.Customization (customization
+// files). The stand-in cannot read AutoCAD's .cuix packages; its customization files are JSON documents holding
+// what the plug-in reads: the menu group and its ribbon tabs, panels and buttons, the partial files a main file
+// loads, and the workspaces with the ribbon tabs they show.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+
+namespace Autodesk.AutoCAD.Customization
+{
+    public class CustomizationSection
+    {
+        private readonly CustomizationFile _file;
+
+        /// <summary>Reads the customization file; a file that does not exist yet starts empty and is made by Save.</summary>
+        public CustomizationSection(string fileName)
+        {
+            CUIFileName = fileName;
+            _file = CustomizationFile.Read(fileName);
+            MenuGroup = new MenuGroup(_file);
+        }
+
+        public string CUIFileName { get; }
+
+        public MenuGroup MenuGroup { get; }
+
+        public PartialCuiFileCollection PartialCuiFiles => new PartialCuiFileCollection(_file.PartialCuiFiles);
+
+        public WorkspaceCollection Workspaces => new WorkspaceCollection(_file);
+
+        /// <summary>Adds a partial file to load; false when the file does not exist or is listed already.</summary>
+        public bool AddPartialMenu(string fileName)
+        {
+            if (!File.Exists(fileName) || _file.PartialCuiFiles.Any(p => string.Equals(p, fileName, StringComparison.OrdinalIgnoreCase)))
+            {
+                return false;
+            }
+            _file.PartialCuiFiles.Add(fileName);
+            return true;
+        }
+
+        /// <summary>Takes a partial file out of the list; false when it was not listed.</summary>
+        public bool RemovePartialMenu(string fileName, string menuGroupName) =>
+            _file.PartialCuiFiles.RemoveAll(p => string.Equals(p, fileName, StringComparison.OrdinalIgnoreCase)) > 0;
+
+        public bool Save()
+        {
+            File.WriteAllText(CUIFileName, JsonSerializer.Serialize(_file, new JsonSerializerOptions { WriteIndented = true }));
+            return true;
+        }
+    }
+
+    public class PartialCuiFileCollection : IEnumerable
+    {
+        private readonly List<string> _files;
+
+        internal PartialCuiFileCollection(List<string> files)
+        {
+            _files = files;
+        }
+
+        public int Count => _files.Count;
+
+        public IEnumerator GetEnumerator() => _files.ToList().GetEnumerator();
+    }
+
+    public class MenuGroup
+    {
+        internal MenuGroup(CustomizationFile file)
+        {
+            Name = file.MenuGroupName;
+            RibbonRoot = new RibbonRoot(file);
+        }
+
+        public string Name { get; }
+        public RibbonRoot RibbonRoot { get; }
+    }
+
+    public class RibbonRoot
+    {
+        private readonly CustomizationFile _file;
+
+        internal RibbonRoot(CustomizationFile file)
+        {
+            _file = file;
+        }
+
+        /// <summary>The ribbon tab with this element id, or null.</summary>
+        public RibbonTabSource FindTab(string elementId)
+        {
+            var tab = _file.RibbonTabs.FirstOrDefault(t => t.Id == elementId);
+            return tab == null ? null : new RibbonTabSource(tab);
+        }
+    }
+
+    public class RibbonTabSource
+    {
+        internal RibbonTabSource(CustomizationFile.Tab tab)
+        {
+            Data = tab;
+        }
+
+        internal CustomizationFile.Tab Data { get; }
+
+        public string ElementID => Data.Id;
+        public string Name => Data.Name;
+    }
+
+    public class WorkspaceCollection : IEnumerable
+    {
+        private readonly CustomizationFile _file;
+
+        internal WorkspaceCollection(CustomizationFile file)
+        {
+            _file = file;
+        }
+
+        public int Count => _file.Workspaces.Count;
+
+        public Workspace this[int index] => new Workspace(_file.Workspaces[index]);
+
+        /// <summary>The index of the workspace with this name, or -1.</summary>
+        public int IndexOfWorkspaceName(string name) =>
+            _file.Workspaces.FindIndex(w => string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase));
+
+        public IEnumerator GetEnumerator() => _file.Workspaces.Select(w => new Workspace(w)).ToList().GetEnumerator();
+    }
+
+    public class Workspace
+    {
+        internal Workspace(CustomizationFile.WorkspaceData data)
+        {
+            Data = data;
+        }
+
+        internal CustomizationFile.WorkspaceData Data { get; }
+
+        public string Name => Data.Name;
+    }
+
+    /// <summary>The stand-in's customization file, as stored (JSON).</summary>
+    internal sealed class CustomizationFile
+    {
+        public string MenuGroupName { get; set; } = "";
+        public List<string> PartialCuiFiles { get; set; } = new List<string>();
+        public List<Tab> RibbonTabs { get; set; } = new List<Tab>();
+        public List<WorkspaceData> Workspaces { get; set; } = new List<WorkspaceData>();
+
+        internal static CustomizationFile Read(string fileName) =>
+            File.Exists(fileName)
+                ? JsonSerializer.Deserialize<CustomizationFile>(File.ReadAllText(fileName)) ?? new CustomizationFile()
+                : new CustomizationFile { MenuGroupName = Path.GetFileNameWithoutExtension(fileName) };
+
+        internal sealed class Tab
+        {
+            public string Id { get; set; } = "";
+            public string Name { get; set; } = "";
+            public List<Panel> Panels { get; set; } = new List<Panel>();
+        }
+
+        internal sealed class Panel
+        {
+            public string Id { get; set; } = "";
+            public string Title { get; set; } = "";
+            public List<Button> Buttons { get; set; } = new List<Button>();
+        }
+
+        internal sealed class Button
+        {
+            public string Id { get; set; } = "";
+            public string Text { get; set; } = "";
+            public string Command { get; set; } = "";
+        }
+
+        internal sealed class WorkspaceData
+        {
+            public string Name { get; set; } = "";
+            public List<string> RibbonTabIds { get; set; } = new List<string>();
+        }
+    }
+}

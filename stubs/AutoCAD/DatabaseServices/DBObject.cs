@@ -1,0 +1,197 @@
+// Part of the AutoCAD stand-in (stubs/AutoCAD): stands in for Autodesk.AutoCAD.DatabaseServices.DBObject.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.AutoCAD.Runtime;
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public enum OpenMode
+    {
+        ForRead,
+        ForWrite,
+        ForNotify,
+    }
+
+    /// <summary>
+    /// An object a drawing can hold. Made resident by its owner (block, table, dictionary), it then has a
+    /// database, a handle and an owner. The stand-in keeps one live instance per object: every transaction
+    /// that opens an id gets that same instance, so values set are the values read.
+    /// </summary>
+    public abstract class DBObject : RXObject
+    {
+        private Database _database;
+        private long _handle;
+        private ObjectId _ownerId;
+        private bool _erased;
+        private bool _writeEnabled = true;
+        private ObjectId _extensionDictionary;
+        private List<TypedValue> _xdata = new List<TypedValue>();
+
+        protected DBObject()
+        {
+        }
+
+        public ObjectId ObjectId => _database == null ? ObjectId.Null : new ObjectId(_database, _handle);
+        public ObjectId Id => ObjectId;
+        public Handle Handle => new Handle(_handle);
+        public Database Database => _database;
+        public ObjectId OwnerId => _ownerId;
+
+        public bool IsErased => _erased;
+        public bool IsWriteEnabled => _writeEnabled;
+        public bool IsReadEnabled => true;
+        public bool IsNewObject => _database == null;
+        public bool IsPersistent => _database != null;
+
+        public ObjectId ExtensionDictionary => _extensionDictionary;
+
+        public void UpgradeOpen() => _writeEnabled = true;
+
+        public void DowngradeOpen() => _writeEnabled = false;
+
+        public void Erase() => Erase(true);
+
+        public void Erase(bool erasing)
+        {
+            if (_database == null)
+            {
+                throw new Runtime.Exception(ErrorStatus.NotInDatabase);
+            }
+            _erased = erasing;
+            _database.RaiseObjectErased(this, erasing);
+        }
+
+        /// <summary>Creates the object's extension dictionary, owned by the object, when it has none.</summary>
+        public void CreateExtensionDictionary()
+        {
+            if (_database == null)
+            {
+                throw new Runtime.Exception(ErrorStatus.NotInDatabase);
+            }
+            if (_extensionDictionary.IsValid && !_extensionDictionary.IsErased)
+            {
+                return;
+            }
+            var dictionary = new DBDictionary();
+            _extensionDictionary = _database.AddObject(dictionary, ObjectId);
+        }
+
+        /// <summary>Erases the extension dictionary and forgets it, when it is empty.</summary>
+        public void ReleaseExtensionDictionary()
+        {
+            if (_extensionDictionary.Target is DBDictionary dictionary && dictionary.Count == 0)
+            {
+                dictionary.Erase();
+                _extensionDictionary = ObjectId.Null;
+            }
+        }
+
+        /// <summary>
+        /// The object's extended data: groups each led by a 1001 (application name) value. Setting it replaces
+        /// the data of each application it names; an application named with nothing after it loses its data.
+        /// </summary>
+        public ResultBuffer XData
+        {
+            get => _xdata.Count == 0 ? null : new ResultBuffer(_xdata.ToArray());
+            set
+            {
+                if (value == null)
+                {
+                    return;
+                }
+                foreach (var group in SplitXData(value.AsArray()))
+                {
+                    string appName = (string)group[0].Value;
+                    if (_database != null && !_database.HasRegApp(appName))
+                    {
+                        throw new Runtime.Exception(ErrorStatus.RegappIdNotFound, appName);
+                    }
+                    var groups = SplitXData(_xdata.ToArray())
+                        .Where(g => !string.Equals((string)g[0].Value, appName, StringComparison.OrdinalIgnoreCase))
+                        .ToList();
+                    if (group.Count > 1)
+                    {
+                        groups.Add(group);
+                    }
+                    _xdata = groups.SelectMany(g => g).ToList();
+                }
+            }
+        }
+
+        public ResultBuffer GetXDataForApplication(string applicationName)
+        {
+            var group = SplitXData(_xdata.ToArray())
+                .FirstOrDefault(g => string.Equals((string)g[0].Value, applicationName, StringComparison.OrdinalIgnoreCase));
+            return group == null ? null : new ResultBuffer(group.ToArray());
+        }
+
+        private static List<List<TypedValue>> SplitXData(TypedValue[] values)
+        {
+            var groups = new List<List<TypedValue>>();
+            foreach (var value in values)
+            {
+                if (value.TypeCode == (short)DxfCode.ExtendedDataRegAppName)
+                {
+                    groups.Add(new List<TypedValue> { value });
+                }
+                else if (groups.Count == 0)
+                {
+                    throw new Runtime.Exception(ErrorStatus.InvalidInput, "Extended data must begin with an application name (1001).");
+                }
+                else
+                {
+                    groups[groups.Count - 1].Add(value);
+                }
+            }
+            return groups;
+        }
+
+        // ---- stand-in plumbing ----
+
+        internal void MakeResident(Database database, long handle, ObjectId ownerId)
+        {
+            _database = database;
+            _handle = handle;
+            _ownerId = ownerId;
+        }
+
+        internal void MakeNonResident()
+        {
+            _database = null;
+            _handle = 0;
+            _ownerId = ObjectId.Null;
+        }
+
+        internal void SetOwner(ObjectId ownerId) => _ownerId = ownerId;
+
+        /// <summary>Gives an object read from a drawing file its database (its handle and owner were read with it).</summary>
+        internal void AttachLoaded(Database database) => _database = database;
+
+        /// <summary>Makes a copy taken with MemberwiseClone a new object outside any database.</summary>
+        internal void ForgetResidency()
+        {
+            MakeNonResident();
+            _erased = false;
+            _writeEnabled = true;
+            _extensionDictionary = ObjectId.Null;
+            _xdata = _xdata.ToList();
+        }
+
+        internal void SetOpen(bool forWrite) => _writeEnabled = forWrite;
+
+        /// <summary>Called on the owner when an object it owns leaves the database (its creating transaction aborted).</summary>
+        internal virtual void RemoveOwned(ObjectId id)
+        {
+            if (_extensionDictionary == id)
+            {
+                _extensionDictionary = ObjectId.Null;
+            }
+        }
+
+        /// <summary>Called once the object has become resident, for what depends on its database.</summary>
+        internal virtual void OnResident()
+        {
+        }
+    }
+}
