@@ -44,10 +44,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
             remove => Core.Application.Idle -= value;
         }
 
-        /// <summary>Reloads the customization files. The stand-in loads no menus: it has none to reload.</summary>
-        public static void ReloadAllMenus()
-        {
-        }
+        /// <summary>Reads the customization files again and rebuilds the ribbon from them.</summary>
+        public static void ReloadAllMenus() =>
+            Customization.MenuLoader.Load(GetSystemVariable("MENUNAME") + ".cuix", Autodesk.Windows.ComponentManager.Ribbon);
     }
 }
 
@@ -66,7 +65,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         {
             ["BLOCKEDITOR"] = (short)0,
             ["CVPORT"] = (short)2,
-            ["MENUNAME"] = Path.Combine(Path.GetTempPath(), "acad"),
+            ["MENUNAME"] = Path.Combine(Path.GetTempPath(), "AutoCAD stand-in", "Support", "acad"),
             ["TEMPPREFIX"] = Path.GetTempPath(),
             ["WSCURRENT"] = "Drafting & Annotation",
             ["FILEDIA"] = (short)1,

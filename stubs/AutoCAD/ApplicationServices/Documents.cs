@@ -117,21 +117,18 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public DatabaseServices.TransactionManager TransactionManager => Database.TransactionManager;
 
-        public DocumentLockMode LockMode(bool includeMyLocks = false) => LockCount > 0 ? DocumentLockMode.Write : DocumentLockMode.NotLocked;
-
         public DocumentLock LockDocument() => new DocumentLock(this, DocumentLockMode.Write);
-
-        public DocumentLock LockDocument(DocumentLockMode lockMode, string globalCommandName, string localCommandName, bool promptIfFails) =>
-            new DocumentLock(this, lockMode);
 
         public event CommandEventHandler CommandWillStart;
         public event CommandEventHandler CommandEnded;
-        public event CommandEventHandler CommandCancelled;
         public event CommandEventHandler CommandFailed;
+
+#pragma warning disable CS0067 // Not raised: the stand-in has no Esc key to cancel a command and runs no LISP.
+        public event CommandEventHandler CommandCancelled;
         public event LispWillStartEventHandler LispWillStart;
         public event EventHandler LispEnded;
         public event EventHandler LispCancelled;
-        public event DocumentBeginCloseEventHandler BeginDocumentClose;
+#pragma warning restore CS0067
 
         /// <summary>Queues text to be run as if typed at the command line, once the current command is done.</summary>
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand)
@@ -173,17 +170,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             CommandEnded?.Invoke(this, new CommandEventArgs(globalCommandName));
             Core.Application.RaiseIdle();
         }
-
-        internal void RaiseBeginDocumentClose() => BeginDocumentClose?.Invoke(this, new DocumentBeginCloseEventArgs());
-    }
-
-    public delegate void DocumentBeginCloseEventHandler(object sender, DocumentBeginCloseEventArgs e);
-
-    public class DocumentBeginCloseEventArgs : EventArgs
-    {
-        internal DocumentBeginCloseEventArgs()
-        {
-        }
     }
 
     /// <summary>The open documents, one of them active.</summary>
@@ -213,33 +199,20 @@ namespace Autodesk.AutoCAD.ApplicationServices
                 {
                     return;
                 }
-                Document old = _active;
-                if (old != null)
-                {
-                    DocumentToBeDeactivated?.Invoke(this, new DocumentCollectionEventArgs(old));
-                }
                 _active = value;
                 if (value != null)
                 {
-                    DocumentBecameCurrent?.Invoke(this, new DocumentCollectionEventArgs(value));
                     DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(value));
                 }
             }
         }
 
-        public Document CurrentDocument => _active;
-
         public event DocumentCollectionEventHandler DocumentCreateStarted;
         public event DocumentCollectionEventHandler DocumentCreated;
         public event DocumentCollectionEventHandler DocumentToBeDestroyed;
-        public event DocumentDestroyedEventHandler DocumentDestroyed;
         public event DocumentCollectionEventHandler DocumentActivated;
-        public event DocumentCollectionEventHandler DocumentBecameCurrent;
-        public event DocumentCollectionEventHandler DocumentToBeDeactivated;
 
         public IEnumerator GetEnumerator() => _documents.ToList().GetEnumerator();
-
-        public Document GetDocument(Database database) => _documents.FirstOrDefault(d => d.Database == database);
 
         /// <summary>A new drawing (DrawingN.dwg), from the template when it names a drawing file the stand-in can read.</summary>
         internal Document AddNewDocument(string templateFileName)
@@ -271,7 +244,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             {
                 return;
             }
-            document.RaiseBeginDocumentClose();
             DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(document));
             _documents.Remove(document);
             document.IsDisposed = true;
@@ -280,7 +252,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
                 _active = null;
                 MdiActiveDocument = _documents.LastOrDefault();
             }
-            DocumentDestroyed?.Invoke(this, new DocumentDestroyedEventArgs(document.Name));
             document.Database.Dispose();
         }
 
@@ -293,18 +264,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         }
     }
 
-    public delegate void DocumentDestroyedEventHandler(object sender, DocumentDestroyedEventArgs e);
-
-    public class DocumentDestroyedEventArgs : EventArgs
-    {
-        internal DocumentDestroyedEventArgs(string fileName)
-        {
-            FileName = fileName;
-        }
-
-        public string FileName { get; }
-    }
-
     public static class DocumentCollectionExtension
     {
         /// <summary>Makes a new drawing and makes it the active document.</summary>
@@ -312,20 +271,11 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         /// <summary>Opens a drawing file (one the stand-in saved) and makes it the active document.</summary>
         public static Document Open(this DocumentCollection docCol, string fileName, bool forReadOnly) => docCol.OpenDocument(fileName, forReadOnly);
-
-        public static Document Open(this DocumentCollection docCol, string fileName) => docCol.OpenDocument(fileName, false);
     }
 
     public static class DocumentExtension
     {
         /// <summary>Closes the document without saving it.</summary>
         public static void CloseAndDiscard(this Document doc) => doc.Owner.Close(doc);
-
-        /// <summary>Saves the document under the file name, then closes it.</summary>
-        public static void CloseAndSave(this Document doc, string fileName)
-        {
-            doc.Database.SaveAs(fileName, DwgVersion.Current);
-            doc.Owner.Close(doc);
-        }
     }
 }

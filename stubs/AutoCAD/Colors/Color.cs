@@ -43,11 +43,9 @@ namespace Autodesk.AutoCAD.Colors
         public string ColorName { get; }
         public string BookName { get; }
 
-        public bool HasColorName => ColorName.Length > 0;
         public bool HasBookName => BookName.Length > 0;
         public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
         public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-        public bool IsByAci => ColorMethod == ColorMethod.ByAci;
         public bool IsByColor => ColorMethod == ColorMethod.ByColor;
         public bool IsNone => ColorMethod == ColorMethod.None;
 

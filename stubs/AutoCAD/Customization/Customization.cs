@@ -48,8 +48,41 @@ namespace Autodesk.AutoCAD.Customization
 
         public bool Save()
         {
+            string folder = Path.GetDirectoryName(Path.GetFullPath(CUIFileName));
+            Directory.CreateDirectory(folder);
             File.WriteAllText(CUIFileName, JsonSerializer.Serialize(_file, new JsonSerializerOptions { WriteIndented = true }));
             return true;
+        }
+    }
+
+    /// <summary>Builds the ribbon from the customization files, as AutoCAD does when it loads its menus.</summary>
+    internal static class MenuLoader
+    {
+        /// <summary>
+        /// Shows on the ribbon every tab of every partial file the main customization file (MENUNAME.cuix) loads.
+        /// The stand-in does not edit workspaces, so it shows them all.
+        /// </summary>
+        internal static void Load(string mainFileName, Autodesk.Windows.RibbonControl ribbon)
+        {
+            ribbon.Tabs.Clear();
+            var main = CustomizationFile.Read(mainFileName);
+            foreach (string partial in main.PartialCuiFiles.Where(File.Exists))
+            {
+                foreach (var tab in CustomizationFile.Read(partial).RibbonTabs)
+                {
+                    var ribbonTab = new Autodesk.Windows.RibbonTab { Id = tab.Id, Title = tab.Name };
+                    foreach (var panel in tab.Panels)
+                    {
+                        var source = new Autodesk.Windows.RibbonPanelSource { Id = panel.Id, Title = panel.Title };
+                        foreach (var button in panel.Buttons)
+                        {
+                            source.Items.Add(new Autodesk.Windows.RibbonButton { Id = button.Id, Text = button.Text, CommandParameter = button.Command });
+                        }
+                        ribbonTab.Panels.Add(new Autodesk.Windows.RibbonPanel { Source = source });
+                    }
+                    ribbon.Tabs.Add(ribbonTab);
+                }
+            }
         }
     }
 

@@ -13,7 +13,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class BlockReference : Entity
     {
         private List<ObjectId> _attributes = new List<ObjectId>();
-        private List<DynamicBlockReferenceProperty> _dynamicProperties;
+        private Dictionary<string, object> _dynamicValues = new Dictionary<string, object>();
 
         public BlockReference(Point3d position, ObjectId blockTableRecord)
         {
@@ -71,19 +71,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId DynamicBlockTableRecord =>
             BlockTableRecord.Target is BlockTableRecord block && block.DynamicSource.IsValid ? block.DynamicSource : BlockTableRecord;
 
-        public DynamicBlockReferencePropertyCollection DynamicBlockReferencePropertyCollection
-        {
-            get
-            {
-                if (_dynamicProperties == null)
-                {
-                    _dynamicProperties = (DynamicBlockTableRecord.Target as BlockTableRecord)?.DynamicProperties
-                        .Select(d => new DynamicBlockReferenceProperty(this, d)).ToList()
-                        ?? new List<DynamicBlockReferenceProperty>();
-                }
-                return new DynamicBlockReferencePropertyCollection(_dynamicProperties);
-            }
-        }
+        /// <summary>The dynamic block's properties with this reference's values (the block's defaults until set).</summary>
+        public DynamicBlockReferencePropertyCollection DynamicBlockReferencePropertyCollection =>
+            new DynamicBlockReferencePropertyCollection(((DynamicBlockTableRecord.Target as BlockTableRecord)?.DynamicProperties
+                    ?? new List<DynamicPropertyDefinition>())
+                .Select(d => new DynamicBlockReferenceProperty(this, d)).ToList());
+
+        internal object GetDynamicValue(DynamicPropertyDefinition definition) =>
+            _dynamicValues.TryGetValue(definition.Name, out object value) ? value : definition.DefaultValue;
+
+        internal void SetDynamicValue(DynamicPropertyDefinition definition, object value) => _dynamicValues[definition.Name] = value;
 
         public override void TransformBy(Matrix3d transform)
         {
@@ -160,6 +157,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var copy = (BlockReference)base.GeometryCopy();
             copy._attributes = new List<ObjectId>();
+            copy._dynamicValues = new Dictionary<string, object>(_dynamicValues);
             return copy;
         }
 
@@ -230,7 +228,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public IEnumerator GetEnumerator() => Live.GetEnumerator();
     }
 
-    /// <summary>A dynamic block's property as the block defines it: name, default and the values it allows.</summary>
+    /// <summary>
+    /// A dynamic block's property as the block defines it: name, default and the values it allows. AutoCAD's block
+    /// editor makes these; in the stand-in they come only from a drawing file (the fields are filled when read).
+    /// </summary>
+#pragma warning disable CS0649
     internal sealed class DynamicPropertyDefinition
     {
         internal string Name = "";
@@ -242,6 +244,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>For a visibility property: per state, the handles of the block's entities shown in it.</summary>
         internal Dictionary<string, List<long>> VisibleEntities;
     }
+#pragma warning restore CS0649
 
     public class DynamicBlockReferencePropertyCollection : IEnumerable
     {
@@ -262,21 +265,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly BlockReference _owner;
         private readonly DynamicPropertyDefinition _definition;
-        private object _value;
 
         internal DynamicBlockReferenceProperty(BlockReference owner, DynamicPropertyDefinition definition)
         {
             _owner = owner;
             _definition = definition;
-            _value = definition.DefaultValue;
         }
 
         public string PropertyName => _definition.Name;
         public string Description => _definition.Description;
         public bool ReadOnly => _definition.ReadOnly;
-        public bool Show => true;
-        public bool VisibleInCurrentVisibilityState => true;
-        public ObjectId BlockId => _owner.ObjectId;
 
         /// <summary>The kind of value, numbered as DWG data types: 1 real, 2 32-bit integer, 3 16-bit integer, 5 text, 11 point.</summary>
         public short PropertyTypeCode
@@ -302,7 +300,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The value; one of the allowed values when the property lists them (else eInvalidInput).</summary>
         public object Value
         {
-            get => _value;
+            get => _owner.GetDynamicValue(_definition);
             set
             {
                 if (ReadOnly)
@@ -314,7 +312,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 {
                     throw new Runtime.Exception(ErrorStatus.InvalidInput, PropertyName + ": " + value + " is not an allowed value.");
                 }
-                _value = converted;
+                _owner.SetDynamicValue(_definition, converted);
                 _owner.DynamicPropertyChanged(this);
             }
         }

@@ -45,9 +45,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public override Point3d StartPoint { get; set; }
         public override Point3d EndPoint { get; set; }
-        public Vector3d Delta => StartPoint.GetVectorTo(EndPoint);
-        public double Length => Delta.Length;
-        public double Angle => Outline.Normalize(Math.Atan2(Delta.Y, Delta.X));
+        public double Length => StartPoint.DistanceTo(EndPoint);
 
         public override void TransformBy(Matrix3d transform)
         {
@@ -97,8 +95,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set => SetPointAt(_vertices.Count - 1, new Point2d(value.X, value.Y));
         }
 
-        public double Length => Pieces().Sum(p => p.IsArc ? p.Radius * Outline.Normalize(p.EndAngle - p.StartAngle) : p.Start.DistanceTo(p.End));
-
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
         {
             if (index < 0 || index > _vertices.Count)
@@ -106,12 +102,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 throw new Runtime.Exception(ErrorStatus.InvalidIndex);
             }
             _vertices.Insert(index, (pt, bulge, startWidth, endWidth));
-        }
-
-        public void RemoveVertexAt(int index)
-        {
-            CheckIndex(index);
-            _vertices.RemoveAt(index);
         }
 
         public Point2d GetPoint2dAt(int index)
@@ -131,19 +121,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             CheckIndex(index);
             var v = _vertices[index];
             _vertices[index] = (point, v.Bulge, v.StartWidth, v.EndWidth);
-        }
-
-        public double GetBulgeAt(int index)
-        {
-            CheckIndex(index);
-            return _vertices[index].Bulge;
-        }
-
-        public void SetBulgeAt(int index, double bulge)
-        {
-            CheckIndex(index);
-            var v = _vertices[index];
-            _vertices[index] = (v.Point, bulge, v.StartWidth, v.EndWidth);
         }
 
         public override void TransformBy(Matrix3d transform)
@@ -228,7 +205,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double StartAngle { get; set; }
         public double EndAngle { get; set; }
         public Vector3d Normal => Vector3d.ZAxis;
-        public double TotalAngle => Outline.Normalize(EndAngle - StartAngle);
 
         public override Point3d StartPoint
         {
@@ -278,7 +254,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Center { get; set; }
         public double Radius { get; set; }
         public Vector3d Normal => Vector3d.ZAxis;
-        public double Diameter => 2 * Radius;
 
         public override Point3d StartPoint
         {

@@ -99,28 +99,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
 
-        public void Remove(ObjectId objectId)
-        {
-            var entry = _entries.FirstOrDefault(e => e.Value == objectId);
-            if (entry.Key == null)
-            {
-                throw new Runtime.Exception(ErrorStatus.KeyNotFound);
-            }
-            Remove(entry.Key);
-        }
-
         public string NameAt(ObjectId id) => Live.FirstOrDefault(e => e.Value == id).Key;
-
-        public void SetName(string oldName, string newName)
-        {
-            ObjectId id = GetAt(oldName);
-            if (Contains(newName))
-            {
-                throw new Runtime.Exception(ErrorStatus.DuplicateKey, newName);
-            }
-            _entries.Remove(oldName);
-            _entries[newName] = id;
-        }
 
         public DbDictionaryEnumerator GetEnumerator() => new DbDictionaryEnumerator(Live.Select(e => new DBDictionaryEntry(e.Key, e.Value)).ToList());
 

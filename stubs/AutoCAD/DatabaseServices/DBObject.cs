@@ -40,13 +40,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public bool IsErased => _erased;
         public bool IsWriteEnabled => _writeEnabled;
-        public bool IsReadEnabled => true;
-        public bool IsNewObject => _database == null;
-        public bool IsPersistent => _database != null;
 
         public ObjectId ExtensionDictionary => _extensionDictionary;
 
-        public void UpgradeOpen() => _writeEnabled = true;
+        public void UpgradeOpen()
+        {
+            _database?.TransactionManager.TopTransaction?.KeepBefore(this);
+            _writeEnabled = true;
+        }
 
         public void DowngradeOpen() => _writeEnabled = false;
 
@@ -59,7 +60,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 throw new Runtime.Exception(ErrorStatus.NotInDatabase);
             }
             _erased = erasing;
-            _database.RaiseObjectErased(this, erasing);
         }
 
         /// <summary>Creates the object's extension dictionary, owned by the object, when it has none.</summary>
@@ -75,16 +75,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             var dictionary = new DBDictionary();
             _extensionDictionary = _database.AddObject(dictionary, ObjectId);
-        }
-
-        /// <summary>Erases the extension dictionary and forgets it, when it is empty.</summary>
-        public void ReleaseExtensionDictionary()
-        {
-            if (_extensionDictionary.Target is DBDictionary dictionary && dictionary.Count == 0)
-            {
-                dictionary.Erase();
-                _extensionDictionary = ObjectId.Null;
-            }
         }
 
         /// <summary>

@@ -21,30 +21,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string FileName { get; }
     }
 
-    public delegate void ObjectEventHandler(object sender, ObjectEventArgs e);
-
-    public class ObjectEventArgs : EventArgs
-    {
-        internal ObjectEventArgs(DBObject dbObject)
-        {
-            DBObject = dbObject;
-        }
-
-        public DBObject DBObject { get; }
-    }
-
-    public delegate void ObjectErasedEventHandler(object sender, ObjectErasedEventArgs e);
-
-    public class ObjectErasedEventArgs : ObjectEventArgs
-    {
-        internal ObjectErasedEventArgs(DBObject dbObject, bool erased) : base(dbObject)
-        {
-            Erased = erased;
-        }
-
-        public bool Erased { get; }
-    }
-
     public sealed partial class Database : RXObject
     {
         private readonly Dictionary<long, DBObject> _objects = new Dictionary<long, DBObject>();
@@ -119,13 +95,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsPartiallyOpened => false;
 
         public DwgVersion LastSavedAsVersion { get; private set; } = DwgVersion.Unknown;
-        public DwgVersion OriginalFileVersion { get; private set; } = DwgVersion.Current;
         public SecurityParameters SecurityParameters { get; private set; }
 
         public event DatabaseIOEventHandler BeginSave;
-        public event EventHandler SaveComplete;
-        public event ObjectEventHandler ObjectAppended;
-        public event ObjectErasedEventHandler ObjectErased;
 
         public bool UndoRecording => !_undoRecordingDisabled;
 
@@ -168,7 +140,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _objects.Add(handle, obj);
             obj.OnResident();
             TransactionManager.ObjectMadeResident(obj);
-            ObjectAppended?.Invoke(this, new ObjectEventArgs(obj));
             return obj.ObjectId;
         }
 
@@ -184,8 +155,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _objects.Remove(id.Handle.Value);
             obj.MakeNonResident();
         }
-
-        internal void RaiseObjectErased(DBObject obj, bool erased) => ObjectErased?.Invoke(this, new ObjectErasedEventArgs(obj, erased));
 
         internal bool HasRegApp(string name) => RegAppTableId.Target is RegAppTable table && table.Has(name);
 
@@ -228,7 +197,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
             ByBlockLinetype = linetypes.Add(new LinetypeTableRecord { Name = "ByBlock" });
             ByLayerLinetype = linetypes.Add(new LinetypeTableRecord { Name = "ByLayer" });
-            ContinuousLinetype = linetypes.Add(new LinetypeTableRecord { Name = "Continuous", AsciiDescription = "Solid line" });
+            ContinuousLinetype = linetypes.Add(new LinetypeTableRecord { Name = "Continuous" });
 
             LayerZero = layers.Add(new LayerTableRecord { Name = "0" });
             Clayer = LayerZero;

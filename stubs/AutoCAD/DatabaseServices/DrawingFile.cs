@@ -36,7 +36,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Filename = fileName;
             LastSavedAsVersion = version;
             SecurityParameters = security;
-            SaveComplete?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>Reads a drawing the stand-in saved into this (empty) database; other files give eFilerError.</summary>
@@ -52,7 +51,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             DrawingFile.Read(this, File.ReadAllText(fileName));
             Filename = Path.GetFullPath(fileName);
-            OriginalFileVersion = LastSavedAsVersion;
         }
 
         internal Entity FindEntity(long handle) => Find(handle) is Entity entity && !entity.IsErased ? entity : null;
@@ -117,6 +115,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 database.AddLoaded(obj, entry["handle"].GetValue<long>());
             }
         }
+
+        /// <summary>All an object's fields, as a transaction keeps them to undo its changes.</summary>
+        internal static JsonObject Snapshot(DBObject obj) => EncodeFields(obj, obj.GetType());
+
+        internal static void Restore(DBObject obj, JsonObject fields) => DecodeFields(obj, obj.GetType(), fields, obj.Database);
 
         private static IEnumerable<FieldInfo> Fields(Type type)
         {

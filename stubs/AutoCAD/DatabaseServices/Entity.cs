@@ -73,8 +73,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        public double LinetypeScale { get; set; } = 1.0;
-
         public Color Color
         {
             get => _color;
@@ -123,11 +121,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         /// <summary>Shows the entity highlighted. The stand-in has no screen, so nothing is shown.</summary>
         public void Highlight()
-        {
-        }
-
-        /// <summary>Ends the highlight. The stand-in has no screen, so nothing is shown.</summary>
-        public void Unhighlight()
         {
         }
 

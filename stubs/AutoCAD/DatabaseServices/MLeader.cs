@@ -347,25 +347,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return line;
         }
 
-        public void RemoveLeader(int leaderIndex)
-        {
-            foreach (int line in Leader(leaderIndex).Lines)
-            {
-                _lines.Remove(line);
-            }
-            _leaders.Remove(leaderIndex);
-        }
-
-        public void RemoveLeaderLine(int leaderLineIndex)
-        {
-            Line(leaderLineIndex);
-            _lines.Remove(leaderLineIndex);
-            foreach (var leader in _leaders.Values)
-            {
-                leader.Lines.Remove(leaderLineIndex);
-            }
-        }
-
         public ArrayList GetLeaderIndexes() => new ArrayList(_leaders.Keys.ToList());
 
         public ArrayList GetLeaderLineIndexes(int leaderIndex) => new ArrayList(Leader(leaderIndex).Lines.ToList());
@@ -376,16 +357,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return _leaders.First(l => l.Value.Lines.Contains(leaderLineIndex)).Key;
         }
 
-        public int LeaderCount => _leaders.Count;
-        public int LeaderLineCount => _lines.Count;
-
         public int VerticesCount(int leaderLineIndex) => Line(leaderLineIndex).Count;
 
         public void AddFirstVertex(int leaderLineIndex, Point3d point) => Line(leaderLineIndex).Insert(0, point);
 
         public void AddLastVertex(int leaderLineIndex, Point3d point) => Line(leaderLineIndex).Add(point);
-
-        public void RemoveFirstVertex(int leaderLineIndex) => RemoveAt(leaderLineIndex, 0);
 
         public void RemoveLastVertex(int leaderLineIndex) => RemoveAt(leaderLineIndex, Line(leaderLineIndex).Count - 1);
 

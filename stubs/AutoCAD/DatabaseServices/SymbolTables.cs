@@ -267,18 +267,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsOff { get; set; }
         public bool IsFrozen { get; set; }
         public bool IsLocked { get; set; }
-        public bool IsPlottable { get; set; } = true;
-        public bool IsHidden { get; set; }
-        public ObjectId LinetypeObjectId { get; set; }
         public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
-
-        internal override void OnResident()
-        {
-            if (LinetypeObjectId.IsNull)
-            {
-                LinetypeObjectId = Database.ContinuousLinetype;
-            }
-        }
     }
 
     // ---------------------------------------------------------------- text styles
@@ -295,15 +284,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public FontDescriptor Font { get; set; } = new FontDescriptor("", false, false, 0, 0);
         public string FileName { get; set; } = "";
-        public string BigFontFileName { get; set; } = "";
         public double TextSize { get; set; }
-        public double XScale { get; set; } = 1.0;
         public double ObliquingAngle { get; set; }
         public byte FlagBits { get; set; }
         public AnnotativeStates Annotative { get; set; } = AnnotativeStates.False;
-        public bool IsVertical { get; set; }
-        public bool IsShapeFile { get; set; }
-        public double PriorSize { get; set; } = 0.2;
     }
 
     // ---------------------------------------------------------------- linetypes
@@ -314,9 +298,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class LinetypeTableRecord : SymbolTableRecord
     {
-        public string AsciiDescription { get; set; } = "";
-        public string Comments { get; set; } = "";
-        public double PatternLength { get; set; }
     }
 
     // ---------------------------------------------------------------- regapps
@@ -342,8 +323,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Width { get; set; } = 1.0;
         public Point3d Target { get; set; }
         public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
-        public double ViewTwist { get; set; }
-        public double LensLength { get; set; } = 50.0;
     }
 
     public class ViewTableRecord : AbstractViewTableRecord

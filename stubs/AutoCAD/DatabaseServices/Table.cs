@@ -97,19 +97,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        public void SetSize(int numRows, int numColumns)
-        {
-            _rows.Clear();
-            _columns.Clear();
-            _merges.Clear();
-            InsertColumns(0, 2.5, numColumns);
-            InsertRows(0, 0.5, numRows);
-            for (int i = 0; i < numRows; i++)
-            {
-                _rows[i].Style = i == 0 ? "_TITLE" : i == 1 ? "_HEADER" : "_DATA";
-            }
-        }
-
         public void InsertRows(int row, double height, int rows)
         {
             if (row < 0 || row > _rows.Count || rows < 0)
@@ -199,8 +186,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 _merges.Add((range.TopRow, range.LeftColumn, range.BottomRow, range.RightColumn));
             }
         }
-
-        public void UnmergeCells(CellRange range) => _merges.RemoveAll(m => Overlap(m, range));
 
         /// <summary>Lays the table out again: each row grows to hold its cells' text (lines, text height and margins).</summary>
         public void RecomputeTableBlock(bool forceUpdate)
@@ -756,7 +741,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId TextStyle(RowType rowType) => Format(rowType).TextStyle;
         public Color Color(RowType rowType) => Format(rowType).Color;
         public Color BackgroundColor(RowType rowType) => Format(rowType).BackgroundColor;
-        public bool IsBackgroundColorNone(RowType rowType) => Format(rowType).BackgroundColor.IsNone;
         public CellAlignment Alignment(RowType rowType) => Format(rowType).Alignment;
 
         /// <summary>The setters take the kinds of row as RowType flags combined into an int.</summary>

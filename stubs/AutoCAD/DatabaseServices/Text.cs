@@ -109,7 +109,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Height { get; set; } = 0.2;
         public double Rotation { get; set; }
         public double WidthFactor { get; set; } = 1.0;
-        public double Oblique { get; set; }
         public ObjectId TextStyleId { get; set; }
         public Vector3d Normal => Vector3d.ZAxis;
 
@@ -169,9 +168,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Prompt { get; set; } = "";
         public bool Constant { get; set; }
         public bool Invisible { get; set; }
-        public bool Preset { get; set; }
-        public bool Verifiable { get; set; }
-        public bool LockPositionInBlock { get; set; }
 
         /// <summary>A definition is not drawn as part of the block's references; it is drawn where it stands in a drawing.</summary>
         internal override string ShownText => Tag;

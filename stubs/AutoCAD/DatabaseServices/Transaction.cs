@@ -24,8 +24,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Transaction TopTransaction => _stack.Count == 0 ? null : _stack[_stack.Count - 1];
 
-        public int NumberOfActiveTransactions => _stack.Count;
-
         public virtual Transaction StartTransaction()
         {
             var transaction = new Transaction(this);
@@ -79,6 +77,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly HashSet<DBObject> _added = new HashSet<DBObject>();
         private readonly HashSet<DBObject> _opened = new HashSet<DBObject>();
+        private readonly Dictionary<DBObject, System.Text.Json.Nodes.JsonObject> _before = new Dictionary<DBObject, System.Text.Json.Nodes.JsonObject>();
         private bool _ended;
 
         internal Transaction(TransactionManager manager)
@@ -107,6 +106,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             if (mode == OpenMode.ForWrite)
             {
+                KeepBefore(obj);
                 obj.SetOpen(true);
             }
             else if (!_opened.Contains(obj) && !_added.Contains(obj))
@@ -142,7 +142,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             TransactionManager.Ended(this);
         }
 
-        /// <summary>Ends the transaction and drops from the database the objects it added.</summary>
+        /// <summary>Ends the transaction: objects opened for write get back the values they had, and the objects it added leave the database.</summary>
         public virtual void Abort()
         {
             if (_ended)
@@ -150,6 +150,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 return;
             }
             _ended = true;
+            foreach (var pair in _before)
+            {
+                DrawingFile.Restore(pair.Key, pair.Value);
+            }
+            _before.Clear();
             foreach (DBObject obj in _added.ToList())
             {
                 obj.Database?.DropObject(obj);
@@ -164,6 +169,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (!_ended)
             {
                 Abort();
+            }
+        }
+
+        /// <summary>Keeps what an object held before this transaction first changed it, for Abort.</summary>
+        internal void KeepBefore(DBObject obj)
+        {
+            if (obj.Database != null && !_added.Contains(obj) && !_before.ContainsKey(obj))
+            {
+                _before[obj] = DrawingFile.Snapshot(obj);
             }
         }
 
@@ -182,6 +196,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 {
                     parent._added.Add(obj);
                 }
+                foreach (var pair in _before)
+                {
+                    if (!parent._before.ContainsKey(pair.Key) && !parent._added.Contains(pair.Key))
+                    {
+                        parent._before[pair.Key] = pair.Value;
+                    }
+                }
                 foreach (DBObject obj in _opened)
                 {
                     parent._opened.Add(obj);
@@ -196,6 +217,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             _opened.Clear();
             _added.Clear();
+            _before.Clear();
         }
 
         private void CheckActive()

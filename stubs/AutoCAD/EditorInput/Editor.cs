@@ -27,8 +27,10 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public Document Document { get; }
 
-        /// <summary>Raised as the cursor moves over the drawing. The stand-in has no cursor, so it is not raised.</summary>
+#pragma warning disable CS0067 // Not raised: the stand-in has no cursor to move over the drawing.
+        /// <summary>Raised as the cursor moves over the drawing.</summary>
         public event PointMonitorEventHandler PointMonitor;
+#pragma warning restore CS0067
 
         public void WriteMessage(string message) => Console.Out.Write(message);
 
@@ -50,7 +52,6 @@ namespace Autodesk.AutoCAD.EditorInput
             Width = _view.Width,
             Target = _view.Target,
             ViewDirection = _view.ViewDirection,
-            ViewTwist = _view.ViewTwist,
         };
 
         public void SetCurrentView(ViewTableRecord value)
@@ -60,7 +61,6 @@ namespace Autodesk.AutoCAD.EditorInput
             _view.Width = value.Width;
             _view.Target = value.Target;
             _view.ViewDirection = value.ViewDirection;
-            _view.ViewTwist = value.ViewTwist;
         }
 
         /// <summary>Runs an AutoCAD command. The stand-in has none of AutoCAD's own commands (the block editor included).</summary>
@@ -226,20 +226,17 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public void SetImpliedSelection(ObjectId[] selectedObjects) => _implied = (ObjectId[])(selectedObjects ?? new ObjectId[0]).Clone();
 
-        /// <summary>Runs a jig: each point read is given to its sampler; the first accepted point ends the drag.</summary>
+        /// <summary>Runs a jig: the point read is given to its sampler, and when it accepts it the entity is updated and the drag ends.</summary>
         public PromptResult Drag(Jig jig)
         {
             var prompts = new JigPrompts(this);
-            while (true)
+            SamplerStatus status = jig.RunSampler(prompts);
+            if (status == SamplerStatus.Cancel)
             {
-                SamplerStatus status = jig.RunSampler(prompts);
-                if (status == SamplerStatus.Cancel)
-                {
-                    return new PromptResult(prompts.LastStatus == PromptStatus.Keyword ? PromptStatus.Keyword : PromptStatus.Cancel, prompts.LastString);
-                }
-                jig.RunUpdate();
-                return new PromptResult(PromptStatus.OK, "");
+                return new PromptResult(prompts.LastStatus == PromptStatus.Keyword ? PromptStatus.Keyword : PromptStatus.Cancel, prompts.LastString);
             }
+            jig.RunUpdate();
+            return new PromptResult(PromptStatus.OK, "");
         }
 
         // ---- reading answers ----

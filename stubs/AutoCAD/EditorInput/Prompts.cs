@@ -42,8 +42,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public void Add(string globalName) => Add(globalName, globalName, globalName);
 
-        public void Add(string globalName, string localName) => Add(globalName, localName, localName);
-
         public void Add(string globalName, string localName, string displayName) =>
             _keywords.Add(new Keyword(globalName, localName, displayName));
 
@@ -77,7 +75,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public string Message { get; set; }
         public KeywordCollection Keywords { get; } = new KeywordCollection();
-        public bool AppendKeywordsToMessage { get; set; }
 
         internal void SetMessageAndKeywords(string messageAndKeywords, string globalKeywords)
         {
@@ -94,8 +91,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptStringOptions(string message) : base(message) { }
 
         public bool AllowSpaces { get; set; }
-        public string DefaultValue { get; set; } = "";
-        public bool UseDefaultValue { get; set; }
     }
 
     public class PromptPointOptions : PromptOptions
@@ -109,8 +104,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public bool UseBasePoint { get; set; }
         public Point3d BasePoint { get; set; }
-        public bool UseDashedLine { get; set; }
-        public bool AllowNone { get; set; }
     }
 
     public class PromptEntityOptions : PromptOptions
@@ -125,14 +118,11 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         public bool AllowObjectOnLockedLayer { get; set; }
-        public bool AllowNone { get; set; }
         internal string RejectMessage { get; private set; } = "";
 
         public void SetRejectMessage(string message) => RejectMessage = message ?? "";
 
         public void AddAllowedClass(Type type, bool exactMatch) => _allowed.Add((type, exactMatch));
-
-        public void RemoveAllowedClass(Type type) => _allowed.RemoveAll(a => a.Type == type);
 
         /// <summary>With no classes given, any entity is allowed.</summary>
         internal bool Allows(DBObject obj) =>

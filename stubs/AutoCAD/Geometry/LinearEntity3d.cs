@@ -60,16 +60,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         private bool InRange(double parameter, double slack) =>
             parameter >= MinParameter - slack && parameter <= MaxParameter + slack;
-
-        public Point3d GetClosestPointTo(Point3d point)
-        {
-            double a = _vector.DotProduct(_vector);
-            double t = a == 0 ? 0 : _origin.GetVectorTo(point).DotProduct(_vector) / a;
-            t = Math.Max(MinParameter, Math.Min(MaxParameter, t));
-            return _origin + _vector * t;
-        }
-
-        public double GetDistanceTo(Point3d point) => point.DistanceTo(GetClosestPointTo(point));
     }
 
     public class Line3d : LinearEntity3d

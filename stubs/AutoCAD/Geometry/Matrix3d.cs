@@ -22,8 +22,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public double this[int row, int column] => _m == null ? (row == column ? 1.0 : 0.0) : _m[row * 4 + column];
 
-        public Vector3d Translation => new Vector3d(this[0, 3], this[1, 3], this[2, 3]);
-
         public double[] ToArray()
         {
             var result = new double[16];
@@ -70,30 +68,6 @@ namespace Autodesk.AutoCAD.Geometry
             }
             return new Matrix3d(r);
         }
-
-        /// <summary>The matrix taking points of the first coordinate system to the same place in the second.</summary>
-        public static Matrix3d AlignCoordinateSystem(Point3d fromOrigin, Vector3d fromXAxis, Vector3d fromYAxis, Vector3d fromZAxis,
-            Point3d toOrigin, Vector3d toXAxis, Vector3d toYAxis, Vector3d toZAxis)
-        {
-            var from = new Matrix3d(new double[]
-            {
-                fromXAxis.X, fromYAxis.X, fromZAxis.X, fromOrigin.X,
-                fromXAxis.Y, fromYAxis.Y, fromZAxis.Y, fromOrigin.Y,
-                fromXAxis.Z, fromYAxis.Z, fromZAxis.Z, fromOrigin.Z,
-                0, 0, 0, 1
-            });
-            var to = new Matrix3d(new double[]
-            {
-                toXAxis.X, toYAxis.X, toZAxis.X, toOrigin.X,
-                toXAxis.Y, toYAxis.Y, toZAxis.Y, toOrigin.Y,
-                toXAxis.Z, toYAxis.Z, toZAxis.Z, toOrigin.Z,
-                0, 0, 0, 1
-            });
-            return to * from.Inverse();
-        }
-
-        public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
-        public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
 
         public static Matrix3d operator *(Matrix3d a, Matrix3d b)
         {

@@ -27,8 +27,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d TransformBy(Matrix3d m) => m.Apply(this);
         public Point3d MultiplyBy(double d) => new Point3d(X * d, Y * d, Z * d);
         public Point3d DivideBy(double d) => new Point3d(X / d, Y / d, Z / d);
-        public Point2d Convert2d(Plane plane) => plane.ToPlaneCoordinates(this);
-        public Vector3d ToVector3d() => new Vector3d(X, Y, Z);
         public double[] ToArray() => new[] { X, Y, Z };
 
         public bool IsEqualTo(Point3d p) => IsEqualTo(p, Tolerance.Global);

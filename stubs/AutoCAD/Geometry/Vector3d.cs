@@ -74,20 +74,10 @@ namespace Autodesk.AutoCAD.Geometry
             return new Vector3d(Z, 0, -X);
         }
 
-        public bool IsParallelTo(Vector3d v) => IsParallelTo(v, Tolerance.Global);
-        public bool IsParallelTo(Vector3d v, Tolerance tolerance) =>
-            GetNormal().CrossProduct(v.GetNormal()).Length <= tolerance.EqualVector;
-
-        public bool IsPerpendicularTo(Vector3d v) => IsPerpendicularTo(v, Tolerance.Global);
-        public bool IsPerpendicularTo(Vector3d v, Tolerance tolerance) =>
-            Math.Abs(GetNormal().DotProduct(v.GetNormal())) <= tolerance.EqualVector;
-
         public bool IsEqualTo(Vector3d v) => IsEqualTo(v, Tolerance.Global);
         public bool IsEqualTo(Vector3d v, Tolerance tolerance) => (this - v).Length <= tolerance.EqualVector;
 
         public Vector3d TransformBy(Matrix3d m) => m.Apply(this);
-
-        public Vector3d RotateBy(double angle, Vector3d axis) => Matrix3d.Rotation(angle, axis, Point3d.Origin).Apply(this);
 
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);

@@ -45,12 +45,8 @@ namespace Autodesk.AutoCAD.Runtime
 
         internal static RXClass For(Type type) => Classes.GetOrAdd(type, t => new RXClass(t));
 
-        public Type ManagedType { get; }
+        internal Type ManagedType { get; }
         public string Name => "AcDb" + ManagedType.Name;
-        public string DxfName => ManagedType.Name.ToUpperInvariant();
-        public RXClass MyParent => ManagedType.BaseType == null ? null : For(ManagedType.BaseType);
-
-        public bool IsDerivedFrom(RXClass other) => other != null && other.ManagedType.IsAssignableFrom(ManagedType);
 
         public override string ToString() => Name;
     }
