@@ -148,11 +148,13 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         /// <summary>
         /// STAND-IN ONLY, not part of the AutoCAD API: for the host. Runs a command in this document as AutoCAD
-        /// does: CommandWillStart, the command (CommandInProgress set meanwhile), then CommandEnded - or
+        /// does: CommandWillStart (with the name in upper case, as AutoCAD gives it), the command
+        /// (CommandInProgress set meanwhile), then CommandEnded - or
         /// CommandFailed when it throws, the exception passed on - and then the application goes idle.
         /// </summary>
         public void StandInRunCommand(string globalCommandName, Action command)
         {
+            globalCommandName = globalCommandName.ToUpperInvariant();
             CommandWillStart?.Invoke(this, new CommandEventArgs(globalCommandName));
             CommandInProgress = globalCommandName;
             try

@@ -90,6 +90,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
 
+        /// <summary>Takes an object placed in the database with this dictionary as its owner in under the key.</summary>
+        internal void AdoptEntry(string key, ObjectId id) => _entries[key] = id;
+
         /// <summary>Takes the entry out; the object stays in the database without an owner.</summary>
         public ObjectId Remove(string key)
         {

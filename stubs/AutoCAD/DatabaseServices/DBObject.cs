@@ -60,6 +60,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 throw new Runtime.Exception(ErrorStatus.NotInDatabase);
             }
             _erased = erasing;
+            _database.RaiseObjectErased(this, erasing);
         }
 
         /// <summary>Creates the object's extension dictionary, owned by the object, when it has none.</summary>

@@ -21,6 +21,30 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string FileName { get; }
     }
 
+    public delegate void ObjectEventHandler(object sender, ObjectEventArgs e);
+
+    public class ObjectEventArgs : EventArgs
+    {
+        internal ObjectEventArgs(DBObject dbObject)
+        {
+            DBObject = dbObject;
+        }
+
+        public DBObject DBObject { get; }
+    }
+
+    public delegate void ObjectErasedEventHandler(object sender, ObjectErasedEventArgs e);
+
+    public class ObjectErasedEventArgs : ObjectEventArgs
+    {
+        internal ObjectErasedEventArgs(DBObject dbObject, bool erased) : base(dbObject)
+        {
+            Erased = erased;
+        }
+
+        public bool Erased { get; }
+    }
+
     public sealed partial class Database : RXObject
     {
         private readonly Dictionary<long, DBObject> _objects = new Dictionary<long, DBObject>();
@@ -98,6 +122,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public SecurityParameters SecurityParameters { get; private set; }
 
         public event DatabaseIOEventHandler BeginSave;
+        public event DatabaseIOEventHandler SaveComplete;
+
+        /// <summary>Raised when an object joins the database.</summary>
+        public event ObjectEventHandler ObjectAppended;
+
+        /// <summary>Raised when a transaction that changed an object (opened for write) is committed.</summary>
+        public event ObjectEventHandler ObjectModified;
+
+        /// <summary>Raised when an object is erased or unerased.</summary>
+        public event ObjectErasedEventHandler ObjectErased;
 
         public bool UndoRecording => !_undoRecordingDisabled;
 
@@ -140,6 +174,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _objects.Add(handle, obj);
             obj.OnResident();
             TransactionManager.ObjectMadeResident(obj);
+            ObjectAppended?.Invoke(this, new ObjectEventArgs(obj));
             return obj.ObjectId;
         }
 
@@ -154,6 +189,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
             obj.OwnerId.Target?.RemoveOwned(id);
             _objects.Remove(id.Handle.Value);
             obj.MakeNonResident();
+        }
+
+        internal void RaiseObjectErased(DBObject obj, bool erased) => ObjectErased?.Invoke(this, new ObjectErasedEventArgs(obj, erased));
+
+        internal void RaiseObjectModified(DBObject obj) => ObjectModified?.Invoke(this, new ObjectEventArgs(obj));
+
+        /// <summary>The id of the object with this handle, when the database holds it.</summary>
+        public bool TryGetObjectId(Handle handle, out ObjectId id)
+        {
+            id = _objects.ContainsKey(handle.Value) ? new ObjectId(this, handle.Value) : ObjectId.Null;
+            return !id.IsNull;
         }
 
         internal bool HasRegApp(string name) => RegAppTableId.Target is RegAppTable table && table.Has(name);

@@ -36,6 +36,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Filename = fileName;
             LastSavedAsVersion = version;
             SecurityParameters = security;
+            SaveComplete?.Invoke(this, new DatabaseIOEventArgs(fileName));
         }
 
         /// <summary>Reads a drawing the stand-in saved into this (empty) database; other files give eFilerError.</summary>
@@ -106,12 +107,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 throw new Runtime.Exception(ErrorStatus.FilerError, "Not a drawing the stand-in saved.");
             }
-            DecodeFields(database, typeof(Database), (JsonObject)document["header"], database);
+            DecodeFields(database, typeof(Database), (JsonObject)document["header"], h => new ObjectId(database, h));
             foreach (JsonObject entry in (JsonArray)document["objects"])
             {
                 Type type = Own.GetType(entry["type"].GetValue<string>(), true);
                 var obj = (DBObject)RuntimeHelpers.GetUninitializedObject(type);
-                DecodeFields(obj, type, (JsonObject)entry["fields"], database);
+                DecodeFields(obj, type, (JsonObject)entry["fields"], h => new ObjectId(database, h));
                 database.AddLoaded(obj, entry["handle"].GetValue<long>());
             }
         }
@@ -119,7 +120,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>All an object's fields, as a transaction keeps them to undo its changes.</summary>
         internal static JsonObject Snapshot(DBObject obj) => EncodeFields(obj, obj.GetType());
 
-        internal static void Restore(DBObject obj, JsonObject fields) => DecodeFields(obj, obj.GetType(), fields, obj.Database);
+        internal static void Restore(DBObject obj, JsonObject fields) => DecodeFields(obj, obj.GetType(), fields, h => new ObjectId(obj.Database, h));
+
+        /// <summary>A copy of obj whose ids are those resolve gives for obj's (for copying between databases).</summary>
+        internal static DBObject Copy(DBObject obj, Func<long, ObjectId> resolve)
+        {
+            var copy = (DBObject)RuntimeHelpers.GetUninitializedObject(obj.GetType());
+            DecodeFields(copy, obj.GetType(), Snapshot(obj), resolve);
+            return copy;
+        }
 
         private static IEnumerable<FieldInfo> Fields(Type type)
         {
@@ -152,13 +161,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return result;
         }
 
-        private static void DecodeFields(object target, Type type, JsonObject fields, Database database)
+        private static void DecodeFields(object target, Type type, JsonObject fields, Func<long, ObjectId> resolve)
         {
             foreach (FieldInfo field in Fields(type))
             {
                 if (fields.TryGetPropertyValue(Key(field), out JsonNode node))
                 {
-                    field.SetValue(target, Decode(node, field.FieldType, database));
+                    field.SetValue(target, Decode(node, field.FieldType, resolve));
                 }
             }
         }
@@ -221,7 +230,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return EncodeFields(value, type);
         }
 
-        private static object Decode(JsonNode node, Type declared, Database database)
+        private static object Decode(JsonNode node, Type declared, Func<long, ObjectId> resolve)
         {
             if (node == null)
             {
@@ -234,7 +243,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             if (node is JsonObject tagged && tagged.ContainsKey("$t"))
             {
-                return Decode(tagged["$v"], Type.GetType(tagged["$t"].GetValue<string>(), true), database);
+                return Decode(tagged["$v"], Type.GetType(tagged["$t"].GetValue<string>(), true), resolve);
             }
             if (declared == typeof(string))
             {
@@ -254,7 +263,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (declared == typeof(ObjectId))
             {
                 long handle = node.GetValue<long>();
-                return handle == 0 ? ObjectId.Null : new ObjectId(database, handle);
+                return handle == 0 ? ObjectId.Null : resolve(handle);
             }
             if (declared.IsEnum)
             {
@@ -270,7 +279,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 Array array = Array.CreateInstance(declared.GetElementType(), items.Count);
                 for (int i = 0; i < items.Count; i++)
                 {
-                    array.SetValue(Decode(items[i], declared.GetElementType(), database), i);
+                    array.SetValue(Decode(items[i], declared.GetElementType(), resolve), i);
                 }
                 return array;
             }
@@ -280,7 +289,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 var dictionary = (IDictionary)NewCollection(declared);
                 foreach (JsonArray pair in (JsonArray)node)
                 {
-                    dictionary.Add(Decode(pair[0], args[0], database), Decode(pair[1], args[1], database));
+                    dictionary.Add(Decode(pair[0], args[0], resolve), Decode(pair[1], args[1], resolve));
                 }
                 return dictionary;
             }
@@ -291,12 +300,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 MethodInfo add = declared.GetMethod("Add", new[] { element });
                 foreach (JsonNode item in (JsonArray)node)
                 {
-                    add.Invoke(collection, new[] { Decode(item, element, database) });
+                    add.Invoke(collection, new[] { Decode(item, element, resolve) });
                 }
                 return collection;
             }
             object result = RuntimeHelpers.GetUninitializedObject(declared);
-            DecodeFields(result, declared, (JsonObject)node, database);
+            DecodeFields(result, declared, (JsonObject)node, resolve);
             return result;
         }
 

@@ -290,7 +290,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public BlockConnectionType BlockConnectionType { get; set; } = BlockConnectionType.ConnectExtents;
 
         /// <summary>The attribute of the block content made from the given attribute definition, with the value the leader holds.</summary>
-        public AttributeReference GetBlockAttributeValue(ObjectId attributeDefinitionId)
+        public AttributeReference GetBlockAttribute(ObjectId attributeDefinitionId)
         {
             if (!(attributeDefinitionId.Target is AttributeDefinition definition))
             {
@@ -305,7 +305,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return attribute;
         }
 
-        public void SetBlockAttributeValue(ObjectId attributeDefinitionId, AttributeReference attribute)
+        public void SetBlockAttribute(ObjectId attributeDefinitionId, AttributeReference attribute)
         {
             if (!(attributeDefinitionId.Target is AttributeDefinition))
             {
@@ -538,7 +538,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     Entity shown = entity;
                     if (entity is AttributeDefinition definition && !definition.Constant)
                     {
-                        shown = GetBlockAttributeValue(definition.ObjectId);
+                        shown = GetBlockAttribute(definition.ObjectId);
                     }
                     else
                     {

@@ -49,6 +49,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
 
+        /// <summary>Takes a record placed in the database with this table as its owner into the table.</summary>
+        internal void AdoptRecord(ObjectId id)
+        {
+            if (!_records.Contains(id))
+            {
+                _records.Add(id);
+            }
+        }
+
         public SymbolTableEnumerator GetEnumerator() => new SymbolTableEnumerator(LiveRecords.Select(r => r.ObjectId).ToList());
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -165,6 +174,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
             ObjectId id = Database.AddObject(entity, ObjectId);
             _entities.Add(id);
             return id;
+        }
+
+        /// <summary>Takes an entity placed in the database into this block, in last place.</summary>
+        internal void AdoptEntity(ObjectId id)
+        {
+            if (!_entities.Contains(id))
+            {
+                _entities.Add(id);
+            }
+            id.Target.SetOwner(ObjectId);
         }
 
         /// <summary>The block references (not erased) whose block is this one; with directOnly false, also those nested in them.</summary>

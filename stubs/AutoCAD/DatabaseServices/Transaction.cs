@@ -79,6 +79,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly HashSet<DBObject> _opened = new HashSet<DBObject>();
         private readonly Dictionary<DBObject, System.Text.Json.Nodes.JsonObject> _before = new Dictionary<DBObject, System.Text.Json.Nodes.JsonObject>();
         private bool _ended;
+        private bool _committed;
 
         internal Transaction(TransactionManager manager)
         {
@@ -139,6 +140,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             CheckActive();
             _ended = true;
+            _committed = true;
             TransactionManager.Ended(this);
         }
 
@@ -213,6 +215,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 foreach (DBObject obj in _opened)
                 {
                     obj.SetOpen(false);
+                }
+                if (_committed)
+                {
+                    foreach (var pair in _before.Where(p => p.Key.Database != null && DrawingFile.Snapshot(p.Key).ToJsonString() != p.Value.ToJsonString()).ToList())
+                    {
+                        pair.Key.Database.RaiseObjectModified(pair.Key);
+                    }
                 }
             }
             _opened.Clear();

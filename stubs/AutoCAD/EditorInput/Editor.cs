@@ -77,7 +77,11 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptResult GetString(PromptStringOptions options)
         {
             string line = ReadAnswer(options.Message);
-            if (line == null)
+            if (line == "" && options.UseDefaultValue)
+            {
+                return new PromptResult(PromptStatus.OK, options.DefaultValue);
+            }
+            if (string.IsNullOrEmpty(line))
             {
                 return new PromptResult(PromptStatus.Cancel, "");
             }
@@ -98,7 +102,11 @@ namespace Autodesk.AutoCAD.EditorInput
             while (true)
             {
                 string line = ReadAnswer(options.Message);
-                if (line == null)
+                if (line == "" && options.AllowNone)
+                {
+                    return new PromptPointResult(PromptStatus.None, "", Point3d.Origin);
+                }
+                if (string.IsNullOrEmpty(line))
                 {
                     return new PromptPointResult(PromptStatus.Cancel, "", Point3d.Origin);
                 }
@@ -122,7 +130,7 @@ namespace Autodesk.AutoCAD.EditorInput
             while (true)
             {
                 string line = ReadAnswer(options.Message);
-                if (line == null)
+                if (string.IsNullOrEmpty(line))
                 {
                     return new PromptEntityResult(PromptStatus.Cancel, "", ObjectId.Null, Point3d.Origin);
                 }
@@ -161,7 +169,7 @@ namespace Autodesk.AutoCAD.EditorInput
             while (true)
             {
                 string line = ReadAnswer(string.IsNullOrEmpty(options.MessageForAdding) ? "\nSelect objects: " : options.MessageForAdding);
-                if (line == null)
+                if (string.IsNullOrEmpty(line))
                 {
                     return new PromptSelectionResult(PromptStatus.Cancel, null);
                 }
@@ -241,13 +249,13 @@ namespace Autodesk.AutoCAD.EditorInput
 
         // ---- reading answers ----
 
-        /// <summary>Shows the prompt and reads one line; null when the line is empty or input has ended.</summary>
+        /// <summary>Shows the prompt and reads one line: "" for an empty line, null when input has ended.</summary>
         internal string ReadAnswer(string prompt)
         {
             Console.Out.Write(prompt);
             string line = Console.In.ReadLine();
             Console.Out.WriteLine();
-            return string.IsNullOrWhiteSpace(line) ? null : line.Trim();
+            return line?.Trim();
         }
 
         internal static bool TryParsePoint(string text, out Point3d point)

@@ -91,6 +91,10 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptStringOptions(string message) : base(message) { }
 
         public bool AllowSpaces { get; set; }
+
+        /// <summary>With UseDefaultValue, an empty answer gives DefaultValue.</summary>
+        public string DefaultValue { get; set; } = "";
+        public bool UseDefaultValue { get; set; }
     }
 
     public class PromptPointOptions : PromptOptions
@@ -104,6 +108,9 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public bool UseBasePoint { get; set; }
         public Point3d BasePoint { get; set; }
+
+        /// <summary>With AllowNone, an empty answer gives status None rather than Cancel.</summary>
+        public bool AllowNone { get; set; }
     }
 
     public class PromptEntityOptions : PromptOptions
