@@ -81,6 +81,12 @@ namespace FENVALIN.Data
 
         public string BRANONOProjectName { get; set; } = string.Empty;
 
+        /// <summary>
+        /// Set once the controller has initialised this data from its drawing.
+        /// </summary>
+        [XmlIgnore]
+        public bool IsInitialized { get; set; }
+
         #endregion
 
         #region Public Methods
@@ -1045,7 +1051,7 @@ namespace FENVALIN.Data
             return m;
         }
 
-        public bool Save(Document doc, Transaction tr, bool forceUpdate)
+        public bool Save(Document doc, Transaction tr, bool forceUpdate = false)
         {
             // init ids and names
             doc.SetIs3DLayerActive(Is3dLayerVisible, tr);
@@ -1974,6 +1980,24 @@ namespace FENVALIN.Data
             BlockLeaderLinkDataDictionary.SetValue(doc, sourceHandle, bld, tr);
         }
 
+        /// <summary>
+        /// Handles of the blocks whose project data is not yet fully linked to the project.
+        /// </summary>
+        public List<long> GetUnsyncedProjectItemIds()
+        {
+            return ProjectDataDictionary.ToList().Where(p => p.NeedsRefresh).Select(p => p.Handle).ToList();
+        }
+
+        /// <summary>
+        /// The object of a handle in this data's drawing, or null when it does not resolve.
+        /// </summary>
+        public ObjectId? ObjectIdOfHandle(long handle)
+        {
+            var doc = GetDrawing();
+            var oid = doc == null ? ObjectId.Null : handle.ToObjectId(doc);
+            return oid == ObjectId.Null ? (ObjectId?)null : oid;
+        }
+
         public IEnumerable<long> Get3dBlockHandlesForZAxisEdit()
         {
             return BlockDataDictionary.ReadOnlyDictionary
@@ -2133,16 +2157,22 @@ namespace FENVALIN.Data
             }
         }
 
-        public Document GetDrawing()
+        public Document GetDrawing(bool activate = false)
         {
             // The active document is checked first, then the open documents are matched by name
             // without regard to case. Returns null when none matches.
             if (string.Equals(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Name, FileName, StringComparison.OrdinalIgnoreCase))
                 return Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
                 
-            return Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.OfType<Document>()
+            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.OfType<Document>()
                 .Where(p => string.Equals(p?.Name, FileName, StringComparison.OrdinalIgnoreCase))
                 .DefaultIfEmpty(null).First();
+
+            // Asked to activate, an open drawing that is not the active one becomes active.
+            if (activate && doc != null)
+                Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument = doc;
+
+            return doc;
         }
         #endregion
 

@@ -58,7 +58,7 @@ namespace FENVALIN.Serialization
 
         #region Public Methods
 
-        public V GetOrDefault(K key, V ifMissing) => (HasKey(key) == false) ? ifMissing : ReadOnlyDictionary[key];
+        public V GetOrDefault(K key, V ifMissing = default) => (HasKey(key) == false) ? ifMissing : ReadOnlyDictionary[key];
 
         public bool HasKey(K key) => ReadOnlyDictionary?.ContainsKey(key) == true;
 

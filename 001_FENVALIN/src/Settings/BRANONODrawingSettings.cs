@@ -17,7 +17,6 @@ using static FENVALIN.Conversion.Lib.ConversionLib;
 using Shared.Cad;
 using System.Windows;
 using Autodesk.AutoCAD.GraphicsInterface;
-using static FENVALIN.Lib.TextStyleExtensions;
 
 namespace FENVALIN.Settings
 {
@@ -42,6 +41,11 @@ namespace FENVALIN.Settings
         public BRANONOLayerSettings LayerSettings { get; set; } = new();
 
         public BRANONOAdvancedScheduleSettings NewScheduleSettings { get; set; } = new BRANONOAdvancedScheduleSettings();
+
+        /// <summary>
+        /// Tags placed by hand get the short form unless Shift or Option is held.
+        /// </summary>
+        public bool ForcedShortTag { get; set; }
 
         /// <summary>
         ///     When a database begins saving make sure we update this drawing settings file name
