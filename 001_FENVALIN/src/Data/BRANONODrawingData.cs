@@ -1,10 +1,8 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
-using FENVALIN.Conversion.Data;
 using FENVALIN.Conversion.Lib;
 using FENVALIN.Controllers;
-using FENVALIN.Conversion.Structures;
 using FENVALIN.Lib;
 using FENVALIN.Serialization;
 using FENVALIN.Settings;

@@ -1,6 +1,4 @@
 using FENVALIN.Data;
-using FENVALIN.Enums;
-using FENVALIN.Libraries;
 using Autodesk.AutoCAD.DatabaseServices;
 using System;
 using System.Collections.Generic;

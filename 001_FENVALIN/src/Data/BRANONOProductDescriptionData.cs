@@ -1,6 +1,4 @@
-using FENVALIN.DataModels;
 using FENVALIN.Serialization;
-using Shared.Cad.Drawing.XData.Procore;
 using System;
 
 namespace FENVALIN.Data

@@ -1,6 +1,5 @@
 using FENVALIN.Serialization;
 using Autodesk.AutoCAD.DatabaseServices;
-using Shared.Cad.Drawing.XData.Procore;
 using System;
 using System.Xml.Serialization;
 

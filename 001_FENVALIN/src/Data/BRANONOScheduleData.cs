@@ -2,7 +2,6 @@ using FENVALIN.Lib;
 using FENVALIN.Serialization;
 using Autodesk.AutoCAD.DatabaseServices;
 using Shared.Cad;
-using Shared.Cad.Drawing.XData.Procore;
 using System;
 
 namespace FENVALIN.Data

@@ -1,5 +1,4 @@
 using FENVALIN.Lib;
-using FENVALIN.Properties;
 using FENVALIN.Serialization;
 using Shared.Cad;
 namespace FENVALIN.Settings;

@@ -1,6 +1,5 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using FENVALIN.Conversion.Data;
 using FENVALIN.Conversion.Lib;
 using FENVALIN.Lib;
 using System;

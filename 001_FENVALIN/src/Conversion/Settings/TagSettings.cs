@@ -1,4 +1,3 @@
-using FENVALIN.Conversion.Data;
 
 namespace FENVALIN.Conversion.Settings;
 
