@@ -8,4 +8,15 @@ public class Settings
 
     #endregion
 
+    #region For AQ8
+
+    // The program ToAQ8IPC.StartAQ8 starts, with its arguments; a relative path is taken from the
+    // current folder.
+    public string AQ8Path { get; set; } = "";
+    public string AQ8Arguments { get; set; } = "";
+    // The named pipe AQ8 serves.
+    public string AQ8PipeName { get; set; } = "AQ8";
+
+    #endregion
+
 }

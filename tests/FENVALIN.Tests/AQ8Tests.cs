@@ -1,0 +1,101 @@
+using System.Diagnostics;
+using FENVALIN.AQ8;
+using GARVEDOR.Configuration;
+using Shared.Cad;
+
+namespace FENVALIN.Tests;
+
+/// <summary>
+/// The AQ8 stand-in, started on a pipe of its own with a copy of stubs/AQ8/example-project.json;
+/// lines written to Input are messages it sends to the plug-in.
+/// </summary>
+public sealed class AQ8StandIn : IDisposable
+{
+    public static readonly Guid ProjectId = Guid.Parse("3f1c2a9e-7d4b-4c8e-9a51-2b6e0d8f4c11");
+    public static readonly Guid SessionId = Guid.Parse("b7e4d2c1-5a3f-4e6b-8c9d-0f1a2b3c4d5e");
+    readonly Process process;
+    readonly string folder = Directory.CreateTempSubdirectory("fenvalin-aq8-").FullName;
+
+    public AQ8StandIn()
+    {
+        var project = Path.Combine(folder, "project.json");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/AQ8/example-project.json"), project);
+        ConfigurationSettings.Settings.AQ8PipeName = "fenvalin-test-" + Guid.NewGuid().ToString("N");
+        process = Process.Start(new ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "AQ8.dll"), project, "--pipe", ConfigurationSettings.Settings.AQ8PipeName },
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true
+        });
+        process.OutputDataReceived += (s, e) => { };
+        process.BeginOutputReadLine();
+        for (int i = 0; i < 100 && !ToAQ8IPC.GetInstance().IsAq8Open(); i++) Thread.Sleep(100);
+    }
+
+    public void Send(string line) => process.StandardInput.WriteLine(line);
+
+    public void Dispose()
+    {
+        process.Kill(true);
+        process.WaitForExit();
+        Directory.Delete(folder, true);
+    }
+}
+
+[CollectionDefinition("AQ8")]
+public class AQ8Collection : ICollectionFixture<AQ8StandIn> { }
+
+[Collection("AQ8")]
+public class AQ8Tests(AQ8StandIn aq8)
+{
+    readonly ToAQ8IPC ipc = ToAQ8IPC.GetInstance();
+
+    [Fact]
+    public void Finds_AQ8_its_session_and_the_project_line_items()
+    {
+        Assert.True(ipc.IsAq8Open());
+        Assert.Equal(AQ8StandIn.SessionId, ipc.GetSessionIdFromAQ8());
+        Assert.True(ipc.WaitForProjectToOpen(AQ8StandIn.ProjectId));
+
+        var items = ipc.GetLineItemDetails(AQ8StandIn.ProjectId);
+        Assert.Equal(new[] { "1", "2", "2", "3" }, items.Select(i => i.LineItemNumber));
+        Assert.Equal(2, items[0].Quantity);
+        Assert.True(items[2].IsAccessory);
+        Assert.Equal("Discontinued", ipc.GetLineItemStatusDetails(AQ8StandIn.ProjectId)[3].Status);
+    }
+
+    [Fact]
+    public void A_spare_sent_to_AQ8_is_added_and_removed()
+    {
+        ipc.AddSpare(AQ8StandIn.ProjectId, "S7");
+        var spare = ipc.GetLineItemDetails(AQ8StandIn.ProjectId).Single(i => i.LineItemNumber == "S7");
+        Assert.True(spare.IsSpare);
+
+        ipc.RemoveLineItem(AQ8StandIn.ProjectId, spare.SubLineItemId);
+        Assert.DoesNotContain(ipc.GetLineItemDetails(AQ8StandIn.ProjectId), i => i.LineItemNumber == "S7");
+    }
+
+    [Fact]
+    public async Task A_schedule_AQ8_sends_raises_DrawSchedule()
+    {
+        var received = new TaskCompletionSource<DrawScheduleEventArgs>();
+        EventHandler<DrawScheduleEventArgs> handler = (s, e) => received.TrySetResult(e);
+        ipc.DrawSchedule += handler;
+        DrawScheduleEventArgs args;
+        try
+        {
+            aq8.Send("DRAW_SCHEDULE Electrical");
+            args = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            ipc.DrawSchedule -= handler;
+        }
+
+        var schedule = args.ScheduleData;
+        Assert.Equal(ScheduleType.Electrical, schedule.Type);
+        Assert.Equal(AQ8StandIn.ProjectId, schedule.ProjectId);
+        Assert.Equal("*", schedule.Columns[3].Header);
+        Assert.Equal(new[] { "3", "Convection oven", "208", "3" }, schedule.Values[1]);
+    }
+}
