@@ -78,10 +78,13 @@ namespace Shared.Cad
         public List<LineItemDetails> SelectedItems { get; set; } = new List<LineItemDetails>();
     }
 
+    /// <summary>
+    /// AQ8's answer to a request for the 3D drawings of some sub line items.
+    /// </summary>
     public class Get3dReply
     {
         public Guid ProjectId { get; set; }
-        public string RevitModelFilenameWithPath { get; set; }
+        public List<SubLineItem3dDrawing> Drawings { get; set; } = new List<SubLineItem3dDrawing>();
     }
 
     /// <summary>

@@ -167,7 +167,10 @@ public static class Program
                 var schedule = Message(drawType, ((ScheduleType)int.Parse(f[1], CultureInfo.InvariantCulture)).ToString());
                 if (schedule != null) reply(drawType, schedule);
                 break;
-            case MessageTypes.GET_3D: reply(type, Message(type, null)); break;
+            case MessageTypes.GET_3D:
+                var wanted = FromJson<List<Guid>>(f[1]);
+                reply(type, Json(new Get3dReply { ProjectId = project.ProjectId, Drawings = project.Drawings3d.Where(d => wanted.Contains(d.SubLineItem)).ToList() }));
+                break;
             case MessageTypes.GET_ELEVATIONS:
             case MessageTypes.GET_SIDE_VIEWS:
                 // AQ8 answers with the drawings to add, one message each.
@@ -225,7 +228,7 @@ public static class Program
                 if (schedule == null) return null;
                 schedule.ProjectId = project.ProjectId;
                 return [Json(schedule)];
-            case MessageTypes.GET_3D: return [Json(new Get3dReply { ProjectId = project.ProjectId, RevitModelFilenameWithPath = project.RevitModel })];
+            case MessageTypes.GET_3D: return [Json(new Get3dReply { ProjectId = project.ProjectId, Drawings = project.Drawings3d })];
             case MessageTypes.OPEN_DRAWING: return [Json(new OpenDrawingData { ProjectID = project.ProjectId, FilePath = arg })];
             case MessageTypes.ACTIVATE_DRAWING: return [((int)DrawingIdType.Project).ToString(CultureInfo.InvariantCulture), id];
             case MessageTypes.LINK_CLOUD_MEDIA:

@@ -33,7 +33,6 @@ public class Project
     public string ProjectName { get; set; }
     public Guid SessionId { get; set; }
     public bool DetailsIncludeStatus { get; set; }
-    public string RevitModel { get; set; }
     public List<ProjectLineItem> LineItems { get; set; } = new();
     public List<LineItemUtils> Utilities { get; set; } = new();
     public List<UtilityScheduleRequestData> Schedules { get; set; } = new();
@@ -42,6 +41,10 @@ public class Project
     /// </summary>
     public List<DrawingDetails> Drawings { get; set; } = new();
     public List<ProjectDrawingInfo> AttachedDrawings { get; set; } = new();
+    /// <summary>
+    /// The 3D drawing files AQ8 holds, per sub line item.
+    /// </summary>
+    public List<SubLineItem3dDrawing> Drawings3d { get; set; } = new();
 
     static readonly JsonSerializerOptions FileOptions = new()
     {
