@@ -528,6 +528,12 @@ namespace FENVALIN.AQ8
                 }
             }
             pipe.Dispose();
+
+            // AQ8 has gone: the requests still waiting get no answer.
+            foreach (var waiting in __pending.Values)
+            {
+                waiting.TrySetResult(null);
+            }
         }
 
         private bool Send(string messageType, params string[] fields)
