@@ -1,9 +1,13 @@
+using System.Collections.Generic;
+using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
+using FENVALIN.Settings;
 
 namespace FENVALIN.Lib
 {
     /// <summary>
-    /// Maps schedule table row types to the cell style names AutoCAD gives table rows, and back.
+    /// Maps schedule table row types to the cell style names AutoCAD gives table rows, and back,
+    /// and orders a schedule's subtables.
     /// </summary>
     public static class AdvancedScheduleExtensions
     {
@@ -34,6 +38,15 @@ namespace FENVALIN.Lib
                 default:
                     return RowType.DataRow;
             }
+        }
+
+        /// <summary>
+        /// The base table first, then the subtables by priority, as the settings wrappers order
+        /// them; equal priorities keep their list order. Null gives an empty sequence.
+        /// </summary>
+        public static IEnumerable<BRANONOAdvancedScheduleSubtableSettings> PriorityOrder(this IEnumerable<BRANONOAdvancedScheduleSubtableSettings> subtables)
+        {
+            return subtables?.OrderBy(p => p.IsBaseTable ? -1 : p.Priority) ?? Enumerable.Empty<BRANONOAdvancedScheduleSubtableSettings>();
         }
     }
 }

@@ -6,7 +6,6 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using ad = Autodesk.AutoCAD.ApplicationServices.Application;
-using Autodesk.AutoCAD.Internal;
 using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 using Exception = Autodesk.AutoCAD.Runtime.Exception;
 using Autodesk.AutoCAD.GraphicsInterface;

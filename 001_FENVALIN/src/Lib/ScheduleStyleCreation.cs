@@ -3,7 +3,6 @@ using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows;
 using Shared.Cad;
-using Shared.Cad.Lib;
 using System;
 using System.Linq;
 using AcAp = Autodesk.AutoCAD.ApplicationServices.Application;
