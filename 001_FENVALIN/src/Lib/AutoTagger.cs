@@ -1283,15 +1283,14 @@ namespace FENVALIN.Lib
         }
 
         /// <summary>
-        /// Only runs when there are more than two symbols, even though HandleCollisions calls it
-        /// for two or more. Only connections that are MoveToWall or still at their default point
-        /// are moved. Each one steps 2.0 units along the front line, away from the center side
+        /// Runs for two or more symbols. Only connections that are MoveToWall or still at their
+        /// default point are moved. Each one steps 2.0 units along the front line, away from the center side
         /// given by the sign of DistanceFromCenter, until it no longer overlaps any other symbol's
         /// extents expanded by symbolSpacing.
         /// </summary>
         private void __HandleCollisionForConnection_V2(Line3d frontLine, List<CollisionDetails> cds)
         {
-            if ((cds?.Count ?? -1) > 2)
+            if ((cds?.Count ?? -1) > 1)
             {
                 CollisionDetails firstCD = null;
                 try { firstCD = cds.First(); } catch (Exception) { firstCD = null; }

@@ -101,9 +101,9 @@ namespace FENVALIN.Lib
             // Rows are the data rows plus the header rows; for example 10 value rows with group
             // headers give 13 table rows.
             int rows = usrd.Values.Length + gheaderOffset;
-            // The repeated item column adds one table column here, so this count matches a value
-            // row widened by GetSettingsAdjustedScheduleData.
-            int columns = usrd.Columns.Count() + (subtableSettings.RepeatItemNumberColumn ? 1 : 0);
+            // GetSettingsAdjustedScheduleData has already added any repeated item column, so this
+            // count matches a value row.
+            int columns = usrd.Columns.Count();
             string subtableTitle = string.IsNullOrWhiteSpace(subtableSettings.StyleSettings.TitleRowStyle.TitleOverride) ? usrd.Title : subtableSettings.StyleSettings.TitleRowStyle.TitleOverride;
 
             Dictionary<int, BRANONOAdvancedScheduleColumnSettings> sysLookup = new Dictionary<int, BRANONOAdvancedScheduleColumnSettings>();
@@ -175,27 +175,10 @@ namespace FENVALIN.Lib
                 }
             }
 
-            if (subtableSettings.RepeatItemNumberColumn)
-            {
-                // The repeated item column reuses the item column's settings, keyed at the index
-                // just past the project columns. Keys stay 0..n with no gaps, so the header loop
-                // below can index by position.
-                sysLookup.Add(usrd.Columns.Count, usrd.ItemNumberColumn.HasValue ? sysLookup[usrd.ItemNumberColumn.Value] : null);
-            }
-            if (subtableSettings.RepeatItemNumberColumn)
-            {
-                if (usrd.ItemNumberColumn.HasValue)
-                {
-                    var originalColumn = usrd.Columns[usrd.ItemNumberColumn.Value];
-                    t.Columns[usrd.Columns.Count].Name = originalColumn.OriginalHeader;
-                }
-            }
             List<string> headerDT = new List<string>();
             for (int i = 0; i < sysLookup.Count; i++)
             {
                 BRANONOAdvancedScheduleColumnSettings ss = sysLookup[i];
-                // For the repeated column, index i is past the end of usrd.Columns, so the
-                // fallback holds only when the item column's settings give a usable header.
                 string headerText = !string.IsNullOrWhiteSpace(ss?.HeaderText?.Replace("*", "")) ? ss.HeaderText : usrd.Columns[i].OriginalHeader;
                 headerDT.Add(headerText);
             }
