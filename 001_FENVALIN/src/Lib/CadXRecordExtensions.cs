@@ -25,6 +25,16 @@ public static class CadXRecordExtensions
 	}
 
 
+	/// <summary>
+	/// True when the drawing carries FENVALIN data under this drawing id, i.e. its data or settings
+	/// should have loaded.
+	/// </summary>
+	public static bool __CheckDrawingData(this Document doc, Guid drawingId, Transaction tr)
+	{
+		return drawingId != Guid.Empty && doc.GetBRANONODrawingID(tr) == drawingId;
+	}
+
+
 	/// <returns>auto-gen guid and writes it to the doc, or returns existing ID</returns>
 	public static Guid GetOrCreateBRANONODrawingId(this Document doc, Transaction tr)
 	{
