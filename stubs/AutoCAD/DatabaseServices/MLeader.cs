@@ -259,10 +259,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         // ---- content ----
 
-        /// <summary>A copy of the text content; set it back to change the leader's text.</summary>
+        /// <summary>
+        /// A copy of the text content (an empty text in the leader's text height and style while none is set, for an
+        /// MText leader; null for other content); set it back to change the leader's text.
+        /// </summary>
         public MText MText
         {
-            get => _mtext == null ? null : (MText)_mtext.DetachedCopy();
+            get => _mtext != null ? (MText)_mtext.DetachedCopy()
+                : ContentType == ContentType.MTextContent ? new MText { TextHeight = TextHeight, TextStyleId = TextStyleId }
+                : null;
             set
             {
                 _mtext = value == null ? null : (MText)value.DetachedCopy();
