@@ -99,3 +99,46 @@ public class AQ8Tests(AQ8StandIn aq8)
         Assert.Equal(new[] { "3", "Convection oven", "208", "3" }, schedule.Values[1]);
     }
 }
+
+[Collection("AQ8")]
+public class ValidationTests
+{
+    readonly ToAQ8IPC ipc = ToAQ8IPC.GetInstance();
+    readonly Validation.Validation validation = Validation.Validation.Instance;
+
+    /// <summary>
+    /// What Commands' CheckPluginHandshake does with AQ8's session id; the session info AQ8 sends
+    /// reaches SetSessionInfo as in Commands' Ipc_GetAQDSessionInfo.
+    /// </summary>
+    void Handshake()
+    {
+        EventHandler<AQDSessionInfoEventArgs> handler = (s, e) => validation.SetSessionInfo(e.SessionInfo);
+        ipc.GetAQDSessionInfo += handler;
+        try
+        {
+            validation.InitializeCadBySession(ipc.GetSessionIdFromAQ8().Value);
+            Assert.False(validation.WaitForActivation());
+        }
+        finally
+        {
+            ipc.GetAQDSessionInfo -= handler;
+        }
+    }
+
+    [Fact]
+    public void The_session_handshake_initializes_without_a_licence()
+    {
+        Handshake();
+        Assert.True(validation.HasInitialized);
+        Assert.True(validation.HasValidated);
+        Assert.False(validation.HasValidLicense);
+    }
+
+    [Fact]
+    public void With_the_update_service_refused_no_version_is_valid()
+    {
+        Handshake();
+        Assert.Empty(validation.GetNewVersionInfo());
+        Assert.Equal(int.MinValue, validation.GetDaysUntilExpiration(Validation.Validation.GetCurrentVersion()));
+    }
+}

@@ -10,6 +10,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using FENVALIN.Lib;
 using GARVEDOR.Configuration;
 using Shared.Cad;
 
@@ -168,7 +169,7 @@ namespace FENVALIN.AQ8
             }
             catch (Exception ex)
             {
-                Trace.TraceError($"Unable to start AQ8 from '{settings.AQ8Path}': {ex.Message}");
+                DebugAQDLogging.Instance.Log($"Unable to start AQ8 from '{settings.AQ8Path}': {ex.Message}");
                 return;
             }
 
@@ -599,7 +600,7 @@ namespace FENVALIN.AQ8
                 }
                 catch (Exception ex)
                 {
-                    Trace.TraceError($"AQ8 message {message.MessageType}: {ex}");
+                    DebugAQDLogging.Instance.Log($"AQ8 message {message.MessageType}: {ex}");
                 }
             }
         }
@@ -686,7 +687,7 @@ namespace FENVALIN.AQ8
                     SetSessionID(Guid.TryParse(message[0], out Guid sessionId) ? sessionId : Guid.Empty);
                     break;
                 default:
-                    Trace.TraceWarning($"AQ8 message {message.MessageType} is not handled.");
+                    DebugAQDLogging.Instance.Log($"AQ8 message {message.MessageType} is not handled.");
                     break;
             }
         }

@@ -1,6 +1,5 @@
 using System.Linq;
 using Shared.Cad;
-using Shared.Serialization;
 
 namespace FENVALIN.Lib
 {

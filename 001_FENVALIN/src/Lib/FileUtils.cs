@@ -1,7 +1,6 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using FENVALIN.Serialization;
-using Shared.Serialization;
 using System;
 using System.Collections.Generic;
 using System.IO;
