@@ -8,7 +8,9 @@
 // prints every message it gets (<-) and sends (->). A line typed on standard input, "MESSAGE [arg]"
 // with a name from Shared.Cad.MessageTypes, sends the plug-in that message of AQ8's own, built from
 // the project, e.g. "DRAW_SCHEDULE Electrical" or "GET_AQD_SESSION_INFO"; "quit" ends it.
-// Its session info carries no plug-in session (zeros), so the plug-in's licence check refuses.
+// The 3D drawings it sends (GET_3D) are the project's Drawings3d, a relative path taken from the
+// project file's folder. Its session info carries no plug-in session (zeros), so the plug-in's
+// licence check refuses.
 using System.Globalization;
 using System.IO.Pipes;
 using System.Text;
@@ -106,6 +108,13 @@ public static class Program
     }
 
     static string Json<T>(T value) => JsonSerializer.Serialize(value);
+
+    /// <summary>
+    /// The 3D drawings with full paths; a relative path in the project file is taken from its folder.
+    /// </summary>
+    static List<SubLineItem3dDrawing> Drawings3d() => project.Drawings3d
+        .Select(d => new SubLineItem3dDrawing { SubLineItem = d.SubLineItem, FilePath = Path.GetFullPath(d.FilePath, Path.GetDirectoryName(Path.GetFullPath(projectPath))) })
+        .ToList();
     static T FromJson<T>(string json) => JsonSerializer.Deserialize<T>(json);
     static string Text(bool value) => value.ToString();
 
@@ -169,7 +178,7 @@ public static class Program
                 break;
             case MessageTypes.GET_3D:
                 var wanted = FromJson<List<Guid>>(f[1]);
-                reply(type, Json(new Get3dReply { ProjectId = project.ProjectId, Drawings = project.Drawings3d.Where(d => wanted.Contains(d.SubLineItem)).ToList() }));
+                reply(type, Json(new Get3dReply { ProjectId = project.ProjectId, Drawings = Drawings3d().Where(d => wanted.Contains(d.SubLineItem)).ToList() }));
                 break;
             case MessageTypes.GET_ELEVATIONS:
             case MessageTypes.GET_SIDE_VIEWS:
@@ -228,7 +237,7 @@ public static class Program
                 if (schedule == null) return null;
                 schedule.ProjectId = project.ProjectId;
                 return [Json(schedule)];
-            case MessageTypes.GET_3D: return [Json(new Get3dReply { ProjectId = project.ProjectId, Drawings = project.Drawings3d })];
+            case MessageTypes.GET_3D: return [Json(new Get3dReply { ProjectId = project.ProjectId, Drawings = Drawings3d() })];
             case MessageTypes.OPEN_DRAWING: return [Json(new OpenDrawingData { ProjectID = project.ProjectId, FilePath = arg })];
             case MessageTypes.ACTIVATE_DRAWING: return [((int)DrawingIdType.Project).ToString(CultureInfo.InvariantCulture), id];
             case MessageTypes.LINK_CLOUD_MEDIA:
