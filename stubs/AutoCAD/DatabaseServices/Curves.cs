@@ -276,3 +276,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override IEnumerable<Outline.Piece> Pieces() => new[] { Outline.Piece.Circle(Center, Radius) };
     }
 }
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    /// <summary>A 3D solid; the stand-in keeps no solid geometry, so it has no extents and meets nothing.</summary>
+    public class Solid3d : Entity
+    {
+    }
+}

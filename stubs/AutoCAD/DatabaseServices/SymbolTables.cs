@@ -351,3 +351,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 }
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public static class SymbolUtilityServices
+    {
+        /// <summary>Throws eInvalidInput for a name AutoCAD would refuse: empty, padded with spaces, or
+        /// holding one of &lt;&gt;/\":;?*,=` (or | unless allowed).</summary>
+        public static void ValidateSymbolName(string name, bool allowVerticalBar)
+        {
+            if (string.IsNullOrEmpty(name) || name.Trim() != name
+                || name.IndexOfAny("<>/\\\":;?*,=`".ToCharArray()) >= 0 || (!allowVerticalBar && name.Contains('|')))
+                throw new Runtime.Exception(ErrorStatus.InvalidInput, $"\"{name}\" is not a valid symbol name.");
+        }
+    }
+}
