@@ -1,13 +1,15 @@
 // Part of the AutoCAD stand-in (stubs/AutoCAD): stands in for Autodesk.AutoCAD.Customization (customization
-// files). The stand-in cannot read AutoCAD's .cuix packages; its customization files are JSON documents holding
-// what the plug-in reads: the menu group and its ribbon tabs, panels and buttons, the partial files a main file
-// loads, and the workspaces with the ribbon tabs they show.
+// files). It reads the ribbon of a .cuix package (a ZIP holding RibbonRoot.cui and MenuGroup.cui); the files it
+// writes itself are JSON documents holding what the plug-in reads: the menu group and its ribbon tabs, panels and
+// buttons, the partial files a main file loads, and the workspaces with the ribbon tabs they show.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Text.Json;
+using System.Xml.Linq;
 
 namespace Autodesk.AutoCAD.Customization
 {
@@ -45,6 +47,22 @@ namespace Autodesk.AutoCAD.Customization
         /// <summary>Takes a partial file out of the list; false when it was not listed.</summary>
         public bool RemovePartialMenu(string fileName, string menuGroupName) =>
             _file.PartialCuiFiles.RemoveAll(p => string.Equals(p, fileName, StringComparison.OrdinalIgnoreCase)) > 0;
+
+        /// <summary>The workspace with this name, or null.</summary>
+        public Workspace getWorkspace(string name)
+        {
+            int index = Workspaces.IndexOfWorkspaceName(name);
+            return index < 0 ? null : Workspaces[index];
+        }
+
+        /// <summary>Shows the tab in the workspace (once); a null workspace or tab changes nothing.</summary>
+        public void MergeOrAddTabToWorkspace(Workspace workspace, RibbonTabSource tab)
+        {
+            if (workspace != null && tab != null && !workspace.Data.RibbonTabIds.Contains(tab.ElementID))
+            {
+                workspace.Data.RibbonTabIds.Add(tab.ElementID);
+            }
+        }
 
         public bool Save()
         {
@@ -182,10 +200,54 @@ namespace Autodesk.AutoCAD.Customization
         public List<Tab> RibbonTabs { get; set; } = new List<Tab>();
         public List<WorkspaceData> Workspaces { get; set; } = new List<WorkspaceData>();
 
-        internal static CustomizationFile Read(string fileName) =>
-            File.Exists(fileName)
-                ? JsonSerializer.Deserialize<CustomizationFile>(File.ReadAllText(fileName)) ?? new CustomizationFile()
-                : new CustomizationFile { MenuGroupName = Path.GetFileNameWithoutExtension(fileName) };
+        internal static CustomizationFile Read(string fileName)
+        {
+            if (!File.Exists(fileName))
+            {
+                return new CustomizationFile { MenuGroupName = Path.GetFileNameWithoutExtension(fileName) };
+            }
+            byte[] bytes = File.ReadAllBytes(fileName);
+            return bytes.Length > 1 && bytes[0] == 'P' && bytes[1] == 'K'
+                ? ReadPackage(bytes)
+                : JsonSerializer.Deserialize<CustomizationFile>(bytes) ?? new CustomizationFile();
+        }
+
+        /// <summary>The menu group and ribbon of a .cuix package: tabs refer to panels by id, buttons to macros.</summary>
+        private static CustomizationFile ReadPackage(byte[] bytes)
+        {
+            using var zip = new ZipArchive(new MemoryStream(bytes), ZipArchiveMode.Read);
+            XDocument Part(string name)
+            {
+                var entry = zip.Entries.FirstOrDefault(e => string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));
+                using var stream = entry?.Open();
+                return stream == null ? new XDocument(new XElement("Empty")) : XDocument.Load(stream);
+            }
+            XDocument menu = Part("MenuGroup.cui"), ribbon = Part("RibbonRoot.cui");
+            var macros = menu.Descendants("MenuMacro").ToDictionary(
+                m => (string)m.Attribute("UID"), m => ((string)m.Descendants("Command").FirstOrDefault() ?? "").Replace("^C", ""));
+            var panels = ribbon.Descendants("RibbonPanelSource").ToDictionary(p => (string)p.Attribute("UID"), p => new Panel
+            {
+                Id = (string)p.Attribute("UID"),
+                Title = (string)p.Attribute("Text") ?? "",
+                Buttons = p.Descendants("RibbonCommandButton").Select(b => new Button
+                {
+                    Id = (string)b.Attribute("Id") ?? (string)b.Attribute("UID"),
+                    Text = (string)b.Attribute("Text") ?? "",
+                    Command = macros.GetValueOrDefault((string)b.Attribute("MenuMacroID") ?? "", ""),
+                }).ToList(),
+            });
+            return new CustomizationFile
+            {
+                MenuGroupName = (string)menu.Descendants("MenuGroup").FirstOrDefault()?.Attribute("Name") ?? "",
+                RibbonTabs = ribbon.Descendants("RibbonTabSource").Select(tab => new Tab
+                {
+                    Id = (string)tab.Attribute("UID"),
+                    Name = (string)tab.Attribute("Text") ?? "",
+                    Panels = tab.Elements("RibbonPanelSourceReference")
+                        .Select(r => panels.GetValueOrDefault((string)r.Attribute("PanelId") ?? "")).Where(p => p != null).ToList(),
+                }).ToList(),
+            };
+        }
 
         internal sealed class Tab
         {

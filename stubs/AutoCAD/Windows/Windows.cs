@@ -29,5 +29,8 @@ namespace Autodesk.AutoCAD.Windows
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
 
         public bool IncludeByBlockByLayer { get; set; }
+
+        /// <summary>The stand-in has no screen to show the dialog on: the user is taken to have cancelled.</summary>
+        public System.Windows.Forms.DialogResult ShowDialog() => System.Windows.Forms.DialogResult.Cancel;
     }
 }
