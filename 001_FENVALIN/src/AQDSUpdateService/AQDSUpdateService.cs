@@ -66,6 +66,12 @@ namespace FENVALIN.AQDSUpdateService
 
         [DataMember]
         public DateTime RequiredDate { get; set; }
+
+        /// <summary>
+        /// Where the version's change log is read from.
+        /// </summary>
+        [DataMember]
+        public string UpdateNotesURL { get; set; }
     }
 
     [DataContract]
