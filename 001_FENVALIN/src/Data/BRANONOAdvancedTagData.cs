@@ -1,6 +1,7 @@
 using FENVALIN.Serialization;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace FENVALIN.Data
 {
@@ -19,6 +20,22 @@ namespace FENVALIN.Data
 
         public BRANONOAdvancedTagData(long handle) : base(handle)
         { }
+
+        /// <summary>
+        /// A copy holding only the connections tagged for the plan type; the connection entries
+        /// are shared with this record.
+        /// </summary>
+        public BRANONOAdvancedTagData GetFiltered(LeaderPlanTypes planType)
+        {
+            return new BRANONOAdvancedTagData(Handle)
+            {
+                BRANONODrawingId = BRANONODrawingId,
+                FileName = FileName,
+                IsDeleted = IsDeleted,
+                SublineItemId = SublineItemId,
+                ConnectionSettings = ConnectionSettings.Where(p => p.TagType == planType).ToList()
+            };
+        }
 
         public override bool Clone(DrawingDataBase copy)
         {

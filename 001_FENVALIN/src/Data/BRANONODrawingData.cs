@@ -1979,6 +1979,32 @@ namespace FENVALIN.Data
         }
 
         /// <summary>
+        /// Nested items keep their own copy of their project data. After a sub line item was
+        /// renumbered or relinked in the drawing, the copies of that sub line item in nested
+        /// blocks take the new number and link.
+        /// </summary>
+        public void UpdateOutdatedBlocks(Document doc)
+        {
+            var current = GetProjectDataBySubLineItemId(true);
+            foreach (var item in NestedBlocksDictionary.ReadOnlyDictionary.Values.SelectMany(p => p.NestedProjectData))
+            {
+                var pd = item?.ProjectData;
+                if (pd?.SubLineItemId is Guid id && current.ContainsKey(id))
+                {
+                    var source = current[id].FirstOrDefault(p => !p.IsDeleted);
+                    if (source != null && (pd.LineItemNumber != source.LineItemNumber || pd.LineItemId != source.LineItemId || pd.IsAccessory != source.IsAccessory || pd.ProjectId != source.ProjectId))
+                    {
+                        pd.LineItemNumber = source.LineItemNumber;
+                        pd.LineItemId = source.LineItemId;
+                        pd.IsAccessory = source.IsAccessory;
+                        pd.ProjectId = source.ProjectId;
+                        NestedBlocksDictionary.MarkChanged();
+                    }
+                }
+            }
+        }
+
+        /// <summary>
         /// Handles of the blocks whose project data is not yet fully linked to the project.
         /// </summary>
         public List<long> GetUnsyncedProjectItemIds()

@@ -62,7 +62,7 @@ public class SerializableACColor
                 {
                     // Without a colour book, the colour is rebuilt from the stored ARGB value.
                     // With a book, it is looked up by book and colour name.
-                    return Color.FromColor(GetDisplayColor());
+                    return Color.FromColor(System.Drawing.Color.FromArgb(ARGB));
                 }
                 return Color.FromNames(ColorName, BookName);
 
