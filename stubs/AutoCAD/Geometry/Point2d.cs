@@ -1,0 +1,27 @@
+// Part of the AutoCAD stand-in (stubs/AutoCAD): stands in for Autodesk.AutoCAD.Geometry.Point2d.
+using System;
+
+namespace Autodesk.AutoCAD.Geometry
+{
+    public struct Point2d : IEquatable<Point2d>
+    {
+        public Point2d(double x, double y)
+        {
+            X = x;
+            Y = y;
+        }
+
+        public double X { get; }
+        public double Y { get; }
+
+        public static Point2d Origin => new Point2d(0, 0);
+
+        public static bool operator ==(Point2d a, Point2d b) => a.Equals(b);
+        public static bool operator !=(Point2d a, Point2d b) => !a.Equals(b);
+
+        public bool Equals(Point2d other) => X == other.X && Y == other.Y;
+        public override bool Equals(object obj) => obj is Point2d p && Equals(p);
+        public override int GetHashCode() => HashCode.Combine(X, Y);
+        public override string ToString() => "(" + X + "," + Y + ")";
+    }
+}
