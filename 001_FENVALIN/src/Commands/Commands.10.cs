@@ -1,5 +1,6 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
+using AcadApp = Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.DatabaseServices.Filters;
@@ -225,105 +226,122 @@ namespace FENVALIN.Commands
             LeaderPlanTypes.SideView,
         ];
 
-       
-    /// <summary>
-    /// The drawing is found by the request's project id. A request for a project with no open,
-    /// valid drawing does nothing.
-    /// </summary>
-    private void ipc_ZoomToSelectedItems(object sender, ZoomToSelectedItemsEventArgs e)
+
+        /// <summary>
+        /// The drawing is found by the request's project id. A request for a project with no open,
+        /// valid drawing does nothing.
+        /// </summary>
+        private void ipc_ZoomToSelectedItems(object sender, ZoomToSelectedItemsEventArgs e)
         {
-
-
-
-            var data = BRANONODrawingDataController.Instance.GetDrawingDataByProjectId(e.Request.ProjectId);
-            if (data == null) return;
-
-            var doc = data.GetDrawing();
-
-            if (doc == null) return;
-            if (!CadXRecordExtensions.__ValidDoc(doc)) return;
-
-            doc.LockAndDoTransaction("ipc_ZoomToSelectedItems", (tr) =>
+            if (Validation.Validation.Instance.HasValidLicense && e?.Request?.SelectedItems?.Any() == true)
             {
-                // Distinct means each selected sub line item is looked up once, even if it was
-                // picked several times.
-                List < Guid > pids = e.Request.SelectedItems.Select(p => p.SubLineItemId).Distinct().ToList();
-                // Project data without a SubLineItemId cannot match a selection, so it is dropped
-                // before grouping.
-                var allProjectData = data.GetAllProjectData()
-                    .Where(p => p.SubLineItemId != null)
-                    .GroupBy(p => p.SubLineItemId.Value);
-
-                var handlesToZoom = new List<long>();
-                foreach (var item in pids)
+                ToAQ8IPC.__syncControl.Dispatcher.BeginInvoke(() =>
                 {
-                    var projectDataSet = allProjectData.Where(p => p.Key == item);
-                    // Selected ids with no matching project data in this drawing are ignored.
-                    if (!projectDataSet.Any()) continue;
-                    foreach (var projectData in projectDataSet.SelectMany(p => p))
+                    var data = BRANONODrawingDataController.Instance.GetDrawingDataByProjectId(e.Request.ProjectId);
+                    if (data == null) return;
+
+                    var doc = data.GetDrawing();
+
+                    if (doc == null) return;
+                    if (!CadXRecordExtensions.__ValidDoc(doc)) return;
+
+                    doc.LockAndDoTransaction("ipc_ZoomToSelectedItems", (tr) =>
                     {
-                        handlesToZoom.Add(projectData.Handle);
-                        // The leaders linked to each block are zoomed along with the block itself.
-                        // The list may repeat a handle when two items share a leader.
-                        handlesToZoom.AddRange(data.GetLinkedBlocksOrLeaders(projectData.Handle, BlockLeaderLinkType.BlockHandleToLeaders));
-                       
-                    }
-                }
-              
-                return this.ZoomToHandlesList(doc, tr, handlesToZoom);
-            });
+                        // Distinct means each selected sub line item is looked up once, even if it was
+                        // picked several times.
+                        List<Guid> pids = e.Request.SelectedItems.Select(p => p.SubLineItemId).Distinct().ToList();
+                        // Project data without a SubLineItemId cannot match a selection, so it is dropped
+                        // before grouping.
+                        var allProjectData = data.GetAllProjectData()
+                            .Where(p => p.SubLineItemId != null)
+                            .GroupBy(p => p.SubLineItemId.Value);
+
+                        var handlesToZoom = new List<long>();
+                        foreach (var item in pids)
+                        {
+                            var projectDataSet = allProjectData.Where(p => p.Key == item);
+                            // Selected ids with no matching project data in this drawing are ignored.
+                            if (!projectDataSet.Any()) continue;
+                            foreach (var projectData in projectDataSet.SelectMany(p => p))
+                            {
+                                handlesToZoom.Add(projectData.Handle);
+                                // The leaders linked to each block are zoomed along with the block itself.
+                                // The list may repeat a handle when two items share a leader.
+                                handlesToZoom.AddRange(data.GetLinkedBlocksOrLeaders(projectData.Handle, BlockLeaderLinkType.BlockHandleToLeaders));
+                            }
+                        }
+
+                        return this.ZoomToHandlesList(doc, tr, handlesToZoom);
+                    });
+                });
+            }
         }
 
         private void ipc_Get3dReply(object? sender, Get3dReplyEventArgs e)
         {
-            var data = BRANONODrawingDataController.Instance.GetDrawingDataByProjectId(e.Reply.ProjectId);
-            var doc = data?.GetDrawing();
-            // A reply for a drawing that is not open, or is only partially opened, skips the
-            // refresh and the link check.
-            if (doc != null && doc.Database != null && !doc.Database.IsPartiallyOpened)
+            // Without a license or 3D access, the waiting window is still completed so it does not
+            // stay open.
+            if (!Validation.Validation.Instance.HasValidLicense || !Validation.Validation.Instance.Enable3d)
             {
-                var settings = BRANONODrawingDataController.SettingsData[data.BRANONODrawingId];
+                __3dWaitingWindow?.Complete();
+                return;
+            }
 
-                doc.LockAndDoTransaction("ipc_Get3dReply", (tr) =>
+            ToAQ8IPC.__syncControl.Dispatcher.BeginInvoke(() =>
+            {
+                var data = BRANONODrawingDataController.Instance.GetDrawingDataByProjectId(e.Reply.ProjectId);
+                var doc = data?.GetDrawing();
+                // A reply for a drawing that is not open, or is only partially opened, skips the
+                // refresh and the link check.
+                if (doc != null && doc.Database != null && !doc.Database.IsPartiallyOpened)
                 {
-                    var whoAmI = e.Reply;
-                    DebugAQDLogging.Instance.Log($"|Get3dReply| Received reply!");
+                    var settings = BRANONODrawingDataController.SettingsData[data.BRANONODrawingId];
 
-                    DebugAQDLogging.Instance.Log("|Get3dReply| Refreshing Aerialist for AutoCAD...");
+                    doc.LockAndDoTransaction("ipc_Get3dReply", (tr) =>
+                    {
+                        var whoAmI = e.Reply;
+                        DebugAQDLogging.Instance.Log($"|Get3dReply| Received reply!");
+#if OTHER_VERSION // left out of the build: a 3D refresh from another version (README)
 
-                    // When the settings or their ZAxisSetting are missing, the view falls back to
-                    // -10.
-                    var view = settings?.ZAxisSetting?.ZAxisViewToQuery??-10;
+                        DebugAQDLogging.Instance.Log("|Get3dReply| Refreshing Aerialist for AutoCAD...");
 
-                    // send the data back
-                    AQ8.ToAQ8IPC.GetInstance().Refresh3d(doc,
-                            whoAmI.ProjectId,
-                            whoAmI.RevitModelFilenameWithPath,
-                            view);
+                        // When the settings or their ZAxisSetting are missing, the view falls back to
+                        // -10.
+                        var view = settings?.ZAxisSetting?.ZAxisViewToQuery??-10;
 
-                    // Validation runs inside the same locked transaction as the refresh request.
-                    ThreeDServices3DViewModel.Instance.Validate();
+                        // send the data back
+                        AQ8.ToAQ8IPC.GetInstance().Refresh3d(doc,
+                                whoAmI.ProjectId,
+                                whoAmI.RevitModelFilenameWithPath,
+                                view);
 
-                    // The drawing id is taken off the pending 3D request list once its reply has
-                    // been handled.
-                    if (Request3dCommand_Data.Instance.ProjectIds.Contains(data.BRANONODrawingId))
-                        Request3dCommand_Data.Instance.ProjectIds.Remove(data.BRANONODrawingId);
+                        // Validation runs inside the same locked transaction as the refresh request.
+                        ThreeDServices3DViewModel.Instance.Validate();
 
-                    return 0;
-                });
+                        // The drawing id is taken off the pending 3D request list once its reply has
+                        // been handled.
+                        if (Request3dCommand_Data.Instance.ProjectIds.Contains(data.BRANONODrawingId))
+                            Request3dCommand_Data.Instance.ProjectIds.Remove(data.BRANONODrawingId);
 
-                // This runs after LockAndDoTransaction has returned, so the link check happens
-                // outside the document lock taken for the reply.
-                CheckLinkStatus();
-            }
+                        return 0;
+#else
+                        // the 3D drawings sent back for the requested sub line items are inserted
+                        return Insert3dBlocksForProjectData(doc, data, settings, whoAmI.Drawings, tr);
+#endif
+                    });
 
-            // This runs whether or not the drawing was found, so the 3D waiting overlay is
-            // completed even when the reply matches no open drawing.
-            if (__3dWaitingWindow != null)
-            {
-                __3dWaitingWindow.Complete();
-            }
+                    // This runs after LockAndDoTransaction has returned, so the link check happens
+                    // outside the document lock taken for the reply.
+                    CheckLinkStatus();
+                }
 
+                // This runs whether or not the drawing was found, so the 3D waiting overlay is
+                // completed even when the reply matches no open drawing.
+                if (__3dWaitingWindow != null)
+                {
+                    __3dWaitingWindow.Complete();
+                }
+            });
         }
     }
 }

@@ -350,6 +350,10 @@ namespace FENVALIN.Commands
 
             var wallLayerIds = settings.LayerSettings.GetWallLayerIds(doc, tr);
             var modelspace = doc.Database.GetModelSpace(tr, true);
+            // UpdateMtagText reads the drawing and model space of the work in hand
+            this.doc = doc;
+            this.drawingData = dd;
+            this.modelspace = modelspace;
 
             var structuralLeaderName = settings.PlanSettings[LeaderPlanTypes.Structural].LeaderLayerName;
             // Falls back to the default tag layer name when the configured structural leader layer
@@ -391,7 +395,7 @@ namespace FENVALIN.Commands
                 if (utils != null && utils.Any()) { autoTagger.LineItemUtils = utils; }
 
                 autoTagger.AdvancedTagAQBlocks(isStructuralPlan, tagSettings.AdvancedTagSettings, advancedTagData, getConnectionSettings,
-                    (mleader, transaction) => AddAdvancedTagDescription(doc, dd, tagSettings, addDescription, modelspace, mleader, transaction), tr);
+                    (mleader, transaction) => UpdateMtagText(mleader, transaction, tagSettings, addDescription), tr);
             }
 
             // When exactly one of tag-all or untag-all is set, the filtered layer visibility is

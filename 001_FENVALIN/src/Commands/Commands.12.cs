@@ -35,6 +35,18 @@ namespace FENVALIN.Commands
 {
     public sealed partial class Commands : IExtensionApplication, IDisposable
     {
+        // What the methods of this part read of the work in hand; the command or handler that
+        // hands work to them sets these first.
+        private Document doc;
+        private Guid drawingId;
+        private BRANONODrawingData drawingData;
+        private BRANONODrawingSettings settings;
+        private byte[] oldSettings;
+        private BlockTableRecord modelspace;
+        private List<LineItemStatusDetails> details;
+        private AQCadEvents aqCadEvents;
+        private ToAQ8IPC ipc;
+
         public void UpdateMtagText(MLeader ml, Transaction t, BRANONOPlanSettings tagSettings, bool addDescription)
         {
             ObjectId objId = ml.ObjectId;
@@ -57,7 +69,7 @@ namespace FENVALIN.Commands
                 return;
             }
 
-            ml.SetTagText(tagSettings.GenerateTagText(projectData), this.tr);
+            ml.SetTagText(tagSettings.GenerateTagText(projectData), t);
 
             if (addDescription)
             {
@@ -110,7 +122,7 @@ namespace FENVALIN.Commands
                     ml.SetDescriptionLocation(desc);
    
                     this.modelspace.AppendEntity(desc);
-                    this.tr.AddNewlyCreatedDBObject(desc, true);
+                    t.AddNewlyCreatedDBObject(desc, true);
 
                     objId = desc.ObjectId;
                     if (objId.ToHandle() == null || objId.ToHandle() == -1)
@@ -132,7 +144,7 @@ namespace FENVALIN.Commands
                         FileName = this.drawingData.FileName,
                         LinkedHandle = descHandle,
                     };
-                    this.drawingData.MLeaderToDescriptionLinkDictionary.SetValue(this.doc, handle, meLink, this.tr);
+                    this.drawingData.MLeaderToDescriptionLinkDictionary.SetValue(this.doc, handle, meLink, t);
 
                     Guid uid = Guid.NewGuid();
                     BRANONOUidLinkData link = new BRANONOUidLinkData(descHandle)
@@ -142,7 +154,7 @@ namespace FENVALIN.Commands
                         Uid = uid,
                     };
 
-                    this.drawingData.UidToHandleDataDictionary.SetValue(this.doc, uid, link, this.tr);
+                    this.drawingData.UidToHandleDataDictionary.SetValue(this.doc, uid, link, t);
                 }
             }
         }
@@ -283,7 +295,7 @@ namespace FENVALIN.Commands
             return result == true;
         }
 
-        public bool CreateBlock()
+        public bool CreateNestedBlock(string blockName, List<ObjectId> picked)
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             Database db = doc.Database;
@@ -304,9 +316,9 @@ namespace FENVALIN.Commands
 
             // The project is synced first so that the unsynced list below is current; unsynced
             // items and handles that no longer resolve to an object are left out of the block.
-            this.SyncProject(false);
+            this.__SyncProject(false);
 
-            List<long> allProjectIds = this.drawingData.GetProjectItemIds();
+            List<long> allProjectIds = picked.Select(p => p.ToHandle() ?? -1).ToList();
             List<long> unsyncedProjectIds = this.drawingData.GetUnsyncedProjectItemIds();
 
             foreach (long l in allProjectIds)
@@ -325,52 +337,6 @@ namespace FENVALIN.Commands
                 blocks.Add(id.Value);
             }
 
-            string blockName = this.ed.LockAndDoTransaction<string>(this.doc, "ask name", (tr) =>
-            {
-                string value = string.Empty;
-
-                // Ask for a name
-                PromptStringOptions pStrOpts = new PromptStringOptions("\nEnter block name: ");
-                // Allow spaces in names
-                pStrOpts.AllowSpaces = true;
-
-                BlockTable bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
-                bool done = false;
-                // The loop repeats until a name is accepted or the prompt is cancelled; on cancel
-                // the result is an empty string.
-                while (false == done && string.IsNullOrWhiteSpace(value))
-                {
-                    PromptResult pStrRes = ed.GetString(pStrOpts);
-                    if (pStrRes.Status != PromptStatus.OK)
-                    {
-                        done = true;
-                    }
-                    else
-                    {
-                        try
-                        {
-                            value = pStrRes.StringResult ?? "";
-                            // This throws on a name that is not valid as a symbol, and the catch
-                            // below reports it and asks again.
-                            SymbolUtilityServices.ValidateSymbolName(value, false);
-                            // A name that is already in use is rejected, so adding the record
-                            // later does not collide with an existing block.
-                            if (bt.Has(value))
-                            {
-                                ed.WriteMessage("\nThere is already a block with the selected name (" + value + ") in this drawing.");
-                                value = string.Empty;
-                            }
-                        }
-                        catch
-                        {
-                            ed.WriteMessage("\nInvalid block name: " + value);
-                            value = string.Empty;
-                        }
-                    }
-                }
-
-                return value;
-            });
 
 
             BRANONONestedItemData getNestedItemData(long p)
@@ -606,6 +572,60 @@ namespace FENVALIN.Commands
             });
 
             return returnVal;
+        }
+
+        /// <summary>
+        /// Asks for the name of a new block until a valid, unused name is given. Returns an empty
+        /// string when the prompt is cancelled.
+        /// </summary>
+        private string BlockNameScreen(Database db, Transaction tr, string defaultName)
+        {
+            Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
+            string value = string.Empty;
+
+            // Ask for a name
+            PromptStringOptions pStrOpts = new PromptStringOptions("\nEnter block name: ");
+            // Allow spaces in names
+            pStrOpts.AllowSpaces = true;
+            pStrOpts.DefaultValue = defaultName;
+            pStrOpts.UseDefaultValue = true;
+
+            BlockTable bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
+            bool done = false;
+            // The loop repeats until a name is accepted or the prompt is cancelled; on cancel
+            // the result is an empty string.
+            while (false == done && string.IsNullOrWhiteSpace(value))
+            {
+                PromptResult pStrRes = ed.GetString(pStrOpts);
+                if (pStrRes.Status != PromptStatus.OK)
+                {
+                    done = true;
+                }
+                else
+                {
+                    try
+                    {
+                        value = pStrRes.StringResult ?? "";
+                        // This throws on a name that is not valid as a symbol, and the catch
+                        // below reports it and asks again.
+                        SymbolUtilityServices.ValidateSymbolName(value, false);
+                        // A name that is already in use is rejected, so adding the record
+                        // later does not collide with an existing block.
+                        if (bt.Has(value))
+                        {
+                            ed.WriteMessage("\nThere is already a block with the selected name (" + value + ") in this drawing.");
+                            value = string.Empty;
+                        }
+                    }
+                    catch
+                    {
+                        ed.WriteMessage("\nInvalid block name: " + value);
+                        value = string.Empty;
+                    }
+                }
+            }
+
+            return value;
         }
     }
 }

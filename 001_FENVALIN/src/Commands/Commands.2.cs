@@ -270,7 +270,7 @@ namespace FENVALIN.Commands
                                             pwow?.ProgressText("Validating layers and settings");
                                             if (CheckLayerValidity(ds, doc, tr, pwow, false))
                                             {
-                                                MapLayers(doc, dd, ds, tr);
+                                                MapLayers(doc, dd, ds, tr, null, null, null);
                                             }
                                         }
                                     }

@@ -138,9 +138,9 @@ namespace FENVALIN.Commands
                         drawingData = e.Request.drawingIdType switch
                         {
                             DrawingIdType.Cloud =>
-                                BRANONODrawingData.GetDrawingDataByCloudId(e.Request.drawingId),
+                                BRANONODrawingDataController.Instance.GetDrawingDataByCloudId(e.Request.drawingId),
                             _ =>
-                                BRANONODrawingData.GetDrawingDataByProjectId(e.Request.drawingId)
+                                BRANONODrawingDataController.Instance.GetDrawingDataByProjectId(e.Request.drawingId)
                         };
                     }
                     catch { }
@@ -184,6 +184,7 @@ namespace FENVALIN.Commands
                     {
                         doc.LockAndDoTransaction("ipc_ZoomToSchedule", delegate (Transaction tr)
                         {
+#if OTHER_VERSION // left out of the build: a schedule view model from another version (README)
                             var schedulesPaneView = ScheduleTablesView.Instance;
                             ObjectId? scheduleTableId = null;
                             ScheduleView schedule = null;
@@ -233,6 +234,10 @@ namespace FENVALIN.Commands
                             // The transaction is committed even after the catch, since only
                             // selection and view state change here.
                             tr.Commit();
+#else
+                            // the schedule tables of this version are those the drawing data records
+                            ZoomToHandlesList(doc, tr, data.AdvancedScheduleDataDictionary.ReadOnlyDictionary.Where(p => !p.Value.IsDeleted).Select(p => p.Key));
+#endif
                         });
                     });
                 }
@@ -253,6 +258,7 @@ namespace FENVALIN.Commands
                     {
                         __syncControl.Dispatcher.BeginInvoke(() =>
                         {
+#if OTHER_VERSION // left out of the build: a schedule view model from another version (README)
                             settings.ScheduleType = (ScheduleTypes)e.ScheduleData.ScheduleType;
                             var schedulesPaneView = ScheduleTablesView.Instance;
                             var viewHandle = data.BRANONOScheduleDetails.DetailsDictionary[settings.BillOfMaterialsHandle].View;
@@ -489,11 +495,26 @@ namespace FENVALIN.Commands
                             // aborted.
                             SchedulesAvailable.Instance.Refresh();
                             ScheduleLabelSetting.Instance.Refresh(doc);
+#else
+                            // the schedule tables of this version are drawn by DynamicScheduleGen
+                            doc.LockAndDoTransaction("ipc_DrawNewSchedule", tr => new ph { e = e, settings = settings, doc = doc, data = data }.ccw(tr));
+#endif
                             CheckLinkStatus();
                         });
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// One schedule request, as the schedule builder (ccw, Commands.13) works on it.
+        /// </summary>
+        private sealed partial class ph
+        {
+            internal DrawScheduleEventArgs e;
+            internal BRANONODrawingSettings settings;
+            internal Document doc;
+            internal BRANONODrawingData data;
         }
 
         private void ipc_UnlinkProject(object sender, UnlinkProjectEventArgs e)
@@ -797,6 +818,7 @@ namespace FENVALIN.Commands
 
         }
 
+#if OTHER_VERSION // left out of the build: ipc_ZoomToSelectedItems and ipc_Get3dReply stand once, in Commands.10; these bodies are from another version (README)
         private void ipc_ZoomToSelectedItems(object sender, ZoomToSelectedItemsEventArgs e)
         {
             if (Validation.Validation.Instance.HasValidLicense && e?.Request?.SelectedItems?.Any() == true)
@@ -1036,6 +1058,8 @@ namespace FENVALIN.Commands
                 });
             }
         }
+
+#endif
 
         private void Ipc_GetAQDSessionInfo(object sender, AQDSessionInfoEventArgs e)
         {

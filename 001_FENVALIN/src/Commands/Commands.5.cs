@@ -475,11 +475,10 @@ namespace FENVALIN.Commands
 
                                 foreach (BRANONOProjectData ipd in tags)
                                 {
-                                    // Custom tag entries are also written back through
-                                    // ProjectDataDictionary, keyed by their own handle.
-                                    dd.ProjectDataDictionary.SetValue(doc, ipd.Handle, ipd, tr);
+                                    // Each entry is written back to the dictionary that holds it.
+                                    dd.UpdateProjectData(doc, ipd, tr);
                                 }
-                                dd.ProjectDataDictionary.Save(doc, tr, drawingId, false);
+                                dd.Save(doc, tr, false);
                                 // The project id and cloud id are cleared in the same transaction
                                 // as the items, so the drawing ends up fully unlinked or
                                 // unchanged.

@@ -322,7 +322,7 @@ namespace FENVALIN.Commands
                         leaderHandlesMissing
                             .Select(p => new
                             {
-                                pd = dd.GetProjectData(p),
+                                pd = dd.GetProjectDataForLeader(p),
                                 mld = dd.GetMLeaderData(p)
                             })
                             .Where(p => p.pd != null && p.mld != null)

@@ -638,7 +638,7 @@ namespace FENVALIN.Commands
 
             var ipc = ToAQ8IPC.GetInstance();
             ipc.RequestProjectName(projectId);
-            ipc.ReplyDrawingDetails(projectId, data.GetDrawingDetails());
+            ipc.PostDrawingDetailsForValidation(projectId, data.GetDrawingDetails());
             CheckLinkStatus();
         }
         #endregion

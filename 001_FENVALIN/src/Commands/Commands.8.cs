@@ -56,6 +56,7 @@ namespace FENVALIN.Commands
             if (setCurrent)
             {
                 doc = AppServ.DocumentManager.MdiActiveDocument;
+                dd = BRANONODrawingDataController.Instance.GetDrawingDataByFileName(doc?.Name);
             }
 
             if (doc is null)
@@ -570,7 +571,7 @@ namespace FENVALIN.Commands
                 return; 
             }
 
-            AQXIPlanSettings plan = settings.PlanSettings[tagType];
+            BRANONOPlanSettings plan = settings.PlanSettings[tagType];
 
             Guid? projectId = dd.BRANONOProjectId;
             Editor ed = doc.Editor;
@@ -755,26 +756,24 @@ namespace FENVALIN.Commands
                 }
             }
 
-            // The empty connection data and, when no symbols were requested, the empty utils list
-            // are passed deliberately so the tagging step sees no entries rather than null.
+            // When no symbols were requested, the empty utils list is passed deliberately so the
+            // tagging step sees no entries rather than null.
             doc.LockAndDoTransaction("_AdvancedAutoTag",
                 (tr) =>
                 {
-                    doc.__DoAdvancedAutoTag(
+                    // the tagging step reads the status details for tag descriptions; it commits
+                    this.details = details;
+                    return ApplyAdvancedTags(
+                        doc,
                         dd,
                         settings,
                         tagTypes,
-                        symbolsToGet,
-                        details,
-                        connectionData,
-                        isTaggingAll,
-                        isUntaggingAll,
+                        tagSymbols,
                         utils,
-                        false,
+                        symbolsToGet,
+                        isUntaggingAll,
+                        isTaggingAll,
                         tr);
-
-                    tr.Commit();
-                    return true;
                 });
         }
 
@@ -877,6 +876,22 @@ namespace FENVALIN.Commands
                         return ret;
                     });
             }
+        }
+
+        /// <summary>
+        /// A held Shift key asks for the full tag where the settings force short tags.
+        /// </summary>
+        private static bool ShiftHeldDown()
+        {
+            return (System.Windows.Forms.Control.ModifierKeys & System.Windows.Forms.Keys.Shift) != 0;
+        }
+
+        /// <summary>
+        /// A held Alt (Option) key asks for the full tag where the settings force short tags.
+        /// </summary>
+        private static bool OptHeldDown()
+        {
+            return (System.Windows.Forms.Control.ModifierKeys & System.Windows.Forms.Keys.Alt) != 0;
         }
 
         #endregion UI Tag Commands

@@ -198,7 +198,7 @@ namespace FENVALIN.Commands
                 
                 // Null or erased layer ids are skipped, so a layer that no longer exists does not
                 // stop the rest being set.
-                foreach (var layerId in toggledAndNiceLayers.Keys.Where(r => r.IsValid()))
+                foreach (var layerId in toggledAndNiceLayers.Keys.Where(r => r.IsValid))
                 {
                     if (tr.GetObject(layerId, OpenMode.ForWrite) is LayerTableRecord ltr)
                     {

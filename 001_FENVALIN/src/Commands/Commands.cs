@@ -132,7 +132,7 @@ namespace FENVALIN.Commands
                 else if (daysUntilExpiration.Value == int.MaxValue)
                 {
                     // new version available: ask to install
-                    var result = FENVALIN.UI.AQDMessageBox.Show($"A newer version of {programName} is available. Would you like to install?", "Update Available", new List<FENVALIN.UI.AQDMessageBoxButton> { UpdateNotes, OK, Later }, System.Windows.MessageBoxImage.Question, buttonResult: OK);
+                    var result = FENVALIN.UI.AQDMessageBox.Show($"A newer version of {programName} is available. Would you like to install?", "Update Available", new List<FENVALIN.UI.AQDMessageBoxButton> { UpdateNotes, OK, Later }, System.Windows.MessageBoxImage.Question, defaultButton: OK);
                     updateVersion = result == OK;
                 }
                 else if (daysUntilExpiration.Value == int.MinValue)
@@ -357,7 +357,7 @@ namespace FENVALIN.Commands
             if (launchProgram)
             {
                 InitAQ8UpdateTimer();
-                PostInitializationCommand(OnPostInitialization);
+                PostInitializationCommand(HandleActiveDocument);
 
                 // subscribe to events so we can track when commands are coming through
                 FENVALIN.Lib.ACadCommandEvents.StartTracking();
@@ -444,7 +444,7 @@ namespace FENVALIN.Commands
             Document doc = AcAp.DocumentManager.MdiActiveDocument;
             if (doc != null && doc.__ValidDoc())
             {
-                var currentDrawingData = BRANONODrawingDataController.DrawingData[doc.Name];
+                var currentDrawingData = BRANONODrawingDataController.Instance.GetDrawingDataByFileName(doc.Name);
                 CUIRibbon.Instance.UpdateChangeableButtons(currentDrawingData);
             }
         }
@@ -596,6 +596,7 @@ namespace FENVALIN.Commands
                     var ipc = AQ8.ToAQ8IPC.GetInstance();
                     ipc.LinkProject -= ipc_LinkProject;
                     var oldSettings = settings.Bytes();
+#if OTHER_VERSION // left out of the build: this window body is from another version (README)
                     doc.LockAndDoTransaction("_Options", tr =>
                     {
                         var win = new OptionsWindow(settings, data);
@@ -709,6 +710,16 @@ namespace FENVALIN.Commands
                         }
                         return result;
                     });
+#else
+                    // the settings window of this version: DisplayOptions reads these
+                    this.doc = doc;
+                    this.drawingId = drawingId;
+                    this.drawingData = data;
+                    this.settings = settings;
+                    this.oldSettings = oldSettings;
+                    this.ipc = ipc;
+                    DisplayOptions();
+#endif
                 }
                 else
                 {
@@ -760,13 +771,14 @@ namespace FENVALIN.Commands
                                 var obj = new BRANONONestedItemData()
                                 {
                                     ProjectData = dd.BRANONOProjectId == null ? null : BRANONODrawingDataController.Instance.GetNestedProject(blockName, p),
-                                    Handle = p
+                                    BlockUid = dd.GetUidByHandle(p)
                                 };
                                 return obj;
                             })
                             .Where(p => p.ProjectData != null)
                             .ToList();
 
+#if OTHER_VERSION // left out of the build: an empty block and a block-editor hook from another version (README)
                         ObjectId addedBlockTableRecordID = ObjectId.Null;
                         ObjectId addedBlockReferenceId = ObjectId.Null;
                         Guid blockDefinitionId = Guid.NewGuid();
@@ -830,6 +842,13 @@ namespace FENVALIN.Commands
 
                         };
                         ed.Command("-bedit", blockName, "\\");
+#else
+                        // the block of this version: CreateNestedBlock reads these
+                        this.doc = doc;
+                        this.drawingData = dd;
+                        this.aqCadEvents = aqCadEvents;
+                        CreateNestedBlock(blockName, blocks);
+#endif
                     }
                 }
             }
