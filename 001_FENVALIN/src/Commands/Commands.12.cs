@@ -354,7 +354,7 @@ namespace FENVALIN.Commands
             ObjectId addedBlockReferenceId = ObjectId.Null;
             Guid blockDefinitionId = Guid.NewGuid();
 
-            this.doc.LockAndDoTransaction((tr) =>
+            this.doc.LockAndDoTransaction("CreateNestedBlock", (tr) =>
             {
                 ObjectIdCollection blocksToAdd = new ObjectIdCollection(blocks.ToArray());
 

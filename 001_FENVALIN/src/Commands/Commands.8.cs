@@ -588,6 +588,7 @@ namespace FENVALIN.Commands
                 doc.LockAndDoTransaction(nameof(_AddTag),
                     (tr) =>
                     {
+#if OTHER_VERSION // left out of the build: a leader builder from another version (README)
                         // The regens redraw the view between prompts so that the pick points are
                         // taken against the current display.
                         ed.Regen();
@@ -674,6 +675,10 @@ namespace FENVALIN.Commands
 
                         tr.Commit();
                         return true;
+#else
+                        // the custom tag of this version: the leader is placed, then linked to its line item
+                        return AddCustomTags(doc, ed, dd, settings, tagType, drawingId, planSettings!, projectId, ipc, plan, advancedTagSettings, tr);
+#endif
                     });
             }
         }
@@ -876,22 +881,6 @@ namespace FENVALIN.Commands
                         return ret;
                     });
             }
-        }
-
-        /// <summary>
-        /// A held Shift key asks for the full tag where the settings force short tags.
-        /// </summary>
-        private static bool ShiftHeldDown()
-        {
-            return (System.Windows.Forms.Control.ModifierKeys & System.Windows.Forms.Keys.Shift) != 0;
-        }
-
-        /// <summary>
-        /// A held Alt (Option) key asks for the full tag where the settings force short tags.
-        /// </summary>
-        private static bool OptHeldDown()
-        {
-            return (System.Windows.Forms.Control.ModifierKeys & System.Windows.Forms.Keys.Alt) != 0;
         }
 
         #endregion UI Tag Commands
