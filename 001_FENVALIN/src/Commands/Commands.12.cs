@@ -27,8 +27,6 @@ using FENVALIN.Controllers;
 using FENVALIN.Data;
 using FENVALIN.Lib;
 using FENVALIN.Settings;
-using FENVALIN.Settings.Quantities;
-using FENVALIN.Settings.Quantities.InstallationTypes;
 using FENVALIN.UI;
 
 namespace FENVALIN.Commands

@@ -7,26 +7,16 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using FENVALIN.ServiceHost;
-using FENVALIN.Messaging.Windows;
 using FENVALIN.Controllers;
 using FENVALIN.Data;
 using FENVALIN.Settings;
-using FENVALIN.Services;
-using FENVALIN.Properties;
 using FENVALIN.UI;
-using static FENVALIN.OverrideLibrary.Globals;
 using Autodesk.AutoCAD.DatabaseServices;
-using FENVALIN.Interfaces;
 using FENVALIN.Serialization;
-using Shared.Serialization;
 using AutoCADAppServices = Autodesk.AutoCAD.ApplicationServices;
 using FENVALIN.Lib;
-using FENVALIN.DuDataCreators;
 using Microsoft.Win32;
 using static FENVALIN.Lib.DynamicScheduleGen;
-using static FENVALIN.Lib.ItemRetriever;
-using Autodesk.AutoCAD.PlottingServices;
 using AcRx = Autodesk.AutoCAD.Runtime;
 
 

@@ -7,10 +7,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using FENVALIN.DivisionService;
-using FENVALIN.Domain;
-using FENVALIN.DrawingService;
-using FENVALIN.ProjectService;
 using FENVALIN.Settings;
 using FENVALIN.Serialization;
 using FENVALIN.Lib;
@@ -27,16 +23,8 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using DatabaseServices = Autodesk.AutoCAD.DatabaseServices;
 using System.Windows.Documents;
-using FENVALIN.DrawingService.Interface;
-using FENVALIN.UI.DevForms;
-using FENVALIN.Enums;
-using Autodesk.Aec.DatabaseServices;
-using Autodesk.AutoCAD.Internal;
-using Autodesk.AutoCAD.LayerManager;
 using static System.Windows.Clipboard;
 using Shared.Cad;
-using Shared.Interfaces;
-using Shared.Utils;
 
 namespace FENVALIN.Commands
 {

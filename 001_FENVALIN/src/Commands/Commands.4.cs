@@ -1,21 +1,15 @@
-using FENVALIN.Views.ObjectData;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.EditorInput;
-using Shared.AQDS;
-using Shared.Nesting;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.PlottingServices;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows;
 using FENVALIN.AQ8;
 using FENVALIN.Controllers;
-using FENVALIN.Helpers;
 using FENVALIN.Data;
 using FENVALIN.Settings;
 using FENVALIN.UI;
-using FENVALIN.ViewModels;
 using FENVALIN.Validation;
 using System;
 using System.Collections.Generic;
@@ -24,20 +18,13 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows;
-using FENVALIN.UI.Views;
 using System.Runtime.InteropServices;
 using System.Windows.Markup;
-using Autodesk.AutoCAD.Windows.ToolPalette;
 using FENVALIN.Lib;
-using FENVALIN.Extensions;
-using FENVALIN.PluginLoader;
-using Autodesk.AutoCAD.DatabaseServices.Filters;
-using FENVALIN.Transactions;
 using static FENVALIN.AQ8.ToAQ8IPC;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 using Shared.Cad;
-using static FENVALIN.Lib.CadParentExtensions;
 
 
 namespace FENVALIN.Commands

@@ -12,10 +12,6 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.DatabaseServices;
 using System.Runtime.InteropServices;
 
-using AQLib2025.Types;
-using Shared.AQDS.Types;
-using static Shared.AQDS.Enums;
-using static Shared.AQDS.AQUtils;
 
 using FENVALIN.UI;
 using FENVALIN.Data;

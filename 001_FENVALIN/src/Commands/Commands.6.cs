@@ -5,28 +5,14 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.GraphicsSystem;
-using Autodesk.AutoCAD.Internal;
 using Autodesk.AutoCAD.Runtime;
-using Autodesk.PropertyInspector;
 using FENVALIN;
 using FENVALIN.AQ8;
 using FENVALIN.Commands;
 using FENVALIN.Data;
-using FENVALIN.Extensions;
-using FENVALIN.Imports;
-using FENVALIN.Interceptor;
 using FENVALIN.Lib;
-using FENVALIN.Linework;
-using FENVALIN.Loader;
-using FENVALIN.PropertyPalette;
-using FENVALIN.PropertyPalette.ViewModels;
 using FENVALIN.Validation;
-using Shared.AQDS.Json;
-using Shared.AQDS.Models;
-using AQDS.Lib;
 using FENVALIN.Controllers;
-using IWshRuntimeLibrary;
 
 namespace FENVALIN.Commands
 {

@@ -8,7 +8,6 @@ using Shared.Cad;
 using FENVALIN.Data;
 using FENVALIN.Settings;
 using FENVALIN.Lib;
-using FENVALIN.QuantityTagging;
 using FENVALIN.UI;
 using System;
 using System.IO;

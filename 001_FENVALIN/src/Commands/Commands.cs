@@ -15,7 +15,6 @@ using System.Threading;
 using FENVALIN.AQDSUpdateService;
 using FENVALIN.Controllers;
 using FENVALIN.Data;
-using FENVALIN.Enums;
 using FENVALIN.Lib;
 using FENVALIN.UI;
 using FENVALIN.Validation;
@@ -26,7 +25,6 @@ using Autodesk.AutoCAD.Customization;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Internal;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows;
 
@@ -36,8 +34,6 @@ using Color = Autodesk.AutoCAD.Colors.Color;
 using System.Windows;
 using System.Windows.Interop;
 
-using Shared.AQDS;
-using Shared.DataSets;
 using Shared.Cad;
 
 namespace FENVALIN.Commands
