@@ -8,7 +8,6 @@ using Shared.Cad;
 using FENVALIN.Data;
 using FENVALIN.Settings;
 using FENVALIN.Lib;
-using FENVALIN.QuantityTagging;
 using FENVALIN.UI;
 using System;
 using System.IO;
@@ -638,7 +637,7 @@ namespace FENVALIN.Commands
 
             var ipc = ToAQ8IPC.GetInstance();
             ipc.RequestProjectName(projectId);
-            ipc.ReplyDrawingDetails(projectId, data.GetDrawingDetails());
+            ipc.PostDrawingDetailsForValidation(projectId, data.GetDrawingDetails());
             CheckLinkStatus();
         }
         #endregion
