@@ -10,13 +10,11 @@ using System.Linq;
 using FENVALIN.Lib;
 using AppServ = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Shared.Cad;
-using FENVALIN.Tag;
 using FENVALIN.Controllers;
 using FENVALIN.AQ8;
 using FENVALIN.Data;
 using FENVALIN.UI;
 using FENVALIN.Validation;
-using xcs = FENVALIN.Lib.WinFormsExtensionMethods;
 using FENVALIN.Settings;
 using System.Windows.Markup;
 using System.Xml.Linq;
@@ -56,6 +54,7 @@ namespace FENVALIN.Commands
             if (setCurrent)
             {
                 doc = AppServ.DocumentManager.MdiActiveDocument;
+                dd = BRANONODrawingDataController.Instance.GetDrawingDataByFileName(doc?.Name);
             }
 
             if (doc is null)
@@ -570,7 +569,7 @@ namespace FENVALIN.Commands
                 return; 
             }
 
-            AQXIPlanSettings plan = settings.PlanSettings[tagType];
+            BRANONOPlanSettings plan = settings.PlanSettings[tagType];
 
             Guid? projectId = dd.BRANONOProjectId;
             Editor ed = doc.Editor;
@@ -587,6 +586,7 @@ namespace FENVALIN.Commands
                 doc.LockAndDoTransaction(nameof(_AddTag),
                     (tr) =>
                     {
+#if OTHER_VERSION // left out of the build: a leader builder from another version (README)
                         // The regens redraw the view between prompts so that the pick points are
                         // taken against the current display.
                         ed.Regen();
@@ -673,6 +673,10 @@ namespace FENVALIN.Commands
 
                         tr.Commit();
                         return true;
+#else
+                        // the custom tag of this version: the leader is placed, then linked to its line item
+                        return AddCustomTags(doc, ed, dd, settings, tagType, drawingId, planSettings!, projectId, ipc, plan, advancedTagSettings, tr);
+#endif
                     });
             }
         }
@@ -755,26 +759,24 @@ namespace FENVALIN.Commands
                 }
             }
 
-            // The empty connection data and, when no symbols were requested, the empty utils list
-            // are passed deliberately so the tagging step sees no entries rather than null.
+            // When no symbols were requested, the empty utils list is passed deliberately so the
+            // tagging step sees no entries rather than null.
             doc.LockAndDoTransaction("_AdvancedAutoTag",
                 (tr) =>
                 {
-                    doc.__DoAdvancedAutoTag(
+                    // the tagging step reads the status details for tag descriptions; it commits
+                    this.details = details;
+                    return ApplyAdvancedTags(
+                        doc,
                         dd,
                         settings,
                         tagTypes,
-                        symbolsToGet,
-                        details,
-                        connectionData,
-                        isTaggingAll,
-                        isUntaggingAll,
+                        tagSymbols,
                         utils,
-                        false,
+                        symbolsToGet,
+                        isUntaggingAll,
+                        isTaggingAll,
                         tr);
-
-                    tr.Commit();
-                    return true;
                 });
         }
 

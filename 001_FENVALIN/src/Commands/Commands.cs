@@ -15,7 +15,6 @@ using System.Threading;
 using FENVALIN.AQDSUpdateService;
 using FENVALIN.Controllers;
 using FENVALIN.Data;
-using FENVALIN.Enums;
 using FENVALIN.Lib;
 using FENVALIN.UI;
 using FENVALIN.Validation;
@@ -26,7 +25,6 @@ using Autodesk.AutoCAD.Customization;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Internal;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows;
 
@@ -36,8 +34,6 @@ using Color = Autodesk.AutoCAD.Colors.Color;
 using System.Windows;
 using System.Windows.Interop;
 
-using Shared.AQDS;
-using Shared.DataSets;
 using Shared.Cad;
 
 namespace FENVALIN.Commands
@@ -132,7 +128,7 @@ namespace FENVALIN.Commands
                 else if (daysUntilExpiration.Value == int.MaxValue)
                 {
                     // new version available: ask to install
-                    var result = FENVALIN.UI.AQDMessageBox.Show($"A newer version of {programName} is available. Would you like to install?", "Update Available", new List<FENVALIN.UI.AQDMessageBoxButton> { UpdateNotes, OK, Later }, System.Windows.MessageBoxImage.Question, buttonResult: OK);
+                    var result = FENVALIN.UI.AQDMessageBox.Show($"A newer version of {programName} is available. Would you like to install?", "Update Available", new List<FENVALIN.UI.AQDMessageBoxButton> { UpdateNotes, OK, Later }, System.Windows.MessageBoxImage.Question, defaultButton: OK);
                     updateVersion = result == OK;
                 }
                 else if (daysUntilExpiration.Value == int.MinValue)
@@ -357,7 +353,7 @@ namespace FENVALIN.Commands
             if (launchProgram)
             {
                 InitAQ8UpdateTimer();
-                PostInitializationCommand(OnPostInitialization);
+                PostInitializationCommand(HandleActiveDocument);
 
                 // subscribe to events so we can track when commands are coming through
                 FENVALIN.Lib.ACadCommandEvents.StartTracking();
@@ -444,7 +440,7 @@ namespace FENVALIN.Commands
             Document doc = AcAp.DocumentManager.MdiActiveDocument;
             if (doc != null && doc.__ValidDoc())
             {
-                var currentDrawingData = BRANONODrawingDataController.DrawingData[doc.Name];
+                var currentDrawingData = BRANONODrawingDataController.Instance.GetDrawingDataByFileName(doc.Name);
                 CUIRibbon.Instance.UpdateChangeableButtons(currentDrawingData);
             }
         }
@@ -596,6 +592,7 @@ namespace FENVALIN.Commands
                     var ipc = AQ8.ToAQ8IPC.GetInstance();
                     ipc.LinkProject -= ipc_LinkProject;
                     var oldSettings = settings.Bytes();
+#if OTHER_VERSION // left out of the build: this window body is from another version (README)
                     doc.LockAndDoTransaction("_Options", tr =>
                     {
                         var win = new OptionsWindow(settings, data);
@@ -709,6 +706,16 @@ namespace FENVALIN.Commands
                         }
                         return result;
                     });
+#else
+                    // the settings window of this version: DisplayOptions reads these
+                    this.doc = doc;
+                    this.drawingId = drawingId;
+                    this.drawingData = data;
+                    this.settings = settings;
+                    this.oldSettings = oldSettings;
+                    this.ipc = ipc;
+                    DisplayOptions();
+#endif
                 }
                 else
                 {
@@ -760,13 +767,14 @@ namespace FENVALIN.Commands
                                 var obj = new BRANONONestedItemData()
                                 {
                                     ProjectData = dd.BRANONOProjectId == null ? null : BRANONODrawingDataController.Instance.GetNestedProject(blockName, p),
-                                    Handle = p
+                                    BlockUid = dd.GetUidByHandle(p)
                                 };
                                 return obj;
                             })
                             .Where(p => p.ProjectData != null)
                             .ToList();
 
+#if OTHER_VERSION // left out of the build: an empty block and a block-editor hook from another version (README)
                         ObjectId addedBlockTableRecordID = ObjectId.Null;
                         ObjectId addedBlockReferenceId = ObjectId.Null;
                         Guid blockDefinitionId = Guid.NewGuid();
@@ -830,6 +838,13 @@ namespace FENVALIN.Commands
 
                         };
                         ed.Command("-bedit", blockName, "\\");
+#else
+                        // the block of this version: CreateNestedBlock reads these
+                        this.doc = doc;
+                        this.drawingData = dd;
+                        this.aqCadEvents = aqCadEvents;
+                        CreateNestedBlock(blockName, blocks);
+#endif
                     }
                 }
             }
