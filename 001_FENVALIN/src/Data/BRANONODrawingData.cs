@@ -830,7 +830,7 @@ namespace FENVALIN.Data
                 var dd = new DrawingDetails
                 {
                     ObjectIdHandle = key,
-                    Type = DrawingDetailType.Block,
+                    Type = type,
                     IsElevation = isElevation,
                     DrawingFileName = FileName,
                     ProdPkey = bd?.ProductId
@@ -1078,7 +1078,8 @@ namespace FENVALIN.Data
                 & ProductDescriptionDictionary.Save(doc, tr, BRANONODrawingId, forceUpdate)
                 & Linked3dBlocksDictionary.Save(doc, tr, BRANONODrawingId, forceUpdate)
                 & NestedBlocksDictionary.Save(doc, tr, BRANONODrawingId, forceUpdate)
-                & V2UidDataDictionary.Save(doc, tr, BRANONODrawingId, forceUpdate);
+                & V2UidDataDictionary.Save(doc, tr, BRANONODrawingId, forceUpdate)
+                & (PlanVisibility?.Save(doc, tr, BRANONODrawingId, forceUpdate) ?? true);
         }
 
         public void RemoveKey(long key)
@@ -1286,7 +1287,7 @@ namespace FENVALIN.Data
                 {
                     BRANONODrawingId = dynProp.BRANONODrawingId,
                     FileName = dynProp.FileName,
-                    Handle = dynProp.Handle,
+                    Handle = targetHandle,
                     PropertyValues = new SerializableDictionary<string, BRANONODynamicPropertyValue>()
                 };
                 foreach(var k in dynProp.PropertyValues)

@@ -62,9 +62,9 @@ namespace FENVALIN.Settings
             }
             set
             {
-                // For plan types other than Elevation the assigned value is discarded. Because of
-                // this, set PlanType before Tag, as Clone does.
-                __tag = PlanType == LeaderPlanTypes.Elevation ? value : true;
+                // The value is kept for every plan type and the getter applies the plan type, so
+                // an Elevation plan's false survives XML, which sets Tag before PlanType.
+                __tag = value;
             }
         }
         private bool __tag = true;
