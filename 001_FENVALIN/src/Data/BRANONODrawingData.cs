@@ -137,9 +137,8 @@ namespace FENVALIN.Data
                 PlanVisibility.Load(doc, tr);
 
                 // This branch never loads PinnedRowDataDictionary; it is replaced by an empty
-                // instance built with the parameterless constructor, so no pinned rows survive the
-                // schedule upgrade.
-                PinnedRowDataDictionary = new BRANONODictionary<Guid, BRANONOPinnedRowsData>();
+                // instance under its storage key, so no pinned rows survive the schedule upgrade.
+                PinnedRowDataDictionary = new BRANONODictionary<Guid, BRANONOPinnedRowsData>("AQSL-AQXPINNEDROWDATA");
 
                 // create a new advanced table for all the tables
                 var branonoSettings = BRANONODrawingDataController.SettingsData[drawingId].NewScheduleSettings;
