@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using FENVALIN.Lib;
 using FENVALIN.Settings;
-using FENVALIN.Server.Tables;
 
 namespace FENVALIN.UI
 {

@@ -1,5 +1,4 @@
 using FENVALIN.Lib;
-using FENVALIN.Preview;
 using FENVALIN.Settings;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;

@@ -4,6 +4,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using HorizontalAlignment = System.Windows.HorizontalAlignment;
 
 namespace FENVALIN.UI
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.Internal;
 using System.Windows;
 using Autodesk.AutoCAD.EditorInput;
 

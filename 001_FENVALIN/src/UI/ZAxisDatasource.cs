@@ -63,13 +63,9 @@ namespace FENVALIN.UI
 				long groupHandle = row.IsGroupedLineitem ? row.BlockHandle : __blockHandleToGroupHandleDictionary.ContainsKey(row.BlockHandle) ? __blockHandleToGroupHandleDictionary[row.BlockHandle] : -1;
 				if (groupHandle != -1)
 				{
-					// The clicked row is left out; its other members, plus the group row when a
-					// member was clicked, are toggled.
-					var rows = __blockHandleToGroupHandleDictionary.Where(p => p.Value == groupHandle && p.Key != row.BlockHandle).Select(p => p.Key).Distinct().ToList();
-					if (!row.IsGroupedLineitem)
-					{
-						rows.Add(groupHandle);
-					}
+					// The group row and all its members are toggled, whichever of them was clicked.
+					var rows = __blockHandleToGroupHandleDictionary.Where(p => p.Value == groupHandle).Select(p => p.Key).Distinct().ToList();
+					rows.Add(groupHandle);
 					foreach (var item in __dataRows.Join(rows, r => r.BlockHandle, l => l, (a, b) => a))
 					{
 						item.IsCollapsed = !expanded;

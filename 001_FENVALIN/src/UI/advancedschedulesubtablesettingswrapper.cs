@@ -1,7 +1,6 @@
 using FENVALIN.Settings;
 using FENVALIN.UI;
 using Shared.Cad;
-using Shared.Wpf.Mvvm;
 using System;
 using System.Text.Json.Serialization;
 

@@ -1,8 +1,6 @@
 using FENVALIN.Settings;
 using FENVALIN.UI.ScheduleSettings;
 using Shared.Cad;
-using Shared.Standards;
-using Shared.Wpf.Mvvm;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,12 +1,10 @@
 using Shared.Cad;
-using Shared.Schedules;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using static FENVALIN.Commands.CommandItem;
 using static FENVALIN.UI.ScheduleSettings.NewScheduleDisplaySettingsEdit;
-using static FENVALIN.UI.ScheduleSettings.SettingsEditController;
+using static FENVALIN.UI.SettingsEditController;
 
 namespace FENVALIN.UI.ScheduleSettings
 {

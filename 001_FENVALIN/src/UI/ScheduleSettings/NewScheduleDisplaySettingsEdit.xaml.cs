@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using Rotation = Autodesk.AutoCAD.Geometry.Rotation;
 using Color = System.Windows.Media.Color;
 using Autodesk.AutoCAD.Colors;
 

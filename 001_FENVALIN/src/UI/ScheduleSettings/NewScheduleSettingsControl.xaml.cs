@@ -1,11 +1,9 @@
 using FENVALIN.Data;
 using FENVALIN.UI.ScheduleTables;
-using FENVALIN.UI.Settings;
 using Shared.Cad;
-using Shared.Schedules;
 using System.Windows;
 using System.Windows.Controls;
-using static FENVALIN.UI.ScheduleSettings.SettingsEditController;
+using static FENVALIN.UI.SettingsEditController;
 
 namespace FENVALIN.UI.ScheduleSettings
 {

@@ -1,7 +1,6 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using FENVALIN.Lib;
 using FENVALIN.Settings;
-using FENVALIN.Settings.Wrappers;
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;

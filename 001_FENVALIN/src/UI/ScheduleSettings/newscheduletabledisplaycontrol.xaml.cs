@@ -1,9 +1,7 @@
-using Autodesk.AutoCAD.BoundaryRepresentation;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.Windows;
 
-using FENVALIN.Autocad.Lib;
 using FENVALIN.Lib;
 using FENVALIN.Settings;
 using FENVALIN.UI.Brushes;
@@ -16,6 +14,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 
 using AcOpenMode = Autodesk.AutoCAD.DatabaseServices.OpenMode;
+using Table = Autodesk.AutoCAD.DatabaseServices.Table;
 using WpfUserControl = System.Windows.Controls.UserControl;
 
 namespace FENVALIN.UI.ScheduleSettings
@@ -119,7 +118,7 @@ namespace FENVALIN.UI.ScheduleSettings
     public void Regenerate()
     {
       // Writes the current settings into the AutoCAD table before the grid is rebuilt from it.
-      __settings.StyleSettings.Settings.ApplyToTableAndGetFixedWidthColumnIndices(__controller.ScheduleType, __table, __controller.__tr, __controller.__doc, apply: true);
+      __settings.StyleSettings.Settings.ApplyToTableAndGetFixedWidthColumnIndices(__controller.ScheduleType, __table, __controller.__tr, __controller.__doc, true, false);
       TableToWPFGrid(__table);
       // Clears the waiting status that was set when the edit command started.
       this.GetParentOfType<NewScheduleTypeSettingsControl>().SetWaitingStatus(false);
@@ -333,7 +332,7 @@ namespace FENVALIN.UI.ScheduleSettings
             Text = cellText,
             FontSize = Math.Max(8, textHeight * conversionFactor * 1.35),
             TextWrapping = TextWrapping.Wrap,
-            RenderTransform = new System.Windows.Media.RotateTransform(-rotationInRadians.ToDegrees())
+            RenderTransform = new System.Windows.Media.RotateTransform(-GeometryUtils.ToDegrees(rotationInRadians))
           };
           textblock.Style = labelStyle;
 

@@ -1,4 +1,3 @@
-using AQDS.Shared.AQDX;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using System.ComponentModel;
@@ -52,7 +51,7 @@ namespace FENVALIN.UI.ScheduleSettings
         /// </summary>
         public NewScheduleTitleSettingsEdit(AdvancedScheduleTitleStyleSettingsWrapper wrapper, Color layerColor, bool isMetric) : this()
         {
-            __isMetric = false;
+            __isMetric = isMetric;
             __layerColor = layerColor;
             Datasource = wrapper;
 

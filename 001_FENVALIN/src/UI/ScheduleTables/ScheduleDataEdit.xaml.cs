@@ -173,7 +173,7 @@ namespace FENVALIN.UI.ScheduleTables
             var result = new Dictionary<Guid, List<ScheduleDataRowWrapper>>();
             // ToDictionary throws if two grids report the same SubTableId; each grid is built from
             // one key of the wrapper dictionary, so ids are distinct after a refresh.
-            foreach (var p in this.pnlGrids.GetChildrenOfType<SubTableGrid>().Select(p => new
+            foreach (var p in this.pnlGrids.GetChildrenOfType<SubTableGrid>(true).Select(p => new
             {
                 Key = p.SubTableId,
                 Values = p.SelectedRows
@@ -215,7 +215,7 @@ namespace FENVALIN.UI.ScheduleTables
             var unPinSelectedEnabled = dic.Any(p => p.Value.Any(q => q.IsPinned));
             var unPinAllEnabled = DataWrappers.Any(p => p.Value.Any(q => q.IsPinned));
 
-            foreach (var btn in this.pnlButtons.GetChildrenOfType<Button>())
+            foreach (var btn in this.pnlButtons.GetChildrenOfType<Button>(true))
             {
                 // Tags are compared as strings because they hold either a marker string or a
                 // sub-table Guid; a null Tag becomes an empty string.

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using RENBEZA;
 using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using System.Collections.Generic;
@@ -10,15 +9,12 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using FENVALIN.UI.ScheduleSettings;
 using Autodesk.AutoCAD.Windows;
-using Operation = Autodesk.AutoCAD.DatabaseServices.Operation;
 using System.Security.Policy;
 using FENVALIN.Lib;
 using TextBox = System.Windows.Controls.TextBox;
 using MultiSelector = System.Windows.Controls.Primitives.MultiSelector;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
-using RENBEZA2024.WCFComm.SharedData;
 using System.Linq;
-using RENBEZA2024.WCF.ToEvtavanData;
 using DataGrid = System.Windows.Controls.DataGrid;
 
 namespace FENVALIN.UI.ScheduleTables
@@ -29,8 +25,8 @@ namespace FENVALIN.UI.ScheduleTables
   public partial class SubTableGrid : UserControl
   {
     /// <summary>
-    /// Maps a row's position in DataRows to its DataRowId. It is rebuilt on every BindData, and
-    /// GetSelectedRows looks positions up against gridData.Items.
+    /// Maps a row's position in DataRows to its DataRowId. It is rebuilt on every BindData;
+    /// GetSelectedRows takes the id from the row item itself, as sorting the grid reorders Items.
     /// </summary>
     private Dictionary<int, Guid> __rowIndexToGuidDictionary { get; set; } = new Dictionary<int, Guid>();
     public event EventHandler<SelectedRowsEventArgs> SelectedRowsChanged;
@@ -125,7 +121,7 @@ namespace FENVALIN.UI.ScheduleTables
       {
         if (selectedItems.Contains(gridData.Items[i]) && __rowIndexToGuidDictionary.ContainsKey(i))
         {
-          ret.Add(__rowIndexToGuidDictionary[i]);
+          ret.Add(((ScheduleDataRowWrapper)gridData.Items[i]).DataRowId);
         }
       }
       return ret;

@@ -1,0 +1,49 @@
+using System;
+using System.ComponentModel;
+
+namespace FENVALIN.UI
+{
+    /// <summary>
+    /// One layer of the drawing, as a choice in the layer settings.
+    /// </summary>
+    public class LayerSelectionWrapper
+    {
+        public string LayerName { get; }
+
+        public LayerSelectionWrapper(string layerName)
+        {
+            LayerName = layerName;
+        }
+    }
+
+    /// <summary>
+    /// One layer setting the layer settings edit, such as a plan's tag layer: its label and the
+    /// layer name, read from and written to the setting it stands for.
+    /// </summary>
+    public class LayerSelectionDatasource : INotifyPropertyChanged
+    {
+        readonly Func<string> __getLayerName;
+        readonly Action<string> __setLayerName;
+
+        public string DisplayName { get; }
+
+        public string LayerName
+        {
+            get => __getLayerName();
+            set
+            {
+                __setLayerName(value);
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(LayerName)));
+            }
+        }
+
+        public LayerSelectionDatasource(string displayName, Func<string> getLayerName, Action<string> setLayerName)
+        {
+            DisplayName = displayName;
+            __getLayerName = getLayerName;
+            __setLayerName = setLayerName;
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+    }
+}
