@@ -137,9 +137,8 @@ namespace FENVALIN.Data
                 PlanVisibility.Load(doc, tr);
 
                 // This branch never loads PinnedRowDataDictionary; it is replaced by an empty
-                // instance built with the parameterless constructor, so no pinned rows survive the
-                // schedule upgrade.
-                PinnedRowDataDictionary = new BRANONODictionary<Guid, BRANONOPinnedRowsData>();
+                // instance under its storage key, so no pinned rows survive the schedule upgrade.
+                PinnedRowDataDictionary = new BRANONODictionary<Guid, BRANONOPinnedRowsData>("AQSL-AQXPINNEDROWDATA");
 
                 // create a new advanced table for all the tables
                 var branonoSettings = BRANONODrawingDataController.SettingsData[drawingId].NewScheduleSettings;
@@ -830,7 +829,7 @@ namespace FENVALIN.Data
                 var dd = new DrawingDetails
                 {
                     ObjectIdHandle = key,
-                    Type = DrawingDetailType.Block,
+                    Type = type,
                     IsElevation = isElevation,
                     DrawingFileName = FileName,
                     ProdPkey = bd?.ProductId
@@ -1078,7 +1077,8 @@ namespace FENVALIN.Data
                 & ProductDescriptionDictionary.Save(doc, tr, BRANONODrawingId, forceUpdate)
                 & Linked3dBlocksDictionary.Save(doc, tr, BRANONODrawingId, forceUpdate)
                 & NestedBlocksDictionary.Save(doc, tr, BRANONODrawingId, forceUpdate)
-                & V2UidDataDictionary.Save(doc, tr, BRANONODrawingId, forceUpdate);
+                & V2UidDataDictionary.Save(doc, tr, BRANONODrawingId, forceUpdate)
+                & (PlanVisibility?.Save(doc, tr, BRANONODrawingId, forceUpdate) ?? true);
         }
 
         public void RemoveKey(long key)
@@ -1286,7 +1286,7 @@ namespace FENVALIN.Data
                 {
                     BRANONODrawingId = dynProp.BRANONODrawingId,
                     FileName = dynProp.FileName,
-                    Handle = dynProp.Handle,
+                    Handle = targetHandle,
                     PropertyValues = new SerializableDictionary<string, BRANONODynamicPropertyValue>()
                 };
                 foreach(var k in dynProp.PropertyValues)
@@ -1976,6 +1976,32 @@ namespace FENVALIN.Data
                     new BRANONOBlockLeaderLink(sourceHandle, linkType, new List<long>()));
             bld.LinkedHandles.Add(targetHandle);
             BlockLeaderLinkDataDictionary.SetValue(doc, sourceHandle, bld, tr);
+        }
+
+        /// <summary>
+        /// Nested items keep their own copy of their project data. After a sub line item was
+        /// renumbered or relinked in the drawing, the copies of that sub line item in nested
+        /// blocks take the new number and link.
+        /// </summary>
+        public void UpdateOutdatedBlocks(Document doc)
+        {
+            var current = GetProjectDataBySubLineItemId(true);
+            foreach (var item in NestedBlocksDictionary.ReadOnlyDictionary.Values.SelectMany(p => p.NestedProjectData))
+            {
+                var pd = item?.ProjectData;
+                if (pd?.SubLineItemId is Guid id && current.ContainsKey(id))
+                {
+                    var source = current[id].FirstOrDefault(p => !p.IsDeleted);
+                    if (source != null && (pd.LineItemNumber != source.LineItemNumber || pd.LineItemId != source.LineItemId || pd.IsAccessory != source.IsAccessory || pd.ProjectId != source.ProjectId))
+                    {
+                        pd.LineItemNumber = source.LineItemNumber;
+                        pd.LineItemId = source.LineItemId;
+                        pd.IsAccessory = source.IsAccessory;
+                        pd.ProjectId = source.ProjectId;
+                        NestedBlocksDictionary.MarkChanged();
+                    }
+                }
+            }
         }
 
         /// <summary>
