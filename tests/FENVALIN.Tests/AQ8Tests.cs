@@ -27,12 +27,29 @@ public sealed class AQ8StandIn : IDisposable
             RedirectStandardInput = true,
             RedirectStandardOutput = true
         });
-        process.OutputDataReceived += (s, e) => { };
+        process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (printed) printed.Add(e.Data); };
         process.BeginOutputReadLine();
         for (int i = 0; i < 100 && !ToAQ8IPC.GetInstance().IsAq8Open(); i++) Thread.Sleep(100);
     }
 
     public void Send(string line) => process.StandardInput.WriteLine(line);
+
+    readonly List<string> printed = new();
+
+    /// <summary>
+    /// Waits for the stand-in to print that it got a message of this type holding these fields, and
+    /// takes that line off what it printed; fails after 10 s.
+    /// </summary>
+    public string WaitFor(string type, params string[] fields)
+    {
+        for (int i = 0; i < 100; i++, Thread.Sleep(100))
+            lock (printed)
+            {
+                var line = printed.FirstOrDefault(l => l.StartsWith("<- " + type + "|") && fields.All(l.Contains));
+                if (line != null && printed.Remove(line)) return line;
+            }
+        throw new Xunit.Sdk.XunitException($"AQ8 got no {type} with {string.Join(", ", fields)}");
+    }
 
     public void Dispose()
     {

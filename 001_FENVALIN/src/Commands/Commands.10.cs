@@ -60,7 +60,7 @@ namespace FENVALIN.Commands
         private static bool? __isUserLoginValidated = null;
 
         private static System.Threading.Timer __reset_handshakeTimer = null;
-        public static DispatcherTimer __updateTimer = null;
+        public static DispatcherTimer __updateTimer;
 
         private static bool __suppressNewProject = false;
 
@@ -196,7 +196,7 @@ namespace FENVALIN.Commands
 
         public ObjectId blockIdToLink = ObjectId.Null;
 
-        private static FENVALIN.UI.ProgressWaitingOverlayWindow __3dWaitingWindow = null;
+        private static FENVALIN.UI.ProgressWaitingOverlayWindow __3dWaitingWindow;
 
         static List<long> __handlesTo3dTag = [];
 
