@@ -70,6 +70,27 @@ public class RenumbererTests
             Assert.Equal(new[] { "10", "B2", "B1" }, leaders.Select(p => d.Data.GetProjectDataForLeader(p.ObjectId.ToHandle().Value).LineItemNumber));
         });
     }
+
+    [Fact]
+    public void Picking_an_untagged_block_tags_and_numbers_it()
+    {
+        var d = new Drawing();
+        var br = d.Doc.LockAndDoTransaction("t", tr =>
+        {
+            var br = d.InsertProduct(tr, d.DefineBlock(tr, "Sink", 24, 20), new Point3d(0, 0, 0), "7");
+            tr.Commit();
+            return br;
+        });
+
+        Renumber(d, br.ObjectId.Handle.ToString(), "");
+
+        d.Doc.LockAndDoTransaction("check", tr =>
+        {
+            var leader = Assert.Single(d.Doc.GetMLeaders(tr));
+            Assert.Equal("8", leader.GetTagText(tr));
+            Assert.Equal("8", d.Data.GetProjectData(br.ObjectId.ToHandle().Value).LineItemNumber);
+        });
+    }
 }
 
 [Collection("AQ8")]

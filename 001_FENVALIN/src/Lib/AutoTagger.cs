@@ -306,7 +306,22 @@ namespace FENVALIN.Lib
                 var perp = tagDirection.GetPerpendicularVector();
                 front = new LineSegment3d(new Point3d(ctr.X - perp.X, ctr.Y - perp.Y, 0), new Point3d(ctr.X + perp.X, ctr.Y + perp.Y, 0));
             }
-            return CreateTag(modelSpace, new BRANONOAdvancedConnectionTagData() { SymbolHandle = -1L }, tagDirection, pd, front, null, tr)?.ObjectId ?? ObjectId.Null;
+            var newMLeader = CreateTag(modelSpace, new BRANONOAdvancedConnectionTagData() { SymbolHandle = -1L }, tagDirection, pd, front, null, tr);
+            if (newMLeader != null)
+            {
+                // Recorded as the auto-tag pass records its tags, so the renumberer finds the
+                // leader's data and the block counts as tagged.
+                var h = newMLeader.ObjectId.ToHandle() ?? -1L;
+                var adtdata = new AQXMLeaderData() { BRANONODrawingId = pd.BRANONODrawingId, FileName = pd.FileName, Handle = h, LeaderPlanType = LeaderPlanType, MLeaderId = Guid.NewGuid(), TagDirection = isBack ? TagLocation.Back : TagLocation.Front };
+                adtdata.AutoTaggedLeaderTypes.Add(LeaderPlanType);
+                Data.MLeaderDataDictionary.SetValue(__doc, h, adtdata, tr);
+                Data.AddBlockLeaderLink(pd.Handle, h, BlockLeaderLinkType.BlockHandleToLeaders, __doc, tr);
+                Data.AddBlockLeaderLink(h, pd.Handle, BlockLeaderLinkType.LeaderHandleToBlocks, __doc, tr);
+                bd.AddTaggedLeaderType(LeaderPlanType);
+                bd.AddTaggedSymbolType(LeaderPlanType);
+                Data.BlockDataDictionary.SetValue(__doc, bd.Handle, bd, tr);
+            }
+            return newMLeader?.ObjectId ?? ObjectId.Null;
         }
 
         /// <summary>
