@@ -266,6 +266,7 @@ namespace FENVALIN.Lib
         readonly List<long> __added = new();
         readonly List<long> __renumbered = new();
         readonly List<long> __removed = new();
+        bool __cancelled;
 
         public Guid DrawingId { get; private set; }
 
@@ -308,16 +309,23 @@ namespace FENVALIN.Lib
         }
 
         /// <summary>
-        /// Drops the changes gathered so far, e.g. after the plug-in made them itself.
+        /// Drops the changes of the command in progress, those gathered so far and those still to
+        /// come (its transaction commits later), e.g. when the plug-in made them itself.
         /// </summary>
         public void CancelChangeEvents()
         {
             lock (__lockObject)
             {
-                __added.Clear();
-                __renumbered.Clear();
-                __removed.Clear();
+                __cancelled = true;
+                ClearChanges();
             }
+        }
+
+        void ClearChanges()
+        {
+            __added.Clear();
+            __renumbered.Clear();
+            __removed.Clear();
         }
 
         public T LockAndDoTransaction<T>(string logName, Func<Transaction, T> work)
@@ -332,7 +340,8 @@ namespace FENVALIN.Lib
 
             lock (__lockObject)
             {
-                list.Add(handle);
+                if (!__cancelled)
+                    list.Add(handle);
             }
         }
 
@@ -362,7 +371,8 @@ namespace FENVALIN.Lib
                 {
                     lock (__lockObject)
                     {
-                        __renumbered.Add(pd.Handle);
+                        if (!__cancelled)
+                            __renumbered.Add(pd.Handle);
                     }
                 }
             }
@@ -378,24 +388,29 @@ namespace FENVALIN.Lib
             if (IsCreatingBlock)
                 return;
 
+            List<long> added, renumbered, removed;
+            bool cancelled;
+            lock (__lockObject)
+            {
+                cancelled = __cancelled;
+                __cancelled = false;
+                added = __added.Distinct().ToList();
+                renumbered = __renumbered.Distinct().ToList();
+                removed = __removed.Distinct().ToList();
+                ClearChanges();
+            }
+
+            if (cancelled)
+                return;
+
             if (e.GlobalCommandName is "U" or "UNDO" or "REDO" or "MREDO")
             {
-                CancelChangeEvents();
                 NeedsSync?.Invoke(this, EventArgs.Empty);
                 return;
             }
 
-            List<long> added, renumbered, removed;
-            lock (__lockObject)
-            {
-                if (!__added.Any() && !__renumbered.Any() && !__removed.Any())
-                    return;
-
-                added = __added.Distinct().ToList();
-                renumbered = __renumbered.Distinct().ToList();
-                removed = __removed.Distinct().ToList();
-                CancelChangeEvents();
-            }
+            if (!added.Any() && !renumbered.Any() && !removed.Any())
+                return;
 
             var data = Controllers.BRANONODrawingDataController.DrawingData[DrawingId];
             if (data != null)
