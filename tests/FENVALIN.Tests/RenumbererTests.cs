@@ -77,7 +77,10 @@ public class RenumbererTests
         var d = new Drawing();
         var br = d.Doc.LockAndDoTransaction("t", tr =>
         {
-            var br = d.InsertProduct(tr, d.DefineBlock(tr, "Sink", 24, 20), new Point3d(0, 0, 0), "7");
+            var def = d.DefineBlock(tr, "Sink", 24, 20);
+            var br = d.InsertProduct(tr, def, new Point3d(0, 0, 0), "7");
+            // A product with no number yet must not stop the numbering.
+            d.InsertProduct(tr, def, new Point3d(100, 0, 0), null);
             tr.Commit();
             return br;
         });

@@ -72,7 +72,7 @@ namespace FENVALIN.Lib
         /// </summary>
         string GetNextTag(string previous)
         {
-            var existingTags = __data.ProjectDataDictionary.ReadOnlyDictionary.Select(p => p.Value.LineItemNumber).Distinct().ToDictionary(k => k, v => (byte)0);
+            var existingTags = __data.ProjectDataDictionary.ReadOnlyDictionary.Select(p => p.Value.LineItemNumber).Where(p => p != null).Distinct().ToDictionary(k => k, v => (byte)0);
             var result = NextTag(previous);
             while (existingTags.ContainsKey(result))
             {
