@@ -36,17 +36,7 @@ namespace FENVALIN.Lib
         /// </summary>
         public static ObjectId ToObjectId(this long handle, Document doc)
         {
-            return doc?.Database == null ? ObjectId.Null : handle.ToObjectId(doc.Database);
-        }
-
-        public static ObjectId ToObjectId(this long handle, Database db)
-        {
-            return handle <= 0 ? ObjectId.Null : new Handle(handle).ToObjectId(db);
-        }
-
-        public static ObjectId ToObjectId(this Handle handle, Database db)
-        {
-            return db != null && db.TryGetObjectId(handle, out var id) ? id : ObjectId.Null;
+            return handle > 0 && doc?.Database != null && doc.Database.TryGetObjectId(new Handle(handle), out var id) ? id : ObjectId.Null;
         }
 
         /// <summary>
