@@ -268,7 +268,7 @@ namespace FENVALIN.Lib
         readonly List<long> __removed = new();
         bool __cancelled;
 
-        public Guid DrawingId { get; private set; }
+        Guid DrawingId { get; set; }
 
         public bool IsCreatingBlock { get; set; }
 
