@@ -22,11 +22,15 @@ namespace FENVALIN.Data
         { }
 
         /// <summary>
-        /// A copy holding only the connections tagged for the plan type; the connection entries
-        /// are shared with this record.
+        /// The connections tagged for the plan type: this record itself when it holds no other,
+        /// so what the tagger adds to it is kept, else a copy holding only those (the entries are
+        /// shared with this record).
         /// </summary>
         public BRANONOAdvancedTagData GetFiltered(LeaderPlanTypes planType)
         {
+            if (ConnectionSettings.All(p => p.TagType == planType))
+                return this;
+
             return new BRANONOAdvancedTagData(Handle)
             {
                 BRANONODrawingId = BRANONODrawingId,
