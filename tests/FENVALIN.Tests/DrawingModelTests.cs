@@ -14,7 +14,6 @@ namespace FENVALIN.Tests;
 /// Settings and data stored in a stand-in drawing and read back, as the plug-in does when a drawing
 /// is opened (BRANONODrawingDataController.Init, as Handle_DocumentCreated calls it).
 /// </summary>
-[Collection("Drawing")]
 public class DrawingModelTests
 {
     static T InTransaction<T>(Document doc, Func<Transaction, T> work)
