@@ -110,9 +110,8 @@ namespace FENVALIN.UI.ScheduleSettings
         IncludeByBlockByLayer = true,
       };
 
-      // A cancelled dialog, or one that returns null, leaves the colour unchanged and skips the
-      // redraw.
-      if (dialog.ShowModal().GetValueOrDefault())
+      // A cancelled dialog leaves the colour unchanged and skips the redraw.
+      if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
       {
         wrapper.SetNewColor(dialog.Color);
         GeneratePreview();

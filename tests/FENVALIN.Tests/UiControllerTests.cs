@@ -1,0 +1,86 @@
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using FENVALIN.Data;
+using FENVALIN.Settings;
+using FENVALIN.UI;
+using FENVALIN.UI.ScheduleTables;
+using Shared.Cad;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+
+namespace FENVALIN.Tests;
+
+/// <summary>
+/// The rules under the options and Z axis windows that run without WPF.
+/// </summary>
+public class UiControllerTests
+{
+    static Tuple<long, BRANONOProjectData, BRANONOBlockData, BlockReference> Block(long handle, Guid product, string item, double z) =>
+        Tuple.Create(handle, new BRANONOProjectData { LineItemNumber = item }, new BRANONOBlockData { ProductId = product },
+            new BlockReference(new Point3d(1, 2, z), ObjectId.Null));
+
+    [Fact]
+    public void Z_axis_group_row_expands_into_its_members_and_gives_its_height_to_all()
+    {
+        var product = Guid.NewGuid();
+        var view = new ZAxisDatasource();
+        view.CreateDataView(new() { Block(10, product, "1", 36), Block(11, product, "2", 36), Block(12, Guid.NewGuid(), "3", 0) });
+        var group = view.Dataset.Single(p => p.IsGroupedLineitem);
+        long[] Shown() { view.RefreshView(); return view.Dataset.Select(p => p.BlockHandle).ToArray(); }
+
+        Assert.Equal(new[] { group.BlockHandle, 12 }, Shown());
+        view.ExpandRow(group, true);
+        Assert.Equal(new long[] { 10, 11, 12 }, Shown());
+        view.ExpandRow(view.Dataset.First(), false);
+        Assert.Equal(new[] { group.BlockHandle, 12 }, Shown());
+
+        group.ZValueString = "3'6\"";
+        Assert.Equal(new Dictionary<long, double> { [10] = 3.5, [11] = 3.5 }, view.GetResults());
+    }
+
+    [Fact]
+    public void Line_items_give_one_tag_description_per_product_and_edits_are_saved()
+    {
+        var doc = AcApp.DocumentManager.MdiActiveDocument;
+        using var tr = doc.TransactionManager.StartTransaction();
+        var data = new BRANONODrawingData { BRANONODrawingId = Guid.NewGuid() };
+        Guid sink = Guid.NewGuid(), table = Guid.NewGuid();
+        var items = new List<LineItemFullDetails>
+        {
+            new() { ProdPkey = sink, LineItemNumber = "1", IsAccessory = false, Category = "Sink" },
+            new() { ProdPkey = sink, LineItemNumber = "2", IsAccessory = true, Category = "Sink" },
+            new() { SubLineItemId = table, LineItemNumber = "3", IsAccessory = false, Category = "Table" },
+            new() { LineItemNumber = "4", IsAccessory = true, Category = "Faucet" },
+        };
+        var controller = new ProjectDataEditController();
+        controller.Init(data, new BRANONODrawingSettings(), items, doc, tr);
+
+        var descriptions = data.ProductDescriptionDictionary;
+        Assert.Equal(new[] { sink, table }, controller.TagDataSource.Select(p => p.Key).OrderBy(p => p == table));
+        Assert.Equal(("1,2(*)", "Sink"), (descriptions[sink].ItemNumbers, descriptions[sink].DisplayDescription));
+        Assert.Equal("3", descriptions[table].ItemNumbers);
+
+        controller.TagDataSource.Single(p => p.Key == sink).Description = "Hand sink";
+        controller.Save();
+        Assert.Equal("Hand sink", descriptions[sink].DisplayDescription);
+    }
+
+    [Fact]
+    public void A_row_pinned_to_a_subtable_leaves_the_main_table_until_unpinned()
+    {
+        var data = new BRANONODrawingData();
+        var schedule = new BRANONOAdvancedScheduleTypeSettings(ScheduleType.Electrical, false, false);
+        var main = new BRANONOAdvancedScheduleSubtableSettings(false);
+        var second = main.CreateCloneTable(1);
+        schedule.SubtableSettings.AddRange(new[] { main, second });
+        string[] headers = { "Item", "Model" };
+        string[][] values = { new[] { "1", "A" }, new[] { "2", "B" } };
+        var rows = () => new BRANONOAdvancedScheduleSettings().GetSubTableDataRows(data, schedule, headers, values);
+
+        data.AddPinnedRow(second.SubtableId, new ScheduleDataRowWrapper(false, values[1]).ToPinnedRow(headers));
+        Assert.Equal(new[] { "1" }, rows()[main.SubtableId].Select(p => p.Item2[0]));
+        Assert.True(rows()[second.SubtableId].Single().Item1);
+
+        data.RemovePinnedrow(second.SubtableId, new ScheduleDataRowWrapper(true, values[1]).ToPinnedRow(headers));
+        Assert.Equal(new[] { "1", "2" }, rows()[main.SubtableId].Select(p => p.Item2[0]));
+    }
+}
