@@ -229,6 +229,23 @@ public class CommandsTests
     }
 
     [Fact]
+    public void Drawing_details_AQ8_sets_for_the_current_drawing_renumber_its_tags()
+    {
+        var block = LinkedBlock(0, 0);
+        new Commands.Commands().AutoTag();
+        var details = new Shared.Cad.DrawingDetails { ObjectIdHandle = block.Handle.Value, ProjectId = AQ8StandIn.ProjectId, SubLineItemId = Item1, LineItemNumber = "9" };
+        new Commands.Commands().SetDrawingDetails(new List<Shared.Cad.DrawingDetails> { details }, true);
+        Assert.Equal("9", TagText(Assert.Single(dd.GetAllLeaderDataForBlock(block.Handle.Value)).Handle));
+    }
+
+    [Fact]
+    public void A_recount_is_posted_to_AQ8_for_validation()
+    {
+        new Commands.Commands().PostDrawingDetailsForValidation(AQ8StandIn.ProjectId, true);
+        aq8.WaitFor("POST_DRAWING_DETAILS_FOR_VALIDATION", AQ8StandIn.ProjectId.ToString());
+    }
+
+    [Fact]
     public void CreateBlock_does_nothing_while_the_licence_is_refused()
     {
         var block = LinkedBlock(0, 0);
