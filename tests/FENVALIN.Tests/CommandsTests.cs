@@ -106,10 +106,19 @@ public class CommandsTests
     }
 
     [Fact]
-    public void AddTag_places_a_tag_and_links_it_to_the_line_item_of_its_number()
+    public void AddTag_places_a_tag_and_links_it_to_the_line_item_of_its_number_not_to_a_spare()
     {
-        Answers("10,10", "40,30", "1");
-        new Commands.Commands().AddTag();
+        var ipc = ToAQ8IPC.GetInstance();
+        ipc.AddSpare(AQ8StandIn.ProjectId, "1");
+        try
+        {
+            Answers("10,10", "40,30", "1");
+            new Commands.Commands().AddTag();
+        }
+        finally
+        {
+            ipc.RemoveLineItem(AQ8StandIn.ProjectId, ipc.GetLineItemDetails(AQ8StandIn.ProjectId).Single(i => i.IsSpare).SubLineItemId);
+        }
         var tag = Assert.Single(dd.CustomTagProjectDataDictionary.ReadOnlyDictionary.Values);
         Assert.Equal(Item1, tag.SubLineItemId);
         Assert.Equal("1", TagText(tag.Handle));

@@ -207,7 +207,7 @@ namespace FENVALIN.Commands
                             ed.WriteMessage("\nNo line items with that number in the project. ");
                         }
                     }
-                    else if (matches.Skip(1).Any())
+                    else if (matches.Where(r => !r.IsSpare).Skip(1).Any())
                     {
                         ed.WriteMessage("\nThere is more than one matching line item with that number in the project.");
                         projectData = null;
