@@ -1062,6 +1062,7 @@ namespace FENVALIN.Commands
                     Validation.Validation.Instance.OldPluginActive ?
                     "Your subscription to the AQ Cad plugin does not include this version."
                     : "Unable to validate subscription for the AQ Cad plugin.";
+                Validation.Validation.Instance.HasNotifiedPluginInactive = true;
 
                 __syncControl.Dispatcher.BeginInvoke(() =>
                 {
