@@ -1,3 +1,4 @@
+using Autodesk.AutoCAD.Customization;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using FENVALIN.Data;
@@ -6,6 +7,7 @@ using FENVALIN.UI;
 using FENVALIN.UI.ScheduleTables;
 using Shared.Cad;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Ribbon = Autodesk.Windows.ComponentManager;
 
 namespace FENVALIN.Tests;
 
@@ -82,5 +84,31 @@ public class UiControllerTests
 
         data.RemovePinnedrow(second.SubtableId, new ScheduleDataRowWrapper(true, values[1]).ToPinnedRow(headers));
         Assert.Equal(new[] { "1", "2" }, rows()[main.SubtableId].Select(p => p.Item2[0]));
+    }
+
+    [Fact]
+    public void Ribbon_built_from_the_embedded_cuix_shows_only_the_AQ_panel_without_a_licence()
+    {
+        // CUIRibbon copies its cuix and registers it on the WPF dispatcher, absent here: do those two
+        // stages, then the plug-in merges the tab and sets the buttons when a drawing is activated.
+        var cuix = Path.Combine(Path.GetTempPath(), "FENVALIN.Tests", "AQD.cuix");
+        Directory.CreateDirectory(Path.GetDirectoryName(cuix));
+        using (var resource = typeof(CUIRibbon).Assembly.GetManifestResourceStream("GARVEDOR.Media.AQD.cuix"))
+        using (var file = File.Create(cuix))
+            resource.CopyTo(file);
+        var main = new CustomizationSection($"{AcApp.GetSystemVariable("MENUNAME")}.cuix");
+        main.AddPartialMenu(cuix);
+        main.Save();
+
+        CUIRibbon.Instance.LoadRibbons();
+        _ = new Drawing();
+
+        var tab = Ribbon.Ribbon.Tabs.Single(p => p.Id == "RBNU_210_C1CD5");
+        Assert.Equal(new[] { "RBNU_210_C4ABE" }, tab.Panels.Where(p => p.IsVisible).Select(p => p.Source.Id));
+        var open = tab.Panels[0].Source.Items.Single(p => p.Id == "btnAQ");
+        Assert.Equal(("Open FenviVia", "Open FenviVia to activate features"), (open.Text, open.ToolTip));
+        Assert.Equal("AQSL-AQ", ((Autodesk.Windows.RibbonButton)open).CommandParameter.ToString().Trim());
+        // The update button is set last: hidden means every button the plug-in looks up was found.
+        Assert.False(tab.Panels.Single(p => p.Source.Id == "RBNU_210_6A7ED").Source.Items.Single(p => p.Id == "btnUpdate").IsVisible);
     }
 }

@@ -438,7 +438,7 @@ namespace FENVALIN.UI
 			// The tab is merged into the current workspace, so it shows without the user editing
 			// the workspace.
 			string currentWorkspace = (string)Application.GetSystemVariable("WSCURRENT");
-			CustomizationSection cs = new CustomizationSection((string)Application.GetSystemVariable("MENUNAME"));
+			CustomizationSection cs = new CustomizationSection($"{Application.GetSystemVariable("MENUNAME")}.cuix");
 			var panels = cs.PartialCuiFiles;
 			string matchFileName = null;
 			string toMatch = __cuixFileName.ToLower();
