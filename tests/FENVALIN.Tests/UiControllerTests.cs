@@ -12,7 +12,7 @@ using Ribbon = Autodesk.Windows.ComponentManager;
 namespace FENVALIN.Tests;
 
 /// <summary>
-/// The rules under the options and Z axis windows that run without WPF.
+/// The parts of the UI jobs that run without WPF: the Z axis and options windows' controllers and the ribbon.
 /// </summary>
 public class UiControllerTests
 {
