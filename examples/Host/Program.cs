@@ -44,7 +44,7 @@ var application = types
     .Where(t => typeof(IExtensionApplication).IsAssignableFrom(t) && !t.IsAbstract)
     .Select(t => (IExtensionApplication)Activator.CreateInstance(t))
     .FirstOrDefault();
-Report(() => application?.Initialize());
+Report("Initialize", () => application?.Initialize());
 
 // AutoCAD makes one instance of a command class per document for its instance commands.
 var instances = new Dictionary<(Document, Type), object>();
@@ -63,7 +63,7 @@ while ((line = input.ReadLine()) != null)
     }
 }
 Console.SetIn(input);
-Report(() => application?.Terminate());
+Report("Terminate", () => application?.Terminate());
 
 void Run(string name, string typedAfter)
 {
@@ -80,11 +80,11 @@ void Run(string name, string typedAfter)
         instances[(document, method.DeclaringType)] = target = Activator.CreateInstance(method.DeclaringType, true);
     // Keys queued after a command name answer its prompts before standard input does.
     Console.SetIn(typedAfter is null ? input : new TypedKeys(typedAfter, input));
-    Report(() => document.StandInRunCommand(method.GetCustomAttribute<CommandMethodAttribute>().GlobalName,
+    Report(name.ToUpperInvariant(), () => document.StandInRunCommand(method.GetCustomAttribute<CommandMethodAttribute>().GlobalName,
         () => method.Invoke(target, null)));
 }
 
-void Report(Action action)
+void Report(string what, Action action)
 {
     try
     {
@@ -93,7 +93,7 @@ void Report(Action action)
     catch (System.Exception ex)
     {
         var inner = ex is TargetInvocationException { InnerException: { } e } ? e : ex;
-        Console.WriteLine($"\nException in the plug-in: {inner.GetType().FullName}: {inner.Message}");
+        Console.WriteLine($"\n{what}: exception in the plug-in: {inner.GetType().FullName}: {inner.Message}");
     }
 }
 

@@ -113,8 +113,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         /// <summary>The name of the command running, or "" when none is.</summary>
         public string CommandInProgress { get; private set; } = "";
 
-        public Hashtable UserData { get; } = new Hashtable();
-
         public DatabaseServices.TransactionManager TransactionManager => Database.TransactionManager;
 
         public DocumentLock LockDocument() => new DocumentLock(this, DocumentLockMode.Write);

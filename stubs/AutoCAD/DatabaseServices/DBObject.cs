@@ -110,13 +110,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        public ResultBuffer GetXDataForApplication(string applicationName)
-        {
-            var group = SplitXData(_xdata.ToArray())
-                .FirstOrDefault(g => string.Equals((string)g[0].Value, applicationName, StringComparison.OrdinalIgnoreCase));
-            return group == null ? null : new ResultBuffer(group.ToArray());
-        }
-
         private static List<List<TypedValue>> SplitXData(TypedValue[] values)
         {
             var groups = new List<List<TypedValue>>();

@@ -49,7 +49,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly Dictionary<long, DBObject> _objects = new Dictionary<long, DBObject>();
         private long _nextHandle = 1;
-        private bool _undoRecordingDisabled;
 
         /// <summary>A new drawing with the default tables, layer 0, the Standard styles and model space.</summary>
         public Database() : this(true, false)
@@ -133,23 +132,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Raised when an object is erased or unerased.</summary>
         public event ObjectErasedEventHandler ObjectErased;
 
-        public bool UndoRecording => !_undoRecordingDisabled;
-
-        /// <summary>The stand-in keeps no undo record, so this only notes the setting.</summary>
-        public void DisableUndoRecording(bool disable) => _undoRecordingDisabled = disable;
-
-        /// <summary>The object with this handle, when createIfNotFound is false and there is none, ObjectId.Null.</summary>
-        public ObjectId GetObjectId(bool createIfNotFound, Handle objHandle, int identifier)
+        /// <summary>The stand-in keeps no undo record, so there is nothing to turn off.</summary>
+        public void DisableUndoRecording(bool disable)
         {
-            if (_objects.ContainsKey(objHandle.Value))
-            {
-                return new ObjectId(this, objHandle.Value);
-            }
-            if (createIfNotFound)
-            {
-                throw new Runtime.Exception(ErrorStatus.NotApplicable, "The stand-in does not make ids for objects it does not hold.");
-            }
-            throw new Runtime.Exception(ErrorStatus.KeyNotFound, "No object has handle " + objHandle + ".");
         }
 
         // ---- stand-in plumbing ----

@@ -178,7 +178,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private SortedDictionary<int, LeaderData> _leaders = new SortedDictionary<int, LeaderData>();
         private SortedDictionary<int, List<Point3d>> _lines = new SortedDictionary<int, List<Point3d>>();
-        private Dictionary<int, TextAttachmentType> _attachmentBySide = new Dictionary<int, TextAttachmentType>();
         private Dictionary<ObjectId, string> _attributeValues = new Dictionary<ObjectId, string>();
         private MText _mtext;
         private ObjectId _style;
@@ -250,12 +249,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 }
             }
         }
-
-        public TextAttachmentType GetTextAttachmentType(LeaderDirectionType leaderDirection) =>
-            _attachmentBySide.TryGetValue((int)leaderDirection, out var type) ? type : TextAttachmentType;
-
-        public void SetTextAttachmentType(TextAttachmentType textAttachmentType, LeaderDirectionType leaderDirection) =>
-            _attachmentBySide[(int)leaderDirection] = textAttachmentType;
 
         // ---- content ----
 
@@ -356,12 +349,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public ArrayList GetLeaderLineIndexes(int leaderIndex) => new ArrayList(Leader(leaderIndex).Lines.ToList());
 
-        public int GetLeaderIndex(int leaderLineIndex)
-        {
-            Line(leaderLineIndex);
-            return _leaders.First(l => l.Value.Lines.Contains(leaderLineIndex)).Key;
-        }
-
         public int VerticesCount(int leaderLineIndex) => Line(leaderLineIndex).Count;
 
         public void AddFirstVertex(int leaderLineIndex, Point3d point) => Line(leaderLineIndex).Insert(0, point);
@@ -375,10 +362,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d GetLastVertex(int leaderLineIndex) => Vertex(leaderLineIndex, Line(leaderLineIndex).Count - 1);
 
         public Point3d GetVertex(int leaderLineIndex, int index) => Vertex(leaderLineIndex, index);
-
-        public void SetFirstVertex(int leaderLineIndex, Point3d point) => SetVertex(leaderLineIndex, 0, point);
-
-        public void SetLastVertex(int leaderLineIndex, Point3d point) => SetVertex(leaderLineIndex, Line(leaderLineIndex).Count - 1, point);
 
         public void SetVertex(int leaderLineIndex, int index, Point3d position)
         {
@@ -491,7 +474,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var copy = (MLeader)base.GeometryCopy();
             copy._leaders = new SortedDictionary<int, LeaderData>(_leaders.ToDictionary(l => l.Key, l => l.Value.Copy()));
             copy._lines = new SortedDictionary<int, List<Point3d>>(_lines.ToDictionary(l => l.Key, l => l.Value.ToList()));
-            copy._attachmentBySide = new Dictionary<int, TextAttachmentType>(_attachmentBySide);
             copy._attributeValues = new Dictionary<ObjectId, string>(_attributeValues);
             copy._mtext = _mtext == null ? null : (MText)_mtext.DetachedCopy();
             return copy;

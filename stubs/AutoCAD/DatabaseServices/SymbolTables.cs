@@ -118,9 +118,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 _name = value;
             }
         }
-
-        public bool IsDependent => _name.Contains('|');
-        public bool IsResolved => true;
     }
 
     // ---------------------------------------------------------------- blocks
@@ -143,8 +140,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Point3d Origin { get; set; } = Point3d.Origin;
         public UnitsValue Units { get; set; } = UnitsValue.Undefined;
-        public string Comments { get; set; } = "";
-        public bool Explodable { get; set; } = true;
         public string PathName { get; set; } = "";
 
         public bool IsLayout => string.Equals(Name, ModelSpace, StringComparison.OrdinalIgnoreCase)
@@ -156,8 +151,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsDynamicBlock => DynamicProperties.Count > 0;
 
         public bool IsFromExternalReference => !string.IsNullOrEmpty(PathName);
-
-        public bool HasAttributeDefinitions => Entities.OfType<AttributeDefinition>().Any();
 
         /// <summary>Makes the entity resident, owned by this block, and returns its id.</summary>
         public ObjectId AppendEntity(Entity entity)

@@ -87,53 +87,6 @@ namespace Autodesk.AutoCAD.Geometry
             return new Matrix3d(r);
         }
 
-        public Matrix3d Inverse()
-        {
-            // Gauss-Jordan elimination on [M | I].
-            var a = ToArray();
-            var inv = Identity.ToArray();
-            for (int col = 0; col < 4; col++)
-            {
-                int pivot = col;
-                for (int row = col + 1; row < 4; row++)
-                {
-                    if (Math.Abs(a[row * 4 + col]) > Math.Abs(a[pivot * 4 + col]))
-                    {
-                        pivot = row;
-                    }
-                }
-                if (Math.Abs(a[pivot * 4 + col]) < 1e-300)
-                {
-                    throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "The matrix is singular.");
-                }
-                for (int k = 0; k < 4; k++)
-                {
-                    (a[col * 4 + k], a[pivot * 4 + k]) = (a[pivot * 4 + k], a[col * 4 + k]);
-                    (inv[col * 4 + k], inv[pivot * 4 + k]) = (inv[pivot * 4 + k], inv[col * 4 + k]);
-                }
-                double p = a[col * 4 + col];
-                for (int k = 0; k < 4; k++)
-                {
-                    a[col * 4 + k] /= p;
-                    inv[col * 4 + k] /= p;
-                }
-                for (int row = 0; row < 4; row++)
-                {
-                    if (row == col)
-                    {
-                        continue;
-                    }
-                    double f = a[row * 4 + col];
-                    for (int k = 0; k < 4; k++)
-                    {
-                        a[row * 4 + k] -= f * a[col * 4 + k];
-                        inv[row * 4 + k] -= f * inv[col * 4 + k];
-                    }
-                }
-            }
-            return new Matrix3d(inv);
-        }
-
         internal Point3d Apply(Point3d p) => new Point3d(
             this[0, 0] * p.X + this[0, 1] * p.Y + this[0, 2] * p.Z + this[0, 3],
             this[1, 0] * p.X + this[1, 1] * p.Y + this[1, 2] * p.Z + this[1, 3],
