@@ -190,4 +190,29 @@ public class DrawingModelTests
         InTransaction(doc, tr => BRANONODrawingDataController.Instance.Init(doc, Guid.NewGuid(), true, reopened, new BRANONODrawingSettings(), tr, null));
         Assert.Equal(row, reopened.PinnedRowDataDictionary[Guid.Empty].Rows.Single());
     }
+
+    [Fact]
+    public void A_version_0_drawing_keeps_its_plan_connections_and_symbols_when_converted()
+    {
+        var doc = Application.DocumentManager.Add("");
+        const string xml = "<DatabaseSettings><Plans><PlanSettings><Name>Electrical Plan</Name><LeaderPlanType>Electrical</LeaderPlanType>"
+            + "<Connections><ConnectionSettings><Name>Floor Box</Name><AttributePrefix>AQSL-FB</AttributePrefix>"
+            + "<Symbols><SymbolSettings><Name>AQSL-FBX</Name></SymbolSettings></Symbols></ConnectionSettings></Connections>"
+            + "</PlanSettings></Plans></DatabaseSettings>";
+        var ds = new BRANONODrawingSettings();
+        InTransaction(doc, tr =>
+        {
+            var nod = (DBDictionary)tr.GetObject(doc.Database.NamedObjectsDictionaryId, OpenMode.ForWrite);
+            var record = new Xrecord { Data = new ResultBuffer(new TypedValue((int)DxfCode.Text, xml)) };
+            nod.SetAt("AQSL-DrawingSettings", record);
+            tr.AddNewlyCreatedDBObject(record, true);
+            return BRANONODrawingDataController.Instance.Init(doc, Guid.NewGuid(), true, new BRANONODrawingData(), ds, tr, null);
+        });
+
+        var connection = ds.ConnectionSettings["Floor Box"];
+        Assert.Equal("AQSL-FB", connection.AttributePrefix);
+        Assert.Equal(LeaderPlanTypes.Electrical, connection.PlanType);
+        Assert.Equal("AQSL-FBX", Assert.Single(connection.Symbols).Name);
+        Assert.NotNull(ds.SymbolSettings["AQSL-FBX"]);
+    }
 }

@@ -2,6 +2,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using FENVALIN.Conversion.Lib;
 using FENVALIN.Lib;
+using FENVALIN.Settings;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -314,7 +315,12 @@ namespace FENVALIN.Conversion.Settings
             DatabaseSettings dbss = null;
             if (!string.IsNullOrWhiteSpace(xml))
             {
-                XmlSerializer serializer = new (typeof(DatabaseSettings));
+                // The version-0 record names its connection and symbol items by their classes'
+                // first names, ConnectionSettings and SymbolSettings.
+                var overrides = new XmlAttributeOverrides();
+                overrides.Add(typeof(PlanSettings), nameof(PlanSettings.Connections), new XmlAttributes { XmlArrayItems = { new XmlArrayItemAttribute("ConnectionSettings") } });
+                overrides.Add(typeof(BRANONOConnectionSettings), nameof(BRANONOConnectionSettings.Symbols), new XmlAttributes { XmlArrayItems = { new XmlArrayItemAttribute("SymbolSettings") } });
+                XmlSerializer serializer = new (typeof(DatabaseSettings), overrides);
                 var textReader = new System.IO.StringReader(xml);
 
                 dbss = serializer.Deserialize(textReader) as DatabaseSettings;
