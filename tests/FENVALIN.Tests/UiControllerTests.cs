@@ -111,4 +111,13 @@ public class UiControllerTests
         // The update button is set last: hidden means every button the plug-in looks up was found.
         Assert.False(tab.Panels.Single(p => p.Source.Id == "RBNU_210_6A7ED").Source.Items.Single(p => p.Id == "btnUpdate").IsVisible);
     }
+
+    /// <summary>Load Defaults of the text-size dialog (TextSizeControl, WPF) in a metric drawing.</summary>
+    [Fact]
+    public void Text_size_defaults_of_a_metric_drawing_are_in_millimetres()
+    {
+        var sizes = new UI.ScheduleSettings.TextSizeWrapper(true) { Title = 7, Data = 5 };
+        sizes.SetDefaults();
+        Assert.Equal(new[] { 150, 100, 100, 100.0 }, new[] { sizes.Title, sizes.Group, sizes.Column, sizes.Data });
+    }
 }

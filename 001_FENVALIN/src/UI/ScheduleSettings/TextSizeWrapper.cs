@@ -5,17 +5,23 @@ namespace FENVALIN.UI.ScheduleSettings;
 
 public class TextSizeWrapper : INotifyPropertyChanged
 {
-    private static bool __isMetric { get; set; } = false;
+    private bool __isMetric { get; }
     /// <summary>
-    /// Static initializers run in order, so __isMetric is still false here: title 6, text 4.5.
-    /// Changing it later leaves these unchanged.
+    /// The defaults in the drawing's units: title 150, text 100 in millimetres when metric, else
+    /// title 6, text 4.5 in inches.
     /// </summary>
-    private static double DEFAULT_TITLE_HEIGHT { get; } = __isMetric ? 150 : 6;
-    private static double DEFAULT_TEXT_HEIGHT { get; } = __isMetric ? 100 : 4.5;
-    private double __title = DEFAULT_TITLE_HEIGHT;
-    private double __group = DEFAULT_TEXT_HEIGHT;
-    private double __column = DEFAULT_TEXT_HEIGHT;
-    private double __data = DEFAULT_TEXT_HEIGHT;
+    private double DEFAULT_TITLE_HEIGHT => __isMetric ? 150 : 6;
+    private double DEFAULT_TEXT_HEIGHT => __isMetric ? 100 : 4.5;
+    private double __title;
+    private double __group;
+    private double __column;
+    private double __data;
+
+    public TextSizeWrapper(bool isMetric = false)
+    {
+        __isMetric = isMetric;
+        SetDefaults();
+    }
 
     public double Title
     {

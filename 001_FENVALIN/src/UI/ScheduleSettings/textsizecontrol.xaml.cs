@@ -21,6 +21,7 @@ namespace FENVALIN.UI.ScheduleSettings
 
         public TextSizeControl(AdvancedScheduleSubtableSettingsWrapper settings, bool isMetric) : this() 
         { 
+            Result = new TextSizeWrapper(isMetric);
             if (isMetric)
             {
                 //Instructions are written for inches initially.
