@@ -125,6 +125,45 @@ public class CommandsTests
     }
 
     [Fact]
+    public void Auto_tagging_a_second_plan_keeps_the_first_plans_entries_in_the_blocks_record()
+    {
+        var block = LinkedBlock(0, 0);
+        var symbols = doc.LockAndDoTransaction("test", tr =>
+        {
+            // The symbols the default electrical and condensate return connections name, and the
+            // condensate return's attribute on the product block (line item 1 has both utilities).
+            var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForWrite);
+            var ids = new Dictionary<LeaderPlanTypes, ObjectId>();
+            foreach (var (plan, name) in new[] { (LeaderPlanTypes.Electrical, "AQSL-EDR"), (LeaderPlanTypes.PlumbingMechanical, "AQSL-CR") })
+            {
+                var symbol = new BlockTableRecord { Name = name };
+                ids[plan] = bt.Add(symbol);
+                tr.AddNewlyCreatedDBObject(symbol, true);
+                var line = new Line(Point3d.Origin, new Point3d(1, 1, 0));
+                symbol.AppendEntity(line);
+                tr.AddNewlyCreatedDBObject(line, true);
+            }
+            var product = (BlockTableRecord)tr.GetObject(((BlockReference)tr.GetObject(block, OpenMode.ForRead)).BlockTableRecord, OpenMode.ForWrite);
+            var attribute = new AttributeDefinition(new Point3d(24, 30, 0), "", "AQSL-CR", "", ObjectId.Null);
+            product.AppendEntity(attribute);
+            tr.AddNewlyCreatedDBObject(attribute, true);
+            tr.Commit();
+            return ids;
+        });
+
+        new Commands.Commands().AutoTagElectrical();
+        new Commands.Commands().AutoTagPlumbingMechanical();
+
+        var entries = dd.AdvancedTagDataDictionary[block.Handle.Value].ConnectionSettings;
+        Assert.Equal(new[] { LeaderPlanTypes.Electrical, LeaderPlanTypes.PlumbingMechanical }, entries.Select(p => p.TagType).OrderBy(p => p));
+        doc.LockAndDoTransaction("test", tr =>
+        {
+            foreach (var entry in entries)
+                Assert.Equal(symbols[entry.TagType], ((BlockReference)tr.GetObject(entry.SymbolHandle.ToObjectId(doc), OpenMode.ForRead)).BlockTableRecord);
+        });
+    }
+
+    [Fact]
     public void InsertTags_tags_the_visible_plan_types()
     {
         var block = LinkedBlock(0, 0);

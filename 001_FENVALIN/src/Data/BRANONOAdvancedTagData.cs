@@ -1,7 +1,6 @@
 using FENVALIN.Serialization;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace FENVALIN.Data
 {
@@ -22,24 +21,12 @@ namespace FENVALIN.Data
         { }
 
         /// <summary>
-        /// The connections tagged for the plan type: this record itself when it holds no other,
-        /// so what the tagger adds to it is kept, else a copy holding only those (the entries are
-        /// shared with this record).
+        /// The record the tagger works on for the plan type: this record itself, with every plan's
+        /// connections, as the tagger writes it back whole and a copy holding only this plan's
+        /// would drop the other plans' entries. The tagger reuses entries by connection type, and
+        /// a connection type is one plan's (a connection's name, or an electrical value).
         /// </summary>
-        public BRANONOAdvancedTagData GetFiltered(LeaderPlanTypes planType)
-        {
-            if (ConnectionSettings.All(p => p.TagType == planType))
-                return this;
-
-            return new BRANONOAdvancedTagData(Handle)
-            {
-                BRANONODrawingId = BRANONODrawingId,
-                FileName = FileName,
-                IsDeleted = IsDeleted,
-                SublineItemId = SublineItemId,
-                ConnectionSettings = ConnectionSettings.Where(p => p.TagType == planType).ToList()
-            };
-        }
+        public BRANONOAdvancedTagData GetFiltered(LeaderPlanTypes planType) => this;
 
         public override bool Clone(DrawingDataBase copy)
         {
