@@ -73,6 +73,11 @@ namespace Shared.Cad
         public string Manufacturer { get; set; }
         public string Model { get; set; }
         public string Spec { get; set; }
+        /// <summary>
+        /// The drawing file to insert, and AQ8's code for its type (GetDrawingTypeFromAQConvertedDrawingType).
+        /// </summary>
+        public string FilePath { get; set; }
+        public int ConvertedDrawingType { get; set; }
 
         /// <summary>
         /// A request names the line item and sub line item it is for.

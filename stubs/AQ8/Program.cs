@@ -8,7 +8,8 @@
 // prints every message it gets (<-) and sends (->). A line typed on standard input, "MESSAGE [arg]"
 // with a name from Shared.Cad.MessageTypes, sends the plug-in that message of AQ8's own, built from
 // the project, e.g. "DRAW_SCHEDULE Electrical" or "GET_AQD_SESSION_INFO"; "quit" ends it.
-// The 3D drawings it sends (GET_3D) are the project's Drawings3d, a relative path taken from the
+// The 3D drawings it sends (GET_3D) are the project's Drawings3d, and the drawing each ADD_DRAWING
+// carries is the project's ProductDrawings entry of that type; a relative path is taken from the
 // project file's folder. Its session info carries no plug-in session (zeros), so the plug-in's
 // licence check refuses.
 using System.Globalization;
@@ -113,8 +114,24 @@ public static class Program
     /// The 3D drawings with full paths; a relative path in the project file is taken from its folder.
     /// </summary>
     static List<SubLineItem3dDrawing> Drawings3d() => project.Drawings3d
-        .Select(d => new SubLineItem3dDrawing { SubLineItem = d.SubLineItem, FilePath = Path.GetFullPath(d.FilePath, Path.GetDirectoryName(Path.GetFullPath(projectPath))) })
+        .Select(d => new SubLineItem3dDrawing { SubLineItem = d.SubLineItem, FilePath = FullPath(d.FilePath) })
         .ToList();
+    static string FullPath(string path) => Path.GetFullPath(path, Path.GetDirectoryName(Path.GetFullPath(projectPath)));
+
+    /// <summary>
+    /// The line item's ADD_DRAWING request with its project (the plug-in drops one without) and its
+    /// product drawing of that type (0 plan, 1 elevation, 7 side view); without one the file is null
+    /// and the plug-in confirms a failure.
+    /// </summary>
+    static AddDrawingRequest DrawingRequest(ProjectLineItem item, int drawingType)
+    {
+        var request = item.ToRequest();
+        request.ProjectId = project.ProjectId;
+        request.ConvertedDrawingType = drawingType;
+        request.FilePath = project.ProductDrawings.Where(d => d.SubLineItem == item.SubLineItemId && d.DrawingType == drawingType)
+            .Select(d => FullPath(d.FilePath)).FirstOrDefault();
+        return request;
+    }
     static T FromJson<T>(string json) => JsonSerializer.Deserialize<T>(json);
     static string Text(bool value) => value.ToString();
 
@@ -184,11 +201,11 @@ public static class Program
             case MessageTypes.GET_SIDE_VIEWS:
                 // AQ8 answers with the drawings to add, one message each.
                 foreach (var item in FromJson<List<Guid>>(f[1]).Select(project.Find).Where(l => l != null))
-                    client.Send(MessageTypes.ADD_DRAWING, Guid.NewGuid(), Json(item.ToRequest()));
+                    client.Send(MessageTypes.ADD_DRAWING, Guid.NewGuid(), Json(DrawingRequest(item, type == MessageTypes.GET_ELEVATIONS ? 1 : 7)));
                 break;
             case MessageTypes.ADD_MISSING_ITEMS_TO_DRAWING:
                 foreach (var item in project.MissingFromDrawings())
-                    client.Send(MessageTypes.ADD_DRAWING, Guid.NewGuid(), Json(item.ToRequest()));
+                    client.Send(MessageTypes.ADD_DRAWING, Guid.NewGuid(), Json(DrawingRequest(item, 0)));
                 break;
             default: break; // printed only: UPDATE_AQ8, DRAWING_ADDED_CONFIRMATION, UPDATE_PROJECT_DRAWING ...
         }
@@ -226,9 +243,8 @@ public static class Program
                     ProjectId = project.ProjectId,
                     SelectedItems = project.LineItems.Where(l => arg == null || l.LineItemNumber == arg).Cast<LineItemDetails>().ToList()
                 })];
-            case MessageTypes.ADD_DRAWING:
-            case MessageTypes.LINK_ITEM_TO_BLOCK:
-                return byNumber() is { } item ? [Json(item.ToRequest())] : null;
+            case MessageTypes.ADD_DRAWING: return byNumber() is { } added ? [Json(DrawingRequest(added, 0))] : null;
+            case MessageTypes.LINK_ITEM_TO_BLOCK: return byNumber() is { } item ? [Json(item.ToRequest())] : null;
             case MessageTypes.GET_FULL_LINEITEMS_FOR_LINKING: return [Json(project.LineItems.Select(l => l.ToFullDetails()).ToList())];
             case MessageTypes.GET_LINE_ITEMS_FOR_LINKING: return [Json(project.LineItems.Select(l => l.ToRequest()).ToList())];
             case MessageTypes.DRAW_SCHEDULE:

@@ -27,6 +27,16 @@ public class ProjectLineItem : LineItemStatusDetails
     };
 }
 
+/// <summary>
+/// A product drawing file; DrawingType is AddDrawingRequest.ConvertedDrawingType (0 plan, 1 elevation, 7 side view).
+/// </summary>
+public class ProductDrawing
+{
+    public Guid SubLineItem { get; set; }
+    public int DrawingType { get; set; }
+    public string FilePath { get; set; }
+}
+
 public class Project
 {
     public Guid ProjectId { get; set; }
@@ -45,6 +55,10 @@ public class Project
     /// The 3D drawing files AQ8 holds, per sub line item.
     /// </summary>
     public List<SubLineItem3dDrawing> Drawings3d { get; set; } = new();
+    /// <summary>
+    /// The product drawing files AQ8 sends with ADD_DRAWING, per sub line item and drawing type.
+    /// </summary>
+    public List<ProductDrawing> ProductDrawings { get; set; } = new();
 
     static readonly JsonSerializerOptions FileOptions = new()
     {

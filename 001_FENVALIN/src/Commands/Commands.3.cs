@@ -638,6 +638,29 @@ namespace FENVALIN.Commands
 
                 if (drawingEventArgs.IsValid && drawingEventArgs.ProjectId is not null)
                 {
+                    // The drawing of the request's project, else the active one, as ipc_DrawNewSchedule.
+                    var doc = BRANONODrawingDataController.Instance.GetDrawingDataByProjectId(drawingEventArgs.ProjectId.Value)?.GetDrawing() ?? AcApp.DocumentManager.MdiActiveDocument;
+                    var id = doc != null ? GetDrawingIdFromCommandContext(doc, "ipc_AddDrawing") : Guid.Empty;
+                    var dd = BRANONODrawingDataController.DrawingData[id];
+                    var settings = BRANONODrawingDataController.SettingsData[id];
+
+                    if (dd == null || settings == null || !File.Exists(drawingEventArgs.FilePath))
+                    {
+                        SendFailureConfirmation(e);
+                        return;
+                    }
+
+                    var bd = new BRANONOBlockData(ObjectId.Null, drawingEventArgs.ConvertedDrawingType.GetDrawingTypeFromAQConvertedDrawingType(), drawingEventArgs.ProdPkey, drawingEventArgs.Model, drawingEventArgs.Manufacturer, drawingEventArgs.Spec);
+                    var pd = new BRANONOProjectData(ObjectId.Null, drawingEventArgs.ProjectId, drawingEventArgs.LineItemId, drawingEventArgs.SubLineItemId, drawingEventArgs.LineItemNumber, drawingEventArgs.IsAccessory, true);
+
+                    doc.LockAndDoTransaction("ipc_AddDrawing", (tr) =>
+                    {
+                        InsertDrawing(doc, dd, settings, drawingEventArgs.FilePath, bd, pd, sendConfirmation: true, tr);
+
+                        dd.Save(doc, tr, false);
+
+                        tr.Commit();
+                    });
                 }
             });
         }
