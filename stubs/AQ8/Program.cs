@@ -119,14 +119,12 @@ public static class Program
     static string FullPath(string path) => Path.GetFullPath(path, Path.GetDirectoryName(Path.GetFullPath(projectPath)));
 
     /// <summary>
-    /// The line item's ADD_DRAWING request with its project (the plug-in drops one without) and its
-    /// product drawing of that type (0 plan, 1 elevation, 7 side view); without one the file is null
-    /// and the plug-in confirms a failure.
+    /// The line item's ADD_DRAWING request with its product drawing of that type (0 plan, 1 elevation,
+    /// 7 side view); without one the file is null and the plug-in confirms a failure.
     /// </summary>
     static AddDrawingRequest DrawingRequest(ProjectLineItem item, int drawingType)
     {
         var request = item.ToRequest();
-        request.ProjectId = project.ProjectId;
         request.ConvertedDrawingType = drawingType;
         request.FilePath = project.ProductDrawings.Where(d => d.SubLineItem == item.SubLineItemId && d.DrawingType == drawingType)
             .Select(d => FullPath(d.FilePath)).FirstOrDefault();
