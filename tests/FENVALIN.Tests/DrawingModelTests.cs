@@ -158,7 +158,6 @@ public class DrawingModelTests
         });
         Assert.Same(dd, BRANONODrawingDataController.DrawingData[id]);
         Assert.Same(ds, BRANONODrawingDataController.SettingsData[id]);
-        Assert.True(dd.IsInitialized);
 
         // The same drawing opened again: what it holds is loaded, not replaced by defaults.
         controller.Remove(id);

@@ -319,11 +319,6 @@ namespace FENVALIN.AQ8
             Send(MessageTypes.GET_PROJECT_NAME, projectId.ToString());
         }
 
-        public void SendUnlinkProject(Guid projectId)
-        {
-            Send(MessageTypes.UNLINK_DRAWING, projectId.ToString());
-        }
-
         public void AttachDrawingToProject(AttachDrawingRequest request)
         {
             Send(MessageTypes.ATTACH_DRAWING_TO_PROJECT, ToJson(request));

@@ -61,7 +61,6 @@ namespace FENVALIN.Controllers
             }
 
             var dataResult = dd.Init(doc, drawingId, hasSettingsAlready, tr);
-            dd.IsInitialized = true;
 
             if (needsUpgrade && settingsResult.Item1 && dataResult.Item1)
             {

@@ -80,7 +80,7 @@ namespace FENVALIN.Data
         public string BRANONOProjectName { get; set; } = string.Empty;
 
         /// <summary>
-        /// Set once the controller has initialised this data from its drawing.
+        /// Reset by ipc_ActivateDrawing (Commands.4.cs) for a project-id request; nothing reads it.
         /// </summary>
         [XmlIgnore]
         public bool IsInitialized { get; set; }

@@ -43,11 +43,6 @@ namespace FENVALIN.Settings
         public BRANONOAdvancedScheduleSettings NewScheduleSettings { get; set; } = new BRANONOAdvancedScheduleSettings();
 
         /// <summary>
-        /// Tags placed by hand get the short form unless Shift or Option is held.
-        /// </summary>
-        public bool ForcedShortTag { get; set; }
-
-        /// <summary>
         ///     When a database begins saving make sure we update this drawing settings file name
         /// </summary>
         /// <param name="sender"></param>

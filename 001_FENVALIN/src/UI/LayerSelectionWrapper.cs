@@ -17,15 +17,13 @@ namespace FENVALIN.UI
     }
 
     /// <summary>
-    /// One layer setting the layer settings edit, such as a plan's tag layer: its label and the
-    /// layer name, read from and written to the setting it stands for.
+    /// One layer setting the layer settings edit, such as a plan's tag layer: the layer name, read
+    /// from and written to the setting it stands for.
     /// </summary>
     public class LayerSelectionDatasource : INotifyPropertyChanged
     {
         readonly Func<string> __getLayerName;
         readonly Action<string> __setLayerName;
-
-        public string DisplayName { get; }
 
         public string LayerName
         {
@@ -37,9 +35,8 @@ namespace FENVALIN.UI
             }
         }
 
-        public LayerSelectionDatasource(string displayName, Func<string> getLayerName, Action<string> setLayerName)
+        public LayerSelectionDatasource(Func<string> getLayerName, Action<string> setLayerName)
         {
-            DisplayName = displayName;
             __getLayerName = getLayerName;
             __setLayerName = setLayerName;
         }

@@ -191,7 +191,7 @@ namespace FENVALIN.UI
                 .SelectMany(p => p.Symbols)
                 .Where(p => !p.IsDeleted)
                 .GroupBy(p => p.Name)
-                .ToDictionary(p => p.Key, p => p.Select(s => new LayerSelectionDatasource(s.EditableName, () => s.LayerName, v => s.LayerName = v)).ToList());
+                .ToDictionary(p => p.Key, p => p.Select(s => new LayerSelectionDatasource(() => s.LayerName, v => s.LayerName = v)).ToList());
         }
 
         void RefreshLayers()
@@ -211,20 +211,20 @@ namespace FENVALIN.UI
             var l = DrawingSettings.LayerSettings;
             MiscellaneousLayers = new List<LayerSelectionDatasource>
             {
-                new LayerSelectionDatasource("Detail", () => l.DETAIL_LAYER_NAME, v => l.DETAIL_LAYER_NAME = v),
-                new LayerSelectionDatasource("Clearance", () => l.CLEARANCE_LAYER_NAME, v => l.CLEARANCE_LAYER_NAME = v),
-                new LayerSelectionDatasource("Clearance (E)", () => l.CLEARANCE_E_LAYER_NAME, v => l.CLEARANCE_E_LAYER_NAME = v),
-                new LayerSelectionDatasource("Doors and Drawers", () => l.DOORS_DRAWERS_LAYER_NAME, v => l.DOORS_DRAWERS_LAYER_NAME = v),
-                new LayerSelectionDatasource("Hidden", () => l.HIDDEN_LAYER_NAME, v => l.HIDDEN_LAYER_NAME = v),
-                new LayerSelectionDatasource("Hidden (E)", () => l.HIDDEN_E_LAYER_NAME, v => l.HIDDEN_E_LAYER_NAME = v),
-                new LayerSelectionDatasource("Overhead", () => l.OVERHEAD_LAYER_NAME, v => l.OVERHEAD_LAYER_NAME = v),
-                new LayerSelectionDatasource("Wall", () => l.WALL_LAYER_NAME, v => l.WALL_LAYER_NAME = v),
-                new LayerSelectionDatasource("3D Blocks", () => l.THREE_D_BLOCKS_LAYER_NAME, v => l.THREE_D_BLOCKS_LAYER_NAME = v),
-                new LayerSelectionDatasource("Electrical Schedule", () => l.ELECTRICAL_SCHEDULE_LAYER_NAME, v => l.ELECTRICAL_SCHEDULE_LAYER_NAME = v),
-                new LayerSelectionDatasource("Plumbing Schedule", () => l.PLUMBING_SCHEDULE_LAYER_NAME, v => l.PLUMBING_SCHEDULE_LAYER_NAME = v),
-                new LayerSelectionDatasource("Conditions Schedule", () => l.CONDITIONS_SCHEDULE_LAYER_NAME, v => l.CONDITIONS_SCHEDULE_LAYER_NAME = v),
-                new LayerSelectionDatasource("Equipment Schedule", () => l.EQUIPMENT_SCHEDULE_LAYER_NAME, v => l.EQUIPMENT_SCHEDULE_LAYER_NAME = v),
-                new LayerSelectionDatasource("Utility Schedule", () => l.UTILITY_SCHEDULE_LAYER_NAME, v => l.UTILITY_SCHEDULE_LAYER_NAME = v),
+                new LayerSelectionDatasource(() => l.DETAIL_LAYER_NAME, v => l.DETAIL_LAYER_NAME = v),
+                new LayerSelectionDatasource(() => l.CLEARANCE_LAYER_NAME, v => l.CLEARANCE_LAYER_NAME = v),
+                new LayerSelectionDatasource(() => l.CLEARANCE_E_LAYER_NAME, v => l.CLEARANCE_E_LAYER_NAME = v),
+                new LayerSelectionDatasource(() => l.DOORS_DRAWERS_LAYER_NAME, v => l.DOORS_DRAWERS_LAYER_NAME = v),
+                new LayerSelectionDatasource(() => l.HIDDEN_LAYER_NAME, v => l.HIDDEN_LAYER_NAME = v),
+                new LayerSelectionDatasource(() => l.HIDDEN_E_LAYER_NAME, v => l.HIDDEN_E_LAYER_NAME = v),
+                new LayerSelectionDatasource(() => l.OVERHEAD_LAYER_NAME, v => l.OVERHEAD_LAYER_NAME = v),
+                new LayerSelectionDatasource(() => l.WALL_LAYER_NAME, v => l.WALL_LAYER_NAME = v),
+                new LayerSelectionDatasource(() => l.THREE_D_BLOCKS_LAYER_NAME, v => l.THREE_D_BLOCKS_LAYER_NAME = v),
+                new LayerSelectionDatasource(() => l.ELECTRICAL_SCHEDULE_LAYER_NAME, v => l.ELECTRICAL_SCHEDULE_LAYER_NAME = v),
+                new LayerSelectionDatasource(() => l.PLUMBING_SCHEDULE_LAYER_NAME, v => l.PLUMBING_SCHEDULE_LAYER_NAME = v),
+                new LayerSelectionDatasource(() => l.CONDITIONS_SCHEDULE_LAYER_NAME, v => l.CONDITIONS_SCHEDULE_LAYER_NAME = v),
+                new LayerSelectionDatasource(() => l.EQUIPMENT_SCHEDULE_LAYER_NAME, v => l.EQUIPMENT_SCHEDULE_LAYER_NAME = v),
+                new LayerSelectionDatasource(() => l.UTILITY_SCHEDULE_LAYER_NAME, v => l.UTILITY_SCHEDULE_LAYER_NAME = v),
             };
             WallLayers = l.WallLayerNames.Select(p => new LayerSelectionWrapper(p)).ToList();
         }
@@ -234,8 +234,8 @@ namespace FENVALIN.UI
             var planSettings = DrawingSettings.PlanSettings[plan];
             return new List<LayerSelectionDatasource>
             {
-                new LayerSelectionDatasource("Layer", () => planSettings.LayerName, v => planSettings.LayerName = v),
-                new LayerSelectionDatasource("Tag Layer", () => planSettings.LeaderLayerName, v => planSettings.LeaderLayerName = v),
+                new LayerSelectionDatasource(() => planSettings.LayerName, v => planSettings.LayerName = v),
+                new LayerSelectionDatasource(() => planSettings.LeaderLayerName, v => planSettings.LeaderLayerName = v),
             };
         }
 
