@@ -10,12 +10,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public class SystemVariableChangedEventArgs : EventArgs
     {
-        internal SystemVariableChangedEventArgs(string name, bool changed)
-        {
-            Name = name;
-            Changed = changed;
-        }
-
         public string Name { get; }
         public bool Changed { get; }
     }
@@ -24,25 +18,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public static class Application
     {
         public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
-        public static Windows.Window MainWindow => Core.Application.MainWindow;
-        public static Version Version => Core.Application.Version;
-        public static bool IsInPlaceServer => Core.Application.IsInPlaceServer;
 
         public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
-
-        public static void SetSystemVariable(string name, object value) => Core.Application.SetSystemVariable(name, value);
-
-        public static event SystemVariableChangedEventHandler SystemVariableChanged
-        {
-            add => Core.Application.SystemVariableChanged += value;
-            remove => Core.Application.SystemVariableChanged -= value;
-        }
-
-        public static event EventHandler Idle
-        {
-            add => Core.Application.Idle += value;
-            remove => Core.Application.Idle -= value;
-        }
 
         /// <summary>Reads the customization files again and rebuilds the ribbon from them.</summary>
         public static void ReloadAllMenus() =>
@@ -60,7 +37,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         private static readonly object Sync = new object();
         private static DocumentCollection _documentManager;
 
-        // System variables the stand-in knows, with their values; read-only ones cannot be set.
+        // System variables the stand-in knows, with their values.
         private static readonly Dictionary<string, object> Variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
         {
             ["BLOCKEDITOR"] = (short)0,
@@ -70,11 +47,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             ["WSCURRENT"] = "Drafting & Annotation",
             ["FILEDIA"] = (short)1,
             ["CMDECHO"] = (short)1,
-        };
-
-        private static readonly HashSet<string> ReadOnlyVariables = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        {
-            "BLOCKEDITOR", "CDATE", "MENUNAME", "TEMPPREFIX",
         };
 
         /// <summary>The open documents; made on first use with one new drawing in it, as AutoCAD starts.</summary>
@@ -123,25 +95,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
                 }
             }
             throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "Unknown system variable " + name);
-        }
-
-        /// <summary>Sets a variable the stand-in knows (not a read-only one) and raises SystemVariableChanged.</summary>
-        public static void SetSystemVariable(string name, object value)
-        {
-            lock (Sync)
-            {
-                if (ReadOnlyVariables.Contains(name) || !Variables.ContainsKey(name))
-                {
-                    throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "Cannot set system variable " + name);
-                }
-                object old = Variables[name];
-                if (old != null && value != null && old.GetType() != value.GetType())
-                {
-                    value = Convert.ChangeType(value, old.GetType(), System.Globalization.CultureInfo.InvariantCulture);
-                }
-                Variables[name] = value;
-            }
-            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name, true));
         }
 
         /// <summary>Tells the plug-in that AutoCAD has gone idle (done after each command the stand-in runs).</summary>

@@ -38,22 +38,12 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public class LispWillStartEventArgs : EventArgs
     {
-        internal LispWillStartEventArgs(string firstLine)
-        {
-            FirstLine = firstLine;
-        }
-
         public string FirstLine { get; }
     }
 
     public enum DocumentLockMode
     {
-        NotLocked = 0,
-        Read = 1,
-        ProtectedAutoWrite = 2,
-        AutoWrite = 4,
         Write = 8,
-        ExclusiveWrite = 16,
     }
 
     /// <summary>A lock on a document, held until disposed; locks nest.</summary>

@@ -113,8 +113,6 @@ namespace Autodesk.AutoCAD.Customization
             _files = files;
         }
 
-        public int Count => _files.Count;
-
         public IEnumerator GetEnumerator() => _files.ToList().GetEnumerator();
     }
 
@@ -157,7 +155,6 @@ namespace Autodesk.AutoCAD.Customization
         internal CustomizationFile.Tab Data { get; }
 
         public string ElementID => Data.Id;
-        public string Name => Data.Name;
     }
 
     public class WorkspaceCollection : IEnumerable
@@ -168,8 +165,6 @@ namespace Autodesk.AutoCAD.Customization
         {
             _file = file;
         }
-
-        public int Count => _file.Workspaces.Count;
 
         public Workspace this[int index] => new Workspace(_file.Workspaces[index]);
 
@@ -188,8 +183,6 @@ namespace Autodesk.AutoCAD.Customization
         }
 
         internal CustomizationFile.WorkspaceData Data { get; }
-
-        public string Name => Data.Name;
     }
 
     /// <summary>The stand-in's customization file, as stored (JSON).</summary>
