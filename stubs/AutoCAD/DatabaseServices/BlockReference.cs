@@ -25,7 +25,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId BlockTableRecord { get; set; }
         public Scale3d ScaleFactors { get; set; } = new Scale3d(1.0);
         public double Rotation { get; set; }
-        public Vector3d Normal => Vector3d.ZAxis;
 
         /// <summary>The name of the block inserted (of its dynamic definition, for a dynamic block).</summary>
         public string Name => DynamicBlockTableRecord.Target is BlockTableRecord block ? block.Name : "";
@@ -88,22 +87,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (ObjectId id in _attributes)
             {
                 (id.Target as AttributeReference)?.TransformBy(transform);
-            }
-        }
-
-        /// <summary>Adds to the collection the block's entities as they stand in the drawing (copies, outside the database).</summary>
-        public void Explode(DBObjectCollection entitySet)
-        {
-            if (!(BlockTableRecord.Target is BlockTableRecord block))
-            {
-                throw new Runtime.Exception(ErrorStatus.NotInDatabase);
-            }
-            Matrix3d transform = BlockTransform;
-            foreach (Entity entity in block.Entities.Where(e => !(e is AttributeDefinition definition) || definition.Constant))
-            {
-                Entity copy = entity.DetachedCopy();
-                copy.TransformBy(transform);
-                entitySet.Add(copy);
             }
         }
 
@@ -206,10 +189,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _owner = owner;
         }
 
-        public int Count => Live.Count;
-
-        public ObjectId this[int index] => Live[index];
-
         private List<ObjectId> Live => _owner.AttributeIds.Where(id => id.IsValid && !id.IsErased).ToList();
 
         /// <summary>Makes the attribute resident, owned by the block reference.</summary>
@@ -236,7 +215,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     internal sealed class DynamicPropertyDefinition
     {
         internal string Name = "";
-        internal string Description = "";
         internal object DefaultValue;
         internal object[] AllowedValues = Array.Empty<object>();
         internal bool ReadOnly;
@@ -255,8 +233,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _properties = properties;
         }
 
-        public int Count => _properties.Count;
-        public DynamicBlockReferenceProperty this[int index] => _properties[index];
         public IEnumerator GetEnumerator() => _properties.GetEnumerator();
     }
 
@@ -273,7 +249,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public string PropertyName => _definition.Name;
-        public string Description => _definition.Description;
         public bool ReadOnly => _definition.ReadOnly;
 
         /// <summary>The kind of value, numbered as DWG data types: 1 real, 2 32-bit integer, 3 16-bit integer, 5 text, 11 point.</summary>

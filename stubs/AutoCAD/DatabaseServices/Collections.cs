@@ -1,5 +1,5 @@
 // Part of the AutoCAD stand-in (stubs/AutoCAD): stands in for Autodesk.AutoCAD.DatabaseServices
-// ObjectIdCollection and DBObjectCollection.
+// ObjectIdCollection.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -22,12 +22,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public int Count => _ids.Count;
 
-        public ObjectId this[int index]
-        {
-            get => _ids[index];
-            set => _ids[index] = value;
-        }
-
         public int Add(ObjectId value)
         {
             _ids.Add(value);
@@ -40,7 +34,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Remove(ObjectId value) => _ids.Remove(value);
         public void RemoveAt(int index) => _ids.RemoveAt(index);
         public void Clear() => _ids.Clear();
-        public void CopyTo(ObjectId[] array, int index) => _ids.CopyTo(array, index);
 
         public IEnumerator<ObjectId> GetEnumerator() => _ids.GetEnumerator();
 
@@ -55,50 +48,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         bool IList.IsFixedSize => false;
         bool IList.IsReadOnly => false;
         void ICollection.CopyTo(Array array, int index) => ((ICollection)_ids).CopyTo(array, index);
-        bool ICollection.IsSynchronized => false;
-        object ICollection.SyncRoot => this;
-    }
-
-    public class DBObjectCollection : DisposableWrapper, IList
-    {
-        private readonly List<DBObject> _objects = new List<DBObject>();
-
-        public DBObjectCollection()
-        {
-        }
-
-        public int Count => _objects.Count;
-
-        public DBObject this[int index]
-        {
-            get => _objects[index];
-            set => _objects[index] = value;
-        }
-
-        public int Add(DBObject value)
-        {
-            _objects.Add(value);
-            return _objects.Count - 1;
-        }
-
-        public bool Contains(DBObject value) => _objects.Contains(value);
-        public int IndexOf(DBObject value) => _objects.IndexOf(value);
-        public void Insert(int index, DBObject value) => _objects.Insert(index, value);
-        public void Remove(DBObject value) => _objects.Remove(value);
-        public void RemoveAt(int index) => _objects.RemoveAt(index);
-        public void Clear() => _objects.Clear();
-
-        public IEnumerator GetEnumerator() => _objects.GetEnumerator();
-
-        object IList.this[int index] { get => _objects[index]; set => _objects[index] = (DBObject)value; }
-        int IList.Add(object value) => Add((DBObject)value);
-        bool IList.Contains(object value) => value is DBObject o && Contains(o);
-        int IList.IndexOf(object value) => value is DBObject o ? IndexOf(o) : -1;
-        void IList.Insert(int index, object value) => Insert(index, (DBObject)value);
-        void IList.Remove(object value) => Remove((DBObject)value);
-        bool IList.IsFixedSize => false;
-        bool IList.IsReadOnly => false;
-        void ICollection.CopyTo(Array array, int index) => ((ICollection)_objects).CopyTo(array, index);
         bool ICollection.IsSynchronized => false;
         object ICollection.SyncRoot => this;
     }
