@@ -45,7 +45,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public override Point3d StartPoint { get; set; }
         public override Point3d EndPoint { get; set; }
-        public double Length => StartPoint.DistanceTo(EndPoint);
 
         public override void TransformBy(Matrix3d transform)
         {
@@ -81,7 +80,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int NumberOfVertices => _vertices.Count;
         public bool Closed { get; set; }
         public double Elevation { get; set; }
-        public Vector3d Normal => Vector3d.ZAxis;
 
         public override Point3d StartPoint
         {
@@ -192,19 +190,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
         }
 
-        public Arc(Point3d center, double radius, double startAngle, double endAngle)
-        {
-            Center = center;
-            Radius = radius;
-            StartAngle = startAngle;
-            EndAngle = endAngle;
-        }
-
         public Point3d Center { get; set; }
         public double Radius { get; set; }
         public double StartAngle { get; set; }
         public double EndAngle { get; set; }
-        public Vector3d Normal => Vector3d.ZAxis;
 
         public override Point3d StartPoint
         {
@@ -245,15 +234,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
         }
 
-        public Circle(Point3d center, Vector3d normal, double radius)
-        {
-            Center = center;
-            Radius = radius;
-        }
-
         public Point3d Center { get; set; }
         public double Radius { get; set; }
-        public Vector3d Normal => Vector3d.ZAxis;
 
         public override Point3d StartPoint
         {

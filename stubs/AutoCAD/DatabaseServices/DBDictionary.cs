@@ -39,8 +39,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public bool Contains(string entryName) => entryName != null && _entries.TryGetValue(entryName, out var id) && id.IsValid && !id.IsErased;
 
-        public bool Contains(ObjectId id) => Live.Any(e => e.Value == id);
-
         public ObjectId GetAt(string entryName)
         {
             if (!Contains(entryName))

@@ -10,7 +10,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         ForRead,
         ForWrite,
-        ForNotify,
     }
 
     /// <summary>
@@ -26,7 +25,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private bool _erased;
         private bool _writeEnabled = true;
         private ObjectId _extensionDictionary;
-        private List<TypedValue> _xdata = new List<TypedValue>();
 
         protected DBObject()
         {
@@ -78,59 +76,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _extensionDictionary = _database.AddObject(dictionary, ObjectId);
         }
 
-        /// <summary>
-        /// The object's extended data: groups each led by a 1001 (application name) value. Setting it replaces
-        /// the data of each application it names; an application named with nothing after it loses its data.
-        /// </summary>
-        public ResultBuffer XData
-        {
-            get => _xdata.Count == 0 ? null : new ResultBuffer(_xdata.ToArray());
-            set
-            {
-                if (value == null)
-                {
-                    return;
-                }
-                foreach (var group in SplitXData(value.AsArray()))
-                {
-                    string appName = (string)group[0].Value;
-                    if (_database != null && !_database.HasRegApp(appName))
-                    {
-                        throw new Runtime.Exception(ErrorStatus.RegappIdNotFound, appName);
-                    }
-                    var groups = SplitXData(_xdata.ToArray())
-                        .Where(g => !string.Equals((string)g[0].Value, appName, StringComparison.OrdinalIgnoreCase))
-                        .ToList();
-                    if (group.Count > 1)
-                    {
-                        groups.Add(group);
-                    }
-                    _xdata = groups.SelectMany(g => g).ToList();
-                }
-            }
-        }
-
-        private static List<List<TypedValue>> SplitXData(TypedValue[] values)
-        {
-            var groups = new List<List<TypedValue>>();
-            foreach (var value in values)
-            {
-                if (value.TypeCode == (short)DxfCode.ExtendedDataRegAppName)
-                {
-                    groups.Add(new List<TypedValue> { value });
-                }
-                else if (groups.Count == 0)
-                {
-                    throw new Runtime.Exception(ErrorStatus.InvalidInput, "Extended data must begin with an application name (1001).");
-                }
-                else
-                {
-                    groups[groups.Count - 1].Add(value);
-                }
-            }
-            return groups;
-        }
-
         // ---- stand-in plumbing ----
 
         internal void MakeResident(Database database, long handle, ObjectId ownerId)
@@ -159,7 +104,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _erased = false;
             _writeEnabled = true;
             _extensionDictionary = ObjectId.Null;
-            _xdata = _xdata.ToList();
         }
 
         internal void SetOpen(bool forWrite) => _writeEnabled = forWrite;

@@ -187,8 +187,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return !id.IsNull;
         }
 
-        internal bool HasRegApp(string name) => RegAppTableId.Target is RegAppTable table && table.Has(name);
-
         internal ObjectId GetBlockRecord(string name) =>
             BlockTableId.Target is BlockTable table && table.Has(name) ? table[name] : ObjectId.Null;
 

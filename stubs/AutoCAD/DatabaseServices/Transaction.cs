@@ -34,22 +34,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>An open-close transaction stands apart from the stack: it opens and closes objects itself.</summary>
         public virtual OpenCloseTransaction StartOpenCloseTransaction() => new OpenCloseTransaction(this);
 
-        public virtual DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
-
-        public virtual DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
-
-        public virtual DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
-        {
-            Transaction top = TopTransaction ?? throw new Runtime.Exception(ErrorStatus.NoActiveTransactions);
-            return top.GetObject(id, mode, openErased, forceOpenOnLockedLayer);
-        }
-
-        public virtual void AddNewlyCreatedDBObject(DBObject obj, bool add)
-        {
-            Transaction top = TopTransaction ?? throw new Runtime.Exception(ErrorStatus.NoActiveTransactions);
-            top.AddNewlyCreatedDBObject(obj, add);
-        }
-
         /// <summary>
         /// Asks for the objects the transactions touched to be redrawn. The stand-in has no screen, so there
         /// is nothing to redraw.
@@ -89,8 +73,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TransactionManager TransactionManager { get; }
 
         public virtual DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
-
-        public virtual DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
 
         /// <summary>The object the id names, the same instance each time, opened in the mode asked for.</summary>
         public virtual DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)

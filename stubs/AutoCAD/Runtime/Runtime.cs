@@ -53,13 +53,11 @@ namespace Autodesk.AutoCAD.Runtime
 
     public enum ErrorStatus
     {
-        OK,
         NotImplementedYet,
         InvalidInput,
         InvalidIndex,
         KeyNotFound,
         DuplicateKey,
-        NotOpenForWrite,
         WasErased,
         NullObjectId,
         NullExtents,
@@ -70,11 +68,7 @@ namespace Autodesk.AutoCAD.Runtime
         AlreadyInDb,
         ReturnOnEntry,
         FileNotFound,
-        RegappIdNotFound,
-        InvalidSymbolTableName,
         WrongObjectType,
-        UserBreak,
-        NoActiveTransactions,
         FilerError,
         NotApplicable,
     }
@@ -82,8 +76,6 @@ namespace Autodesk.AutoCAD.Runtime
     /// <summary>The exception AutoCAD throws for a failed call, carrying its ErrorStatus.</summary>
     public class Exception : System.Exception
     {
-        public Exception() : this(ErrorStatus.OK) { }
-
         public Exception(ErrorStatus errorStatus) : base(errorStatus.ToString())
         {
             ErrorStatus = errorStatus;
