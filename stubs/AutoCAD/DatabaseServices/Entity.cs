@@ -79,12 +79,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set => _color = value ?? throw new ArgumentNullException(nameof(value));
         }
 
-        public int ColorIndex
-        {
-            get => _color.ColorIndex;
-            set => _color = Color.FromColorIndex(ColorMethod.ByAci, (short)value);
-        }
-
         public LineWeight LineWeight { get; set; } = LineWeight.ByLayer;
 
         public bool Visible { get; set; } = true;
@@ -104,24 +98,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual void TransformBy(Matrix3d transform)
         {
             throw new Runtime.Exception(ErrorStatus.NotApplicable, GetType().Name + " cannot be transformed.");
-        }
-
-        /// <summary>Gives the entity the database's current layer and linetype, as AutoCAD does for new entities.</summary>
-        public void SetDatabaseDefaults() => SetDatabaseDefaults(Database ?? throw new Runtime.Exception(ErrorStatus.NotInDatabase));
-
-        public void SetDatabaseDefaults(Database database)
-        {
-            _layerId = database.Clayer;
-            _layerName = null;
-            _linetypeId = database.ByLayerLinetype;
-            _linetypeName = null;
-            _color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
-            LineWeight = LineWeight.ByLayer;
-        }
-
-        /// <summary>Shows the entity highlighted. The stand-in has no screen, so nothing is shown.</summary>
-        public void Highlight()
-        {
         }
 
         /// <summary>Adds to points where this entity's outline meets the other's (both taken in the XY plane).</summary>

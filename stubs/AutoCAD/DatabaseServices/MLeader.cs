@@ -12,10 +12,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum ContentType
     {
-        NoneContent = 0,
         BlockContent = 1,
         MTextContent = 2,
-        ToleranceContent = 3,
     }
 
     public enum BlockConnectionType
@@ -26,76 +24,42 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum LeaderType
     {
-        InVisibleLeader = 0,
         StraightLeader = 1,
-        SplineLeader = 2,
     }
 
     public enum TextAttachmentType
     {
-        AttachmentTopOfTop = 0,
-        AttachmentMiddleOfTop = 1,
         AttachmentMiddle = 2,
-        AttachmentMiddleOfBottom = 3,
-        AttachmentBottomOfBottom = 4,
-        AttachmentBottomLine = 5,
-        AttachmentBottomOfTopLine = 6,
-        AttachmentBottomOfTop = 7,
-        AttachmentAllLine = 8,
-        AttachmentCenter = 9,
-        AttachmentLinedCenter = 10,
     }
 
     public enum TextAttachmentDirection
     {
         AttachmentHorizontal = 0,
-        AttachmentVertical = 1,
     }
 
     public enum TextAlignmentType
     {
         LeftAlignment = 0,
-        CenterAlignment = 1,
-        RightAlignment = 2,
     }
 
     public enum TextAngleType
     {
-        InsertAngle = 0,
         HorizontalAngle = 1,
-        AlwaysRightReadingAngle = 2,
     }
 
     public enum DrawLeaderOrderType
     {
         DrawLeaderHeadFirst = 0,
-        DrawLeaderTailFirst = 1,
     }
 
     public enum DrawMLeaderOrderType
     {
-        DrawContentFirst = 0,
         DrawLeaderFirst = 1,
     }
 
     public enum AngleConstraint
     {
         DegreesAny = 0,
-        Degrees015 = 1,
-        Degrees030 = 2,
-        Degrees045 = 3,
-        Degrees060 = 4,
-        Degrees090 = 6,
-        DegreesHorz = 12,
-    }
-
-    public enum LeaderDirectionType
-    {
-        UnknownLeader = 0,
-        LeftLeader = 1,
-        RightLeader = 2,
-        TopLeader = 3,
-        BottomLeader = 4,
     }
 
     public enum MoveType
@@ -108,20 +72,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>The look shared by multileaders: content, text, block, arrow, leader line and landing.</summary>
     public class MLeaderStyle : DBObject
     {
-        private string _name = "";
-
         public MLeaderStyle()
         {
         }
 
-        /// <summary>The style's name: the name it has in the multileader style dictionary.</summary>
-        public string Name
-        {
-            get => OwnerId.Target is DBDictionary dictionary ? dictionary.NameAt(ObjectId) ?? _name : _name;
-            set => _name = value;
-        }
-
-        public string Description { get; set; } = "";
         public AnnotativeStates Annotative { get; set; } = AnnotativeStates.False;
         public double ArrowSize { get; set; } = 0.18;
         public ObjectId ArrowSymbolId { get; set; }
@@ -267,19 +221,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        public Point3d TextLocation
-        {
-            get => _mtext?.Location ?? Point3d.Origin;
-            set
-            {
-                if (_mtext == null)
-                {
-                    _mtext = new MText { TextHeight = TextHeight, TextStyleId = TextStyleId };
-                }
-                _mtext.Location = value;
-            }
-        }
-
         public ObjectId BlockContentId { get; set; }
         public Point3d BlockPosition { get; set; }
         public Scale3d BlockScale { get; set; } = new Scale3d(1.0);
@@ -334,15 +275,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _lines[index] = new List<Point3d>();
             leader.Lines.Add(index);
             return index;
-        }
-
-        /// <summary>Adds a leader line starting at point (a new leader when there is none) and returns the line's index.</summary>
-        public int AddLeaderLine(Point3d point)
-        {
-            int leader = _leaders.Count == 0 ? AddLeader() : _leaders.Keys.First();
-            int line = AddLeaderLine(leader);
-            _lines[line].Add(point);
-            return line;
         }
 
         public ArrayList GetLeaderIndexes() => new ArrayList(_leaders.Keys.ToList());
