@@ -75,7 +75,9 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         /// <summary>AutoCAD is not running inside another program's window.</summary>
         public static bool IsInPlaceServer => false;
 
+#pragma warning disable CS0067 // Not raised: nothing sets a system variable in the stand-in.
         public static event SystemVariableChangedEventHandler SystemVariableChanged;
+#pragma warning restore CS0067
 
         public static event EventHandler Idle;
 

@@ -10,34 +10,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>DXF group codes (the numbers are those of the DXF format).</summary>
     public enum DxfCode
     {
-        Invalid = -9999,
-        Start = 0,
-        Text = 1,
-        XRefPath = 1,
-        Handle = 5,
-        LayerName = 8,
-        Real = 40,
-        Int16 = 70,
-        Int32 = 90,
-        Int64 = 160,
-        Bool = 290,
         BinaryChunk = 310,
         SoftPointerId = 330,
-        HardPointerId = 340,
-        SoftOwnershipId = 350,
-        HardOwnershipId = 360,
-        ExtendedDataAsciiString = 1000,
-        ExtendedDataRegAppName = 1001,
-        ExtendedDataControlString = 1002,
-        ExtendedDataLayerName = 1003,
-        ExtendedDataBinaryChunk = 1004,
-        ExtendedDataHandle = 1005,
-        ExtendedDataXCoordinate = 1010,
-        ExtendedDataReal = 1040,
-        ExtendedDataDist = 1041,
-        ExtendedDataScale = 1042,
-        ExtendedDataInteger16 = 1070,
-        ExtendedDataInteger32 = 1071,
     }
 
     /// <summary>One value with its DXF group code.</summary>
@@ -48,8 +22,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             TypeCode = (short)typeCode;
             Value = value;
         }
-
-        public TypedValue(int typeCode) : this(typeCode, null) { }
 
         public short TypeCode { get; }
         public object Value { get; }
@@ -77,15 +49,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public void Add(TypedValue value) => _values.Add(value);
-
-        public void Add(object value)
-        {
-            if (!(value is TypedValue typed))
-            {
-                throw new ArgumentException("A ResultBuffer holds TypedValues.", nameof(value));
-            }
-            _values.Add(typed);
-        }
 
         public TypedValue[] AsArray() => _values.ToArray();
 

@@ -21,8 +21,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public bool Has(string key) => key != null && Find(key) != null;
 
-        public bool Has(ObjectId id) => _records.Contains(id) && !id.IsErased;
-
         public ObjectId this[string key] => Find(key)?.ObjectId ?? throw new Runtime.Exception(ErrorStatus.KeyNotFound, key);
 
         /// <summary>Makes the record resident, owned by this table.</summary>
@@ -279,7 +277,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsOff { get; set; }
         public bool IsFrozen { get; set; }
         public bool IsLocked { get; set; }
-        public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
     }
 
     // ---------------------------------------------------------------- text styles

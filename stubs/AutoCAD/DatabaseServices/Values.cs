@@ -20,12 +20,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d MinPoint => _min;
         public Point3d MaxPoint => _max;
 
-        public void Set(Point3d min, Point3d max)
-        {
-            _min = min;
-            _max = max;
-        }
-
         public void AddPoint(Point3d point)
         {
             _min = new Point3d(Math.Min(_min.X, point.X), Math.Min(_min.Y, point.Y), Math.Min(_min.Z, point.Z));
@@ -86,11 +80,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         Meters = 6,
         Kilometers = 7,
         MicroInches = 8,
-        Mils = 9,
         Yards = 10,
-        Angstroms = 11,
         Nanometers = 12,
-        Microns = 13,
         Decimeters = 14,
         Dekameters = 15,
         Hectometers = 16,
@@ -106,8 +97,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         Unknown,
         AC1027,
         AC1032,
-        Current = AC1032,
-        Newest = AC1032,
     }
 
     /// <summary>Password and signature settings for saving; the stand-in's files carry none.</summary>
@@ -117,12 +106,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum LineWeight
     {
-        ByLineWeightDefault = -3,
         ByBlock = -2,
         ByLayer = -1,
-        LineWeight000 = 0,
-        LineWeight025 = 25,
-        LineWeight050 = 50,
     }
 
     public enum Intersect
@@ -135,9 +120,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum AnnotativeStates
     {
-        NotApplicable,
         False,
-        True,
     }
 }
 
@@ -156,13 +139,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>The path to a picked object: the ids from the outermost block reference down to the object.</summary>
     public struct FullSubentityPath
     {
-        private readonly ObjectId[] _ids;
-
-        public FullSubentityPath(ObjectId[] objectIds)
-        {
-            _ids = objectIds ?? new ObjectId[0];
-        }
-
-        public ObjectId[] GetObjectIds() => (ObjectId[])(_ids ?? new ObjectId[0]).Clone();
+        public ObjectId[] GetObjectIds() => new ObjectId[0];
     }
 }

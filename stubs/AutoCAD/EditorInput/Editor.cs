@@ -34,12 +34,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public void WriteMessage(string message) => Console.Out.Write(message);
 
-        public void WriteMessage(string message, params object[] parameter) =>
-            Console.Out.Write(parameter == null || parameter.Length == 0 ? message : string.Format(message, parameter));
-
-        /// <summary>Shows the command prompt again.</summary>
-        public void PostCommandPrompt() => Console.Out.Write("\nCommand: ");
-
         /// <summary>Regenerates the display. The stand-in draws nothing, so there is nothing to regenerate.</summary>
         public void Regen()
         {
@@ -61,13 +55,6 @@ namespace Autodesk.AutoCAD.EditorInput
             _view.Width = value.Width;
             _view.Target = value.Target;
             _view.ViewDirection = value.ViewDirection;
-        }
-
-        /// <summary>Runs an AutoCAD command. The stand-in has none of AutoCAD's own commands (the block editor included).</summary>
-        public void Command(params object[] parameter)
-        {
-            throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput,
-                "The stand-in does not have AutoCAD's command " + (parameter?.FirstOrDefault() ?? "") + ".");
         }
 
         // ---- prompts ----
@@ -95,8 +82,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 : new PromptResult(PromptStatus.OK, line);
         }
 
-        public PromptPointResult GetPoint(string message) => GetPoint(new PromptPointOptions(message));
-
         public PromptPointResult GetPoint(PromptPointOptions options)
         {
             while (true)
@@ -122,8 +107,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 WriteMessage("\nInvalid point.");
             }
         }
-
-        public PromptEntityResult GetEntity(string message) => GetEntity(new PromptEntityOptions(message));
 
         public PromptEntityResult GetEntity(PromptEntityOptions options)
         {
@@ -160,8 +143,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 return new PromptEntityResult(PromptStatus.OK, "", entity.ObjectId, picked);
             }
         }
-
-        public PromptSelectionResult GetSelection() => GetSelection(new PromptSelectionOptions());
 
         /// <summary>ALL selects every entity of the current space; otherwise handles name the entities. Nothing selected is an error.</summary>
         public PromptSelectionResult GetSelection(PromptSelectionOptions options)
@@ -231,8 +212,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 ? new PromptSelectionResult(PromptStatus.Error, null)
                 : new PromptSelectionResult(PromptStatus.OK, new SelectionSet(ids));
         }
-
-        public void SetImpliedSelection(ObjectId[] selectedObjects) => _implied = (ObjectId[])(selectedObjects ?? new ObjectId[0]).Clone();
 
         /// <summary>Runs a jig: the point read is given to its sampler, and when it accepts it the entity is updated and the drag ends.</summary>
         public PromptResult Drag(Jig jig)

@@ -15,21 +15,13 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public enum CursorType
     {
-        NotSet,
         Crosshair,
-        RectangularCursor,
-        RubberBand,
-        NoSpecialCursor,
     }
 
     [Flags]
     public enum UserInputControls
     {
-        Accept3dCoordinates = 0x80,
-        NullResponseAccepted = 0x100,
         NoZeroResponseAccepted = 0x40,
-        NoNegativeResponseAccepted = 0x200,
-        GovernedByOrthoMode = 0x20000,
     }
 
     public abstract class JigPromptOptions : PromptOptions
@@ -68,8 +60,6 @@ namespace Autodesk.AutoCAD.EditorInput
             LastString = result.StringResult;
             return result;
         }
-
-        public PromptPointResult AcquirePoint(string message) => AcquirePoint(new JigPromptPointOptions(message));
     }
 
     public abstract class Jig

@@ -12,8 +12,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public enum PromptStatus
     {
         None,
-        Modeless,
-        Other,
         OK,
         Keyword,
         Cancel,
@@ -37,8 +35,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public class KeywordCollection : IEnumerable
     {
         private readonly List<Keyword> _keywords = new List<Keyword>();
-
-        public int Count => _keywords.Count;
 
         public void Add(string globalName) => Add(globalName, globalName, globalName);
 
@@ -101,11 +97,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         public PromptPointOptions(string message) : base(message) { }
 
-        public PromptPointOptions(string messageAndKeywords, string globalKeywords) : base("")
-        {
-            SetMessageAndKeywords(messageAndKeywords, globalKeywords);
-        }
-
         public bool UseBasePoint { get; set; }
         public Point3d BasePoint { get; set; }
 
@@ -152,7 +143,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool ForceSubSelections { get; set; }
         public bool SingleOnly { get; set; }
         public bool SinglePickInSpace { get; set; }
-        public KeywordCollection Keywords { get; } = new KeywordCollection();
     }
 
     public class PromptResult
@@ -224,21 +214,13 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         public int Count => _ids.Count;
-        public SelectedObject this[int index] => new SelectedObject(_ids[index]);
         public ObjectId[] GetObjectIds() => _ids.ToArray();
         public IEnumerator GetEnumerator() => _ids.Select(id => new SelectedObject(id)).ToList().GetEnumerator();
     }
 
     public class InputPointContext
     {
-        private readonly FullSubentityPath[] _picked;
-
-        internal InputPointContext(FullSubentityPath[] picked)
-        {
-            _picked = picked;
-        }
-
-        public FullSubentityPath[] GetPickedEntities() => _picked;
+        public FullSubentityPath[] GetPickedEntities() => new FullSubentityPath[0];
     }
 
     public delegate void PointMonitorEventHandler(object sender, PointMonitorEventArgs e);
@@ -247,11 +229,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public class PointMonitorEventArgs : EventArgs
     {
         private readonly List<string> _toolTips = new List<string>();
-
-        internal PointMonitorEventArgs(InputPointContext context)
-        {
-            Context = context;
-        }
 
         public InputPointContext Context { get; }
 
