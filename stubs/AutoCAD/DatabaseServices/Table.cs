@@ -37,15 +37,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         Unknown = 0,
         Value = 1,
-        Field = 2,
-        Block = 4,
     }
 
     public enum ParseOption
     {
         ParseOptionNone = 0,
-        SetDefaultFormat = 1,
-        PreserveMtextFormat = 2,
     }
 
     /// <summary>
@@ -289,7 +285,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal TableStyle Style => TableStyle.Target as TableStyle;
 
-        internal double HorizontalMargin => (Style?.HorizontalCellMargin ?? 0.06) * _marginScale;
         internal double VerticalMargin => (Style?.VerticalCellMargin ?? 0.06) * _marginScale;
 
         internal static RowType RowTypeOf(string style)
@@ -439,8 +434,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public object Value { get; set; }
         public double Rotation { get; set; }
-        public CellContentTypes ContentTypes => CellContentTypes.Value;
-
         public string TextString
         {
             get => Value is string s ? s : Value == null ? "" : Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture);
@@ -730,8 +723,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
         }
 
-        public string Name => OwnerId.Target is DBDictionary dictionary ? dictionary.NameAt(ObjectId) ?? "" : "";
-        public string Description { get; set; } = "";
         public double HorizontalCellMargin { get; set; } = 0.06;
         public double VerticalCellMargin { get; set; } = 0.06;
         public bool IsTitleSuppressed { get; set; }

@@ -11,27 +11,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum AttachmentPoint
     {
         TopLeft = 1,
-        TopCenter = 2,
-        TopRight = 3,
-        MiddleLeft = 4,
         MiddleCenter = 5,
-        MiddleRight = 6,
-        BottomLeft = 7,
-        BottomCenter = 8,
-        BottomRight = 9,
         BaseLeft = 10,
         BaseCenter = 11,
         BaseRight = 12,
-        BaseAlign = 13,
-        BottomAlign = 14,
         MiddleAlign = 15,
         TopAlign = 16,
-        BaseFit = 17,
-        BottomFit = 18,
         MiddleFit = 19,
         TopFit = 20,
         BaseMid = 21,
-        BottomMid = 22,
         MiddleMid = 23,
         TopMid = 24,
     }
@@ -110,7 +98,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Rotation { get; set; }
         public double WidthFactor { get; set; } = 1.0;
         public ObjectId TextStyleId { get; set; }
-        public Vector3d Normal => Vector3d.ZAxis;
 
         public AttachmentPoint Justify
         {
@@ -153,15 +140,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public AttributeDefinition()
         {
-        }
-
-        public AttributeDefinition(Point3d position, string text, string tag, string prompt, ObjectId style)
-        {
-            Position = position;
-            TextString = text;
-            Tag = tag;
-            Prompt = prompt;
-            TextStyleId = style;
         }
 
         public string Tag { get; set; } = "";
@@ -227,11 +205,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
         public ObjectId TextStyleId { get; set; }
         public double LineSpacingFactor { get; set; } = 1.0;
-        public Vector3d Direction => new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0);
-        public Vector3d Normal => Vector3d.ZAxis;
-
-        /// <summary>The text without its formatting codes.</summary>
-        public string Text => string.Join("\r\n", Lines());
 
         public double ActualWidth => Lines().Select(l => l.Length * TextHeight * TextMetrics.CharacterWidth).DefaultIfEmpty(0).Max();
 
