@@ -64,7 +64,6 @@ namespace Autodesk.AutoCAD.Geometry
 
     public class Line3d : LinearEntity3d
     {
-        public Line3d() : base(Point3d.Origin, Vector3d.XAxis) { }
         public Line3d(Point3d point, Vector3d vector) : base(point, vector) { }
         public Line3d(Point3d point1, Point3d point2) : base(point1, point1.GetVectorTo(point2)) { }
 
@@ -74,7 +73,6 @@ namespace Autodesk.AutoCAD.Geometry
 
     public class Ray3d : LinearEntity3d
     {
-        public Ray3d() : base(Point3d.Origin, Vector3d.XAxis) { }
         public Ray3d(Point3d point, Vector3d vector) : base(point, vector) { }
         public Ray3d(Point3d point1, Point3d point2) : base(point1, point1.GetVectorTo(point2)) { }
 
@@ -86,13 +84,11 @@ namespace Autodesk.AutoCAD.Geometry
 
     public class LineSegment3d : LinearEntity3d
     {
-        public LineSegment3d() : base(Point3d.Origin, Vector3d.XAxis) { }
         public LineSegment3d(Point3d point1, Point3d point2) : base(point1, point1.GetVectorTo(point2)) { }
 
         public Point3d StartPoint => _origin;
         public Point3d EndPoint => _origin + _vector;
         public Point3d MidPoint => _origin + _vector * 0.5;
-        public double Length => _vector.Length;
 
         private protected override double MinParameter => 0;
         private protected override double MaxParameter => 1;

@@ -18,19 +18,7 @@ namespace Autodesk.AutoCAD.Geometry
             _m = (double[])data.Clone();
         }
 
-        public static Matrix3d Identity => new Matrix3d(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
-
         public double this[int row, int column] => _m == null ? (row == column ? 1.0 : 0.0) : _m[row * 4 + column];
-
-        public double[] ToArray()
-        {
-            var result = new double[16];
-            for (int i = 0; i < 16; i++)
-            {
-                result[i] = this[i / 4, i % 4];
-            }
-            return result;
-        }
 
         public static Matrix3d Displacement(Vector3d vector) =>
             new Matrix3d(new double[] { 1, 0, 0, vector.X, 0, 1, 0, vector.Y, 0, 0, 1, vector.Z, 0, 0, 0, 1 });

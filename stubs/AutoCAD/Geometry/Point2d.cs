@@ -14,8 +14,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double X { get; }
         public double Y { get; }
 
-        public static Point2d Origin => new Point2d(0, 0);
-
         public static bool operator ==(Point2d a, Point2d b) => a.Equals(b);
         public static bool operator !=(Point2d a, Point2d b) => !a.Equals(b);
 

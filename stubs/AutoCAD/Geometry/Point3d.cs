@@ -12,8 +12,6 @@ namespace Autodesk.AutoCAD.Geometry
             Z = z;
         }
 
-        public Point3d(double[] xyz) : this(xyz[0], xyz[1], xyz.Length > 2 ? xyz[2] : 0) { }
-
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
@@ -27,7 +25,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d TransformBy(Matrix3d m) => m.Apply(this);
         public Point3d MultiplyBy(double d) => new Point3d(X * d, Y * d, Z * d);
         public Point3d DivideBy(double d) => new Point3d(X / d, Y / d, Z / d);
-        public double[] ToArray() => new[] { X, Y, Z };
 
         public bool IsEqualTo(Point3d p) => IsEqualTo(p, Tolerance.Global);
         public bool IsEqualTo(Point3d p, Tolerance tolerance) => DistanceTo(p) <= tolerance.EqualPoint;

@@ -10,18 +10,7 @@ namespace Autodesk.AutoCAD.Geometry
 
         public Point3dCollection() { }
 
-        public Point3dCollection(Point3d[] points)
-        {
-            _points.AddRange(points);
-        }
-
         public int Count => _points.Count;
-
-        public Point3d this[int index]
-        {
-            get => _points[index];
-            set => _points[index] = value;
-        }
 
         public int Add(Point3d value)
         {
@@ -35,7 +24,6 @@ namespace Autodesk.AutoCAD.Geometry
         public void Insert(int index, Point3d value) => _points.Insert(index, value);
         public void Remove(Point3d value) => _points.Remove(value);
         public void RemoveAt(int index) => _points.RemoveAt(index);
-        public void CopyTo(Point3d[] array, int index) => _points.CopyTo(array, index);
 
         public IEnumerator GetEnumerator() => _points.GetEnumerator();
 

@@ -28,8 +28,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d Negate() => new Vector3d(-X, -Y, -Z);
         public Vector3d MultiplyBy(double value) => new Vector3d(X * value, Y * value, Z * value);
         public Vector3d DivideBy(double value) => new Vector3d(X / value, Y / value, Z / value);
-        public Vector3d Add(Vector3d v) => this + v;
-        public Vector3d Subtract(Vector3d v) => this - v;
 
         public Vector3d GetNormal()
         {
@@ -74,9 +72,6 @@ namespace Autodesk.AutoCAD.Geometry
             return new Vector3d(Z, 0, -X);
         }
 
-        public bool IsEqualTo(Vector3d v) => IsEqualTo(v, Tolerance.Global);
-        public bool IsEqualTo(Vector3d v, Tolerance tolerance) => (this - v).Length <= tolerance.EqualVector;
-
         public Vector3d TransformBy(Matrix3d m) => m.Apply(this);
 
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
@@ -93,6 +88,5 @@ namespace Autodesk.AutoCAD.Geometry
         public override bool Equals(object obj) => obj is Vector3d v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
         public override string ToString() => "(" + X + "," + Y + "," + Z + ")";
-        public double[] ToArray() => new[] { X, Y, Z };
     }
 }
