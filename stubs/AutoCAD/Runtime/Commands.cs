@@ -9,26 +9,9 @@ namespace Autodesk.AutoCAD.Runtime
     public enum CommandFlags
     {
         Modal = 0,
-        Transparent = 1,
         UsePickSet = 2,
-        Redraw = 4,
-        NoPerspective = 8,
-        NoMultiple = 0x10,
-        NoTileMode = 0x20,
-        NoPaperSpace = 0x40,
-        NoOem = 0x100,
-        Undefined = 0x200,
-        InProgress = 0x400,
-        Defun = 0x800,
-        NoNewStack = 0x10000,
-        NoInternalLock = 0x20000,
-        DocReadLock = 0x80000,
-        DocExclusiveLock = 0x100000,
         Session = 0x200000,
-        Interruptible = 0x400000,
-        NoHistory = 0x800000,
         NoUndoMarker = 0x1000000,
-        NoBlockEditor = 0x2000000,
     }
 
     /// <summary>Marks a method as the command of the given name; the host registers it by that name.</summary>
