@@ -41,25 +41,17 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public string FirstLine { get; }
     }
 
-    public enum DocumentLockMode
-    {
-        Write = 8,
-    }
-
     /// <summary>A lock on a document, held until disposed; locks nest.</summary>
     public sealed class DocumentLock : IDisposable
     {
         private readonly Document _document;
         private bool _released;
 
-        internal DocumentLock(Document document, DocumentLockMode mode)
+        internal DocumentLock(Document document)
         {
             _document = document;
-            Mode = mode;
             _document.LockCount++;
         }
-
-        public DocumentLockMode Mode { get; }
 
         public void Dispose()
         {
@@ -98,14 +90,13 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public bool IsNamedDrawing { get; internal set; }
         public bool IsReadOnly { get; }
         public bool IsActive => Owner.MdiActiveDocument == this;
-        public bool IsDisposed { get; internal set; }
 
         /// <summary>The name of the command running, or "" when none is.</summary>
         public string CommandInProgress { get; private set; } = "";
 
         public DatabaseServices.TransactionManager TransactionManager => Database.TransactionManager;
 
-        public DocumentLock LockDocument() => new DocumentLock(this, DocumentLockMode.Write);
+        public DocumentLock LockDocument() => new DocumentLock(this);
 
         public event CommandEventHandler CommandWillStart;
         public event CommandEventHandler CommandEnded;
@@ -236,7 +227,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             }
             DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(document));
             _documents.Remove(document);
-            document.IsDisposed = true;
             if (_active == document)
             {
                 _active = null;

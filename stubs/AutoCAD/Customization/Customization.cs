@@ -120,11 +120,9 @@ namespace Autodesk.AutoCAD.Customization
     {
         internal MenuGroup(CustomizationFile file)
         {
-            Name = file.MenuGroupName;
             RibbonRoot = new RibbonRoot(file);
         }
 
-        public string Name { get; }
         public RibbonRoot RibbonRoot { get; }
     }
 
@@ -157,7 +155,7 @@ namespace Autodesk.AutoCAD.Customization
         public string ElementID => Data.Id;
     }
 
-    public class WorkspaceCollection : IEnumerable
+    public class WorkspaceCollection
     {
         private readonly CustomizationFile _file;
 
@@ -171,8 +169,6 @@ namespace Autodesk.AutoCAD.Customization
         /// <summary>The index of the workspace with this name, or -1.</summary>
         public int IndexOfWorkspaceName(string name) =>
             _file.Workspaces.FindIndex(w => string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase));
-
-        public IEnumerator GetEnumerator() => _file.Workspaces.Select(w => new Workspace(w)).ToList().GetEnumerator();
     }
 
     public class Workspace

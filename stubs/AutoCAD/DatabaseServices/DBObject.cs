@@ -1,7 +1,4 @@
 // Part of the AutoCAD stand-in (stubs/AutoCAD): stands in for Autodesk.AutoCAD.DatabaseServices.DBObject.
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices

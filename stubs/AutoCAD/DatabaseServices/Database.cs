@@ -59,7 +59,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <param name="noDocument">true for a database no document shows.</param>
         public Database(bool buildDefaultDrawing, bool noDocument)
         {
-            TransactionManager = new TransactionManager(this);
+            TransactionManager = new TransactionManager();
             if (buildDefaultDrawing)
             {
                 BuildDefaultDrawing();
@@ -83,7 +83,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId LayerZero { get; private set; }
         public ObjectId ByBlockLinetype { get; private set; }
         public ObjectId ByLayerLinetype { get; private set; }
-        public ObjectId ContinuousLinetype { get; private set; }
 
         /// <summary>The current layer (CLAYER); new entities go on it.</summary>
         public ObjectId Clayer { get; set; }
@@ -226,7 +225,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
             ByBlockLinetype = linetypes.Add(new LinetypeTableRecord { Name = "ByBlock" });
             ByLayerLinetype = linetypes.Add(new LinetypeTableRecord { Name = "ByLayer" });
-            ContinuousLinetype = linetypes.Add(new LinetypeTableRecord { Name = "Continuous" });
+            linetypes.Add(new LinetypeTableRecord { Name = "Continuous" });
 
             LayerZero = layers.Add(new LayerTableRecord { Name = "0" });
             Clayer = LayerZero;

@@ -21,9 +21,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override int GetHashCode() => _value.GetHashCode();
         public int CompareTo(Handle other) => _value.CompareTo(other._value);
         public override string ToString() => _value.ToString("X");
-
-        public static bool operator ==(Handle a, Handle b) => a._value == b._value;
-        public static bool operator !=(Handle a, Handle b) => a._value != b._value;
     }
 
     /// <summary>
@@ -81,7 +78,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public static bool operator ==(ObjectId a, ObjectId b) => a.Equals(b);
         public static bool operator !=(ObjectId a, ObjectId b) => !a.Equals(b);
-        public static bool operator <(ObjectId a, ObjectId b) => a._handle < b._handle;
-        public static bool operator >(ObjectId a, ObjectId b) => a._handle > b._handle;
     }
 }

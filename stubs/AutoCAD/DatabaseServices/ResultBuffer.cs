@@ -30,8 +30,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override bool Equals(object obj) => obj is TypedValue t && Equals(t);
         public override int GetHashCode() => HashCode.Combine(TypeCode, Value);
         public override string ToString() => "(" + TypeCode + "," + Value + ")";
-        public static bool operator ==(TypedValue a, TypedValue b) => a.Equals(b);
-        public static bool operator !=(TypedValue a, TypedValue b) => !a.Equals(b);
     }
 
     /// <summary>A list of typed values, kept in order.</summary>

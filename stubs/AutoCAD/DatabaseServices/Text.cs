@@ -159,7 +159,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public string Tag { get; set; } = "";
         public bool Invisible { get; set; }
-        public bool IsConstant { get; set; }
 
         /// <summary>Takes tag, text, style and placement from the definition, placed by the block reference's transform.</summary>
         public void SetAttributeFromBlock(AttributeDefinition attributeDefinition, Matrix3d blockTransform)
@@ -167,7 +166,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Tag = attributeDefinition.Tag;
             TextString = attributeDefinition.TextString;
             Invisible = attributeDefinition.Invisible;
-            IsConstant = attributeDefinition.Constant;
             Justify = attributeDefinition.Justify;
             Height = attributeDefinition.Height;
             WidthFactor = attributeDefinition.WidthFactor;

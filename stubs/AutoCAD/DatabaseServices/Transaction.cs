@@ -15,13 +15,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly List<Transaction> _stack = new List<Transaction>();
 
-        internal TransactionManager(Database database)
-        {
-            Database = database;
-        }
-
-        internal Database Database { get; }
-
         public Transaction TopTransaction => _stack.Count == 0 ? null : _stack[_stack.Count - 1];
 
         public virtual Transaction StartTransaction()

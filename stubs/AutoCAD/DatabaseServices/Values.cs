@@ -64,8 +64,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override bool Equals(object obj) => obj is Extents3d e && Equals(e);
         public override int GetHashCode() => HashCode.Combine(_min, _max);
         public override string ToString() => "(" + _min + "," + _max + ")";
-        public static bool operator ==(Extents3d a, Extents3d b) => a.Equals(b);
-        public static bool operator !=(Extents3d a, Extents3d b) => !a.Equals(b);
     }
 
     /// <summary>Drawing units (INSUNITS), numbered as in the DXF header.</summary>

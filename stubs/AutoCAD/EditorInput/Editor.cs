@@ -115,12 +115,12 @@ namespace Autodesk.AutoCAD.EditorInput
                 string line = ReadAnswer(options.Message);
                 if (string.IsNullOrEmpty(line))
                 {
-                    return new PromptEntityResult(PromptStatus.Cancel, "", ObjectId.Null, Point3d.Origin);
+                    return new PromptEntityResult(PromptStatus.Cancel, "", ObjectId.Null);
                 }
                 Keyword keyword = options.Keywords.Match(line);
                 if (keyword != null)
                 {
-                    return new PromptEntityResult(PromptStatus.Keyword, keyword.GlobalName, ObjectId.Null, Point3d.Origin);
+                    return new PromptEntityResult(PromptStatus.Keyword, keyword.GlobalName, ObjectId.Null);
                 }
                 if (!TryFindEntity(line, out Entity entity))
                 {
@@ -137,10 +137,7 @@ namespace Autodesk.AutoCAD.EditorInput
                     WriteMessage("\nThe object is on a locked layer.");
                     continue;
                 }
-                Point3d picked = entity.TryGetExtents(out Extents3d box)
-                    ? new Point3d((box.MinPoint.X + box.MaxPoint.X) / 2, (box.MinPoint.Y + box.MaxPoint.Y) / 2, (box.MinPoint.Z + box.MaxPoint.Z) / 2)
-                    : Point3d.Origin;
-                return new PromptEntityResult(PromptStatus.OK, "", entity.ObjectId, picked);
+                return new PromptEntityResult(PromptStatus.OK, "", entity.ObjectId);
             }
         }
 

@@ -1,7 +1,6 @@
 // Part of the AutoCAD stand-in (stubs/AutoCAD): stands in for Autodesk.AutoCAD.EditorInput prompt options and
 // results, keywords, SelectionSet and the point monitor types.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -20,28 +19,21 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public class Keyword
     {
-        internal Keyword(string globalName, string localName, string displayName)
+        internal Keyword(string globalName, string localName)
         {
             GlobalName = globalName;
             LocalName = localName;
-            DisplayName = displayName;
         }
 
         public string GlobalName { get; }
         public string LocalName { get; }
-        public string DisplayName { get; }
     }
 
-    public class KeywordCollection : IEnumerable
+    public class KeywordCollection
     {
         private readonly List<Keyword> _keywords = new List<Keyword>();
 
-        public void Add(string globalName) => Add(globalName, globalName, globalName);
-
-        public void Add(string globalName, string localName, string displayName) =>
-            _keywords.Add(new Keyword(globalName, localName, displayName));
-
-        public IEnumerator GetEnumerator() => _keywords.GetEnumerator();
+        public void Add(string globalName) => _keywords.Add(new Keyword(globalName, globalName));
 
         /// <summary>The keyword typed: its whole name or the start of just one name, without regard to case.</summary>
         internal Keyword Match(string input)
@@ -171,14 +163,12 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public class PromptEntityResult : PromptResult
     {
-        internal PromptEntityResult(PromptStatus status, string stringResult, ObjectId objectId, Point3d pickedPoint) : base(status, stringResult)
+        internal PromptEntityResult(PromptStatus status, string stringResult, ObjectId objectId) : base(status, stringResult)
         {
             ObjectId = objectId;
-            PickedPoint = pickedPoint;
         }
 
         public ObjectId ObjectId { get; }
-        public Point3d PickedPoint { get; }
     }
 
     public class PromptSelectionResult
@@ -193,18 +183,8 @@ namespace Autodesk.AutoCAD.EditorInput
         public SelectionSet Value { get; }
     }
 
-    public class SelectedObject
-    {
-        internal SelectedObject(ObjectId id)
-        {
-            ObjectId = id;
-        }
-
-        public ObjectId ObjectId { get; }
-    }
-
     /// <summary>The objects a selection gave.</summary>
-    public class SelectionSet : IEnumerable
+    public class SelectionSet
     {
         private readonly List<ObjectId> _ids;
 
@@ -215,7 +195,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public int Count => _ids.Count;
         public ObjectId[] GetObjectIds() => _ids.ToArray();
-        public IEnumerator GetEnumerator() => _ids.Select(id => new SelectedObject(id)).ToList().GetEnumerator();
     }
 
     public class InputPointContext

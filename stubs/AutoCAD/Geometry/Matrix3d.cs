@@ -102,7 +102,5 @@ namespace Autodesk.AutoCAD.Geometry
 
         public override bool Equals(object obj) => obj is Matrix3d m && Equals(m);
         public override int GetHashCode() => HashCode.Combine(this[0, 0], this[0, 3], this[1, 3], this[2, 3]);
-        public static bool operator ==(Matrix3d a, Matrix3d b) => a.Equals(b);
-        public static bool operator !=(Matrix3d a, Matrix3d b) => !a.Equals(b);
     }
 }

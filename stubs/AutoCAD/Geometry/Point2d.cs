@@ -14,8 +14,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double X { get; }
         public double Y { get; }
 
-        public static bool operator ==(Point2d a, Point2d b) => a.Equals(b);
-        public static bool operator !=(Point2d a, Point2d b) => !a.Equals(b);
 
         public bool Equals(Point2d other) => X == other.X && Y == other.Y;
         public override bool Equals(object obj) => obj is Point2d p && Equals(p);

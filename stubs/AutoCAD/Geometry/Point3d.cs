@@ -23,8 +23,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d GetVectorTo(Point3d p) => new Vector3d(p.X - X, p.Y - Y, p.Z - Z);
         public double DistanceTo(Point3d p) => GetVectorTo(p).Length;
         public Point3d TransformBy(Matrix3d m) => m.Apply(this);
-        public Point3d MultiplyBy(double d) => new Point3d(X * d, Y * d, Z * d);
-        public Point3d DivideBy(double d) => new Point3d(X / d, Y / d, Z / d);
 
         public bool IsEqualTo(Point3d p) => IsEqualTo(p, Tolerance.Global);
         public bool IsEqualTo(Point3d p, Tolerance tolerance) => DistanceTo(p) <= tolerance.EqualPoint;
@@ -32,10 +30,6 @@ namespace Autodesk.AutoCAD.Geometry
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
         public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
         public static Vector3d operator -(Point3d a, Point3d b) => b.GetVectorTo(a);
-        public static Point3d operator *(Point3d p, double d) => p.MultiplyBy(d);
-        public static Point3d operator *(double d, Point3d p) => p.MultiplyBy(d);
-        public static Point3d operator *(Matrix3d m, Point3d p) => m.Apply(p);
-        public static Point3d operator /(Point3d p, double d) => p.DivideBy(d);
         public static bool operator ==(Point3d a, Point3d b) => a.Equals(b);
         public static bool operator !=(Point3d a, Point3d b) => !a.Equals(b);
 

@@ -19,9 +19,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double Z { get; }
 
         public static Scale3d operator *(Scale3d s, double d) => new Scale3d(s.X * d, s.Y * d, s.Z * d);
-        public static Scale3d operator *(double d, Scale3d s) => s * d;
-        public static bool operator ==(Scale3d a, Scale3d b) => a.Equals(b);
-        public static bool operator !=(Scale3d a, Scale3d b) => !a.Equals(b);
 
         public bool Equals(Scale3d other) => X == other.X && Y == other.Y && Z == other.Z;
         public override bool Equals(object obj) => obj is Scale3d s && Equals(s);

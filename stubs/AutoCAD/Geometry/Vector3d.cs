@@ -75,14 +75,9 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d TransformBy(Matrix3d m) => m.Apply(this);
 
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Vector3d operator -(Vector3d a) => a.Negate();
         public static Vector3d operator *(Vector3d a, double d) => a.MultiplyBy(d);
         public static Vector3d operator *(double d, Vector3d a) => a.MultiplyBy(d);
-        public static Vector3d operator *(Matrix3d m, Vector3d a) => m.Apply(a);
         public static Vector3d operator /(Vector3d a, double d) => a.DivideBy(d);
-        public static bool operator ==(Vector3d a, Vector3d b) => a.Equals(b);
-        public static bool operator !=(Vector3d a, Vector3d b) => !a.Equals(b);
 
         public bool Equals(Vector3d other) => X == other.X && Y == other.Y && Z == other.Z;
         public override bool Equals(object obj) => obj is Vector3d v && Equals(v);

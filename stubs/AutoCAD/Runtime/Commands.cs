@@ -8,7 +8,6 @@ namespace Autodesk.AutoCAD.Runtime
     [Flags]
     public enum CommandFlags
     {
-        Modal = 0,
         UsePickSet = 2,
         Session = 0x200000,
         NoUndoMarker = 0x1000000,
@@ -19,27 +18,16 @@ namespace Autodesk.AutoCAD.Runtime
     public sealed class CommandMethodAttribute : Attribute
     {
         public CommandMethodAttribute(string globalName)
-            : this(null, globalName, null, CommandFlags.Modal)
         {
+            GlobalName = globalName;
         }
 
         public CommandMethodAttribute(string globalName, CommandFlags flags)
-            : this(null, globalName, null, flags)
+            : this(globalName)
         {
         }
 
-        public CommandMethodAttribute(string groupName, string globalName, string localizedNameId, CommandFlags flags)
-        {
-            GroupName = groupName;
-            GlobalName = globalName;
-            LocalizedNameId = localizedNameId;
-            Flags = flags;
-        }
-
-        public string GroupName { get; }
         public string GlobalName { get; }
-        public string LocalizedNameId { get; }
-        public CommandFlags Flags { get; }
     }
 
     /// <summary>What AutoCAD calls on a loaded plug-in: Initialize once loaded, Terminate on the way out.</summary>
