@@ -38,22 +38,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public class LispWillStartEventArgs : EventArgs
     {
-        internal LispWillStartEventArgs(string firstLine)
-        {
-            FirstLine = firstLine;
-        }
-
         public string FirstLine { get; }
-    }
-
-    public enum DocumentLockMode
-    {
-        NotLocked = 0,
-        Read = 1,
-        ProtectedAutoWrite = 2,
-        AutoWrite = 4,
-        Write = 8,
-        ExclusiveWrite = 16,
     }
 
     /// <summary>A lock on a document, held until disposed; locks nest.</summary>
@@ -62,14 +47,11 @@ namespace Autodesk.AutoCAD.ApplicationServices
         private readonly Document _document;
         private bool _released;
 
-        internal DocumentLock(Document document, DocumentLockMode mode)
+        internal DocumentLock(Document document)
         {
             _document = document;
-            Mode = mode;
             _document.LockCount++;
         }
-
-        public DocumentLockMode Mode { get; }
 
         public void Dispose()
         {
@@ -108,14 +90,13 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public bool IsNamedDrawing { get; internal set; }
         public bool IsReadOnly { get; }
         public bool IsActive => Owner.MdiActiveDocument == this;
-        public bool IsDisposed { get; internal set; }
 
         /// <summary>The name of the command running, or "" when none is.</summary>
         public string CommandInProgress { get; private set; } = "";
 
         public DatabaseServices.TransactionManager TransactionManager => Database.TransactionManager;
 
-        public DocumentLock LockDocument() => new DocumentLock(this, DocumentLockMode.Write);
+        public DocumentLock LockDocument() => new DocumentLock(this);
 
         public event CommandEventHandler CommandWillStart;
         public event CommandEventHandler CommandEnded;
@@ -246,7 +227,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             }
             DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(document));
             _documents.Remove(document);
-            document.IsDisposed = true;
             if (_active == document)
             {
                 _active = null;

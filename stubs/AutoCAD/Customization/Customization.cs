@@ -113,8 +113,6 @@ namespace Autodesk.AutoCAD.Customization
             _files = files;
         }
 
-        public int Count => _files.Count;
-
         public IEnumerator GetEnumerator() => _files.ToList().GetEnumerator();
     }
 
@@ -122,11 +120,9 @@ namespace Autodesk.AutoCAD.Customization
     {
         internal MenuGroup(CustomizationFile file)
         {
-            Name = file.MenuGroupName;
             RibbonRoot = new RibbonRoot(file);
         }
 
-        public string Name { get; }
         public RibbonRoot RibbonRoot { get; }
     }
 
@@ -157,10 +153,9 @@ namespace Autodesk.AutoCAD.Customization
         internal CustomizationFile.Tab Data { get; }
 
         public string ElementID => Data.Id;
-        public string Name => Data.Name;
     }
 
-    public class WorkspaceCollection : IEnumerable
+    public class WorkspaceCollection
     {
         private readonly CustomizationFile _file;
 
@@ -169,15 +164,11 @@ namespace Autodesk.AutoCAD.Customization
             _file = file;
         }
 
-        public int Count => _file.Workspaces.Count;
-
         public Workspace this[int index] => new Workspace(_file.Workspaces[index]);
 
         /// <summary>The index of the workspace with this name, or -1.</summary>
         public int IndexOfWorkspaceName(string name) =>
             _file.Workspaces.FindIndex(w => string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase));
-
-        public IEnumerator GetEnumerator() => _file.Workspaces.Select(w => new Workspace(w)).ToList().GetEnumerator();
     }
 
     public class Workspace
@@ -188,8 +179,6 @@ namespace Autodesk.AutoCAD.Customization
         }
 
         internal CustomizationFile.WorkspaceData Data { get; }
-
-        public string Name => Data.Name;
     }
 
     /// <summary>The stand-in's customization file, as stored (JSON).</summary>

@@ -11,27 +11,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum AttachmentPoint
     {
         TopLeft = 1,
-        TopCenter = 2,
-        TopRight = 3,
-        MiddleLeft = 4,
         MiddleCenter = 5,
-        MiddleRight = 6,
-        BottomLeft = 7,
-        BottomCenter = 8,
-        BottomRight = 9,
         BaseLeft = 10,
         BaseCenter = 11,
         BaseRight = 12,
-        BaseAlign = 13,
-        BottomAlign = 14,
         MiddleAlign = 15,
         TopAlign = 16,
-        BaseFit = 17,
-        BottomFit = 18,
         MiddleFit = 19,
         TopFit = 20,
         BaseMid = 21,
-        BottomMid = 22,
         MiddleMid = 23,
         TopMid = 24,
     }
@@ -110,7 +98,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Rotation { get; set; }
         public double WidthFactor { get; set; } = 1.0;
         public ObjectId TextStyleId { get; set; }
-        public Vector3d Normal => Vector3d.ZAxis;
 
         public AttachmentPoint Justify
         {
@@ -155,15 +142,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
         }
 
-        public AttributeDefinition(Point3d position, string text, string tag, string prompt, ObjectId style)
-        {
-            Position = position;
-            TextString = text;
-            Tag = tag;
-            Prompt = prompt;
-            TextStyleId = style;
-        }
-
         public string Tag { get; set; } = "";
         public string Prompt { get; set; } = "";
         public bool Constant { get; set; }
@@ -181,7 +159,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public string Tag { get; set; } = "";
         public bool Invisible { get; set; }
-        public bool IsConstant { get; set; }
 
         /// <summary>Takes tag, text, style and placement from the definition, placed by the block reference's transform.</summary>
         public void SetAttributeFromBlock(AttributeDefinition attributeDefinition, Matrix3d blockTransform)
@@ -189,7 +166,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Tag = attributeDefinition.Tag;
             TextString = attributeDefinition.TextString;
             Invisible = attributeDefinition.Invisible;
-            IsConstant = attributeDefinition.Constant;
             Justify = attributeDefinition.Justify;
             Height = attributeDefinition.Height;
             WidthFactor = attributeDefinition.WidthFactor;
@@ -227,11 +203,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
         public ObjectId TextStyleId { get; set; }
         public double LineSpacingFactor { get; set; } = 1.0;
-        public Vector3d Direction => new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0);
-        public Vector3d Normal => Vector3d.ZAxis;
-
-        /// <summary>The text without its formatting codes.</summary>
-        public string Text => string.Join("\r\n", Lines());
 
         public double ActualWidth => Lines().Select(l => l.Length * TextHeight * TextMetrics.CharacterWidth).DefaultIfEmpty(0).Max();
 

@@ -15,13 +15,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly List<Transaction> _stack = new List<Transaction>();
 
-        internal TransactionManager(Database database)
-        {
-            Database = database;
-        }
-
-        internal Database Database { get; }
-
         public Transaction TopTransaction => _stack.Count == 0 ? null : _stack[_stack.Count - 1];
 
         public virtual Transaction StartTransaction()
@@ -33,22 +26,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         /// <summary>An open-close transaction stands apart from the stack: it opens and closes objects itself.</summary>
         public virtual OpenCloseTransaction StartOpenCloseTransaction() => new OpenCloseTransaction(this);
-
-        public virtual DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
-
-        public virtual DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
-
-        public virtual DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
-        {
-            Transaction top = TopTransaction ?? throw new Runtime.Exception(ErrorStatus.NoActiveTransactions);
-            return top.GetObject(id, mode, openErased, forceOpenOnLockedLayer);
-        }
-
-        public virtual void AddNewlyCreatedDBObject(DBObject obj, bool add)
-        {
-            Transaction top = TopTransaction ?? throw new Runtime.Exception(ErrorStatus.NoActiveTransactions);
-            top.AddNewlyCreatedDBObject(obj, add);
-        }
 
         /// <summary>
         /// Asks for the objects the transactions touched to be redrawn. The stand-in has no screen, so there
@@ -89,8 +66,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TransactionManager TransactionManager { get; }
 
         public virtual DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
-
-        public virtual DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
 
         /// <summary>The object the id names, the same instance each time, opened in the mode asked for.</summary>
         public virtual DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)

@@ -20,12 +20,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d MinPoint => _min;
         public Point3d MaxPoint => _max;
 
-        public void Set(Point3d min, Point3d max)
-        {
-            _min = min;
-            _max = max;
-        }
-
         public void AddPoint(Point3d point)
         {
             _min = new Point3d(Math.Min(_min.X, point.X), Math.Min(_min.Y, point.Y), Math.Min(_min.Z, point.Z));
@@ -70,8 +64,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override bool Equals(object obj) => obj is Extents3d e && Equals(e);
         public override int GetHashCode() => HashCode.Combine(_min, _max);
         public override string ToString() => "(" + _min + "," + _max + ")";
-        public static bool operator ==(Extents3d a, Extents3d b) => a.Equals(b);
-        public static bool operator !=(Extents3d a, Extents3d b) => !a.Equals(b);
     }
 
     /// <summary>Drawing units (INSUNITS), numbered as in the DXF header.</summary>
@@ -86,11 +78,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         Meters = 6,
         Kilometers = 7,
         MicroInches = 8,
-        Mils = 9,
         Yards = 10,
-        Angstroms = 11,
         Nanometers = 12,
-        Microns = 13,
         Decimeters = 14,
         Dekameters = 15,
         Hectometers = 16,
@@ -106,8 +95,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         Unknown,
         AC1027,
         AC1032,
-        Current = AC1032,
-        Newest = AC1032,
     }
 
     /// <summary>Password and signature settings for saving; the stand-in's files carry none.</summary>
@@ -117,12 +104,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum LineWeight
     {
-        ByLineWeightDefault = -3,
         ByBlock = -2,
         ByLayer = -1,
-        LineWeight000 = 0,
-        LineWeight025 = 25,
-        LineWeight050 = 50,
     }
 
     public enum Intersect
@@ -135,9 +118,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum AnnotativeStates
     {
-        NotApplicable,
         False,
-        True,
     }
 }
 
@@ -156,13 +137,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>The path to a picked object: the ids from the outermost block reference down to the object.</summary>
     public struct FullSubentityPath
     {
-        private readonly ObjectId[] _ids;
-
-        public FullSubentityPath(ObjectId[] objectIds)
-        {
-            _ids = objectIds ?? new ObjectId[0];
-        }
-
-        public ObjectId[] GetObjectIds() => (ObjectId[])(_ids ?? new ObjectId[0]).Clone();
+        public ObjectId[] GetObjectIds() => new ObjectId[0];
     }
 }

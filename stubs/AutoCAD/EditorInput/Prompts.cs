@@ -1,7 +1,6 @@
 // Part of the AutoCAD stand-in (stubs/AutoCAD): stands in for Autodesk.AutoCAD.EditorInput prompt options and
 // results, keywords, SelectionSet and the point monitor types.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -12,8 +11,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public enum PromptStatus
     {
         None,
-        Modeless,
-        Other,
         OK,
         Keyword,
         Cancel,
@@ -22,30 +19,21 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public class Keyword
     {
-        internal Keyword(string globalName, string localName, string displayName)
+        internal Keyword(string globalName, string localName)
         {
             GlobalName = globalName;
             LocalName = localName;
-            DisplayName = displayName;
         }
 
         public string GlobalName { get; }
         public string LocalName { get; }
-        public string DisplayName { get; }
     }
 
-    public class KeywordCollection : IEnumerable
+    public class KeywordCollection
     {
         private readonly List<Keyword> _keywords = new List<Keyword>();
 
-        public int Count => _keywords.Count;
-
-        public void Add(string globalName) => Add(globalName, globalName, globalName);
-
-        public void Add(string globalName, string localName, string displayName) =>
-            _keywords.Add(new Keyword(globalName, localName, displayName));
-
-        public IEnumerator GetEnumerator() => _keywords.GetEnumerator();
+        public void Add(string globalName) => _keywords.Add(new Keyword(globalName, globalName));
 
         /// <summary>The keyword typed: its whole name or the start of just one name, without regard to case.</summary>
         internal Keyword Match(string input)
@@ -101,11 +89,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         public PromptPointOptions(string message) : base(message) { }
 
-        public PromptPointOptions(string messageAndKeywords, string globalKeywords) : base("")
-        {
-            SetMessageAndKeywords(messageAndKeywords, globalKeywords);
-        }
-
         public bool UseBasePoint { get; set; }
         public Point3d BasePoint { get; set; }
 
@@ -152,7 +135,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool ForceSubSelections { get; set; }
         public bool SingleOnly { get; set; }
         public bool SinglePickInSpace { get; set; }
-        public KeywordCollection Keywords { get; } = new KeywordCollection();
     }
 
     public class PromptResult
@@ -181,14 +163,12 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public class PromptEntityResult : PromptResult
     {
-        internal PromptEntityResult(PromptStatus status, string stringResult, ObjectId objectId, Point3d pickedPoint) : base(status, stringResult)
+        internal PromptEntityResult(PromptStatus status, string stringResult, ObjectId objectId) : base(status, stringResult)
         {
             ObjectId = objectId;
-            PickedPoint = pickedPoint;
         }
 
         public ObjectId ObjectId { get; }
-        public Point3d PickedPoint { get; }
     }
 
     public class PromptSelectionResult
@@ -203,18 +183,8 @@ namespace Autodesk.AutoCAD.EditorInput
         public SelectionSet Value { get; }
     }
 
-    public class SelectedObject
-    {
-        internal SelectedObject(ObjectId id)
-        {
-            ObjectId = id;
-        }
-
-        public ObjectId ObjectId { get; }
-    }
-
     /// <summary>The objects a selection gave.</summary>
-    public class SelectionSet : IEnumerable
+    public class SelectionSet
     {
         private readonly List<ObjectId> _ids;
 
@@ -224,21 +194,12 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         public int Count => _ids.Count;
-        public SelectedObject this[int index] => new SelectedObject(_ids[index]);
         public ObjectId[] GetObjectIds() => _ids.ToArray();
-        public IEnumerator GetEnumerator() => _ids.Select(id => new SelectedObject(id)).ToList().GetEnumerator();
     }
 
     public class InputPointContext
     {
-        private readonly FullSubentityPath[] _picked;
-
-        internal InputPointContext(FullSubentityPath[] picked)
-        {
-            _picked = picked;
-        }
-
-        public FullSubentityPath[] GetPickedEntities() => _picked;
+        public FullSubentityPath[] GetPickedEntities() => new FullSubentityPath[0];
     }
 
     public delegate void PointMonitorEventHandler(object sender, PointMonitorEventArgs e);
@@ -247,11 +208,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public class PointMonitorEventArgs : EventArgs
     {
         private readonly List<string> _toolTips = new List<string>();
-
-        internal PointMonitorEventArgs(InputPointContext context)
-        {
-            Context = context;
-        }
 
         public InputPointContext Context { get; }
 
