@@ -144,7 +144,7 @@ public class CommandsTests
                 tr.AddNewlyCreatedDBObject(line, true);
             }
             var product = (BlockTableRecord)tr.GetObject(((BlockReference)tr.GetObject(block, OpenMode.ForRead)).BlockTableRecord, OpenMode.ForWrite);
-            var attribute = new AttributeDefinition(new Point3d(24, 30, 0), "", "AQSL-CR", "", ObjectId.Null);
+            var attribute = new AttributeDefinition { Position = new Point3d(24, 30, 0), Tag = "AQSL-CR" };
             product.AppendEntity(attribute);
             tr.AddNewlyCreatedDBObject(attribute, true);
             tr.Commit();

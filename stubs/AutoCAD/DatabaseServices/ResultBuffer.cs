@@ -10,6 +10,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>DXF group codes (the numbers are those of the DXF format).</summary>
     public enum DxfCode
     {
+        Text = 1,
         BinaryChunk = 310,
         SoftPointerId = 330,
     }
