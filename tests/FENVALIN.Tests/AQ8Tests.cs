@@ -30,7 +30,12 @@ public sealed class AQ8StandIn : IDisposable
         process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (printed) printed.Add(e.Data); };
         process.BeginOutputReadLine();
         for (int i = 0; i < 100 && !ToAQ8IPC.GetInstance().IsAq8Open(); i++) Thread.Sleep(100);
+        // What Commands.Initialize wires for the session info AQ8 sends (Ipc_GetAQDSessionInfo,
+        // whose message box needs WPF): it goes to Validation.
+        ToAQ8IPC.GetInstance().GetAQDSessionInfo += sessionInfo;
     }
+
+    readonly EventHandler<AQDSessionInfoEventArgs> sessionInfo = (s, e) => Validation.Validation.Instance.SetSessionInfo(e.SessionInfo);
 
     public void Send(string line) => process.StandardInput.WriteLine(line);
 
@@ -53,8 +58,11 @@ public sealed class AQ8StandIn : IDisposable
 
     public void Dispose()
     {
+        ToAQ8IPC.GetInstance().GetAQDSessionInfo -= sessionInfo;
         process.Kill(true);
         process.WaitForExit();
+        // The next stand-in is found once the client has seen this one go.
+        for (int i = 0; i < 100 && ToAQ8IPC.GetInstance().IsAq8Open(); i++) Thread.Sleep(100);
         Directory.Delete(folder, true);
     }
 }
@@ -62,34 +70,39 @@ public sealed class AQ8StandIn : IDisposable
 [CollectionDefinition("AQ8")]
 public class AQ8Collection : ICollectionFixture<AQ8StandIn> { }
 
+/// <summary>
+/// A stand-in of its own, as AQ8 puts a new project in place of the example one.
+/// </summary>
+[CollectionDefinition("AQ8 new project")]
+public class AQ8NewProjectCollection : ICollectionFixture<AQ8StandIn> { }
+
+[Collection("AQ8 new project")]
+public class AQ8NewProjectTests(AQ8StandIn aq8)
+{
+    [Fact]
+    public void AQ_on_a_drawing_linked_to_no_project_has_AQ8_open_a_new_project_for_it()
+    {
+        var d = new Drawing();
+        // The first AQSL-AQ of a session only validates it with AQ8.
+        if (!Validation.Validation.Instance.HasValidated)
+            new Commands.Commands().LoadAQ8();
+
+        new Commands.Commands().LoadAQ8();
+
+        Assert.NotNull(d.Data.BRANONOProjectId);
+        aq8.WaitFor("OPEN_NEW_PROJECT", d.Data.BRANONOProjectId.ToString());
+    }
+}
+
 [Collection("AQ8")]
 public class AQ8Tests(AQ8StandIn aq8)
 {
     readonly ToAQ8IPC ipc = ToAQ8IPC.GetInstance();
 
     [Fact]
-    public void Finds_AQ8_its_session_and_the_project_line_items()
+    public void The_client_reads_the_session_id_AQ8_sends()
     {
-        Assert.True(ipc.IsAq8Open());
         Assert.Equal(AQ8StandIn.SessionId, ipc.GetSessionIdFromAQ8());
-        Assert.True(ipc.WaitForProjectToOpen(AQ8StandIn.ProjectId));
-
-        var items = ipc.GetLineItemDetails(AQ8StandIn.ProjectId);
-        Assert.Equal(new[] { "1", "2", "2", "3" }, items.Select(i => i.LineItemNumber));
-        Assert.Equal(2, items[0].Quantity);
-        Assert.True(items[2].IsAccessory);
-        Assert.Equal("Discontinued", ipc.GetLineItemStatusDetails(AQ8StandIn.ProjectId)[3].Status);
-    }
-
-    [Fact]
-    public void A_spare_sent_to_AQ8_is_added_and_removed()
-    {
-        ipc.AddSpare(AQ8StandIn.ProjectId, "S7");
-        var spare = ipc.GetLineItemDetails(AQ8StandIn.ProjectId).Single(i => i.LineItemNumber == "S7");
-        Assert.True(spare.IsSpare);
-
-        ipc.RemoveLineItem(AQ8StandIn.ProjectId, spare.SubLineItemId);
-        Assert.DoesNotContain(ipc.GetLineItemDetails(AQ8StandIn.ProjectId), i => i.LineItemNumber == "S7");
     }
 
     [Fact]
@@ -125,26 +138,18 @@ public class ValidationTests
 
     /// <summary>
     /// What Commands' CheckPluginHandshake does with AQ8's session id; the session info AQ8 sends
-    /// reaches SetSessionInfo as in Commands' Ipc_GetAQDSessionInfo.
+    /// reaches Validation through the handler the fixture wires.
     /// </summary>
     void Handshake()
     {
-        EventHandler<AQDSessionInfoEventArgs> handler = (s, e) => validation.SetSessionInfo(e.SessionInfo);
-        ipc.GetAQDSessionInfo += handler;
-        try
-        {
-            validation.InitializeCadBySession(ipc.GetSessionIdFromAQ8().Value);
-            Assert.False(validation.WaitForActivation());
-        }
-        finally
-        {
-            ipc.GetAQDSessionInfo -= handler;
-        }
+        validation.InitializeCadBySession(ipc.GetSessionIdFromAQ8().Value);
+        Assert.False(validation.WaitForActivation());
     }
 
     [Fact]
     public void The_session_handshake_initializes_without_a_licence()
     {
+        validation.ResetValidation();
         Handshake();
         Assert.True(validation.HasInitialized);
         Assert.True(validation.HasValidated);

@@ -4,7 +4,7 @@ using FENVALIN.Lib;
 
 namespace FENVALIN.Tests;
 
-[Collection("drawing")]
+[Collection("AQ8")]
 public class AQCadEventsTests
 {
     [Fact]

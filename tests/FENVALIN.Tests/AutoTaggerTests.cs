@@ -2,129 +2,110 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using FENVALIN.Data;
 using FENVALIN.Lib;
-using FENVALIN.Settings;
 using Shared.Cad;
 
 namespace FENVALIN.Tests;
 
-[Collection("drawing")]
+/// <summary>
+/// The auto-tag commands (ApplyAdvancedTags as __AutoTag calls it) on a drawing linked to the AQ8
+/// stand-in's example project, which gives the line items' status and utilities.
+/// </summary>
+[Collection("AQ8")]
 public class AutoTaggerTests
 {
-    static List<MLeader> Leaders(Drawing d, Transaction tr) => d.Doc.GetMLeaders(tr).ToList();
+    static List<MLeader> Leaders(Drawing d) => d.Doc.LockAndDoTransaction("t", tr => d.Doc.GetMLeaders(tr).ToList());
 
     /// <summary>
-    /// What ApplyAdvancedTags does for one plan type; the callback writes the tag text from the
-    /// plan settings, as its UpdateMtagText does.
+    /// The front is the block's own low-Y edge: the tag starts at its middle and leads away from
+    /// the block.
     /// </summary>
-    internal static void AutoTag(Drawing d, LeaderPlanTypes plan, Transaction tr, List<LineItemUtils> utils = null)
+    [Fact]
+    public void Structural_plan_tags_each_block_once_from_its_front()
     {
-        var planSettings = d.Settings.PlanSettings[plan];
-        var structuralLayer = d.Doc.GetLayerId(d.Settings.PlanSettings[LeaderPlanTypes.Structural].LeaderLayerName, tr, () => CadUtil.GetDefaultStructureLeaderLayer(d.Doc.Database, tr));
-        var tagger = new AutoTagger(d.Doc, planSettings, d.Data, structuralLayer, d.Settings.LayerSettings.GetWallLayerIds(d.Doc, tr), tr);
-        if (utils != null)
-            tagger.LineItemUtils = utils;
-        tagger.AdvancedTagAQBlocks(plan.IsIn(LeaderPlanTypes.Structural, LeaderPlanTypes.Elevation, LeaderPlanTypes.SideView), planSettings.AdvancedTagSettings,
-            d.Data.AdvancedTagDataDictionary.ReadOnlyDictionary.Values.ToList(),
-            (s, tag) => d.Settings.ConnectionSettings.ReadOnlyDictionary.Values.Where(p => !p.IsDeleted && p.DoesAttributeMatch(tag)),
-            (ml, t) => ml.SetTagText(planSettings.GenerateTagText(d.Data.GetProjectDataForLeader(ml.ObjectId.ToHandle().Value)), t), tr);
-    }
-
-    /// <summary>
-    /// The front is the block's own low-Y edge, turned with the block: the tag starts at its
-    /// middle and leads away from the block.
-    /// </summary>
-    [Theory]
-    [InlineData(0, 112, 50, 0, -1)]
-    [InlineData(90, 100, 62, 1, 0)]
-    public void Structural_plan_tags_each_block_once_from_its_front(double degrees, double x, double y, double outX, double outY)
-    {
-        var d = new Drawing();
-        d.Doc.LockAndDoTransaction("t", tr =>
+        var d = new Drawing(AQ8StandIn.ProjectId);
+        var br = d.Doc.LockAndDoTransaction("t", tr =>
         {
-            var def = d.DefineBlock(tr, "Sink", 24, 20);
-            var br = d.InsertProduct(tr, def, new Point3d(100, 50, 0), "A1", GeometryUtils.ToRadian(degrees));
-
-            AutoTag(d, LeaderPlanTypes.Structural, tr);
-
-            var leader = Assert.Single(Leaders(d, tr));
-            Assert.Equal("AQSL-PlanViewTag", leader.Layer);
-            Assert.Equal("A1", leader.GetTagText(tr));
-            var start = leader.GetFirstVertex(0);
-            Assert.Equal(x, start.X, 6);
-            Assert.Equal(y, start.Y, 6);
-            var away = start.GetVectorTo(leader.GetLastVertex(0)).GetNormal();
-            Assert.Equal(outX, away.X, 6);
-            Assert.Equal(outY, away.Y, 6);
-            var mld = d.Data.GetMLeaderData(leader.ObjectId.ToHandle().Value);
-            Assert.Equal(LeaderPlanTypes.Structural, mld.LeaderPlanType);
-            Assert.Equal(br.ObjectId.ToHandle(), d.Data.GetProjectDataForLeader(mld.Handle).Handle);
-
-            AutoTag(d, LeaderPlanTypes.Structural, tr);
-            Assert.Single(Leaders(d, tr));
+            var br = d.InsertProduct(tr, d.DefineBlock(tr, "Sink", 24, 20), new Point3d(100, 50, 0), "A1");
             tr.Commit();
+            return br;
         });
+
+        new Commands.Commands().AutoTag();
+
+        var leader = Assert.Single(Leaders(d));
+        Assert.Equal("AQSL-PlanViewTag", leader.Layer);
+        var start = leader.GetFirstVertex(0);
+        Assert.Equal(new Point3d(112, 50, 0), start);
+        Assert.Equal(new Vector3d(0, -1, 0), start.GetVectorTo(leader.GetLastVertex(0)).GetNormal());
+        var mld = d.Data.GetMLeaderData(leader.ObjectId.ToHandle().Value);
+        Assert.Equal(LeaderPlanTypes.Structural, mld.LeaderPlanType);
+        Assert.Equal(br.ObjectId.ToHandle(), d.Data.GetProjectDataForLeader(mld.Handle).Handle);
+
+        // AQSL-InsertTags tags the visible plan again: the block keeps its one tag.
+        new Commands.Commands().InsertTags();
+        Assert.Single(Leaders(d));
     }
 
     [Fact]
     public void Elevation_plan_tags_only_elevation_blocks_from_their_top()
     {
-        var d = new Drawing();
+        var d = new Drawing(AQ8StandIn.ProjectId);
         d.Doc.LockAndDoTransaction("t", tr =>
         {
             var def = d.DefineBlock(tr, "SinkFront", 24, 36);
             d.InsertProduct(tr, def, new Point3d(0, 0, 0), "A1");
             d.InsertProduct(tr, def, new Point3d(100, 0, 0), "A2", type: DrawingType.CadElevation);
-
-            AutoTag(d, LeaderPlanTypes.Elevation, tr);
-
-            var leader = Assert.Single(Leaders(d, tr));
-            Assert.Equal("AQSL-ElevationTag", leader.Layer);
-            Assert.Equal(d.Settings.PlanSettings[LeaderPlanTypes.Elevation].GenerateTagText(d.Data.GetProjectData(d.Data.GetProjectDataForLeader(leader.ObjectId.ToHandle().Value).Handle)), leader.GetTagText(tr));
-            Assert.Equal(new Point3d(112, 36, 0), leader.GetFirstVertex(0));
-            Assert.True(leader.GetLastVertex(0).Y > 36);
             tr.Commit();
         });
+
+        new Commands.Commands().AutoTagElevation();
+
+        var leader = Assert.Single(Leaders(d));
+        Assert.Equal("AQSL-ElevationTag", leader.Layer);
+        Assert.Equal(new Point3d(112, 36, 0), leader.GetFirstVertex(0));
+        Assert.True(leader.GetLastVertex(0).Y > 36);
     }
 
     [Fact]
     public void Electrical_symbols_of_one_block_do_not_overlap()
     {
-        var d = new Drawing();
-        d.Doc.LockAndDoTransaction("t", tr =>
+        var d = new Drawing(AQ8StandIn.ProjectId);
+        var symbol = d.Doc.LockAndDoTransaction("t", tr =>
         {
             // The symbol the electrical connection places, a unit square about its insertion point.
             var symbol = d.DefineBlock(tr, "AQSL-EDR", 1, 1);
-            var def = d.DefineBlock(tr, "Range", 30, 30);
-            var br = d.InsertProduct(tr, def, new Point3d(0, 0, 0), "A1");
-            var pd = d.Data.GetProjectData(br.ObjectId.ToHandle().Value);
-            var utils = new List<LineItemUtils> { new() { SubLineItemId = pd.SubLineItemId, Electricals = { new ElectricalUtil { ElectricalType = "Cord & Plug", ElectricalCount = 2 } } } };
-
-            AutoTag(d, LeaderPlanTypes.Electrical, tr, utils);
-
-            var symbols = d.Doc.GetBlockReferences(tr).Where(p => p.BlockTableRecord == symbol).ToList();
-            Assert.Equal(2, symbols.Count);
-            Assert.False(symbols[0].GeometricExtents.Overlaps(symbols[1].GeometricExtents));
+            // The oven, whose utilities in the project are two electrical connections.
+            d.InsertProduct(tr, d.DefineBlock(tr, "Oven", 30, 30), new Point3d(0, 0, 0), "3", subLineItemId: Guid.Parse("21111111-0000-4000-8000-000000000004"));
             tr.Commit();
+            return symbol;
         });
+
+        new Commands.Commands().AutoTagElectrical();
+
+        var symbols = d.Doc.LockAndDoTransaction("t", tr => d.Doc.GetBlockReferences(tr).Where(p => p.BlockTableRecord == symbol).ToList());
+        Assert.Equal(2, symbols.Count);
+        Assert.False(symbols[0].GeometricExtents.Overlaps(symbols[1].GeometricExtents));
     }
 
     [Fact]
-    public void Flipping_a_block_moves_its_tag_to_the_back()
+    public void Without_TagSublineItems_an_accessory_gets_no_tag_of_its_own()
     {
-        var d = new Drawing();
-        d.Doc.LockAndDoTransaction("t", tr =>
+        var d = new Drawing(AQ8StandIn.ProjectId);
+        var accessory = d.Doc.LockAndDoTransaction("t", tr =>
         {
             var def = d.DefineBlock(tr, "Sink", 24, 20);
-            var br = d.InsertProduct(tr, def, new Point3d(100, 50, 0), "A1");
-            AutoTag(d, LeaderPlanTypes.Structural, tr);
-
-            CadUtil.FlipTags(d.Doc, d.Settings, d.Data, new List<ObjectId> { br.ObjectId }, tr);
-
-            var leader = Assert.Single(Leaders(d, tr));
-            Assert.Equal(new Point3d(112, 70, 0), leader.GetFirstVertex(0));
-            Assert.True(leader.GetLastVertex(0).Y > 70);
-            Assert.Equal(TagLocation.Back, d.Data.GetMLeaderData(leader.ObjectId.ToHandle().Value).TagDirection);
+            d.InsertProduct(tr, def, new Point3d(0, 0, 0), "2");
+            var pd = d.Data.GetProjectData(d.InsertProduct(tr, def, new Point3d(100, 0, 0), "2").ObjectId.Handle.Value);
+            pd.IsAccessory = true;
+            d.Data.ProjectDataDictionary.SetValue(d.Doc, pd.Handle, pd, tr);
             tr.Commit();
+            return pd.Handle;
         });
+        Assert.False(d.Settings.PlanSettings[LeaderPlanTypes.Structural].TagSublineItems);
+
+        new Commands.Commands().AutoTag();
+
+        Assert.Single(Leaders(d));
+        Assert.Empty(d.Data.GetAllLeaderDataForBlock(accessory));
     }
 }

@@ -19,7 +19,6 @@ namespace FENVALIN.Tests;
 public class CommandsTests
 {
     static readonly Guid Item1 = Guid.Parse("21111111-0000-4000-8000-000000000001");
-    static bool sessionInfoWired;
     readonly AQ8StandIn aq8;
     readonly Document doc;
     readonly BRANONODrawingData dd;
@@ -28,14 +27,6 @@ public class CommandsTests
     public CommandsTests(AQ8StandIn aq8)
     {
         this.aq8 = aq8;
-        lock (typeof(CommandsTests))
-            if (!sessionInfoWired)
-            {
-                // What Commands.Initialize wires for the session info AQ8 sends (Ipc_GetAQDSessionInfo,
-                // whose message box needs WPF): it goes to Validation.
-                ToAQ8IPC.GetInstance().GetAQDSessionInfo += (s, e) => Validation.Validation.Instance.SetSessionInfo(e.SessionInfo);
-                sessionInfoWired = true;
-            }
         doc = AcApp.DocumentManager.Add("");
         var id = doc.LockAndDoTransaction("test", tr =>
         {
@@ -233,6 +224,9 @@ public class CommandsTests
     {
         var other = Guid.NewGuid();
         doc.LockAndDoTransaction("test", tr => { dd.SetProjectId(doc, other, tr); tr.Commit(); });
+        // The first AQSL-AQ of a session only validates it with AQ8.
+        if (!Validation.Validation.Instance.HasValidated)
+            new Commands.Commands().LoadAQ8();
         new Commands.Commands().LoadAQ8();
         aq8.WaitFor("OPEN_PROJECT", other.ToString());
     }

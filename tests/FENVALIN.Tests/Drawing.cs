@@ -14,7 +14,8 @@ namespace FENVALIN.Tests;
 
 /// <summary>
 /// A new stand-in drawing made ready as Handle_DocumentCreated does (drawing id, data and settings
-/// through the controller), with helpers to put product blocks in it.
+/// through the controller), linked to a project when one is given, with helpers to put product
+/// blocks in it.
 /// </summary>
 sealed class Drawing
 {
@@ -22,7 +23,7 @@ sealed class Drawing
     public BRANONODrawingData Data { get; }
     public BRANONODrawingSettings Settings { get; }
 
-    public Drawing()
+    public Drawing(Guid? projectId = null)
     {
         Doc = Application.DocumentManager.Add("");
         Data = new BRANONODrawingData();
@@ -31,6 +32,7 @@ sealed class Drawing
         {
             var id = Doc.GetOrCreateBRANONODrawingId(tr);
             BRANONODrawingDataController.Instance.Init(Doc, id, false, Data, Settings, tr, null);
+            Data.SetProjectId(Doc, projectId, tr);
             tr.Commit();
         });
     }

@@ -4,12 +4,17 @@ using Shared.Cad;
 
 namespace FENVALIN.Tests;
 
+/// <summary>
+/// The DRAW_SCHEDULE work (Commands.13 ph.ccw, called by ipc_DrawNewSchedule) names AQDMessageBox
+/// and runs on the WPF dispatcher, so it can't run here; the tests call the two DynamicScheduleGen
+/// steps it takes for each subtable.
+/// </summary>
 [Collection("drawing")]
 public class DynamicScheduleGenTests
 {
     /// <summary>
-    /// The schedule AQ8 sends, drawn as the DRAW_SCHEDULE work (Commands.13 ph.ccw) draws each
-    /// subtable; the table is placed at the point typed.
+    /// The schedule AQ8 sends, drawn as ph.ccw draws each subtable; the table is placed at the
+    /// point typed.
     /// </summary>
     static Table Draw(Drawing d, UtilityScheduleRequestData schedule, bool repeatItemNumberColumn)
     {
@@ -35,27 +40,27 @@ public class DynamicScheduleGenTests
         ItemNumberColumn = itemNumberColumn,
         Columns = new List<ScheduleColumns>
         {
-            new() { OriginalHeader = "ITEM", Header = "Item" },
             new() { OriginalHeader = "DESCRIPTION", Header = "Description" },
+            new() { OriginalHeader = "ITEM", Header = "Item" },
             new() { OriginalHeader = "VOLTS", Header = "Volts" },
         },
-        Values = new[] { new[] { "1", "Reach-in refrigerator", "120" }, new[] { "2", "Hand sink", "" } },
+        Values = new[] { new[] { "Reach-in refrigerator", "1", "120" }, new[] { "Hand sink", "2", "" } },
     };
 
     static string[] Row(Table t, int row) => Enumerable.Range(0, t.Columns.Count).Select(c => t.Cells[row, c].TextString).ToArray();
 
     [Fact]
-    public void Table_has_a_title_a_header_and_a_row_per_item_with_the_item_number_repeated()
+    public void Table_has_a_title_a_header_and_a_row_per_item_with_the_item_number_column_repeated_though_not_first()
     {
         var d = new Drawing();
-        var t = Draw(d, Schedule(0), true);
+        var t = Draw(d, Schedule(1), true);
 
         Assert.False(t.ObjectId.IsNull);
         Assert.Equal(4, t.Rows.Count);
         Assert.Equal("Electrical schedule", t.Cells[0, 0].TextString);
-        Assert.Equal(new[] { "Item", "Description", "Volts", "Item" }, Row(t, 1));
-        Assert.Equal(new[] { "1", "Reach-in refrigerator", "120", "1" }, Row(t, 2));
-        Assert.Equal(new[] { "2", "Hand sink", "", "2" }, Row(t, 3));
+        Assert.Equal(new[] { "Description", "Item", "Volts", "Item" }, Row(t, 1));
+        Assert.Equal(new[] { "Reach-in refrigerator", "1", "120", "1" }, Row(t, 2));
+        Assert.Equal(new[] { "Hand sink", "2", "", "2" }, Row(t, 3));
     }
 
     [Fact]
@@ -64,7 +69,7 @@ public class DynamicScheduleGenTests
         var d = new Drawing();
         var t = Draw(d, Schedule(null), true);
 
-        Assert.Equal(new[] { "Item", "Description", "Volts" }, Row(t, 1));
-        Assert.Equal(new[] { "1", "Reach-in refrigerator", "120" }, Row(t, 2));
+        Assert.Equal(new[] { "Description", "Item", "Volts" }, Row(t, 1));
+        Assert.Equal(new[] { "Reach-in refrigerator", "1", "120" }, Row(t, 2));
     }
 }

@@ -2,23 +2,37 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using FENVALIN.AQ8;
 using FENVALIN.Lib;
+using Shared.Cad;
 
 namespace FENVALIN.Tests;
 
-[Collection("drawing")]
+/// <summary>
+/// AQSL-NewNum and the AQSL-NextNum it queues, run as AutoCAD runs them, on products tagged by
+/// AQSL-AutoTag.
+/// </summary>
+[Collection("AQ8")]
 public class RenumbererTests
 {
     /// <summary>
-    /// Three products numbered 1 to 3, each with its structural tag; returns the tags' handles.
+    /// Three products numbered 1 to 3, in a drawing linked to the example project, each with the
+    /// structural tag AQSL-AutoTag gives it; returns the tags from left to right. Unless linked,
+    /// the drawing is unlinked again afterwards.
     /// </summary>
-    internal static List<MLeader> TaggedProducts(Drawing d, Guid? thirdSubLineItem = null)
+    internal static List<MLeader> TaggedProducts(Drawing d, Guid? thirdSubLineItem = null, bool linked = false)
     {
-        return d.Doc.LockAndDoTransaction("t", tr =>
+        d.Doc.LockAndDoTransaction("t", tr =>
         {
             var def = d.DefineBlock(tr, "Sink", 24, 20);
             for (int i = 1; i <= 3; i++)
                 d.InsertProduct(tr, def, new Point3d(100 * i, 0, 0), $"{i}", subLineItemId: i == 3 ? thirdSubLineItem : null);
-            AutoTaggerTests.AutoTag(d, LeaderPlanTypes.Structural, tr);
+            d.Data.SetProjectId(d.Doc, AQ8StandIn.ProjectId, tr);
+            tr.Commit();
+        });
+        new Commands.Commands().AutoTag();
+        return d.Doc.LockAndDoTransaction("t", tr =>
+        {
+            if (!linked)
+                d.Data.SetProjectId(d.Doc, null, tr);
             var leaders = d.Doc.GetMLeaders(tr).OrderBy(p => p.GetFirstVertex(0).X).ToList();
             tr.Commit();
             return leaders;
@@ -26,25 +40,14 @@ public class RenumbererTests
     }
 
     /// <summary>
-    /// AQSL-NewNum then AQSL-NextNum as the commands run them, the answers typed in turn.
+    /// AQSL-NewNum, then each AQSL-NextNum it queues, the answers typed in turn.
     /// </summary>
-    internal static List<bool> Renumber(Drawing d, params string[] answers)
+    internal static void Renumber(Drawing d, params string[] answers)
     {
         Console.SetIn(new StringReader(string.Join("\n", answers) + "\n"));
-        var results = new List<bool>();
-        var next = true;
-        for (int i = 0; next; i++)
-        {
-            next = d.Doc.LockAndDoTransaction("_NextNum", tr =>
-            {
-                var r = i == 0 ? Renumberer.Start(d.Doc, d.Settings, d.Data, tr) : Renumberer.Next(d.Doc, tr);
-                d.Data.Save(d.Doc, tr);
-                tr.Commit();
-                return r;
-            });
-            results.Add(next);
-        }
-        return results;
+        new Commands.Commands().NewNum();
+        while (d.Doc.StandInTakeQueuedString() == "AQSL-NextNum ")
+            new Commands.Commands().NextNum();
     }
 
     [Fact]
@@ -54,16 +57,15 @@ public class RenumbererTests
         var leaders = TaggedProducts(d);
         string h(int i) => leaders[i].ObjectId.Handle.ToString();
 
-        var results = Renumber(d,
-            h(2),                 // next after the highest number: 4
-            h(0),                 // then 5
+        Renumber(d,
+            h(2),                 // AQSL-NewNum: next after the highest number, 4
+            h(0),                 // each AQSL-NextNum goes on in that series: 5
             "Change", "10", h(1), // 10
             "Repeat", h(0),       // 10 again
             "New", "B1", h(2),    // B1
             h(1),                 // B2
             "");
 
-        Assert.Equal(new[] { true, true, true, true, true, true, false }, results);
         d.Doc.LockAndDoTransaction("check", tr =>
         {
             Assert.Equal(new[] { "10", "B2", "B1" }, leaders.Select(p => p.GetTagText(tr)));
@@ -97,27 +99,49 @@ public class RenumbererTests
 }
 
 [Collection("AQ8")]
-public class RenumbererWithProjectTests(AQ8StandIn aq8)
+public class RenumbererWithProjectTests
 {
+    static readonly Guid Oven = Guid.Parse("21111111-0000-4000-8000-000000000004");
+    readonly ToAQ8IPC ipc = ToAQ8IPC.GetInstance();
+
+    /// <summary>
+    /// Renumbers the oven (item 3 of the example project, the third product here) in a drawing
+    /// linked to the project, after the keywords typed, with the given spare added to the project
+    /// first; returns the project's line items, and restores the project whatever happens.
+    /// </summary>
+    List<LineItemDetails> RenumberTheOven(string spare, params string[] keywords)
+    {
+        var oven = ipc.GetLineItemDetails(AQ8StandIn.ProjectId).Single(p => p.SubLineItemId == Oven);
+        try
+        {
+            if (spare != null)
+                ipc.AddSpare(AQ8StandIn.ProjectId, spare);
+            var d = new Drawing();
+            var leaders = RenumbererTests.TaggedProducts(d, oven.SubLineItemId, true);
+            RenumbererTests.Renumber(d, [.. keywords, leaders[2].ObjectId.Handle.ToString(), ""]);
+            return ipc.GetLineItemDetails(AQ8StandIn.ProjectId);
+        }
+        finally
+        {
+            foreach (var item in ipc.GetLineItemDetails(AQ8StandIn.ProjectId).Where(p => p.IsSpare))
+                ipc.RemoveLineItem(AQ8StandIn.ProjectId, item.SubLineItemId);
+            ipc.UpdateLineItem(oven);
+        }
+    }
+
     [Fact]
     public void Spare_goes_to_the_project_and_a_renumbered_item_is_renamed_there()
     {
-        var ipc = ToAQ8IPC.GetInstance();
-        var oven = ipc.GetLineItemDetails(AQ8StandIn.ProjectId).Single(p => p.LineItemNumber == "3");
-        var d = new Drawing();
-        var leaders = RenumbererTests.TaggedProducts(d, oven.SubLineItemId);
-        d.Doc.LockAndDoTransaction("link", tr => { d.Doc.SetBRANONOProjectID(AQ8StandIn.ProjectId, tr); tr.Commit(); });
+        var items = RenumberTheOven(null, "Spare", "S7");
+        Assert.True(items.Single(p => p.LineItemNumber == "S7").IsSpare);
+        Assert.Equal("4", items.Single(p => p.SubLineItemId == Oven).LineItemNumber);
+    }
 
-        RenumbererTests.Renumber(d, "Spare", "S7", leaders[2].ObjectId.Handle.ToString(), "");
-
-        var items = ipc.GetLineItemDetails(AQ8StandIn.ProjectId);
-        var spare = items.Single(p => p.LineItemNumber == "S7");
-        Assert.True(spare.IsSpare);
-        var renamed = items.Single(p => p.SubLineItemId == oven.SubLineItemId);
-        Assert.Equal("4", renamed.LineItemNumber);
-
-        ipc.RemoveLineItem(AQ8StandIn.ProjectId, spare.SubLineItemId);
-        renamed.LineItemNumber = "3";
-        ipc.UpdateLineItem(renamed);
+    [Fact]
+    public void A_spare_holding_the_typed_number_is_removed_from_the_project()
+    {
+        var items = RenumberTheOven("S7", "Change", "S7");
+        Assert.DoesNotContain(items, p => p.IsSpare);
+        Assert.Equal("S7", items.Single(p => p.SubLineItemId == Oven).LineItemNumber);
     }
 }

@@ -2,6 +2,7 @@ using Autodesk.AutoCAD.Customization;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using FENVALIN.Data;
+using FENVALIN.Lib;
 using FENVALIN.Settings;
 using FENVALIN.UI;
 using FENVALIN.UI.ScheduleTables;
@@ -13,6 +14,9 @@ namespace FENVALIN.Tests;
 
 /// <summary>
 /// The parts of the UI jobs that run without WPF: the Z axis and options windows' controllers and the ribbon.
+/// The windows and controls themselves (ZAxisEditWindow, OptionsWindow with its LayerSettingsControl,
+/// ProjectDataEdit) are WPF types and can't run here, nor can the ribbon timer's stages, which run on the
+/// WPF dispatcher: the tests call the controllers as the windows do and do the timer's stages themselves.
 /// </summary>
 public class UiControllerTests
 {
@@ -87,7 +91,29 @@ public class UiControllerTests
     }
 
     [Fact]
-    public void Ribbon_built_from_the_embedded_cuix_shows_only_the_AQ_panel_without_a_licence()
+    public void A_layer_changed_on_the_options_layer_tab_reaches_the_drawings_settings()
+    {
+        var d = new Drawing();
+        d.Doc.LockAndDoTransaction("options", tr =>
+        {
+            var controller = new SettingsEditController();
+            // Init's last step, the schedule tab's controller, names WPF types further in and throws
+            // here; the layer tab's lists are made before it.
+            try { controller.Init(d.Doc, d.Data.BRANONODrawingId, d.Settings, d.Data, tr, false); }
+            catch (FileNotFoundException) { }
+            // The plan tab's second row, the tag layer, as its combo box sets it; then OK.
+            controller.PlanLayers[1].LayerName = "MY-TAGS";
+            controller.Commit();
+            tr.Commit();
+        });
+
+        var reopened = new BRANONODrawingSettings();
+        d.Doc.LockAndDoTransaction("reopen", tr => reopened.Init(d.Doc, d.Data.BRANONODrawingId, true, tr));
+        Assert.Equal("MY-TAGS", reopened.PlanSettings[LeaderPlanTypes.Structural].LeaderLayerName);
+    }
+
+    [Fact]
+    public void LoadGui_without_a_licence_shows_only_the_AQ_panel_and_enables_by_the_drawings_link()
     {
         // CUIRibbon copies its cuix and registers it on the WPF dispatcher, absent here: do those two
         // stages, then the plug-in merges the tab and sets the buttons when a drawing is activated.
@@ -101,7 +127,9 @@ public class UiControllerTests
         main.Save();
 
         CUIRibbon.Instance.LoadRibbons();
-        _ = new Drawing();
+        var d = new Drawing();
+        d.Doc.LockAndDoTransaction("link", tr => { d.Data.SetProjectId(d.Doc, Guid.NewGuid(), tr); tr.Commit(); });
+        new Commands.Commands().LoadGui();
 
         var tab = Ribbon.Ribbon.Tabs.Single(p => p.Id == "RBNU_210_C1CD5");
         Assert.Equal(new[] { "RBNU_210_C4ABE" }, tab.Panels.Where(p => p.IsVisible).Select(p => p.Source.Id));
@@ -110,5 +138,7 @@ public class UiControllerTests
         Assert.Equal("AQSL-AQ", ((Autodesk.Windows.RibbonButton)open).CommandParameter.ToString().Trim());
         // The update button is set last: hidden means every button the plug-in looks up was found.
         Assert.False(tab.Panels.Single(p => p.Source.Id == "RBNU_210_6A7ED").Source.Items.Single(p => p.Id == "btnUpdate").IsVisible);
+        // The link check: the drawing, linked after it was activated, enables syncing with its project.
+        Assert.True(tab.Panels.Single(p => p.Source.Id == "RBNU_210_9493C").Source.Items.Single(p => p.Id == "btnSyncProject").IsEnabled);
     }
 }
