@@ -431,9 +431,9 @@ namespace FENVALIN.Commands
                 {
                     doc.CommandEnded -= onCommandEnded;
 
-                    // Built before the transaction from the pending nested data; it must be read
+                    // Built inside the transaction from the pending nested data; it must be read
                     // before that list is cleared at the end of this handler.
-                    var nbd = new BRANONONestedBlockData(blockDefinitionId, this.__nestedProjectData, btr.IsDynamicBlock);
+                    BRANONONestedBlockData nbd = null;
 
                     doc.LockAndDoTransaction<bool>("setup dynamic", (tr) =>
                     {
@@ -442,6 +442,7 @@ namespace FENVALIN.Commands
                         // changed it, for example by adding visibility parameters, so
                         // IsDynamicBlock is read afresh below.
                         btr = tr.GetObject(bt[blockName], OpenMode.ForWrite) as BlockTableRecord;
+                        nbd = new BRANONONestedBlockData(blockDefinitionId, this.__nestedProjectData, btr.IsDynamicBlock);
 
                         var addedBlockReference = tr.GetObject(addedBlockReferenceId, OpenMode.ForWrite) as BlockReference;
 
