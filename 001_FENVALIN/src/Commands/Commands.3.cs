@@ -225,32 +225,37 @@ namespace FENVALIN.Commands
                     // and reattached afterwards.
                     cadEvents.DocumentSaved -= cadEvents_DocumentSaved; // Stop looping while a potential message box pops up
 
-                    var tempFileName = doc.LockAndDoTransaction("cadEvents_DocumentSaved", (tr) =>
+                    try
                     {
-                        // The attached file is the temporary copy, not the document itself, while
-                        // the original file name is still the one sent to the project.
-                        var s = doc.SaveCopy();
+                        var tempFileName = doc.LockAndDoTransaction("cadEvents_DocumentSaved", (tr) =>
+                        {
+                            // The attached file is the temporary copy, not the document itself, while
+                            // the original file name is still the one sent to the project.
+                            var s = doc.SaveCopy();
 
-                        tr.Commit();
+                            tr.Commit();
 
-                        return s;
-                    });
+                            return s;
+                        });
 
-                    DebugAQDLogging.Instance.Log($"Document saved to {tempFileName}");
+                        DebugAQDLogging.Instance.Log($"Document saved to {tempFileName}");
 
-                    cadEvents.DocumentSaved += cadEvents_DocumentSaved;
-
-                    drawingInfo.DrawingInfo = new ProjectDrawingInfo
+                        drawingInfo.DrawingInfo = new ProjectDrawingInfo
+                        {
+                            Bloblink = bloblink,
+                            FileName = fileInfo.Name,
+                            LocalFilePath = tempFileName,
+                            ProjectID = projID
+                        };
+                        drawingInfo.IPCGuid = ipc.IPCGuid;
+                        DebugAQDLogging.Instance.Log("Begin attach drawing");
+                        ipc.AttachDrawingToProject(drawingInfo);
+                        DebugAQDLogging.Instance.Log("End attach drawing");
+                    }
+                    finally
                     {
-                        Bloblink = bloblink,
-                        FileName = fileInfo.Name,
-                        LocalFilePath = tempFileName,
-                        ProjectID = projID
-                    };
-                    drawingInfo.IPCGuid = ipc.IPCGuid;
-                    DebugAQDLogging.Instance.Log("Begin attach drawing");
-                    ipc.AttachDrawingToProject(drawingInfo);
-                    DebugAQDLogging.Instance.Log("End attach drawing");
+                        cadEvents.DocumentSaved += cadEvents_DocumentSaved;
+                    }
                 }
 
                 // The project is saved even when there is no cloud link and nothing was attached.
