@@ -329,7 +329,7 @@ namespace FENVALIN.Commands
                                             schedulerWrapper.ShowConnectionName = (bool)e?.ScheduleData?.ShowConnectionName;
                                             // Connection grouping is applied only when the
                                             // resolved block is a connection.
-                                            schedulerWrapper.ShowConnectionGrouping = blockData.IsConnection && (e?.ScheduleData?.ShowConnectionGrouping ?? false);
+                                            schedulerWrapper.ShowConnectionGrouping = blockData?.IsConnection == true && (e?.ScheduleData?.ShowConnectionGrouping ?? false);
                                             schedulerWrapper.ShowCustomTag = (CustomTag)e?.ScheduleData?.CustomTag;
                                             schedulerWrapper.ShowHushTestData = (bool)e?.ScheduleData?.ShowHushProductTestNumbers;
                                             schedulerWrapper.ShowLLILsorPrice = (bool)e?.ScheduleData?.ShowLLILsorPrice;
@@ -825,7 +825,7 @@ namespace FENVALIN.Commands
                         doc.LockAndDoTransaction("ipc_ZoomToSelectedItems", delegate (Transaction tr)
                         {
                             var bt = tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead) as BlockTable;
-                            var bldgBtr = tr.GetObject(bt[doc.Name], OpenMode.ForRead) as BlockTableRecord;
+                            var bldgBtr = tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead) as BlockTableRecord;
                             // Each Contains call enumerates the whole block table record, so the
                             // cost grows with the number of sent ids times the number of entities.
                             var existingIds = sentItemIds.Where(p => bldgBtr.Cast<ObjectId>().Contains(p));
@@ -992,10 +992,14 @@ namespace FENVALIN.Commands
                                         }
                                         catch { }
 
-                                        // The view file is deleted once its load command is
-                                        // queued, but only in this branch.
+                                        // The view file is deleted once the next command has
+                                        // ended, but only in this branch.
                                         if (viewFile != null && viewFile.Exists)
-                                            viewFile.Delete();
+                                            doc.RunOnCommandEndedOnce(delegate
+                                            {
+                                                try { viewFile.Delete(); }
+                                                catch { }
+                                            });
 
 
                                         threeDViewExist = true;
