@@ -66,16 +66,16 @@ namespace FENVALIN.Conversion.Settings
             // callers always get a non-null result.
             if (File.Exists(filePath))
             {
-                // FileMode.Open with default sharing; the stream is closed even if deserializing
-                // fails.
-                using (FileStream fs = new FileStream(filePath, FileMode.Open))
+                try
                 {
-                    try
+                    // Read-only, with default sharing; the stream is closed even if deserializing
+                    // fails.
+                    using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                     {
                         XmlSerializer serializer = new XmlSerializer(typeof(ScheduleSettingsFile));
                         ssf = serializer.Deserialize(fs) as ScheduleSettingsFile;
-                    } catch { }
-                }
+                    }
+                } catch { }
             }
             return ssf ??= new ScheduleSettingsFile();
         }
