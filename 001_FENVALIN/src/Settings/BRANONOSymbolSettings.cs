@@ -67,8 +67,9 @@ public class BRANONOSymbolSettings : DrawingDataBase
             {
                 // Looks for Name.dwg in a Drawings folder beside the running assembly; a null
                 // directory gives a relative path.
-                SetSymbol(doc, tr, Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? "", "Drawings", Name + ".dwg"));
+                id = SetSymbol(doc, tr, Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? "", "Drawings", Name + ".dwg"));
             }
+            SymbolId = id;
         } //end if we have a valid name
     }//end LoadObjectIds
 
