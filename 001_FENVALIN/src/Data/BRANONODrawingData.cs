@@ -535,8 +535,8 @@ namespace FENVALIN.Data
                                 i++;
                             }
                                 
-                            // now loop through the list of multiples and 
-                            // assign new guid to new handle, stored one goes to the original handle
+                            // now loop through the list of multiples and assign a new guid to
+                            // each other handle; the handle the stored link names keeps the stored one
 
                             foreach (var handle in handlesForCount)
                             {
@@ -549,10 +549,20 @@ namespace FENVALIN.Data
                                     CopyFromOneHandleToAnother(originalHandle, handle, doc, tr);
                                 }
 
+                                // the handle the stored link names keeps the stored uid
+                                if (handle == storedGuidInDictionary)
+                                    continue;
+
+                                // blocks and leaders both carry uids
+                                var copiedRef = tr.GetObject(handle.ToObjectId(doc), OpenMode.ForRead);
+
                                 // create new one for the handle
                                 var newUid = Guid.NewGuid();
                                 var newlink = new BRANONOUidLinkData(newUid, handle);
                                 UidToHandleDataDictionary.SetValue(doc, newUid, newlink, tr);
+                                copiedRef.UpgradeOpen();
+                                copiedRef.SetUID(newUid, tr);
+                                copiedRef.DowngradeOpen();
                             }
 
                         }
@@ -579,6 +589,8 @@ namespace FENVALIN.Data
                                 CopyFromOneHandleToAnother(oldhandle, handleForCount, doc, tr);
                                 // remove the dicitonary element
                                 RemoveKey(oldhandle);
+                                UidToHandleDataDictionary.SetValue(doc, pairUid,
+                                    new BRANONOUidLinkData(pairUid, handleForCount), tr);
                             }
                         }
                         #endregion
@@ -764,10 +776,9 @@ namespace FENVALIN.Data
                         }
                         item.BlockData = itemBlockData;
 
-                        // Every nested item is given the new block's uid in place of its own
-                        // sub-reference UID, so a block with several nested items gives them all
-                        // the same BlockUid.
-                        item.BlockUid = uid;
+                        // Every nested item keeps its own sub-reference UID, so the copied
+                        // visibility-state UID lists still match the items.
+                        item.BlockUid = p.BlockUid;
                         m.NestedProjectData.Add(item);
                     }
 
