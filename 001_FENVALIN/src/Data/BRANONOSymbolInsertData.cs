@@ -28,7 +28,7 @@ namespace FENVALIN.Data
         }
 
         /// <summary>
-        /// Handle is left to base.Clone here, unlike the sibling records that set it explicitly.
+        /// Handle is set explicitly here, like the sibling records.
         /// </summary>
         public override bool Clone(DrawingDataBase copy)
         {
@@ -37,6 +37,7 @@ namespace FENVALIN.Data
             if (copy is BRANONOSymbolInsertData bCopy)
             {
                 base.Clone(bCopy);
+                Handle = bCopy.Handle;
                 SymbolName = bCopy.SymbolName;
                 SymbolType = bCopy.SymbolType;
 
