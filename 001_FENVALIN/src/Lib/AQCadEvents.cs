@@ -146,7 +146,7 @@ namespace FENVALIN.Lib
                 // Idle path: unhook any earlier document so a stale CommandEnded handler cannot
                 // start the previous action, then queue a marker command whose end triggers the
                 // run.
-                if (!__delayed_runningSub)
+                if (!__delayed_runningSub && !__delayed_waiting)
                 {
                     if (__delayed_doc != null)
                     {
