@@ -43,8 +43,9 @@ namespace FENVALIN.Lib
 			lock (__ACadCommandEvents_lock)
 			{
 				// Returns false when tracking has never started. A drawing that is not in the
-				// dictionary makes the indexer throw rather than return false.
-				return __commandEventsDictionary?[doc]?.CommandRunning ?? false;
+				// dictionary also returns false.
+				ACadCommandEvents events = null;
+				return (__commandEventsDictionary?.TryGetValue(doc, out events) ?? false) && events != null && events.CommandRunning;
 			}
 		}
 
