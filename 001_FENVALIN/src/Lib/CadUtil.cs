@@ -25,10 +25,10 @@ namespace FENVALIN.Lib;
 public static class CadUtil {
     public static readonly Color ColorByBlock = Color.FromColorIndex(ColorMethod.ByBlock, 0);
     /// <summary>
-    /// Index 256 is stored here with ByBlock as the colour method. ColorNone uses index 257 with
+    /// Index 256 is stored here with ByLayer as the colour method. ColorNone uses index 257 with
     /// the None method.
     /// </summary>
-    public static readonly Color ColorByLayer = Color.FromColorIndex(ColorMethod.ByBlock, 256);
+    public static readonly Color ColorByLayer = Color.FromColorIndex(ColorMethod.ByLayer, 256);
     public static readonly Color ColorNone = Color.FromColorIndex(ColorMethod.None, 257);
 
     /// <summary>
@@ -937,17 +937,21 @@ public static class CadUtil {
         }
 
         foreach (Row row in tab.Rows) {
-            // Max throws on an empty sequence. Every row needs at least one measured, non-empty
-            // value cell with a text height, or this line fails.
-            var maximumHeight = cellRefToSizeDic.Where(p => p.Key.Row == row.TopRow && !p.Value.IsEmpty).Max(p => p.Value.Height);
+            // A row without a measured, non-empty value cell with a text height keeps its
+            // current height.
+            var heights = cellRefToSizeDic.Where(p => p.Key.Row == row.TopRow && !p.Value.IsEmpty).Select(p => p.Value.Height).ToList();
+            if (heights.Count == 0) continue;
+            var maximumHeight = heights.Max();
             row.Height = maximumHeight + 2 * marginsizev;
         }
 
         foreach (Column col in tab.Columns) {
             if(!columnsWithFixedWith.Contains(col.LeftColumn)) {
-                // Same empty-sequence rule as for rows: every column that is not fixed width needs
-                // a measured, non-merged cell.
-                var maximumHeight = cellRefToSizeDic.Where(p => p.Key.Column == col.LeftColumn && !p.Value.IsEmpty && !mergedCells.Contains(p.Key)).Max(p => p.Value.Width);
+                // Like a row, a column without a measured, non-merged cell keeps its current
+                // width.
+                var widths = cellRefToSizeDic.Where(p => p.Key.Column == col.LeftColumn && !p.Value.IsEmpty && !mergedCells.Contains(p.Key)).Select(p => p.Value.Width).ToList();
+                if (widths.Count == 0) continue;
+                var maximumHeight = widths.Max();
                 // The variable holds a width even though it is named as a height. Four horizontal
                 // margins are added on top of the four already added in NewCalcRotatedTextSize.
                 col.Width = maximumHeight + 4 * marginsizeh;
