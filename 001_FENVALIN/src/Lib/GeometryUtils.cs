@@ -100,13 +100,13 @@ namespace FENVALIN.Lib
         }
 
         /// <summary>
-        /// The bounds sort to -135..135, so this also holds for right-facing vectors; a vector at
-        /// 180 degrees gives pi, which lies outside that span.
+        /// Holds for angles from 135 to 180 degrees and from -180 to -135 degrees, bounds
+        /// included; a vector at 180 degrees gives pi, which lies inside that span.
         /// </summary>
         public static bool IsLeft(this Vector3d v)
         {
             double angle = v.GetAnglefromZero();
-            return __angleInDegreeSpan(angle, 135, -135);
+            return angle >= ToRadian(135) || angle <= ToRadian(-135);
         }
 
         public static bool IsRight(this Vector3d v)
@@ -137,8 +137,8 @@ namespace FENVALIN.Lib
         }
 
         /// <summary>
-        /// Tests only the four corners of each box against the other, so two boxes that cross like
-        /// a plus sign, with no corner inside the other, give false.
+        /// Tests the four corners of each box against the other and also the X and Y ranges, so two
+        /// boxes that cross like a plus sign, with no corner inside the other, give true.
         /// </summary>
         public static bool Overlaps(this Extents3d a, Extents3d b)
         {
@@ -146,7 +146,8 @@ namespace FENVALIN.Lib
             bool result =   a.Contains(b.MinPoint) || a.Contains(b.MaxPoint) ||
                             a.Contains(new Point3d(b.MinPoint.X, b.MaxPoint.Y, 0)) || a.Contains(new Point3d(b.MaxPoint.X, b.MinPoint.Y, 0)) ||
                             b.Contains(a.MinPoint) || b.Contains(a.MaxPoint) ||
-                            b.Contains(new Point3d(a.MinPoint.X, a.MaxPoint.Y, 0)) || b.Contains(new Point3d(a.MaxPoint.X, a.MinPoint.Y, 0));
+                            b.Contains(new Point3d(a.MinPoint.X, a.MaxPoint.Y, 0)) || b.Contains(new Point3d(a.MaxPoint.X, a.MinPoint.Y, 0)) ||
+                            (a.MinPoint.X <= b.MaxPoint.X && b.MinPoint.X <= a.MaxPoint.X && a.MinPoint.Y <= b.MaxPoint.Y && b.MinPoint.Y <= a.MaxPoint.Y);
             return result;
         }
 
@@ -286,7 +287,7 @@ namespace FENVALIN.Lib
                     {
                         // Atan only covers the right half-plane; for X < 0 a half turn is added or
                         // taken away, e.g. (-1,1): atan(-1) = -pi/4, so -pi/4 + pi = 3pi/4.
-                        res = v.X < 0 ? currentAngle + ((currentAngle > 0) ? Math.PI : -Math.PI) : currentAngle;
+                        res = v.X < 0 ? currentAngle + ((currentAngle > 0) ? -Math.PI : Math.PI) : currentAngle;
                     }
                 }
             }
