@@ -26,8 +26,8 @@ namespace FENVALIN.Lib
 
         protected override bool Update()
         {
-            // The table's position is changed on every update, so after the drag it holds the last
-            // sampled point even when the drag is cancelled.
+            // The table's position is changed on every update; the original position is restored
+            // if the drag is cancelled.
             __tab.Position = __position;
             ((BlockReference)Entity).Position = __position;
             return true;
@@ -94,9 +94,12 @@ namespace FENVALIN.Lib
                 // reference placed at the table position.
                 DrawTableOutline(tr, btr, tab);
 
+                var originalPosition = tab.Position;
                 var tableOutlineLocationJig = new TableOutlineLocationJig(new BlockReference(tab.Position, btrID), tab, doc);
 
                 resPromptStatus = tableOutlineLocationJig.Run();
+                if (resPromptStatus != PromptStatus.OK)
+                    tab.Position = originalPosition;
 
                 // The temporary block definition is erased after the drag; the reference used for
                 // the preview is never added to the drawing.
