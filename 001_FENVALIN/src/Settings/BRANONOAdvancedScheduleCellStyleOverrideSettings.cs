@@ -24,7 +24,7 @@ public class BRANONOAdvancedScheduleCellStyleOverrideSettings
     /// <summary>
     /// True if this style has been fully initialized.
     /// </summary>
-    public bool IsInitialized => DisplaySettings.IsInitialized;
+    public bool IsInitialized => DisplaySettings?.IsInitialized ?? false;
 
     /// <summary>
     /// Constructor of a new empty <see cref="BRANONOAdvancedScheduleCellStyleOverrideSettings"/>
@@ -41,6 +41,7 @@ public class BRANONOAdvancedScheduleCellStyleOverrideSettings
 
     public void Initialize(ScheduleType type, Cell cell, Transaction tr, Document doc)
     {
+        DisplaySettings ??= new BRANONOAdvancedScheduleCellDisplaySettings(doc.IsMetric());
         DisplaySettings.Initialize(type, cell, tr, doc);
     }
 }
