@@ -42,8 +42,8 @@ namespace FENVALIN.Settings {
             }
         }
         public void ApplyToRow(Row row, Transaction tr, Document doc, bool allowResize) {
-            // Nothing is applied unless resizing is allowed.
-            if (row != null && allowResize) {
+            // Each cell decides from the flag whether it may be resized.
+            if (row != null) {
                 int topRow = row.TopRow;
                 for (int i = row.LeftColumn; i <= row.RightColumn; i++) {
                     var cell = row[topRow, i];
