@@ -341,7 +341,7 @@ namespace FENVALIN.Settings
 
         protected override bool Defaults()
         {
-            return Clone(new BRANONODrawingSettings());
+            return Clone(new BRANONOAdvancedScheduleSettings());
         }
 
         public override bool Load(Document doc, Transaction tr)
