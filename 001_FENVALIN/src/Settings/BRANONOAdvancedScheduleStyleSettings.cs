@@ -50,9 +50,9 @@ namespace FENVALIN.Settings {
             LineType = table.Linetype;
             _ = table.TableStyle;
             try {
-                // First throws when no title row exists, which skips the rest of the read and
-                // lands in the catch below, so the null check never sees null.
-                var titleRow = table.Rows.First(p => p.Style == AdvancedScheduleExtensions.ToStyleName(RowType.TitleRow));
+                // FirstOrDefault gives null when no title row exists, so only the title read is
+                // skipped and the header and column read still runs.
+                var titleRow = table.Rows.FirstOrDefault(p => p.Style == AdvancedScheduleExtensions.ToStyleName(RowType.TitleRow));
                 if (titleRow != null) {
                     string titleText = titleRow.TopLeft?.TextString;
                     TitleRowStyle = new BRANONOAdvancedScheduleTitleStyleSettings(titleText, titleRow.Height,
@@ -247,9 +247,10 @@ namespace FENVALIN.Settings {
 
                 this.LineType = sCopy.LineType;
                 this.StyleName = sCopy.StyleName;
-                // The title settings object is shared with the copy, and columns and overrides are
-                // appended to any already present.
+                // The title and group header settings objects are shared with the copy, and columns
+                // and overrides are appended to any already present.
                 this.TitleRowStyle = sCopy.TitleRowStyle;
+                this.GroupHeaderSettings = sCopy.GroupHeaderSettings;
                 this.ColumnSettings.AddRange(sCopy.ColumnSettings);
                 this.OverrideSettings.AddRange(sCopy.OverrideSettings);
                 result = true;
