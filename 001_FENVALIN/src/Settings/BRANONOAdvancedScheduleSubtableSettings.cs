@@ -25,6 +25,7 @@ public class BRANONOAdvancedScheduleSubtableSettings
     public BRANONOAdvancedScheduleSubtableSettings(bool isMetric)
     {
         Priority                = 0;
+        IsMetric                = isMetric;
         ScheduleType            = default;
         StyleSettings           = new BRANONOAdvancedScheduleStyleSettings(isMetric);
         // A new instance counts as a base table until a caller or CreateCloneTable says otherwise.
