@@ -819,11 +819,12 @@ public partial class AQDMessageBox : DarkDialogWindow
                     break;
             }
 
+            var baseUri = new Uri($"pack://application:,,,/{typeof(AQDMessageBox).Assembly.GetName().Name};component/UI/");
             ret = new Image
             {
                 Width = 48,
                 Height = 48,
-                Source = new BitmapImage(uri)
+                Source = new BitmapImage(new Uri(baseUri, uri))
             };
         }
 
