@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Interop;
 using System.Windows.Shapes;
 
 namespace FENVALIN.UI
@@ -42,7 +43,10 @@ namespace FENVALIN.UI
             {
                 __allowResize = value;
                 this.ResizeMode = value ? ResizeMode.CanResize : ResizeMode.NoResize;
-                AllowsTransparency = value;
+                if (new WindowInteropHelper(this).Handle == IntPtr.Zero)
+                {
+                    AllowsTransparency = value;
+                }
 
                 // Before the template is applied the root grid is null and only the flag and the
                 // window modes change; OnApplyTemplate sets the rectangle visibility later.
@@ -240,11 +244,11 @@ namespace FENVALIN.UI
                     }
                     // Sizes of zero or less are skipped; for a bottom handle the height may be set
                     // twice with the same value.
-                    if (mousex > 0)
+                    if (mousex > 0 && (senderRect.Name.ToLower().Contains("right") || senderRect.Name.ToLower().Contains("left")))
                     {
                         _this.Width = mousex;
                     }
-                    if (mousey > 0)
+                    if (mousey > 0 && (senderRect.Name.ToLower().Contains("bottom") || senderRect.Name.ToLower().Contains("top")))
                     {
                         _this.Height = mousey;
                     }
