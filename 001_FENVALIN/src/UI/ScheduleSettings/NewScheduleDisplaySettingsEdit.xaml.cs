@@ -90,12 +90,13 @@ namespace FENVALIN.UI.ScheduleSettings
 
       // Converts text height to a preview size with a minimum of 8, e.g. height 4 gives 4 × 2.5 ×
       // 1.35 = 13.5.
-      textBlock.FontSize = System.Math.Max(8, Wrapper.TextHeight * 2.5 * 1.35);
+      var fontSize = Wrapper.TextHeight * 2.5 * 1.35;
 
-      // The metric division comes after the minimum, e.g. 13.5 / 25.4 ≈ 0.53, so metric previews
-      // can drop below 8.
+      // The metric division comes before the minimum, e.g. 13.5 / 25.4 ≈ 0.53 becomes 8, so metric
+      // previews never drop below 8.
       if (__isMetric)
-        textBlock.FontSize = textBlock.FontSize / 25.4;
+        fontSize = fontSize / 25.4;
+      textBlock.FontSize = System.Math.Max(8, fontSize);
 
       border.Child = textBlock;
 
