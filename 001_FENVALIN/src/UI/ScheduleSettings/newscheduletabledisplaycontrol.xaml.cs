@@ -444,7 +444,8 @@ namespace FENVALIN.UI.ScheduleSettings
       {
         if (e.Parameter is CellIndex ci)
         {
-          // The waiting status is cleared by Regenerate after the dialog closes.
+          // The waiting status is cleared by Regenerate after the dialog closes, or by the catch
+          // below when the edit fails.
           this.GetParentOfType<NewScheduleTypeSettingsControl>().SetWaitingStatus(true);
           try
           {
@@ -528,7 +529,10 @@ namespace FENVALIN.UI.ScheduleSettings
               Regenerate();
             }
           }
-          catch { }
+          catch
+          {
+            this.GetParentOfType<NewScheduleTypeSettingsControl>().SetWaitingStatus(false);
+          }
         }
       }
     }
