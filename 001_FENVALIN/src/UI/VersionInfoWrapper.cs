@@ -32,11 +32,17 @@ public class VersionInfoWrapper : INotifyPropertyChanged
     get
     {
       // The download is synchronous and runs at most once per successful non-blank result. A blank
-      // result is fetched again on the next read.
+      // or failed result is fetched again on the next read.
       if (string.IsNullOrWhiteSpace(__changeLog) && !string.IsNullOrWhiteSpace(__data.UpdateNotesURL))
       {
-        using (var webClient = new WebClient())
-          __changeLog = webClient.DownloadString(__data.UpdateNotesURL);
+        try
+        {
+          using (var webClient = new WebClient())
+            __changeLog = webClient.DownloadString(__data.UpdateNotesURL);
+        }
+        catch (WebException)
+        {
+        }
       }
 
       return __changeLog;
