@@ -109,7 +109,7 @@ namespace FENVALIN.UI
         public void Activate()
         {
             //Only if not already active
-            if (Active == false)
+            if (!IsLoadingShown())
             {
                 if (Parent is UIElement)
                 {
@@ -144,7 +144,7 @@ namespace FENVALIN.UI
         public void Deactivate()
         {
             //Only if not already deactive
-            if (Active == true)
+            if (IsLoadingShown())
             {
                 // The handler is removed before focus is restored, so the panel losing focus here
                 // does not clear _lastFocusedControl first.
@@ -199,7 +199,7 @@ namespace FENVALIN.UI
         protected virtual void SetLoadingVisibility(bool visible)
         {
             if (Ring != null)
-                Ring.IsActive = Active = visible;
+                Active = Ring.IsActive = visible;
             else
                 delayedStart = visible;
         }
@@ -209,5 +209,10 @@ namespace FENVALIN.UI
         /// </summary>
         private bool? delayedStart = null;
         private Control _lastFocusedControl;
+
+        private bool IsLoadingShown()
+        {
+            return Ring != null ? Ring.IsActive : delayedStart == true;
+        }
     }
 }
