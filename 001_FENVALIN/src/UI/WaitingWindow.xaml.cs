@@ -97,9 +97,15 @@ namespace FENVALIN.UI
                 // keeps the window open.
                 if(CallbackStackDictionary.Count < 1)
                 {
-                    // Setting DialogResult closes a window shown with ShowDialog; the Close call
-                    // that follows handles a window shown without it.
-                    this.DialogResult = val;
+                    // Setting DialogResult closes a window shown with ShowDialog and throws for one
+                    // shown without it, so the exception is caught and the Close call still runs.
+                    try
+                    {
+                        this.DialogResult = val;
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
                     this.Close();
                 }
             }
@@ -174,7 +180,7 @@ namespace FENVALIN.UI
             // A call that arrives while the timer is still running replaces the pending one;
             // listeners get the arguments that are being dropped.
             if (__timer != null && __timer.IsEnabled) {
-                OnInvokeDiscarded(new InvokeDiscardedEventArgs(args));
+                OnInvokeDiscarded(new InvokeDiscardedEventArgs(__args));
             }
             //capture arguments in a local field so we can invoke the timer future delegates.
             __args = args;
