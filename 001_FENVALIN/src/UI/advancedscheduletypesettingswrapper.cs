@@ -159,8 +159,8 @@ namespace FENVALIN.UI
                 else
                 {
                     // With no choice yet this takes the first wrapper in list order, not priority
-                    // order, and throws when the list is empty.
-                    retVal = SubtableSettings.First();
+                    // order, and returns null when the list is empty.
+                    retVal = SubtableSettings.FirstOrDefault();
                 }
                 return retVal;
             }
