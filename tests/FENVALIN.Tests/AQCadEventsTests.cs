@@ -28,4 +28,19 @@ public class AQCadEventsTests
         Assert.Equal(new[] { block }, report.RemovedHandles);
         Assert.Empty(report.RenumberedHandles);
     }
+
+    [Fact]
+    public void A_substitute_asked_for_while_the_last_one_completes_replaces_the_queued_one_and_runs_once()
+    {
+        var doc = new Drawing().Doc;
+        int queued = 0, newest = 0;
+        doc.ExecuteCommandSubstitute(() => doc.ExecuteCommandSubstitute(() => queued++));
+        doc.StandInRunCommand("AQSL-CS-STARTED", () => { });
+        doc.ExecuteCommandSubstitute(() => newest++);
+        doc.StandInRunCommand("AQSL-CS-COMPLETED", () => { });
+        doc.StandInRunCommand("AQSL-CS-STARTED", () => { });
+
+        Assert.Equal(0, queued);
+        Assert.Equal(1, newest);
+    }
 }

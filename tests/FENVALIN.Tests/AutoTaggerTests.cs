@@ -108,4 +108,13 @@ public class AutoTaggerTests
         Assert.Single(Leaders(d));
         Assert.Empty(d.Data.GetAllLeaderDataForBlock(accessory));
     }
+
+    [Fact]
+    public void The_tagger_s_geometry_reads_directions_angles_and_crossing_boxes_right()
+    {
+        Assert.True(new Vector3d(-1, 0, 0).IsLeft());
+        Assert.False(new Vector3d(1, 0, 0).IsLeft());
+        Assert.Equal(3 * Math.PI / 4, new Line3d(Point3d.Origin, new Vector3d(-1, 1, 0)).Angle().Value, 9);
+        Assert.True(new Extents3d(new Point3d(0, 4, 0), new Point3d(10, 6, 0)).Overlaps(new Extents3d(new Point3d(4, 0, 0), new Point3d(6, 10, 0))));
+    }
 }

@@ -135,6 +135,31 @@ public class DrawingModelTests
     }
 
     [Fact]
+    public void A_copied_block_gets_its_own_uid_and_link_while_the_linked_one_keeps_the_stored_uid()
+    {
+        var d = new Drawing();
+        d.Doc.LockAndDoTransaction("copy", tr =>
+        {
+            var blockId = d.DefineBlock(tr, "RR-48", 48, 30);
+            var original = d.InsertProduct(tr, blockId, Point3d.Origin, "1");
+            var copy = new BlockReference(new Point3d(100, 0, 0), blockId);
+            d.Doc.Database.GetModelSpace(tr, true).AppendEntity(copy);
+            tr.AddNewlyCreatedDBObject(copy, true);
+            var uid = Guid.NewGuid();
+            original.SetUID(uid, tr);
+            copy.SetUID(uid, tr);
+            d.Data.UidToHandleDataDictionary.SetValue(d.Doc, uid, new BRANONOUidLinkData(uid, original.Handle.Value), tr);
+
+            d.Data.CheckUidConsistency(d.Doc, tr);
+
+            Assert.Equal(uid, original.GetUID(tr));
+            Assert.NotEqual(uid, copy.GetUID(tr));
+            Assert.Equal(copy.Handle.Value, d.Data.UidToHandleDataDictionary[copy.GetUID(tr)].Handle);
+            tr.Commit();
+        });
+    }
+
+    [Fact]
     public void Init_creates_a_new_drawings_model_and_loads_it_when_reopened()
     {
         var doc = Application.DocumentManager.Add("");
@@ -213,5 +238,15 @@ public class DrawingModelTests
         Assert.Equal(LeaderPlanTypes.Electrical, connection.PlanType);
         Assert.Equal("AQSL-FBX", Assert.Single(connection.Symbols).Name);
         Assert.NotNull(ds.SymbolSettings["AQSL-FBX"]);
+    }
+
+    [Fact]
+    public void A_schedule_settings_file_another_program_holds_open_loads_as_empty_settings()
+    {
+        var path = Path.GetTempFileName();
+        File.WriteAllText(path, "<ScheduleSettingsFile/>");
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.NotNull(new FENVALIN.Conversion.Settings.ScheduleSettingsController().LoadSchedules(path));
+        File.Delete(path);
     }
 }
