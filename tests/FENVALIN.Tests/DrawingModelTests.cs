@@ -82,6 +82,15 @@ public class DrawingModelTests
     }
 
     [Fact]
+    public void Schedule_settings_of_a_current_drawing_that_has_none_stored_load_as_the_defaults()
+    {
+        var doc = Application.DocumentManager.Add("");
+        var settings = new BRANONOAdvancedScheduleSettings();
+        Assert.True(InTransaction(doc, tr => { doc.SetBRANONODrawingVersion(tr); return settings.Load(doc, tr); }));
+        Assert.Equal(5, settings.AllSettings.Count);
+    }
+
+    [Fact]
     public void Drawing_data_saved_into_a_drawing_loads_back()
     {
         var doc = Application.DocumentManager.Add("");

@@ -1,5 +1,6 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using FENVALIN.Lib;
+using FENVALIN.Settings;
 using Shared.Cad;
 
 namespace FENVALIN.Tests;
@@ -71,5 +72,23 @@ public class DynamicScheduleGenTests
 
         Assert.Equal(new[] { "Description", "Item", "Volts" }, Row(t, 1));
         Assert.Equal(new[] { "Reach-in refrigerator", "1", "120" }, Row(t, 2));
+    }
+
+    [Fact]
+    public void A_table_without_a_title_row_still_gives_its_columns_to_the_settings_read_from_it()
+    {
+        var d = new Drawing();
+        var settings = new BRANONOAdvancedScheduleStyleSettings();
+        d.Doc.LockAndDoTransaction("read", tr =>
+        {
+            var t = new Table();
+            t.InsertColumns(0, 2, 2);
+            t.InsertRows(0, 1, 2);
+            t.Rows[0].Style = "_HEADER";
+            t.Cells[0, 0].TextString = "Item";
+            t.Cells[0, 1].TextString = "Volts";
+            settings.Initialize(t, ScheduleType.Electrical, tr, d.Doc);
+        });
+        Assert.Equal(new[] { "Item", "Volts" }, settings.ColumnSettings.Select(c => c.HeaderText));
     }
 }

@@ -91,6 +91,16 @@ public class UiControllerTests
     }
 
     [Fact]
+    public void A_metric_subtable_s_clone_is_metric_and_keeps_its_group_header_style()
+    {
+        var main = new BRANONOAdvancedScheduleSubtableSettings(true);
+        main.StyleSettings.GroupHeaderSettings.RowHeight = 12;
+        var clone = main.CreateCloneTable(1);
+        Assert.True(clone.IsMetric);
+        Assert.Equal(12, clone.StyleSettings.GroupHeaderSettings.RowHeight);
+    }
+
+    [Fact]
     public void A_layer_changed_on_the_options_layer_tab_reaches_the_drawings_settings()
     {
         var d = new Drawing();
