@@ -82,6 +82,15 @@ public class DrawingModelTests
     }
 
     [Fact]
+    public void Schedule_settings_of_a_current_drawing_that_has_none_stored_load_as_the_defaults()
+    {
+        var doc = Application.DocumentManager.Add("");
+        var settings = new BRANONOAdvancedScheduleSettings();
+        Assert.True(InTransaction(doc, tr => { doc.SetBRANONODrawingVersion(tr); return settings.Load(doc, tr); }));
+        Assert.Equal(5, settings.AllSettings.Count);
+    }
+
+    [Fact]
     public void Drawing_data_saved_into_a_drawing_loads_back()
     {
         var doc = Application.DocumentManager.Add("");
@@ -132,6 +141,31 @@ public class DrawingModelTests
         dd.CustomTagProjectDataDictionary.SetValue(null, 3, new BRANONOProjectData { Handle = 3, LineItemNumber = "7" });
         dd.CustomTagMLeaderDataDictionary.SetValue(null, 3, new AQXMLeaderData { Handle = 3, LeaderPlanType = LeaderPlanTypes.Structural });
         Assert.Equal(Shared.Cad.DrawingDetailType.MLeader, dd.GetDrawingDetails().Single(p => p.ObjectIdHandle == 3).Type);
+    }
+
+    [Fact]
+    public void A_copied_block_gets_its_own_uid_and_link_while_the_linked_one_keeps_the_stored_uid()
+    {
+        var d = new Drawing();
+        d.Doc.LockAndDoTransaction("copy", tr =>
+        {
+            var blockId = d.DefineBlock(tr, "RR-48", 48, 30);
+            var original = d.InsertProduct(tr, blockId, Point3d.Origin, "1");
+            var copy = new BlockReference(new Point3d(100, 0, 0), blockId);
+            d.Doc.Database.GetModelSpace(tr, true).AppendEntity(copy);
+            tr.AddNewlyCreatedDBObject(copy, true);
+            var uid = Guid.NewGuid();
+            original.SetUID(uid, tr);
+            copy.SetUID(uid, tr);
+            d.Data.UidToHandleDataDictionary.SetValue(d.Doc, uid, new BRANONOUidLinkData(uid, original.Handle.Value), tr);
+
+            d.Data.CheckUidConsistency(d.Doc, tr);
+
+            Assert.Equal(uid, original.GetUID(tr));
+            Assert.NotEqual(uid, copy.GetUID(tr));
+            Assert.Equal(copy.Handle.Value, d.Data.UidToHandleDataDictionary[copy.GetUID(tr)].Handle);
+            tr.Commit();
+        });
     }
 
     [Fact]
@@ -213,5 +247,15 @@ public class DrawingModelTests
         Assert.Equal(LeaderPlanTypes.Electrical, connection.PlanType);
         Assert.Equal("AQSL-FBX", Assert.Single(connection.Symbols).Name);
         Assert.NotNull(ds.SymbolSettings["AQSL-FBX"]);
+    }
+
+    [Fact]
+    public void A_schedule_settings_file_another_program_holds_open_loads_as_empty_settings()
+    {
+        var path = Path.GetTempFileName();
+        File.WriteAllText(path, "<ScheduleSettingsFile/>");
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.NotNull(new FENVALIN.Conversion.Settings.ScheduleSettingsController().LoadSchedules(path));
+        File.Delete(path);
     }
 }
