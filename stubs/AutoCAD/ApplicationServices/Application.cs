@@ -86,8 +86,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         {
             if (string.Equals(name, "CDATE", StringComparison.OrdinalIgnoreCase))
             {
-                DateTime now = DateTime.Now;
-                return double.Parse(now.ToString("yyyyMMdd.HHmmssfff"), System.Globalization.CultureInfo.InvariantCulture);
+                return double.Parse(DateTime.Now.ToString("yyyyMMdd.HHmmssfff"), System.Globalization.CultureInfo.InvariantCulture);
             }
             lock (Sync)
             {

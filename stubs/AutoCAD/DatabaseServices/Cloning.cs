@@ -46,11 +46,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 DBObject item = entry.Value.Target;
                 DBObject itemCopy;
-                if (item is DBDictionary)
+                if (item is DBDictionary dictionary)
                 {
                     itemCopy = new DBDictionary();
                     target.SetAt(entry.Key, itemCopy);
-                    CopyEntries((DBDictionary)item, (DBDictionary)itemCopy);
+                    CopyEntries(dictionary, (DBDictionary)itemCopy);
                 }
                 else if (item is Xrecord xrecord)
                 {

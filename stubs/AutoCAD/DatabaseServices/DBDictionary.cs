@@ -117,7 +117,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public object this[object key]
         {
-            get => Contains((string)key) ? _entries[(string)key] : (object)null;
+            get => Contains((string)key) ? _entries[(string)key] : null;
             set => SetAt((string)key, (DBObject)value);
         }
 

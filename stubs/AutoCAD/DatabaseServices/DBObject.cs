@@ -69,8 +69,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 return;
             }
-            var dictionary = new DBDictionary();
-            _extensionDictionary = _database.AddObject(dictionary, ObjectId);
+            _extensionDictionary = _database.AddObject(new DBDictionary(), ObjectId);
         }
 
         // ---- stand-in plumbing ----

@@ -92,7 +92,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Extents3d GeometricExtents =>
             TryGetExtents(out Extents3d extents) ? extents : throw new Runtime.Exception(ErrorStatus.NullExtents);
 
-        public Extents3d? Bounds => TryGetExtents(out Extents3d extents) ? extents : (Extents3d?)null;
+        public Extents3d? Bounds => TryGetExtents(out Extents3d extents) ? extents : null;
 
         /// <summary>Moves, turns or scales the entity's geometry.</summary>
         public virtual void TransformBy(Matrix3d transform)

@@ -43,8 +43,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             copier.Map[sourceModel.Handle.Value] = block.ObjectId;
             foreach (Entity entity in sourceModel.Entities.ToList())
             {
-                ObjectId id = copier.Resolve(entity.Handle.Value);
-                block.AdoptEntity(id);
+                block.AdoptEntity(copier.Resolve(entity.Handle.Value));
             }
             return block.ObjectId;
         }

@@ -364,7 +364,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override bool TryGetExtents(out Extents3d extents)
         {
-            Extents3d? result = TryGetContentExtents(out Extents3d content) ? content : (Extents3d?)null;
+            Extents3d? result = TryGetContentExtents(out Extents3d content) ? content : null;
             foreach (var leader in _leaders.Values)
             {
                 foreach (int lineIndex in leader.Lines)
@@ -454,7 +454,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 Matrix3d transform = BlockContentTransform;
                 foreach (Entity entity in block.Entities.Where(e => e.Visible))
                 {
-                    Entity shown = entity;
+                    Entity shown;
                     if (entity is AttributeDefinition definition && !definition.Constant)
                     {
                         shown = GetBlockAttribute(definition.ObjectId);

@@ -29,7 +29,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 new Piece { Center = center, Radius = radius, StartAngle = Normalize(startAngle), EndAngle = Normalize(endAngle) };
 
             internal static Piece Circle(Point3d center, double radius) =>
-                new Piece { Center = center, Radius = radius, StartAngle = 0, EndAngle = 2 * Math.PI };
+                new Piece { Center = center, Radius = radius, StartAngle = 0, EndAngle = Math.Tau };
 
             /// <summary>Whether p (known to lie on the underlying line or circle) lies on the piece itself.</summary>
             internal bool Holds(Point3d p)
@@ -49,13 +49,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
             internal bool OnSweep(double angle)
             {
-                if (EndAngle - StartAngle >= 2 * Math.PI - Eps && StartAngle == 0)
+                if (EndAngle - StartAngle >= Math.Tau - Eps && StartAngle == 0)
                 {
                     return true;
                 }
                 double sweep = Normalize(EndAngle - StartAngle);
                 double from = Normalize(angle - StartAngle);
-                return from <= sweep + Eps || from >= 2 * Math.PI - Eps;
+                return from <= sweep + Eps || from >= Math.Tau - Eps;
             }
 
             /// <summary>The box around the piece: a segment's ends; an arc's ends and the axis points its sweep passes.</summary>
@@ -86,9 +86,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal static double Normalize(double angle)
         {
-            double twoPi = 2 * Math.PI;
-            angle %= twoPi;
-            return angle < 0 ? angle + twoPi : angle;
+            angle %= Math.Tau;
+            return angle < 0 ? angle + Math.Tau : angle;
         }
 
         private static double Sq(double x) => x * x;

@@ -179,8 +179,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override bool TryGetExtents(out Extents3d extents)
         {
-            bool any = base.TryGetExtents(out extents);
-            return any && !Invisible;
+            return base.TryGetExtents(out extents) && !Invisible;
         }
     }
 

@@ -57,7 +57,7 @@ namespace Autodesk.AutoCAD.Geometry
             double angle = GetAngleTo(v);
             if (CrossProduct(v).DotProduct(referenceVector) < 0)
             {
-                angle = 2 * Math.PI - angle;
+                angle = Math.Tau - angle;
             }
             return angle;
         }
