@@ -136,10 +136,10 @@ public static class Program
     /// <summary>
     /// Answers a request with the same message id, and applies the changes the plug-in sends.
     /// </summary>
-    static void Answer(Client client, string type, Guid id, string[] f)
+    static void Answer(Client client, string type, Guid id, string[] fields)
     {
-        void reply(string replyType, params string[] fields) => client.Send(replyType, id, fields);
-        Guid projectId() => Guid.TryParse(f.ElementAtOrDefault(0), out var g) ? g : Guid.Empty;
+        void reply(string replyType, params string[] replyFields) => client.Send(replyType, id, replyFields);
+        Guid projectId() => Guid.TryParse(fields.ElementAtOrDefault(0), out var g) ? g : Guid.Empty;
         List<ProjectLineItem> items() => project.Is(projectId()) ? project.LineItems : new List<ProjectLineItem>();
 
         switch (type)
@@ -163,12 +163,12 @@ public static class Program
             case MessageTypes.GET_LINE_ITEM_UTILS: reply(type, Json(project.Is(projectId()) ? project.Utilities : new List<LineItemUtils>())); break;
             case MessageTypes.GET_FULL_LINEITEMS_FOR_LINKING: reply(type, Json(items().Select(l => l.ToFullDetails()).ToList())); break;
             case MessageTypes.DRAWING_DETAILS_INCLUDE_STATUS: reply(type, Text(project.DetailsIncludeStatus)); break;
-            case MessageTypes.UPDATE_LINE_ITEM: project.Update(FromJson<LineItemDetails>(f[0])); break;
-            case MessageTypes.REMOVE_LINE_ITEM: if (project.Is(projectId())) project.Remove(Guid.Parse(f[1])); break;
-            case MessageTypes.COPY_LINE_ITEM: reply(type, Json<LineItemDetails>(project.Copy(FromJson<LineItemDetails>(f[0])))); break;
-            case MessageTypes.ADD_SPARE: if (project.Is(projectId())) project.Add(f[1], 1, true, null); break;
+            case MessageTypes.UPDATE_LINE_ITEM: project.Update(FromJson<LineItemDetails>(fields[0])); break;
+            case MessageTypes.REMOVE_LINE_ITEM: if (project.Is(projectId())) project.Remove(Guid.Parse(fields[1])); break;
+            case MessageTypes.COPY_LINE_ITEM: reply(type, Json<LineItemDetails>(project.Copy(FromJson<LineItemDetails>(fields[0])))); break;
+            case MessageTypes.ADD_SPARE: if (project.Is(projectId())) project.Add(fields[1], 1, true, null); break;
             case MessageTypes.ADD_CUSTOM_LINE_ITEM:
-                reply(type, Json<LineItemDetails>(project.Add(f[1], int.Parse(f[2], CultureInfo.InvariantCulture), false, f.ElementAtOrDefault(3))));
+                reply(type, Json<LineItemDetails>(project.Add(fields[1], int.Parse(fields[2], CultureInfo.InvariantCulture), false, fields.ElementAtOrDefault(3))));
                 break;
             case MessageTypes.SAVE_PROJECT: project.Save(projectPath); break;
             case MessageTypes.GET_PROJECT_NAME:
@@ -176,29 +176,29 @@ public static class Program
                 break;
             case MessageTypes.REPLY_GET_DRAWING_DETAILS:
             case MessageTypes.POST_DRAWING_DETAILS_FOR_VALIDATION:
-                if (project.Is(projectId())) project.SetDrawings(FromJson<List<DrawingDetails>>(f[1]));
+                if (project.Is(projectId())) project.SetDrawings(FromJson<List<DrawingDetails>>(fields[1]));
                 break;
             case MessageTypes.UNLINK_DRAWING: if (project.Is(projectId())) project.Drawings.Clear(); break;
             case MessageTypes.LINK_DRAWING: reply(type, Message(type, null)); break;
             case MessageTypes.ATTACH_DRAWING_TO_PROJECT:
-                var info = FromJson<AttachDrawingRequest>(f[0]).DrawingInfo;
+                var info = FromJson<AttachDrawingRequest>(fields[0]).DrawingInfo;
                 project.AttachedDrawings.RemoveAll(d => d.FileName == info.FileName);
                 project.AttachedDrawings.Add(info);
                 break;
             case MessageTypes.GET_SCHEDULE:
             case MessageTypes.GET_SCHEDULE_FOR_TEMPLATE:
                 var drawType = type == MessageTypes.GET_SCHEDULE ? MessageTypes.DRAW_SCHEDULE : MessageTypes.DRAW_SCHEDULE_FOR_TEMPLATE;
-                var schedule = Message(drawType, ((ScheduleType)int.Parse(f[1], CultureInfo.InvariantCulture)).ToString());
+                var schedule = Message(drawType, ((ScheduleType)int.Parse(fields[1], CultureInfo.InvariantCulture)).ToString());
                 if (schedule != null) reply(drawType, schedule);
                 break;
             case MessageTypes.GET_3D:
-                var wanted = FromJson<List<Guid>>(f[1]);
+                var wanted = FromJson<List<Guid>>(fields[1]);
                 reply(type, Json(new Get3dReply { ProjectId = project.ProjectId, Drawings = Drawings3d().Where(d => wanted.Contains(d.SubLineItem)).ToList() }));
                 break;
             case MessageTypes.GET_ELEVATIONS:
             case MessageTypes.GET_SIDE_VIEWS:
                 // AQ8 answers with the drawings to add, one message each.
-                foreach (var item in FromJson<List<Guid>>(f[1]).Select(project.Find).Where(l => l != null))
+                foreach (var item in FromJson<List<Guid>>(fields[1]).Select(project.Find).Where(l => l != null))
                     client.Send(MessageTypes.ADD_DRAWING, Guid.NewGuid(), Json(DrawingRequest(item, type == MessageTypes.GET_ELEVATIONS ? 1 : 7)));
                 break;
             case MessageTypes.ADD_MISSING_ITEMS_TO_DRAWING:

@@ -93,7 +93,7 @@ public class CommandsTests
         new Commands.Commands().AutoTag();
         var tag = Assert.Single(dd.GetAllLeaderDataForBlock(block.Handle.Value));
         Assert.Equal(LeaderPlanTypes.Structural, tag.LeaderPlanType);
-        Assert.Equal("1", doc.LockAndDoTransaction("test", tr => ((MLeader)tr.GetObject(tag.Handle.ToObjectId(doc), OpenMode.ForRead)).GetTagText(tr)));
+        Assert.Equal("1", TagText(tag.Handle));
     }
 
     [Fact]

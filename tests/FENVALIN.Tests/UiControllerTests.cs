@@ -8,7 +8,6 @@ using FENVALIN.UI;
 using FENVALIN.UI.ScheduleTables;
 using Shared.Cad;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using Ribbon = Autodesk.Windows.ComponentManager;
 
 namespace FENVALIN.Tests;
 
@@ -141,7 +140,7 @@ public class UiControllerTests
         d.Doc.LockAndDoTransaction("link", tr => { d.Data.SetProjectId(d.Doc, Guid.NewGuid(), tr); tr.Commit(); });
         new Commands.Commands().LoadGui();
 
-        var tab = Ribbon.Ribbon.Tabs.Single(p => p.Id == "RBNU_210_C1CD5");
+        var tab = Autodesk.Windows.ComponentManager.Ribbon.Tabs.Single(p => p.Id == "RBNU_210_C1CD5");
         Assert.Equal(new[] { "RBNU_210_C4ABE" }, tab.Panels.Where(p => p.IsVisible).Select(p => p.Source.Id));
         var open = tab.Panels[0].Source.Items.Single(p => p.Id == "btnAQ");
         Assert.Equal(("Open FenviVia", "Open FenviVia to activate features"), (open.Text, open.ToolTip));

@@ -69,7 +69,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     internal static class DrawingFile
     {
         private const BindingFlags InstanceFields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-        private static readonly Assembly Own = typeof(DrawingFile).Assembly;
+        private static readonly Assembly StandInAssembly = typeof(DrawingFile).Assembly;
 
         internal static string Write(Database database)
         {
@@ -110,7 +110,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             DecodeFields(database, typeof(Database), (JsonObject)document["header"], h => new ObjectId(database, h));
             foreach (JsonObject entry in (JsonArray)document["objects"])
             {
-                Type type = Own.GetType(entry["type"].GetValue<string>(), true);
+                Type type = StandInAssembly.GetType(entry["type"].GetValue<string>(), true);
                 var obj = (DBObject)RuntimeHelpers.GetUninitializedObject(type);
                 DecodeFields(obj, type, (JsonObject)entry["fields"], h => new ObjectId(database, h));
                 database.AddLoaded(obj, entry["handle"].GetValue<long>());
@@ -134,7 +134,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             for (Type t = type; t != null; t = t.BaseType)
             {
-                if (t.Assembly != Own && !IsValueTuple(t))
+                if (t.Assembly != StandInAssembly && !IsValueTuple(t))
                 {
                     yield break;
                 }
