@@ -27,7 +27,7 @@ public class DynamicScheduleGenTests
             sub.RepeatItemNumberColumn = repeatItemNumberColumn;
             var e = new DrawScheduleEventArgs { ScheduleData = schedule };
             var usrd = DynamicScheduleGen.GetSettingsAdjustedScheduleData(e, schedule.Values, sub, d.Settings);
-            var layer = d.Settings.LayerSettings.GetLayerOrCreateDefault(d.Doc, d.Settings.LayerSettings.GetScheduleLayer(schedule.Type), d.Settings.LayerSettings.GetDefaultscheduleLayer(schedule.Type), tr);
+            var layer = d.Settings.LayerSettings.GetLayerOrCreateDefault(d.Doc, d.Settings.LayerSettings.GetScheduleLayer(schedule.Type), d.Settings.LayerSettings.GetDefaultScheduleLayer(schedule.Type), tr);
             var table = DynamicScheduleGen.GenerateTable(layer, usrd, d.Data, d.Settings, sub, d.Doc, tr);
             tr.Commit();
             return table;

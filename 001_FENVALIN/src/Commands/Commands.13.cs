@@ -36,7 +36,7 @@ namespace FENVALIN.Commands
                 var addedTables = new List<Table>();
                 var scheduleReq = e.ScheduleData;
                 var scheduleName = settings.LayerSettings.GetScheduleLayer(scheduleReq.Type);
-                var defaultScheduleName = settings.LayerSettings.GetDefaultscheduleLayer(scheduleReq.Type);
+                var defaultScheduleName = settings.LayerSettings.GetDefaultScheduleLayer(scheduleReq.Type);
 
                 var scheduleLayer = settings.LayerSettings.GetLayerOrCreateDefault(doc, scheduleName, defaultScheduleName, tr);
                 // A locked or frozen layer stops the run before any table is touched, so nothing

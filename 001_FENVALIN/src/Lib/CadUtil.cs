@@ -1529,7 +1529,7 @@ public static class CadUtil {
                                                 settings.LayerSettings.GetScheduleLayer(scheduleInData
                                                     .ScheduleType);
                                             var currentDefaultLayer =
-                                                settings.LayerSettings.GetDefaultscheduleLayer(scheduleInData
+                                                settings.LayerSettings.GetDefaultScheduleLayer(scheduleInData
                                                     .ScheduleType);
 
                                             var currentLayerId = LayerIdForString(currentLayer);

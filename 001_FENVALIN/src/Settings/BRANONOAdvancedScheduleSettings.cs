@@ -222,12 +222,12 @@ namespace FENVALIN.Settings
                 mainTableSettings = allSubtableSettings.First();
             }
             var maxRows = mainTableSettings.Selection.GetMaxRows;
-            var canDelete = false;
+            var isPinned = false;
             // Pinning needs a second subtable; with only one, every row goes to the main table.
             var canPin = allSubtableSettings.Count() > 1;
             foreach (var row in values)
             {
-                canDelete = false;
+                isPinned = false;
                 if (canPin)
                 {
                     var pinned = data.PinnedRowDataDictionary.ReadOnlyDictionary
@@ -245,10 +245,10 @@ namespace FENVALIN.Settings
                             }
                             retval[p.Key].Add(new Tuple<bool, string[]>(true, row));
                         }
-                        canDelete = true;
+                        isPinned = true;
                     }
                 }
-                if (!canDelete)
+                if (!isPinned)
                 {
                     retval[mainTableSettings.SubtableId].Add(new Tuple<bool, string[]>(false, row));
                 }
@@ -258,16 +258,16 @@ namespace FENVALIN.Settings
             // overflow.
             if (retval[mainTableSettings.SubtableId].Count > maxRows)
             {
-                var temp = retval[mainTableSettings.SubtableId];
-                var dele = temp.Where(p => p.Item1).ToList();
-                var delcnt = dele.Count();
+                var mainRows = retval[mainTableSettings.SubtableId];
+                var pinnedRows = mainRows.Where(p => p.Item1).ToList();
+                var pinnedCount = pinnedRows.Count();
                 // Clamped at zero so that more pinned rows than maxRows moves all ordinary rows
                 // out instead of passing a negative count to Take.
-                var max = Math.Max(maxRows - delcnt, 0);
-                var keep = temp.Where(p => !p.Item1).Take(max);
-                var extra = temp.Where(p => !p.Item1).Skip(max).ToList();
-                dele.AddRange(keep);
-                retval[mainTableSettings.SubtableId] = dele;
+                var max = Math.Max(maxRows - pinnedCount, 0);
+                var keep = mainRows.Where(p => !p.Item1).Take(max);
+                var extra = mainRows.Where(p => !p.Item1).Skip(max).ToList();
+                pinnedRows.AddRange(keep);
+                retval[mainTableSettings.SubtableId] = pinnedRows;
                 //Move extra rows to overflow table.
                 foreach (var e in extra)
                 {
@@ -282,8 +282,8 @@ namespace FENVALIN.Settings
             {
                 // Puts the new clone after every existing subtable, and it is added to the list
                 // scanned by GetCloneToOverFlow so later rows can use it.
-                var min = allSubtableSettings.Max(p => p.Priority) + 1;
-                var newTable = mainTableSettings.CreateCloneTable(min);
+                var nextPriority = allSubtableSettings.Max(p => p.Priority) + 1;
+                var newTable = mainTableSettings.CreateCloneTable(nextPriority);
                 // Adds the clone to the stored settings, so overflow tables created here persist
                 // with the schedule.
                 settings.SubtableSettings.Add(newTable);
@@ -311,10 +311,10 @@ namespace FENVALIN.Settings
             {
                 // The main table and pinned-only tables report zero capacity, so they never take
                 // overflow rows.
-                var stmaxRows = subTable.SubtableId != mainTableSettings.SubtableId && !subTable.PinnedRowsOnly ? subTable.Selection.GetMaxRows : 0;
+                var capacity = subTable.SubtableId != mainTableSettings.SubtableId && !subTable.PinnedRowsOnly ? subTable.Selection.GetMaxRows : 0;
                 // A subtable with no list is treated as full.
                 var current = retval.ContainsKey(subTable.SubtableId) ? retval[subTable.SubtableId].Count() : int.MaxValue;
-                return stmaxRows > current;
+                return capacity > current;
             }
         }
 

@@ -44,8 +44,8 @@ namespace FENVALIN.Settings {
             StyleName = $"AQSL-{type}TableStyle";
             // Columns that carry an AQHeaderText are treated as user-set and kept, so their widths
             // survive a re-read; otherwise columns are rebuilt from the table.
-            bool overrideWidth = ColumnSettings.Any(p => !string.IsNullOrWhiteSpace(p.AQHeaderText));
-            if (!overrideWidth) { ColumnSettings.Clear(); }
+            bool keepStoredColumns = ColumnSettings.Any(p => !string.IsNullOrWhiteSpace(p.AQHeaderText));
+            if (!keepStoredColumns) { ColumnSettings.Clear(); }
             OverrideSettings.Clear();
             LineType = table.Linetype;
             _ = table.TableStyle;
@@ -58,21 +58,21 @@ namespace FENVALIN.Settings {
                     TitleRowStyle = new BRANONOAdvancedScheduleTitleStyleSettings(titleText, titleRow.Height,
                         new BRANONOAdvancedScheduleCellDisplaySettings(type, table.Cells[titleRow.TopRow, titleRow.LeftColumn], tr, doc), IsMetric);
                 }
-                // hRowTop is the first header row and hRow the last; with several header rows the
+                // firstHeaderRow is the first header row and lastHeaderRow the last; with several header rows the
                 // top one is the group header row and the bottom one holds column titles.
-                int hRowTop = table.Rows.First(p => p.Style == AdvancedScheduleExtensions.ToStyleName(RowType.HeaderRow)).TopRow;
-                int hRow = table.Rows.Last(p => p.Style == AdvancedScheduleExtensions.ToStyleName(RowType.HeaderRow)).BottomRow;
+                int firstHeaderRow = table.Rows.First(p => p.Style == AdvancedScheduleExtensions.ToStyleName(RowType.HeaderRow)).TopRow;
+                int lastHeaderRow = table.Rows.Last(p => p.Style == AdvancedScheduleExtensions.ToStyleName(RowType.HeaderRow)).BottomRow;
                 GroupHeaderSettings = new BRANONOAdvancedScheduleGroupHeaderStyleSettings(IsMetric);
-                if (hRowTop != hRow) { GroupHeaderSettings.Initialize(type, table.Rows[hRowTop], tr, doc); }
-                else if (hRow != -1) { GroupHeaderSettings.Initialize(type, table.Rows[hRow], tr, doc); }
-                int dRow = table.Rows.First(p => p.Style == AdvancedScheduleExtensions.ToStyleName(RowType.DataRow)).TopRow;
+                if (firstHeaderRow != lastHeaderRow) { GroupHeaderSettings.Initialize(type, table.Rows[firstHeaderRow], tr, doc); }
+                else if (lastHeaderRow != -1) { GroupHeaderSettings.Initialize(type, table.Rows[lastHeaderRow], tr, doc); }
+                int firstDataRow = table.Rows.First(p => p.Style == AdvancedScheduleExtensions.ToStyleName(RowType.DataRow)).TopRow;
                 for (int col = 0; col < table.Columns.Count; col++) {
-                    var hCell = table.Cells[hRow, col];
-                    var dCell = table.Cells[dRow, col];
+                    var hCell = table.Cells[lastHeaderRow, col];
+                    var dCell = table.Cells[firstDataRow, col];
                     string headerText = hCell.TextString;
                     // Matches a kept column to this table column by header text, ignoring case;
                     // DefaultIfEmpty makes First return null when nothing matches.
-                    var columnSettings = overrideWidth ? ColumnSettings.Where(p => string.Equals(p.HeaderText, headerText, StringComparison.OrdinalIgnoreCase)).DefaultIfEmpty()?.First() : null;
+                    var columnSettings = keepStoredColumns ? ColumnSettings.Where(p => string.Equals(p.HeaderText, headerText, StringComparison.OrdinalIgnoreCase)).DefaultIfEmpty()?.First() : null;
 
                     var hCellSettings = new BRANONOAdvancedScheduleCellDisplaySettings(type, hCell, tr, doc);
                     var dCellSettings = new BRANONOAdvancedScheduleCellDisplaySettings(type, dCell, tr, doc);
@@ -120,23 +120,23 @@ namespace FENVALIN.Settings {
             if (table != null) {
                 // Opens the table for write only when it is database resident and read-only, and
                 // restores read-only at the end.
-                bool newLock = !table.IsWriteEnabled && table.Database != null;
-                if (newLock) { table.UpgradeOpen(); }
+                bool upgradedToWrite = !table.IsWriteEnabled && table.Database != null;
+                if (upgradedToWrite) { table.UpgradeOpen(); }
                 if (!IsInitialized) {
                     InitializeTextStyleRecords(type, table, tr, doc, useDefaultTextStyle);
                 }
 
-                int headerSR = -1;
-                int dataStart = -1;
+                int columnHeaderRow = -1;
+                int groupHeaderRow = -1;
                 try {
-                    // dataStart first holds the top header row; it becomes -1 when there is a
+                    // groupHeaderRow first holds the top header row; it becomes -1 when there is a
                     // single header row, so no group header row is styled.
-                    dataStart = table.Rows.First(p => p.Style.ToRowType() == RowType.HeaderRow).TopRow;
-                    headerSR = table.Rows.Last(p => p.Style.ToRowType() == RowType.HeaderRow).BottomRow;
-                    if (dataStart == headerSR) { dataStart = -1; }
+                    groupHeaderRow = table.Rows.First(p => p.Style.ToRowType() == RowType.HeaderRow).TopRow;
+                    columnHeaderRow = table.Rows.Last(p => p.Style.ToRowType() == RowType.HeaderRow).BottomRow;
+                    if (groupHeaderRow == columnHeaderRow) { groupHeaderRow = -1; }
 
-                    if (dataStart != -1 && GroupHeaderSettings != null) {
-                        GroupHeaderSettings.ApplyToRow(table.Rows[dataStart], tr, doc, allowResize);
+                    if (groupHeaderRow != -1 && GroupHeaderSettings != null) {
+                        GroupHeaderSettings.ApplyToRow(table.Rows[groupHeaderRow], tr, doc, allowResize);
                     }
 
                     //apply to merged for settings.
@@ -155,9 +155,9 @@ namespace FENVALIN.Settings {
                 }
                 // Columns are skipped entirely when no header row was found; each column is
                 // guarded on its own so one failure does not stop the others.
-                for (int col = 0; headerSR != -1 && col < table.Columns.Count; col++) {
+                for (int col = 0; columnHeaderRow != -1 && col < table.Columns.Count; col++) {
                     try {
-                        var cell = table.Cells[headerSR, col];
+                        var cell = table.Cells[columnHeaderRow, col];
                         // Match by column name against AQHeaderText first, then by header cell
                         // text; the differing fallback strings keep two nulls from matching each
                         // other.
@@ -177,25 +177,25 @@ namespace FENVALIN.Settings {
                                 // Unmatched titled columns copy the look of the first stored
                                 // column; First throws when the list is empty, which the column's
                                 // catch absorbs.
-                                var bCol = ColumnSettings.First();
-                                if (bCol != null) {
+                                var templateColumn = ColumnSettings.First();
+                                if (templateColumn != null) {
                                     columnSettings = new BRANONOAdvancedScheduleColumnSettings() {
                                         AQHeaderText = cell.TextString,
                                         HeaderText = cell.TextString,
                                         ColumnIndex = (byte)col,
                                         DataDisplaySettings = new BRANONOAdvancedScheduleCellDisplaySettings(isMetric) {
-                                            FillColor = bCol.DataDisplaySettings.FillColor,
-                                            TextColor = bCol.DataDisplaySettings.TextColor,
-                                            TextFormatting = bCol.DataDisplaySettings.TextFormatting,
-                                            TextStyle = bCol.DataDisplaySettings.TextStyle,
-                                            TextHeight = bCol.DataDisplaySettings.TextHeight
+                                            FillColor = templateColumn.DataDisplaySettings.FillColor,
+                                            TextColor = templateColumn.DataDisplaySettings.TextColor,
+                                            TextFormatting = templateColumn.DataDisplaySettings.TextFormatting,
+                                            TextStyle = templateColumn.DataDisplaySettings.TextStyle,
+                                            TextHeight = templateColumn.DataDisplaySettings.TextHeight
                                         },
                                         HeaderDisplaySettings = new BRANONOAdvancedScheduleCellDisplaySettings(isMetric) {
-                                            FillColor = bCol.HeaderDisplaySettings.FillColor,
-                                            TextColor = bCol.HeaderDisplaySettings.TextColor,
-                                            TextFormatting = bCol.HeaderDisplaySettings.TextFormatting,
-                                            TextStyle = bCol.HeaderDisplaySettings.TextStyle,
-                                            TextHeight = bCol.HeaderDisplaySettings.TextHeight
+                                            FillColor = templateColumn.HeaderDisplaySettings.FillColor,
+                                            TextColor = templateColumn.HeaderDisplaySettings.TextColor,
+                                            TextFormatting = templateColumn.HeaderDisplaySettings.TextFormatting,
+                                            TextStyle = templateColumn.HeaderDisplaySettings.TextStyle,
+                                            TextHeight = templateColumn.HeaderDisplaySettings.TextHeight
                                         }
                                     };
                                     ColumnSettings.Add(columnSettings);
@@ -213,7 +213,7 @@ namespace FENVALIN.Settings {
                                 } else {
                                     // The group header row keeps its text; only the column title
                                     // row is rewritten from the stored header text.
-                                    if (rt == RowType.HeaderRow && row != dataStart) {
+                                    if (rt == RowType.HeaderRow && row != groupHeaderRow) {
                                         cell.TextString = columnSettings.HeaderText;
                                         columnSettings.HeaderDisplaySettings.ApplyToCell(cell, doc, tr, allowResize);
                                     }
@@ -235,7 +235,7 @@ namespace FENVALIN.Settings {
                     }
                 }
 
-                if (newLock) { table.DowngradeOpen(); }
+                if (upgradedToWrite) { table.DowngradeOpen(); }
             }
             return fixedWidthIndices;
         }

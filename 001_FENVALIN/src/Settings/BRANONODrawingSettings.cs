@@ -220,14 +220,14 @@ namespace FENVALIN.Settings
 
             // Electrical symbols are told apart by ConnectionType, which
             // GetPlanTypeForSymbolConnectionType also matches against.
-            var symbolSettings1 = new BRANONOSymbolSettings("AQSL-EDR")
+            var cordAndPlugSymbol = new BRANONOSymbolSettings("AQSL-EDR")
             {
                 ConnectionType = "Cord & Plug",
                 Thumbnail = null,
                 IsNameEditable = false,
                 LayerName = "AQSL-ElectricalTag",
             };
-            var symbolSettings2 = new BRANONOSymbolSettings("AQSL-EJB")
+            var directSymbol = new BRANONOSymbolSettings("AQSL-EJB")
             {
                 ConnectionType = "Direct",
                 Thumbnail = null,
@@ -237,12 +237,12 @@ namespace FENVALIN.Settings
 
             // The symbols are added to the connection and also registered on their own in
             // SymbolSettings, so each symbol is reachable from both collections.
-            electricalConnections.Symbols.Add(symbolSettings1);
-            electricalConnections.Symbols.Add(symbolSettings2);
+            electricalConnections.Symbols.Add(cordAndPlugSymbol);
+            electricalConnections.Symbols.Add(directSymbol);
 
             ConnectionSettings.SetValue(doc, electricalConnections.Name, electricalConnections, tr);
-            SymbolSettings.SetValue(doc, symbolSettings1.Name, symbolSettings1, tr);
-            SymbolSettings.SetValue(doc, symbolSettings2.Name, symbolSettings2, tr);
+            SymbolSettings.SetValue(doc, cordAndPlugSymbol.Name, cordAndPlugSymbol, tr);
+            SymbolSettings.SetValue(doc, directSymbol.Name, directSymbol, tr);
 
             // -------------------------------
             // Plan Settings
@@ -635,7 +635,7 @@ namespace FENVALIN.Settings
             if (!PlanSettings.HasKey(LeaderPlanTypes.Conditions))
             {
                 newPlans.Add(LeaderPlanTypes.Conditions);
-                var conditions = new BRANONOPlanSettings("AQSL-AQXCONDITIONSPLANSETTINGS", doc.IsMetric())
+                var conditionsPlan = new BRANONOPlanSettings("AQSL-AQXCONDITIONSPLANSETTINGS", doc.IsMetric())
                 {
                     Name = "Conditions Settings",
                     PlanType = LeaderPlanTypes.Conditions,
@@ -645,13 +645,13 @@ namespace FENVALIN.Settings
                     BRANONODrawingId = drawingId
                 };
 
-                PlanSettings.SetValue(doc, LeaderPlanTypes.Conditions, conditions, tr);
+                PlanSettings.SetValue(doc, LeaderPlanTypes.Conditions, conditionsPlan, tr);
             }
 
             if (!PlanSettings.HasKey(LeaderPlanTypes.Electrical))
             {
                 newPlans.Add(LeaderPlanTypes.Electrical);
-                var conditions = new BRANONOPlanSettings("AQSL-AQXELECTRICALPLANSETTINGS", doc.IsMetric())
+                var electricalPlan = new BRANONOPlanSettings("AQSL-AQXELECTRICALPLANSETTINGS", doc.IsMetric())
                 {
                     Name = "Electrical Settings",
                     PlanType = LeaderPlanTypes.Electrical,
@@ -661,13 +661,13 @@ namespace FENVALIN.Settings
                     BRANONODrawingId = drawingId
                 };
 
-                PlanSettings.SetValue(doc, LeaderPlanTypes.Electrical, conditions, tr);
+                PlanSettings.SetValue(doc, LeaderPlanTypes.Electrical, electricalPlan, tr);
             }
 
             if (!PlanSettings.HasKey(LeaderPlanTypes.PlumbingMechanical))
             {
                 newPlans.Add(LeaderPlanTypes.PlumbingMechanical);
-                var conditions = new BRANONOPlanSettings("AQSL-AQXPLUMBINGPLANSETTINGS", doc.IsMetric())
+                var plumbingPlan = new BRANONOPlanSettings("AQSL-AQXPLUMBINGPLANSETTINGS", doc.IsMetric())
                 {
                     Name = "Plumbing Settings",
                     PlanType = LeaderPlanTypes.PlumbingMechanical,
@@ -677,13 +677,13 @@ namespace FENVALIN.Settings
                     BRANONODrawingId = drawingId
                 };
 
-                PlanSettings.SetValue(doc, LeaderPlanTypes.PlumbingMechanical, conditions, tr);
+                PlanSettings.SetValue(doc, LeaderPlanTypes.PlumbingMechanical, plumbingPlan, tr);
             }
 
             if (!PlanSettings.HasKey(LeaderPlanTypes.Structural))
             {
                 newPlans.Add(LeaderPlanTypes.Structural);
-                var conditions = new BRANONOPlanSettings("AQSL-AQXSTRUCTURALPLANSETTINGS", doc.IsMetric())
+                var structuralPlan = new BRANONOPlanSettings("AQSL-AQXSTRUCTURALPLANSETTINGS", doc.IsMetric())
                 {
                     Name = "Plan Settings",
                     PlanType = LeaderPlanTypes.Structural,
@@ -693,13 +693,13 @@ namespace FENVALIN.Settings
                     BRANONODrawingId = drawingId
                 };
 
-                PlanSettings.SetValue(doc, LeaderPlanTypes.Structural, conditions, tr);
+                PlanSettings.SetValue(doc, LeaderPlanTypes.Structural, structuralPlan, tr);
             }
 
             if (!PlanSettings.HasKey(LeaderPlanTypes.Elevation))
             {
                 newPlans.Add(LeaderPlanTypes.Elevation);
-                var conditions = new BRANONOPlanSettings("AQSL-AQXELEVATIONSPLANSETTINGS", doc.IsMetric())
+                var elevationPlan = new BRANONOPlanSettings("AQSL-AQXELEVATIONSPLANSETTINGS", doc.IsMetric())
                 {
                     Name = "Elevation Settings",
                     PlanType = LeaderPlanTypes.Elevation,
@@ -709,7 +709,7 @@ namespace FENVALIN.Settings
                     BRANONODrawingId = drawingId
                 };
 
-                PlanSettings.SetValue(doc, LeaderPlanTypes.Elevation, conditions, tr);
+                PlanSettings.SetValue(doc, LeaderPlanTypes.Elevation, elevationPlan, tr);
             }
 
             if (!PlanSettings.HasKey(LeaderPlanTypes.SideView))
@@ -992,7 +992,7 @@ namespace FENVALIN.Settings
                 var oldDoc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.Open(selectedFileName, true);
                 returnValue = oldDoc.LockAndDoTransaction("LoadScheduleFromOldFile", (tr) =>
                 {
-                    var returnvalue = false;
+                    var imported = false;
                     var oldScheduleSettings = new BRANONOScheduleSettings();
                     var success = oldScheduleSettings.Load(oldDoc, tr);
                     // A file with no V1 schedule entries shows a message and imports nothing, even
@@ -1012,7 +1012,7 @@ namespace FENVALIN.Settings
 
                         // Writing the settings needs a transaction on the target document, opened
                         // inside the source drawing's transaction.
-                        returnvalue = doc.LockAndDoTransaction("InsertIntoNewFile", (tr2) =>
+                        imported = doc.LockAndDoTransaction("InsertIntoNewFile", (tr2) =>
                         {
                             foreach (var setting in newSettings.AllSettings)
                             {
@@ -1036,7 +1036,7 @@ namespace FENVALIN.Settings
                         });
                     }
 
-                    return returnvalue;
+                    return imported;
                 });
                 oldDoc.CloseAndDiscard();
             }

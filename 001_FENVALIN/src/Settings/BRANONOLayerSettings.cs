@@ -134,7 +134,7 @@ namespace FENVALIN.Settings
         /// <returns></returns>
         public List<ObjectId> GetWallLayerIds(Document doc, Transaction tr)
         {
-            var classyIds = new List<ObjectId>();
+            var wallLayerIds = new List<ObjectId>();
             var layers = CadGeometryAndEntityExtensions.GetLayers(doc.Database, tr);
             // The search below runs only while WallLayersInitialized is false and WallLayerNames
             // is empty. Once any name has been recorded, layers added to the drawing later are not
@@ -143,7 +143,7 @@ namespace FENVALIN.Settings
             {
                 //If we've gone through this routine before, WallLayerNames, will not be empty. Once we discover wall layer names once, if there are wall layers to add, it will be the case that your wall layers have been initialized.
                 //We can just grab thse directly from layer table
-                classyIds.AddRange(layers.Join(WallLayerNames, a => a.Name, b => b, (a, b) => a.ObjectId));
+                wallLayerIds.AddRange(layers.Join(WallLayerNames, a => a.Name, b => b, (a, b) => a.ObjectId));
             }
             else
             {
@@ -154,9 +154,9 @@ namespace FENVALIN.Settings
                 // If no layer matches, the list stays empty and the drawing is searched again on
                 // every call.
                 WallLayerNames.AddRange(wallLayers.Select(p => p.Name));
-                classyIds.AddRange(wallLayers.Select(p => p.ObjectId));
+                wallLayerIds.AddRange(wallLayers.Select(p => p.ObjectId));
             }
-            return classyIds;
+            return wallLayerIds;
         }
 
         /// <summary>
@@ -384,7 +384,7 @@ namespace FENVALIN.Settings
                     return EQUIPMENT_SCHEDULE_LAYER_NAME;
             }
         }
-        public string GetDefaultscheduleLayer(ScheduleType scheduleType)
+        public string GetDefaultScheduleLayer(ScheduleType scheduleType)
         {
             switch (scheduleType)
             {

@@ -198,15 +198,15 @@ namespace FENVALIN.Settings
             // ids are collected.
             foreach (var plan in __planTypes)
             {
-                var lt1 = BRANONOPlanSettings.AddDefaultLayerForSettings(db, tr, lt, plan, true);
-                var lt2 = BRANONOPlanSettings.AddDefaultLayerForSettings(db, tr, lt, plan, false);
-                if (lt1 != ObjectId.Null)
+                var tagLayerId = BRANONOPlanSettings.AddDefaultLayerForSettings(db, tr, lt, plan, true);
+                var planLayerId = BRANONOPlanSettings.AddDefaultLayerForSettings(db, tr, lt, plan, false);
+                if (tagLayerId != ObjectId.Null)
                 {
-                    rv.Add(lt1);
+                    rv.Add(tagLayerId);
                 }
-                if(lt2 != ObjectId.Null)
+                if(planLayerId != ObjectId.Null)
                 {
-                    rv.Add(lt2);
+                    rv.Add(planLayerId);
                 }
             }
             return rv;

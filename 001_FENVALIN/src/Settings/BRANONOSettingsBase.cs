@@ -33,9 +33,9 @@ namespace FENVALIN.Settings
                 {
                     // The serializer is built from GetType(), so the stored XML must match the
                     // concrete subclass and not the base type.
-                    XmlSerializer xsd = new XmlSerializer(GetType());
+                    XmlSerializer serializer = new XmlSerializer(GetType());
 
-                    BRANONOSettingsBase copy = xsd.Deserialize(new StringReader(uncompressed)) as BRANONOSettingsBase;
+                    BRANONOSettingsBase copy = serializer.Deserialize(new StringReader(uncompressed)) as BRANONOSettingsBase;
 
                     success = Clone(copy);
                 }
@@ -50,10 +50,10 @@ namespace FENVALIN.Settings
 
             using (var stringWriter = new StringWriter())
             {
-                var xsd = new XmlSerializer(this.GetType());
+                var serializer = new XmlSerializer(this.GetType());
 
                 // convert to xml string blob
-                xsd.Serialize(stringWriter, this);
+                serializer.Serialize(stringWriter, this);
 
                 uncompressed = stringWriter.ToString();
             }

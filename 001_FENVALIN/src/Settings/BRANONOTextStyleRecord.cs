@@ -72,15 +72,15 @@ public class BRANONOTextStyleRecord
             // A null id leaves the record unchanged, with handle -1 on a new record.
             return;
         }
-        if (tr.GetObject(styleId, OpenMode.ForRead) is TextStyleTableRecord tr1)
+        if (tr.GetObject(styleId, OpenMode.ForRead) is TextStyleTableRecord styleRecord)
         {
             TextStyleHandle = styleId.ToHandle().GetValueOrDefault(-1L);
             // The value is true when the style's annotative state is False.
-            Annotative = tr1.Annotative == AnnotativeStates.False;
-            FontFlagBits = tr1.FlagBits;
-            FontInfo = tr1.Font;
-            FontObliquingAngle = tr1.ObliquingAngle;
-            TextStyleName = tr1.Name;
+            Annotative = styleRecord.Annotative == AnnotativeStates.False;
+            FontFlagBits = styleRecord.FlagBits;
+            FontInfo = styleRecord.Font;
+            FontObliquingAngle = styleRecord.ObliquingAngle;
+            TextStyleName = styleRecord.Name;
         }
     }
 }

@@ -60,7 +60,7 @@ namespace FENVALIN.UI.ScheduleSettings
             return new Table
             {
                 TableStyle = ScheduleStyleCreation.GetTempDefaultTableStyle(__tr, __doc.Database),
-                LayerId = layers.GetLayerOrCreateDefault(__doc, layers.GetScheduleLayer(ScheduleType), layers.GetDefaultscheduleLayer(ScheduleType), __tr)
+                LayerId = layers.GetLayerOrCreateDefault(__doc, layers.GetScheduleLayer(ScheduleType), layers.GetDefaultScheduleLayer(ScheduleType), __tr)
             };
         }
 
