@@ -21,7 +21,7 @@ public class BRANONOAdvancedScheduleTypeSettings:BRANONOSettingsBase
 
     public BRANONOAdvancedScheduleTypeSettings():this(false) { }
     public BRANONOAdvancedScheduleTypeSettings(bool isMetric):this(default,false,isMetric) { }
-    public BRANONOAdvancedScheduleTypeSettings(ScheduleType sched, bool isReadOnlyDefault, bool isMetric):base($"{"AQSL-AQXAQVANCEDSCHEDULESETTINGS"}_{sched}")
+    public BRANONOAdvancedScheduleTypeSettings(ScheduleType sched, bool isReadOnlyDefault, bool isMetric):base($"AQSL-AQXAQVANCEDSCHEDULESETTINGS_{sched}")
     {
         IsMetric = isMetric;
         ScheduleType = sched;

@@ -47,7 +47,7 @@ namespace FENVALIN.Settings
             get
             {
                 return (string.IsNullOrWhiteSpace(index) == false)
-                    ? ColumnSettings?.Where(p => p.ColumnHeaderName == index)?.DefaultIfEmpty()?.First() ?? null
+                    ? ColumnSettings?.Where(p => p.ColumnHeaderName == index)?.DefaultIfEmpty()?.First()
                     : null;
             }
         }

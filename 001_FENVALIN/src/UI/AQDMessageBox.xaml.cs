@@ -191,9 +191,9 @@ public partial class AQDMessageBox : DarkDialogWindow
             {
                 // Tags are compared by reference. A default button that is not an instance from
                 // the buttons list matches nothing, and then no button gets focus.
-                var buttonss = LeftAlignedButtons.Children.OfType<Button>().Cast<Button>().Where(r => r.Tag == btnToFocus).DefaultIfEmpty(null).FirstOrDefault()
-               ?? CenterAlignedButtons.Children.OfType<Button>().Cast<Button>().Where(r => r.Tag == btnToFocus).DefaultIfEmpty(null).FirstOrDefault()
-               ?? RightAlignedButtons.Children.OfType<Button>().Cast<Button>().Where(r => r.Tag == btnToFocus).DefaultIfEmpty(null).FirstOrDefault();
+                var buttonss = LeftAlignedButtons.Children.OfType<Button>().Where(r => r.Tag == btnToFocus).DefaultIfEmpty(null).FirstOrDefault()
+               ?? CenterAlignedButtons.Children.OfType<Button>().Where(r => r.Tag == btnToFocus).DefaultIfEmpty(null).FirstOrDefault()
+               ?? RightAlignedButtons.Children.OfType<Button>().Where(r => r.Tag == btnToFocus).DefaultIfEmpty(null).FirstOrDefault();
 
                 if (buttonss != null)
                 {

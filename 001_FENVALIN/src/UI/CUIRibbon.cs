@@ -211,7 +211,7 @@ namespace FENVALIN.UI
 							// exception is caught below, so __cuiCreated stays false.
 							byte[] bytes = new byte[manifestReources.Length];
 
-							int numBytes = manifestReources.Read(bytes, 0, bytes.Length);
+							manifestReources.Read(bytes, 0, bytes.Length);
 							File.WriteAllBytes(__fullFilePath, bytes);
 							// Set only after the file is fully written. A failed write leaves the
 							// flag false so the next tick writes the file again.

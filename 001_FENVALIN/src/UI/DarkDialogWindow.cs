@@ -208,9 +208,8 @@ namespace FENVALIN.UI
             {
                 if (sender is Rectangle senderRect)
                 {
-                    var _this = this;
-                    var mousex = e.GetPosition(_this).X;
-                    var mousey = e.GetPosition(_this).Y;
+                    var mousex = e.GetPosition(this).X;
+                    var mousey = e.GetPosition(this).Y;
                     // Capture is taken again on every move so that the rectangle keeps getting
                     // events when the mouse leaves it.
                     senderRect.CaptureMouse();
@@ -223,34 +222,34 @@ namespace FENVALIN.UI
                     if (senderRect.Name.ToLower().Contains("left"))
                     {
                         mousex = mousex - 5;
-                        _this.Left = _this.Left + mousex;
+                        this.Left = this.Left + mousex;
                         // Example: width 400 and mouse at x 10 on the left handle; the offset is
                         // 5, Left grows by 5 and the width becomes 395.
-                        mousex = _this.Width - mousex;
+                        mousex = this.Width - mousex;
                     }
                     if (senderRect.Name.ToLower().Contains("bottom"))
                     {
                         mousey = mousey + 5;
                         if (mousey > 0)
                         {
-                            _this.Height = mousey;
+                            this.Height = mousey;
                         }
                     }
                     if (senderRect.Name.ToLower().Contains("top"))
                     {
                         mousey = mousey - 5;
-                        _this.Top = _this.Top + mousey;
-                        mousey = _this.Height - mousey;
+                        this.Top = this.Top + mousey;
+                        mousey = this.Height - mousey;
                     }
                     // Sizes of zero or less are skipped; for a bottom handle the height may be set
                     // twice with the same value.
                     if (mousex > 0 && (senderRect.Name.ToLower().Contains("right") || senderRect.Name.ToLower().Contains("left")))
                     {
-                        _this.Width = mousex;
+                        this.Width = mousex;
                     }
                     if (mousey > 0 && (senderRect.Name.ToLower().Contains("bottom") || senderRect.Name.ToLower().Contains("top")))
                     {
-                        _this.Height = mousey;
+                        this.Height = mousey;
                     }
                 }
             }

@@ -77,7 +77,7 @@ namespace FENVALIN.UI
                     {
                         if (c is DependencyObject)
                         {
-                            child = GetChildOfType<T>(c as DependencyObject);
+                            child = GetChildOfType<T>(c);
                         }
                     }
                 }
@@ -106,7 +106,7 @@ namespace FENVALIN.UI
                     if (childType != null && String.Equals(name, childType.Name))
                         foundChild = childType;
                     else
-                        foundChild = GetChildOfType<T>(child as DependencyObject, name);
+                        foundChild = GetChildOfType<T>(child, name);
                 }
             }
 
@@ -188,7 +188,7 @@ namespace FENVALIN.UI
                     }
                     else if (recurse)
                     {
-                        foreach (var v in GetChildrenOfType<T>(c as DependencyObject, recurse))
+                        foreach (var v in GetChildrenOfType<T>(c, recurse))
                         {
                             yield return v;
                         }
@@ -316,7 +316,7 @@ namespace FENVALIN.UI
         static void dataGridRow_Loaded(object sender, RoutedEventArgs e)
         {
             var row = sender as DataGridRow;
-            (sender as DataGridRow).Loaded -= dataGridRow_Loaded;
+            row.Loaded -= dataGridRow_Loaded;
             var presenter = row.GetChildOfType<DataGridCellsPresenter>();
             if (presenter != null)
             {

@@ -122,18 +122,18 @@ namespace FENVALIN.UI
         {
             // Runs synchronously on the window's dispatcher, so callers on other threads can
             // change the text.
-            tbProgress.Dispatcher.Invoke((Action)(() => {
+            tbProgress.Dispatcher.Invoke(() => {
                 __message = text;
                 tbProgress.Text = __message + " . . .";
                 this.UpdateLayout();
-            }), System.Windows.Threading.DispatcherPriority.Send);
+            }, System.Windows.Threading.DispatcherPriority.Send);
         }
 
         public void BringToForeground()
         {
             if (this == null) return;
 
-            progress?.Dispatcher?.Invoke((Action)(() =>
+            progress?.Dispatcher?.Invoke(() =>
             {
                 try
                 {
@@ -141,13 +141,13 @@ namespace FENVALIN.UI
                     this.Topmost = true;
                 }
                 catch { }
-            }), System.Windows.Threading.DispatcherPriority.Send);
+            }, System.Windows.Threading.DispatcherPriority.Send);
         }
         public void SetToBackground()
         {
             if (this == null) return;
 
-            progress?.Dispatcher?.Invoke((Action)(() =>
+            progress?.Dispatcher?.Invoke(() =>
             {
                 try
                 {
@@ -155,7 +155,7 @@ namespace FENVALIN.UI
                     this.Topmost = false;
                 }
                 catch { }
-            }), System.Windows.Threading.DispatcherPriority.Send);
+            }, System.Windows.Threading.DispatcherPriority.Send);
         }
         public void Complete()
         {

@@ -169,8 +169,7 @@ namespace FENVALIN.UI
             {
                 if (obj is System.Windows.ContentElement contentElement)
                 {
-                    var parent = System.Windows.ContentOperations.GetParent(contentElement) ?? (contentElement as System.Windows.FrameworkContentElement)?.Parent;
-                    result = parent;
+                    result = System.Windows.ContentOperations.GetParent(contentElement) ?? (contentElement as System.Windows.FrameworkContentElement)?.Parent;
                 }
                 else
                 {

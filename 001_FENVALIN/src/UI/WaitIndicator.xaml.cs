@@ -14,14 +14,14 @@ namespace FENVALIN.UI
         /// dots fade into a trail. The defaults must equal what the callback would compute from the
         /// default White, because setting ShapeColor to White raises no change callback.
         /// </summary>
-        private static readonly DependencyProperty EllipseColorSeq1Property = DependencyProperty.Register("EllipseColorSeq1", typeof(Color), typeof(WaitIndicator), new PropertyMetadata(Color.FromArgb(0xDD, (byte)0xFF, (byte)0xFF, (byte)0xFF), null));
-        private static readonly DependencyProperty EllipseColorSeq2Property = DependencyProperty.Register("EllipseColorSeq2", typeof(Color), typeof(WaitIndicator), new PropertyMetadata(Color.FromArgb(0xBB, (byte)0xFF, (byte)0xFF, (byte)0xFF), null));
-        private static readonly DependencyProperty EllipseColorSeq3Property = DependencyProperty.Register("EllipseColorSeq3", typeof(Color), typeof(WaitIndicator), new PropertyMetadata(Color.FromArgb(0x99, (byte)0xFF, (byte)0xFF, (byte)0xFF), null));
-        private static readonly DependencyProperty EllipseColorSeq4Property = DependencyProperty.Register("EllipseColorSeq4", typeof(Color), typeof(WaitIndicator), new PropertyMetadata(Color.FromArgb(0x77, (byte)0xFF, (byte)0xFF, (byte)0xFF), null));
-        private static readonly DependencyProperty EllipseColorSeq5Property = DependencyProperty.Register("EllipseColorSeq5", typeof(Color), typeof(WaitIndicator), new PropertyMetadata(Color.FromArgb(0x55, (byte)0xFF, (byte)0xFF, (byte)0xFF), null));
-        private static readonly DependencyProperty EllipseColorSeq6Property = DependencyProperty.Register("EllipseColorSeq6", typeof(Color), typeof(WaitIndicator), new PropertyMetadata(Color.FromArgb(0x33, (byte)0xFF, (byte)0xFF, (byte)0xFF), null));
-        private static readonly DependencyProperty EllipseColorSeq7Property = DependencyProperty.Register("EllipseColorSeq7", typeof(Color), typeof(WaitIndicator), new PropertyMetadata(Color.FromArgb(0x22, (byte)0xFF, (byte)0xFF, (byte)0xFF), null));
-        private static readonly DependencyProperty EllipseColorSeq8Property = DependencyProperty.Register("EllipseColorSeq8", typeof(Color), typeof(WaitIndicator), new PropertyMetadata(Color.FromArgb(0x11, (byte)0xFF, (byte)0xFF, (byte)0xFF), null));
+        private static readonly DependencyProperty EllipseColorSeq1Property = DependencyProperty.Register("EllipseColorSeq1", typeof(Color), typeof(WaitIndicator), new PropertyMetadata(Color.FromArgb(0xDD, 0xFF, 0xFF, 0xFF), null));
+        private static readonly DependencyProperty EllipseColorSeq2Property = DependencyProperty.Register("EllipseColorSeq2", typeof(Color), typeof(WaitIndicator), new PropertyMetadata(Color.FromArgb(0xBB, 0xFF, 0xFF, 0xFF), null));
+        private static readonly DependencyProperty EllipseColorSeq3Property = DependencyProperty.Register("EllipseColorSeq3", typeof(Color), typeof(WaitIndicator), new PropertyMetadata(Color.FromArgb(0x99, 0xFF, 0xFF, 0xFF), null));
+        private static readonly DependencyProperty EllipseColorSeq4Property = DependencyProperty.Register("EllipseColorSeq4", typeof(Color), typeof(WaitIndicator), new PropertyMetadata(Color.FromArgb(0x77, 0xFF, 0xFF, 0xFF), null));
+        private static readonly DependencyProperty EllipseColorSeq5Property = DependencyProperty.Register("EllipseColorSeq5", typeof(Color), typeof(WaitIndicator), new PropertyMetadata(Color.FromArgb(0x55, 0xFF, 0xFF, 0xFF), null));
+        private static readonly DependencyProperty EllipseColorSeq6Property = DependencyProperty.Register("EllipseColorSeq6", typeof(Color), typeof(WaitIndicator), new PropertyMetadata(Color.FromArgb(0x33, 0xFF, 0xFF, 0xFF), null));
+        private static readonly DependencyProperty EllipseColorSeq7Property = DependencyProperty.Register("EllipseColorSeq7", typeof(Color), typeof(WaitIndicator), new PropertyMetadata(Color.FromArgb(0x22, 0xFF, 0xFF, 0xFF), null));
+        private static readonly DependencyProperty EllipseColorSeq8Property = DependencyProperty.Register("EllipseColorSeq8", typeof(Color), typeof(WaitIndicator), new PropertyMetadata(Color.FromArgb(0x11, 0xFF, 0xFF, 0xFF), null));
 
         /// <summary>
         /// The callback rebuilds all eight colors from the RGB of ShapeColor and keeps the fixed

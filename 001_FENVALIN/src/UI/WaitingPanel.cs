@@ -50,7 +50,7 @@ namespace FENVALIN.UI
 
         {
 
-            get { return (object)GetValue(ContentProperty); }
+            get { return GetValue(ContentProperty); }
 
             set { SetValue(ContentProperty, value); }
 

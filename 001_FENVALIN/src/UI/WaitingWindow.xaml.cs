@@ -217,8 +217,7 @@ namespace FENVALIN.UI
         /// Stops the timer before invoking so the delegate cannot run twice for a single wait.
         /// </summary>
         private void InvokeDelegateNow() {
-            System.Windows.Threading.DispatcherTimer timerCopy = __timer;
-            timerCopy?.Stop();
+            __timer?.Stop();
 
             //Invoke delegate
             try {

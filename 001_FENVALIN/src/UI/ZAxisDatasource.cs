@@ -84,7 +84,6 @@ namespace FENVALIN.UI
 			foreach (var group in data.GroupBy(p => p.Item3.ProductId ?? p.Item2.SubLineItemId ?? Guid.Empty))
 			{
 				maxHandle++;
-				Guid prodId = group.Key;
 				bool isGrouped = false;
 				string itemNumbers = "";
 				bool groupIsFirst = false;
@@ -161,7 +160,7 @@ namespace FENVALIN.UI
 				{
 					// A member edit recomputes the group row: members 36, 36, 42 give null.
 					var values = rows.Select(p => p.ZValue).Distinct();
-					var groupVal = values.Count() != 1 ? (double?)null : values.First();
+					var groupVal = values.Count() != 1 ? null : values.First();
 					groupRows.ForEach(p => p.SetZValue(groupVal));
 				}
 			}

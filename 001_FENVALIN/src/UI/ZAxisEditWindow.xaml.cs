@@ -19,7 +19,7 @@ namespace FENVALIN.UI
         {
             InitializeComponent();
             // Typing in the filter reapplies it only after 200 ms pass with no further keystroke.
-            __searchDelayDelegate = new WPFDelayDelegate(new Action(FilterSearch_Delayed), 200);
+            __searchDelayDelegate = new WPFDelayDelegate(FilterSearch_Delayed, 200);
         }
 
 
