@@ -191,15 +191,15 @@ public partial class AQDMessageBox : DarkDialogWindow
             {
                 // Tags are compared by reference. A default button that is not an instance from
                 // the buttons list matches nothing, and then no button gets focus.
-                var buttonss = LeftAlignedButtons.Children.OfType<Button>().Where(r => r.Tag == btnToFocus).DefaultIfEmpty(null).FirstOrDefault()
+                var buttonToFocus = LeftAlignedButtons.Children.OfType<Button>().Where(r => r.Tag == btnToFocus).DefaultIfEmpty(null).FirstOrDefault()
                ?? CenterAlignedButtons.Children.OfType<Button>().Where(r => r.Tag == btnToFocus).DefaultIfEmpty(null).FirstOrDefault()
                ?? RightAlignedButtons.Children.OfType<Button>().Where(r => r.Tag == btnToFocus).DefaultIfEmpty(null).FirstOrDefault();
 
-                if (buttonss != null)
+                if (buttonToFocus != null)
                 {
                     // Focus is deferred to Loaded because calling Focus() before the button is in
                     // the visual tree has no effect.
-                    buttonss.Loaded += this.btn_Loaded;
+                    buttonToFocus.Loaded += this.btn_Loaded;
                 }
             }
         }
@@ -639,7 +639,7 @@ public partial class AQDMessageBox : DarkDialogWindow
         object iconContent,
         string defaultButton)
     {
-        var bttons = buttons.Select(p => new AQDMessageBoxButton(p, false)
+        var messageBoxButtons = buttons.Select(p => new AQDMessageBoxButton(p, false)
         {
             Alignment = buttonAlignment
         })
@@ -647,7 +647,7 @@ public partial class AQDMessageBox : DarkDialogWindow
         // The default is matched by exact caption. A null, blank or unmatched defaultButton gives
         // no explicit default, so the first button gets focus. With duplicate captions, the first
         // one wins.
-        var bttonToFocus = bttons.Where(p => p?.Content is string caption && !string.IsNullOrWhiteSpace(caption) && caption == defaultButton)
+        var defaultMessageBoxButton = messageBoxButtons.Where(p => p?.Content is string caption && !string.IsNullOrWhiteSpace(caption) && caption == defaultButton)
             .DefaultIfEmpty(null)
             .FirstOrDefault();
 
@@ -656,9 +656,9 @@ public partial class AQDMessageBox : DarkDialogWindow
             owner,
             messageBoxText,
             caption,
-            bttons,
+            messageBoxButtons,
             iconContent,
-            bttonToFocus)?.Content as string;
+            defaultMessageBoxButton)?.Content as string;
     }
 
     public static string Show(
@@ -670,12 +670,12 @@ public partial class AQDMessageBox : DarkDialogWindow
         object iconContent,
         string defaultButton)
     {
-        var bttons = buttons.Select(p => new AQDMessageBoxButton(p, false)
+        var messageBoxButtons = buttons.Select(p => new AQDMessageBoxButton(p, false)
         {
             Alignment = buttonAlignment
         })
             .ToList();
-        var bttonToFocus = bttons.Where(p => p?.Content is string caption && !string.IsNullOrWhiteSpace(caption) && caption == defaultButton)
+        var defaultMessageBoxButton = messageBoxButtons.Where(p => p?.Content is string caption && !string.IsNullOrWhiteSpace(caption) && caption == defaultButton)
             .DefaultIfEmpty(null)
             .FirstOrDefault();
 
@@ -684,9 +684,9 @@ public partial class AQDMessageBox : DarkDialogWindow
             owner,
             messageBoxInlines,
             caption,
-            bttons,
+            messageBoxButtons,
             iconContent,
-            bttonToFocus)?.Content as string;
+            defaultMessageBoxButton)?.Content as string;
     }
 
     public static AQDMessageBoxButton Show(

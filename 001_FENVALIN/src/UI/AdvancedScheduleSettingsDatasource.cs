@@ -320,9 +320,9 @@ namespace FENVALIN.UI
         /// Selected must not be null here. The rows are computed before the subtable lists are
         /// reconciled.
         /// </summary>
-        public Dictionary<Guid, List<Tuple<bool, string[]>>> GetSubtableDataRows(BRANONODrawingData dd, string[] columnHeaders, string[][] values)
+        public Dictionary<Guid, List<Tuple<bool, string[]>>> GetSubtableDataRows(BRANONODrawingData drawingData, string[] columnHeaders, string[][] values)
         {
-            var temp = Settings.GetSubTableDataRows(dd, Selected.Settings, columnHeaders, values);
+            var rows = Settings.GetSubTableDataRows(drawingData, Selected.Settings, columnHeaders, values);
             var newSubtables = new List<BRANONOAdvancedScheduleSubtableSettings>();
 
             // Finds subtables that exist in the stored settings but have no entry in the wrapper's
@@ -342,7 +342,7 @@ namespace FENVALIN.UI
                 Selected.AddSubtableSettings(subtable);
             }
 
-            return temp;
+            return rows;
         }
 
         /// <summary>
@@ -387,17 +387,17 @@ namespace FENVALIN.UI
                     case TextFormatEnum.FirstCapital:
                         // Only the first character is raised; the rest keeps its case, so "pump
                         // ROOM" becomes "Pump ROOM".
-                        return rs(text);
+                        return CapitalizeFirst(text);
                         
                     case TextFormatEnum.Lowercase:
                         return text.ToLower();
 
                     case TextFormatEnum.TitleCase:
                         // Splits on single spaces only. In "hot  water" the double space yields an
-                        // empty word, which rs returns as "", so the spacing is kept: "Hot
+                        // empty word, which CapitalizeFirst returns as "", so the spacing is kept: "Hot
                         // Water".
                         var words = text.Split(' ');
-                        return string.Join(" ", words.Select(p => rs(p)));
+                        return string.Join(" ", words.Select(p => CapitalizeFirst(p)));
 
                     case TextFormatEnum.Uppercase:
                         return text.ToUpper();
@@ -410,7 +410,7 @@ namespace FENVALIN.UI
         /// Uppercases the first character and leaves the rest as is. An empty string comes back
         /// empty. ToUpper and ToLower use the current culture.
         /// </summary>
-        internal static string rs(string s)
+        internal static string CapitalizeFirst(string s)
         {
             string result;
             if (s.Length >= 2)

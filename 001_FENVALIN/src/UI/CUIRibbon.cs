@@ -204,14 +204,14 @@ namespace FENVALIN.UI
 							__fullFilePath = Path.Combine(__workingFolderPath, __cuixFileName);
 							//  make a new cui file
 							string resourceName = $"GARVEDOR.Media.{__cuixFileName}";
-							System.IO.Stream manifestReources = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
+							System.IO.Stream resourceStream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
 
 							// The buffer is sized to the whole resource length and filled with a
 							// single Read call. A missing resource gives a null stream, and the
 							// exception is caught below, so __cuiCreated stays false.
-							byte[] bytes = new byte[manifestReources.Length];
+							byte[] bytes = new byte[resourceStream.Length];
 
-							manifestReources.Read(bytes, 0, bytes.Length);
+							resourceStream.Read(bytes, 0, bytes.Length);
 							File.WriteAllBytes(__fullFilePath, bytes);
 							// Set only after the file is fully written. A failed write leaves the
 							// flag false so the next tick writes the file again.
@@ -318,19 +318,19 @@ namespace FENVALIN.UI
 				//  candidates for removal
 				List<string> partialToRemove = new List<string>();
 				string toMatch = Path.GetFileNameWithoutExtension(__cuixFileName).ToUpper();
-				string or = "CQ";
-				foreach (string oldCuiFiles in currentCustSec.PartialCuiFiles)
+				string otherCuiName = "CQ";
+				foreach (string partialCuiFile in currentCustSec.PartialCuiFiles)
 				{
 					bret = true;
-					var fn = Path.GetFileNameWithoutExtension(oldCuiFiles);
+					var fn = Path.GetFileNameWithoutExtension(partialCuiFile);
 					if (fn is not null)
 					{
 						// The comparison with this add-in's file name ignores case. The comparison
 						// with the second name is case-sensitive.
 						if (fn.ToUpper() == toMatch ||
-							(!string.IsNullOrWhiteSpace(or) && fn == or))
+							(!string.IsNullOrWhiteSpace(otherCuiName) && fn == otherCuiName))
 						{
-							partialToRemove.Add(oldCuiFiles);
+							partialToRemove.Add(partialCuiFile);
 						}
 					}
 				}
@@ -439,10 +439,10 @@ namespace FENVALIN.UI
 			// the workspace.
 			string currentWorkspace = (string)Application.GetSystemVariable("WSCURRENT");
 			CustomizationSection cs = new CustomizationSection($"{Application.GetSystemVariable("MENUNAME")}.cuix");
-			var panels = cs.PartialCuiFiles;
+			var partialCuiFiles = cs.PartialCuiFiles;
 			string matchFileName = null;
 			string toMatch = __cuixFileName.ToLower();
-			foreach (string partial in panels)
+			foreach (string partial in partialCuiFiles)
 			{
 				// Substring match without case. When several partials match, the last one listed
 				// wins.
@@ -605,7 +605,7 @@ namespace FENVALIN.UI
 					//  this will be true if the drawing sync was done previously
 					bool bHasChanges = data?.HasDynamicChanges() ?? false;
 					bool pluginActive = FENVALIN.Validation.Validation.Instance.PluginActive;
-					bool bHas3dBlocked = data?.Is3dLayerVisible ?? false;
+					bool bIs3dLayerVisible = data?.Is3dLayerVisible ?? false;
 					bool bAre3DBlocksHidden = data?.AreAny3dBlocksHidden ?? false;
 					var updateAvailable = Validation.Validation.Instance.AreUpdatesAvailable(Validation.Validation.GetCurrentVersion());
 					var showSettings = Validation.Validation.Instance.ShowSettingsMigration;
@@ -706,19 +706,19 @@ namespace FENVALIN.UI
 					__buttonLinkingGetMissing.IsVisible = validLicense;
 					__buttonRenumber.IsEnabled = validLicense && bHasProject;
 					__buttonRenumber.IsVisible = validLicense;
-					bool detailLayerToggle = state?.GetToggleState(LeaderPlanTypes.Structural) ?? false;
+					bool planLayerToggle = state?.GetToggleState(LeaderPlanTypes.Structural) ?? false;
 					bool electricalLayerToggle = state?.GetToggleState(LeaderPlanTypes.Electrical) ?? false;
 					bool plumbingLayerToggle = state?.GetToggleState(LeaderPlanTypes.PlumbingMechanical) ?? false;
 					bool conditionsLayerToggle = state?.GetToggleState(LeaderPlanTypes.Conditions) ?? false;
-					bool structLayerToggle = state?.GetToggleState(LeaderPlanTypes.Details) ?? false;
+					bool detailsLayerToggle = state?.GetToggleState(LeaderPlanTypes.Details) ?? false;
 					bool elevationLayerToggle = state?.GetToggleState(LeaderPlanTypes.Elevation) ?? false;
 					bool sideviewLayerToggle = state?.GetToggleState(LeaderPlanTypes.SideView) ?? false;
 					bool allLayerToggle = state?.AllLayerToggle ?? false;
-					__buttonLayerDetails.IsChecked = structLayerToggle;
+					__buttonLayerDetails.IsChecked = detailsLayerToggle;
 					__buttonLayerConditions.IsChecked = conditionsLayerToggle;
 					__buttonLayerElectrical.IsChecked = electricalLayerToggle;
 					__buttonLayerElevation.IsChecked = elevationLayerToggle;
-					__buttonLayerPlan.IsChecked = detailLayerToggle;
+					__buttonLayerPlan.IsChecked = planLayerToggle;
 					__buttonLayerPlumbing.IsChecked = plumbingLayerToggle;
 					__buttonLayerSideView.IsChecked = sideviewLayerToggle;
 
@@ -758,7 +758,7 @@ namespace FENVALIN.UI
 					__button3DGetBlocks.IsVisible = validLicense;
 					__button3DGetBlocks.IsEnabled = bHasProject;
 					__button3DGetBlocks.Text = "3D";
-					__button3DGetBlocks.IsChecked = bHas3dBlocked;
+					__button3DGetBlocks.IsChecked = bIs3dLayerVisible;
 					__button3DHideSelected.IsVisible = validLicense;
 					__button3DHideSelected.IsEnabled = true;
 					__button3dHideAll.IsVisible = validLicense;

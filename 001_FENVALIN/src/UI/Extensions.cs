@@ -102,9 +102,9 @@ namespace FENVALIN.UI
                 {
                     var child = VisualTreeHelper.GetChild(obj, i);
 
-                    T childType = child as T;
-                    if (childType != null && String.Equals(name, childType.Name))
-                        foundChild = childType;
+                    T typedChild = child as T;
+                    if (typedChild != null && String.Equals(name, typedChild.Name))
+                        foundChild = typedChild;
                     else
                         foundChild = GetChildOfType<T>(child, name);
                 }

@@ -140,12 +140,12 @@ namespace FENVALIN.UI
 
     public class WaitingWindowInstanceCompleteEventArgs : EventArgs
     {
-        public Guid MyGuid { get; set; }
+        public Guid CallbackId { get; set; }
         public bool? Result { get; set; }
 
         public WaitingWindowInstanceCompleteEventArgs(Guid g, bool? result)
         {
-            MyGuid = g;
+            CallbackId = g;
             Result = result;
         }
 

@@ -64,9 +64,9 @@ namespace FENVALIN.UI
 				if (groupHandle != -1)
 				{
 					// The group row and all its members are toggled, whichever of them was clicked.
-					var rows = __blockHandleToGroupHandleDictionary.Where(p => p.Value == groupHandle).Select(p => p.Key).Distinct().ToList();
-					rows.Add(groupHandle);
-					foreach (var item in __dataRows.Join(rows, r => r.BlockHandle, l => l, (a, b) => a))
+					var groupHandles = __blockHandleToGroupHandleDictionary.Where(p => p.Value == groupHandle).Select(p => p.Key).Distinct().ToList();
+					groupHandles.Add(groupHandle);
+					foreach (var item in __dataRows.Join(groupHandles, r => r.BlockHandle, l => l, (a, b) => a))
 					{
 						item.IsCollapsed = !expanded;
 					}

@@ -101,25 +101,25 @@ namespace FENVALIN.UI
 				else
 				{
 					string valText = value ?? "";
-					string valInches = "";
-					string valFraction = "";
+					string feetText = "";
+					string inchesText = "";
 					if (valText.Contains('\''))
 					{
-						valInches = valText.Substring(0, valText.IndexOf('\''));
-						valFraction = valText.Substring(valText.IndexOf('\'')).Remove(0, 1).Replace('\"', ' ').Trim();
+						feetText = valText.Substring(0, valText.IndexOf('\''));
+						inchesText = valText.Substring(valText.IndexOf('\'')).Remove(0, 1).Replace('\"', ' ').Trim();
 					}
 					else if (valText.Contains('\"'))
 					{
-						valFraction = valText.Substring(0, valText.IndexOf('\"'));
+						inchesText = valText.Substring(0, valText.IndexOf('\"'));
 					}
 					double newVal = 0;
-					if (double.TryParse(valInches, out double netInches))
+					if (double.TryParse(feetText, out double feet))
 					{
-						newVal = netInches;
+						newVal = feet;
 					}
-					if (double.TryParse(valFraction, out double netFraction))
+					if (double.TryParse(inchesText, out double inches))
 					{
-						newVal += (netFraction / 12);
+						newVal += (inches / 12);
 					}
 					// A zero result, including unparseable text, clears the height; a plain 0 is
 					// kept by the branch above.

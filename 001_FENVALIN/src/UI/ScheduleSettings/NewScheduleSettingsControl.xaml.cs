@@ -91,19 +91,19 @@ namespace FENVALIN.UI.ScheduleSettings
 
                 // The order of checks matches CurrentSelectedTab; the Electrical fallback is not
                 // reached while a tab is selected.
-                var st = tabConditions.IsSelected ? ScheduleType.Conditions :
-                         tabElectrical.IsSelected ? ScheduleType.Electrical :
-                         tabEquipment.IsSelected ? ScheduleType.Equipment :
-                         tabPlumbing.IsSelected ? ScheduleType.Plumbing :
-                         tabUtility.IsSelected ? ScheduleType.Utility : ScheduleType.Electrical;
+                var scheduleType = tabConditions.IsSelected ? ScheduleType.Conditions :
+                                   tabElectrical.IsSelected ? ScheduleType.Electrical :
+                                   tabEquipment.IsSelected ? ScheduleType.Equipment :
+                                   tabPlumbing.IsSelected ? ScheduleType.Plumbing :
+                                   tabUtility.IsSelected ? ScheduleType.Utility : ScheduleType.Electrical;
 
                 // Set before the tab content is built from this same controller.
-                __controller!.ScheduleType = st;
+                __controller!.ScheduleType = scheduleType;
 
                 if (currTab.Content == null)
                 {
-                    var vm = new NewScheduleTypeSettingsControl(__controller);
-                    currTab.Content = vm;
+                    var typeSettingsControl = new NewScheduleTypeSettingsControl(__controller);
+                    currTab.Content = typeSettingsControl;
                 }
             }
 
@@ -128,9 +128,9 @@ namespace FENVALIN.UI.ScheduleSettings
 
                 if (currTab != null)
                 {
-                    if (currTab.Content is NewScheduleTypeSettingsControl vm)
+                    if (currTab.Content is NewScheduleTypeSettingsControl typeSettingsControl)
                     {
-                        vm.ToggleProjectAndScheduleDataStatus();
+                        typeSettingsControl.ToggleProjectAndScheduleDataStatus();
                     }
                 }
             });

@@ -89,7 +89,7 @@ namespace FENVALIN.UI.ScheduleSettings
             }
 
             this.pnlpreview.Content = null;
-            var stackPanel = new Grid();
+            var previewGrid = new Grid();
             // When every display control came back null the panel falls through to the explanatory
             // message, same as when none were built.
             if (tableDisplayControls.Any(p => p is not null))
@@ -102,21 +102,20 @@ namespace FENVALIN.UI.ScheduleSettings
                     {
                         // Each table gets its own auto-height row in the order of the list; a null
                         // entry adds no row but its index is still used for the later ones.
-                        stackPanel.RowDefinitions.Add(new RowDefinition() { Height = new System.Windows.GridLength(0, System.Windows.GridUnitType.Auto) });
+                        previewGrid.RowDefinitions.Add(new RowDefinition() { Height = new System.Windows.GridLength(0, System.Windows.GridUnitType.Auto) });
                         tableContent.SetValue(Grid.RowProperty, i);
-                        stackPanel.Children.Add(tableContent);
+                        previewGrid.Children.Add(tableContent);
                     }
 
                 }
             }
             else
             {
-                var collection = stackPanel.Children;
                 var noData = new TextBlock() { Text = isReadOnly ? "The default schedule is read only. Create a new schedule to modify settings." : (__controller.BRANONOProjectId == Guid.Empty ? "Link this drawing to a project to load schedule data." : "Load schedule from AQ to enable preview and settings edit."), Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Black), FontWeight = System.Windows.FontWeights.Bold, FontSize = 18, Margin = new System.Windows.Thickness(5) };
-                collection.Add(noData);
+                previewGrid.Children.Add(noData);
             }
 
-            this.pnlpreview.Content = stackPanel;
+            this.pnlpreview.Content = previewGrid;
             this.__isInitialized = true;
 
             SetWaitingStatus(false);
@@ -224,14 +223,14 @@ namespace FENVALIN.UI.ScheduleSettings
             // all. Each wait blocks on .Result, so the calling thread is held for that time.
             var ipc = FENVALIN.AQ8.ToAQ8IPC.GetInstance();
             ipc.OpenProject(this.__controller.BRANONOProjectId);
-            bool projectLoading() => ipc.IsProjectReady(this.__controller.BRANONOProjectId);
-            bool projectReady = projectLoading();
+            bool isProjectReady() => ipc.IsProjectReady(this.__controller.BRANONOProjectId);
+            bool projectReady = isProjectReady();
             for (int i = 0; !projectReady && i < 40; i++)
             {
                 projectReady = Task.Factory.StartNew(() =>
                 {
                     Thread.Sleep(125);
-                    return projectLoading();
+                    return isProjectReady();
                 }).Result;
             }
 
@@ -273,13 +272,13 @@ namespace FENVALIN.UI.ScheduleSettings
                     // so the kept row count is headers plus one.
                     int numberOfHeaderRows = e.ScheduleData.Columns?.Any(p => !string.IsNullOrWhiteSpace(p.GroupHeader)) == true ? 3 : 2;
                     int numberOfDataRowsToUse = numberOfHeaderRows + 1;
-                    var scale = 5 * __controller.__doc.Database.GetTableScaleForDB();
+                    var columnWidth = 5 * __controller.__doc.Database.GetTableScaleForDB();
                     sampleTable.InsertRows(0, 0.5 * __controller.__doc.Database.GetTableScaleForDB(), numberOfHeaderRows + 1);
                     if (numberOfHeaderRows == 3)
                     {
                         sampleTable.Rows[2].Style = RowType.HeaderRow.ToStyleName();
                     }
-                    sampleTable.InsertColumns(0, scale, e.ScheduleData.Columns!.Count);
+                    sampleTable.InsertColumns(0, columnWidth, e.ScheduleData.Columns!.Count);
                     var settings = schedule.PriorityOrder().First();
                     // Every existing column index is pushed out of range first, so a column that
                     // no longer comes back from AQ keeps no position that clashes with the ones
@@ -303,16 +302,16 @@ namespace FENVALIN.UI.ScheduleSettings
                     var headerSettings = settings.StyleSettings.ColumnSettings.Any() ? settings.StyleSettings.ColumnSettings.GroupBy(p => (p.HeaderDisplaySettings.TextHeight, p.HeaderDisplaySettings.TextStyleSettings.TextStyleName)).OrderBy(p => p.Count()).First().First() : null;
                     var dataSettings = settings.StyleSettings.ColumnSettings.Any() ? settings.StyleSettings.ColumnSettings.GroupBy(p => (p.DataDisplaySettings.TextHeight, p.DataDisplaySettings.TextStyleSettings.TextStyleName)).OrderBy(p => p.Count()).First().First() : null;
 
-                    string lastHeader = string.Empty;
+                    string lastGroupHeader = string.Empty;
                     for (int i = 0; i < e.ScheduleData.Columns.Count; i++)
                     {
                         var column = e.ScheduleData.Columns[i];
                         // A header of "*" marks a column that continues the previous group;
-                        // lastHeader carries that group name forward so the column inherits it
+                        // lastGroupHeader carries that group name forward so the column inherits it
                         // further down.
                         if (column.Header != "*")
                         {
-                            lastHeader = column.GroupHeader;
+                            lastGroupHeader = column.GroupHeader;
                         }
                         // An existing setting is matched on either its AQ header or its display
                         // header against the incoming original header; only the first match is
@@ -362,7 +361,7 @@ namespace FENVALIN.UI.ScheduleSettings
                                 // are trimmed after the loop.
                                 if (headerCell.IsContentEditable != true)
                                 {
-                                    sampleTable.InsertColumns(sampleTable.Columns.Count, scale, 1);
+                                    sampleTable.InsertColumns(sampleTable.Columns.Count, columnWidth, 1);
                                 }
                                 headerCell.TextString = headerText;
 
@@ -372,7 +371,7 @@ namespace FENVALIN.UI.ScheduleSettings
                                 headerDisplaySettings.Initialize(this.__controller.ScheduleType, headerCell, this.__controller.__tr, this.__controller.__doc);
                                 dataDisplaySettings.Initialize(this.__controller.ScheduleType, dataCell, this.__controller.__tr, this.__controller.__doc);
 
-                                var groupHeader = column.Header == "*" ? lastHeader : column.GroupHeader;
+                                var groupHeader = column.Header == "*" ? lastGroupHeader : column.GroupHeader;
 
                                 settings.StyleSettings.AddColumnSetting(column.OriginalHeader, headerText, groupHeader, columnIndex, 0.0, 0.0, false, dataDisplaySettings, headerDisplaySettings);
                                 // Naming the table column after the original header lets the

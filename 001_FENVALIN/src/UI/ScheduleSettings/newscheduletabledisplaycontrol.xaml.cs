@@ -97,8 +97,8 @@ namespace FENVALIN.UI.ScheduleSettings
 
       this.gridContent?.Children?.Clear();
 
-      LayerTableRecord layerTable = __controller.__tr.GetObject(table.LayerId, AcOpenMode.ForRead) as LayerTableRecord;
-      __layerColor = layerTable.Color.IsNone ? System.Windows.Media.Colors.White : layerTable.Color.ColorValue.ToMediaColor();
+      LayerTableRecord layerRecord = __controller.__tr.GetObject(table.LayerId, AcOpenMode.ForRead) as LayerTableRecord;
+      __layerColor = layerRecord.Color.IsNone ? System.Windows.Media.Colors.White : layerRecord.Color.ColorValue.ToMediaColor();
 
       // Keeps the scroll area 80 units shorter than the given display height.
       this.scrollGridContent.MaxHeight = displayHeight - 80;
@@ -157,8 +157,6 @@ namespace FENVALIN.UI.ScheduleSettings
 
         var style = __controller.__tr.GetObject(table.TableStyle, AcOpenMode.ForRead) as TableStyle;
 
-        Grid totalGrid = this.gridContent;
-
         //BitArray has already been shown array.
         var cellCompletionArray = Enumerable.Range(0, table.Rows.Count).Select(p => new BitArray(table.Columns.Count)).ToArray();
 
@@ -181,17 +179,17 @@ namespace FENVALIN.UI.ScheduleSettings
         conversionFactor = conversionFactor.HasValue() ? conversionFactor : 1.0 / 0.4;
 
         //add row and column definitions to the Grid object
-        totalGrid.ColumnDefinitions.Add(new ColumnDefinition()
+        this.gridContent.ColumnDefinitions.Add(new ColumnDefinition()
         {
           Width = new System.Windows.GridLength(25.0, GridUnitType.Pixel)
         });
         for (int row = 0; row < table.Rows.Count; row++)
         {
-          totalGrid.RowDefinitions.Add(new RowDefinition() { Height = new System.Windows.GridLength(table.Rows[row].Height * conversionFactor, GridUnitType.Pixel) });
+          this.gridContent.RowDefinitions.Add(new RowDefinition() { Height = new System.Windows.GridLength(table.Rows[row].Height * conversionFactor, GridUnitType.Pixel) });
         }
         for (int col = 0; col < table.Columns.Count; col++)
         {
-          totalGrid.ColumnDefinitions.Add(new ColumnDefinition() { Width = new System.Windows.GridLength(table.Columns[col].Width * conversionFactor, GridUnitType.Pixel) });
+          this.gridContent.ColumnDefinitions.Add(new ColumnDefinition() { Width = new System.Windows.GridLength(table.Columns[col].Width * conversionFactor, GridUnitType.Pixel) });
         }
 
         // get border colors
@@ -219,7 +217,7 @@ namespace FENVALIN.UI.ScheduleSettings
             var grid = CreateCell(rowType, row, col);
 
             //add border and grid to the total grid
-            totalGrid.Children.Add(grid);
+            this.gridContent.Children.Add(grid);
           }
         }
 
@@ -301,8 +299,8 @@ namespace FENVALIN.UI.ScheduleSettings
           grid.SetValue(Grid.ColumnSpanProperty, 2);
 
           // if ByLayer and all of the overrides are set to ByLayer, then use the Layer color of the table 
-          var backgroundColor = cell.ContentColor.ColorValue.IsEmpty || cell.ContentColor.IsByBlock || cell.ContentColor.IsByLayer ? tableColor.ColorValue : cell.ContentColor.ColorValue;
-          var foreground = backgroundColor.ToMediaColor();
+          var contentColor = cell.ContentColor.ColorValue.IsEmpty || cell.ContentColor.IsByBlock || cell.ContentColor.IsByLayer ? tableColor.ColorValue : cell.ContentColor.ColorValue;
+          var foreground = contentColor.ToMediaColor();
 
           //text formatting
           var dataFormat = cell.DataFormat.ToTextFormatEnum();

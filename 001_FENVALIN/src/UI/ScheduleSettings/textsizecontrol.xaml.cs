@@ -36,7 +36,7 @@ namespace FENVALIN.UI.ScheduleSettings
                 {
                     // Column and data heights fall back to this when no column has a positive
                     // height, for example 100 when metric and 4.5 in inches.
-                    var min = isMetric ? 100 : 4.5; //Only used for column and data. Title and group are set explicitly.
+                    var defaultHeight = isMetric ? 100 : 4.5; //Only used for column and data. Title and group are set explicitly.
                     Result.Title = settings.StyleSettings.TitleRowStyle.DisplaySettings.TextHeight;
                     Result.Group = settings.StyleSettings.GroupHeaderStyle.DisplaySettings.TextHeight;
                     // Takes the largest positive header height across all columns, so a single
@@ -45,12 +45,12 @@ namespace FENVALIN.UI.ScheduleSettings
                     Result.Column = settings.StyleSettings.ColumnSettings
                                 .Select(p => p.HeaderDisplaySettings.TextHeight)
                                 .Where(p => p > 0)
-                                .DefaultIfEmpty(min)
+                                .DefaultIfEmpty(defaultHeight)
                                 .Max();
                     Result.Data = settings.StyleSettings.ColumnSettings
                                 .Select(p => p.DataDisplaySettings.TextHeight)
                                 .Where(p => p > 0)
-                                .DefaultIfEmpty(min)
+                                .DefaultIfEmpty(defaultHeight)
                                 .Max();
                 }
                 catch { }

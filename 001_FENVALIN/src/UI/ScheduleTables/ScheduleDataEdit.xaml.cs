@@ -76,7 +76,7 @@ namespace FENVALIN.UI.ScheduleTables
         }
         #endregion
 
-        #region King of the castle
+        #region Init
         public void Init(ProjectDataEditController controller, SettingsEditController settingsController, ScheduleType schedule)
         {
             ToggleWait(true); //start waiting
