@@ -6,7 +6,7 @@ using Shared.Cad;
 namespace FENVALIN.Tests;
 
 /// <summary>
-/// The DRAW_SCHEDULE work (Commands.13 ph.ccw, called by ipc_DrawNewSchedule) names AQDMessageBox
+/// The DRAW_SCHEDULE work (Commands.13 DrawScheduleRequest.Draw, called by ipc_DrawNewSchedule) names AQDMessageBox
 /// and runs on the WPF dispatcher, so it can't run here; the tests call the two DynamicScheduleGen
 /// steps it takes for each subtable.
 /// </summary>
@@ -14,7 +14,7 @@ namespace FENVALIN.Tests;
 public class DynamicScheduleGenTests
 {
     /// <summary>
-    /// The schedule AQ8 sends, drawn as ph.ccw draws each subtable; the table is placed at the
+    /// The schedule AQ8 sends, drawn as DrawScheduleRequest.Draw draws each subtable; the table is placed at the
     /// point typed.
     /// </summary>
     static Table Draw(Drawing d, UtilityScheduleRequestData schedule, bool repeatItemNumberColumn)

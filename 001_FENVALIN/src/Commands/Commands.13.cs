@@ -24,14 +24,14 @@ namespace FENVALIN.Commands
 {
     public sealed partial class Commands : IDisposable, IExtensionApplication
     {
-        private sealed partial class ph
+        private sealed partial class DrawScheduleRequest
         {
             /// <summary>
             /// Builds or refreshes every sub-table of one schedule type and removes sub-tables that
             /// no longer have rows. Commits the transaction itself and returns true on both paths,
             /// including when the layer check stops it early.
             /// </summary>
-            internal bool ccw(Transaction tr)
+            internal bool Draw(Transaction tr)
             {
                 var addedTables = new List<Table>();
                 var scheduleReq = e.ScheduleData;

@@ -484,7 +484,7 @@ namespace FENVALIN.Commands
                             ScheduleLabelSetting.Instance.Refresh(doc);
 #else
                             // the schedule tables of this version are drawn by DynamicScheduleGen
-                            doc.LockAndDoTransaction("ipc_DrawNewSchedule", tr => new ph { e = e, settings = settings, doc = doc, data = data }.ccw(tr));
+                            doc.LockAndDoTransaction("ipc_DrawNewSchedule", tr => new DrawScheduleRequest { e = e, settings = settings, doc = doc, data = data }.Draw(tr));
 #endif
                             CheckLinkStatus();
                         });
@@ -494,9 +494,9 @@ namespace FENVALIN.Commands
         }
 
         /// <summary>
-        /// One schedule request, as the schedule builder (ccw, Commands.13) works on it.
+        /// One schedule request, as the schedule builder (Draw, Commands.13) works on it.
         /// </summary>
-        private sealed partial class ph
+        private sealed partial class DrawScheduleRequest
         {
             internal DrawScheduleEventArgs e;
             internal BRANONODrawingSettings settings;
