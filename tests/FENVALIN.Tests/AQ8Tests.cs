@@ -30,7 +30,7 @@ public sealed class AQ8StandIn : IDisposable
         process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (printed) printed.Add(e.Data); };
         process.BeginOutputReadLine();
         for (int i = 0; i < 100 && !ToAQ8IPC.GetInstance().IsAq8Open(); i++) Thread.Sleep(100);
-        // What Commands.Initialize wires for the session info AQ8 sends (Ipc_GetAQDSessionInfo,
+        // What Commands.Initialize wires for the session info AQ8 sends (ipc_GetAQDSessionInfo,
         // whose message box needs WPF): it goes to Validation.
         ToAQ8IPC.GetInstance().GetAQDSessionInfo += sessionInfo;
     }

@@ -241,7 +241,7 @@ namespace FENVALIN.Commands
                     {
                         // Distinct means each selected sub line item is looked up once, even if it was
                         // picked several times.
-                        List<Guid> pids = e.Request.SelectedItems.Select(p => p.SubLineItemId).Distinct().ToList();
+                        List<Guid> selectedSubLineItemIds = e.Request.SelectedItems.Select(p => p.SubLineItemId).Distinct().ToList();
                         // Project data without a SubLineItemId cannot match a selection, so it is dropped
                         // before grouping.
                         var allProjectData = data.GetAllProjectData()
@@ -249,7 +249,7 @@ namespace FENVALIN.Commands
                             .GroupBy(p => p.SubLineItemId.Value);
 
                         var handlesToZoom = new List<long>();
-                        foreach (var item in pids)
+                        foreach (var item in selectedSubLineItemIds)
                         {
                             var projectDataSet = allProjectData.Where(p => p.Key == item);
                             // Selected ids with no matching project data in this drawing are ignored.
@@ -291,7 +291,7 @@ namespace FENVALIN.Commands
 
                     doc.LockAndDoTransaction("ipc_Get3dReply", (tr) =>
                     {
-                        var whoAmI = e.Reply;
+                        var reply = e.Reply;
                         DebugAQDLogging.Instance.Log($"|Get3dReply| Received reply!");
 #if OTHER_VERSION // left out of the build: a 3D refresh from another version (README)
 
@@ -303,8 +303,8 @@ namespace FENVALIN.Commands
 
                         // send the data back
                         AQ8.ToAQ8IPC.GetInstance().Refresh3d(doc,
-                                whoAmI.ProjectId,
-                                whoAmI.RevitModelFilenameWithPath,
+                                reply.ProjectId,
+                                reply.RevitModelFilenameWithPath,
                                 view);
 
                         // Validation runs inside the same locked transaction as the refresh request.
@@ -318,7 +318,7 @@ namespace FENVALIN.Commands
                         return 0;
 #else
                         // the 3D drawings sent back for the requested sub line items are inserted
-                        return Insert3dBlocksForProjectData(doc, data, settings, whoAmI.Drawings, tr);
+                        return Insert3dBlocksForProjectData(doc, data, settings, reply.Drawings, tr);
 #endif
                     });
 

@@ -121,19 +121,19 @@ namespace FENVALIN.Commands
         /// </summary>
         private static bool UpdateLeaderTags(Document doc, BRANONODrawingData dd, BRANONODrawingSettings settings, List<long> leadersToUpdate, Transaction tr)
         {
-            foreach (var leaderId in leadersToUpdate)
+            foreach (var leaderHandle in leadersToUpdate)
             {
-                var leaderData = dd.GetMLeaderData(leaderId);
+                var leaderData = dd.GetMLeaderData(leaderHandle);
                 var projectData = dd.GetProjectDataForLeader(leaderData.Handle);
 
                 // The tag text is built before the object id is checked, so the plan settings must
                 // hold an entry for every leader plan type present.
                 var tagText = settings.PlanSettings[leaderData.LeaderPlanType].GenerateTagText(projectData);
-                var leader = leaderId.ToObjectId(doc);
+                var leaderObjectId = leaderHandle.ToObjectId(doc);
 
-                if (leader == ObjectId.Null) { continue; }
+                if (leaderObjectId == ObjectId.Null) { continue; }
 
-                var mleader = tr.GetObject(leader, OpenMode.ForWrite) as MLeader;
+                var mleader = tr.GetObject(leaderObjectId, OpenMode.ForWrite) as MLeader;
 
                 // Ids that resolve to something other than an MLeader are ignored.
                 if (mleader != null) { mleader.SetTagText(tagText, tr); }

@@ -71,7 +71,7 @@ namespace FENVALIN.Commands
 
             if (addDescription)
             {
-                string mText = string.Empty;
+                string description = string.Empty;
 
                 // The product id on the block data takes priority over the sub line item id; with
                 // neither, Guid.Empty is used as the key.
@@ -85,44 +85,44 @@ namespace FENVALIN.Commands
 
                 if (this.drawingData.ProductDescriptionDictionary.HasKey(descriptionKey))
                 {
-                    mText = this.drawingData.ProductDescriptionDictionary[descriptionKey].DisplayDescription;
+                    description = this.drawingData.ProductDescriptionDictionary[descriptionKey].DisplayDescription;
                 }
                 else
                 {
                     // Without a stored description, the category of the first matching status
                     // detail is used, matched by sub line item id or product key.
-                    IEnumerable<LineItemStatusDetails> details = this.details.Where(p => p.SubLineItemId == descriptionKey || (p.ProdPkey != null && p.ProdPkey.Value == descriptionKey));
-                    if (details.Any())
+                    IEnumerable<LineItemStatusDetails> matchingDetails = this.details.Where(p => p.SubLineItemId == descriptionKey || (p.ProdPkey != null && p.ProdPkey.Value == descriptionKey));
+                    if (matchingDetails.Any())
                     {
-                        mText = details.First().Category;
+                        description = matchingDetails.First().Category;
                     }
                 }
 
-                if (!string.IsNullOrWhiteSpace(mText))
+                if (!string.IsNullOrWhiteSpace(description))
                 {
-                    Extents3d e = ml.GetContentGeomExtents();
+                    Extents3d extents = ml.GetContentGeomExtents();
                     // The text height is the leader text height times 2.5, scaled by the unit
                     // factor and then tripled; for example, a height of 2 with a factor of 1 gives
                     // 5, and the text is drawn at 15.
-                    double wDouble = ml.TextHeight / 2.0 * 5.0 * UnitOfMeasurementConversionLib.GetConversionFactor(this.doc.Database.Insunits);
+                    double scaledTextHeight = ml.TextHeight / 2.0 * 5.0 * UnitOfMeasurementConversionLib.GetConversionFactor(this.doc.Database.Insunits);
 
-                    MText desc = new MText() 
+                    MText descriptionText = new MText() 
                     { 
-                        TextHeight = wDouble * 3.0,
-                        Width = e.Width(),
+                        TextHeight = scaledTextHeight * 3.0,
+                        Width = extents.Width(),
                         TextStyleId = ml.TextStyleId, 
-                        Contents = mText
+                        Contents = description
                     };
 
-                    desc.LayerId = ml.LayerId;
-                    desc.Attachment = AttachmentPoint.MiddleCenter; 
+                    descriptionText.LayerId = ml.LayerId;
+                    descriptionText.Attachment = AttachmentPoint.MiddleCenter; 
 
-                    ml.SetDescriptionLocation(desc);
+                    ml.SetDescriptionLocation(descriptionText);
    
-                    this.modelspace.AppendEntity(desc);
-                    t.AddNewlyCreatedDBObject(desc, true);
+                    this.modelspace.AppendEntity(descriptionText);
+                    t.AddNewlyCreatedDBObject(descriptionText, true);
 
-                    objId = desc.ObjectId;
+                    objId = descriptionText.ObjectId;
                     if (objId.ToHandle() == null || objId.ToHandle() == -1)
                     {
                         return;
@@ -136,13 +136,13 @@ namespace FENVALIN.Commands
  
                     // The leader handle is linked to the description's handle, and the description
                     // gets its own UID entry, so both can be found from the stored drawing data.
-                    AQXMLeaderToDescriptionLinkData meLink = new AQXMLeaderToDescriptionLinkData(handle)
+                    AQXMLeaderToDescriptionLinkData descriptionLink = new AQXMLeaderToDescriptionLinkData(handle)
                     {
                         BRANONODrawingId = this.drawingData.BRANONODrawingId,
                         FileName = this.drawingData.FileName,
                         LinkedHandle = descHandle,
                     };
-                    this.drawingData.MLeaderToDescriptionLinkDictionary.SetValue(this.doc, handle, meLink, t);
+                    this.drawingData.MLeaderToDescriptionLinkDictionary.SetValue(this.doc, handle, descriptionLink, t);
 
                     Guid uid = Guid.NewGuid();
                     BRANONOUidLinkData link = new BRANONOUidLinkData(descHandle)
@@ -316,17 +316,17 @@ namespace FENVALIN.Commands
             // items and handles that no longer resolve to an object are left out of the block.
             this.__SyncProject(false);
 
-            List<long> allProjectIds = picked.Select(p => p.ToHandle() ?? -1).ToList();
-            List<long> unsyncedProjectIds = this.drawingData.GetUnsyncedProjectItemIds();
+            List<long> pickedHandles = picked.Select(p => p.ToHandle() ?? -1).ToList();
+            List<long> unsyncedHandles = this.drawingData.GetUnsyncedProjectItemIds();
 
-            foreach (long l in allProjectIds)
+            foreach (long handle in pickedHandles)
             {
-                if (unsyncedProjectIds.Contains(l))
+                if (unsyncedHandles.Contains(handle))
                 {
                     continue;
                 }
 
-                var id = this.drawingData.ObjectIdOfHandle(l);
+                var id = this.drawingData.ObjectIdOfHandle(handle);
                 if (id == null)
                 {
                     continue;
@@ -358,7 +358,7 @@ namespace FENVALIN.Commands
 
                 BlockTable bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
 
-                ObjectId _ProjectAreaLayer = db.LayerZero;
+                ObjectId layerZero = db.LayerZero;
 
                 btr = new BlockTableRecord
                 {
@@ -413,7 +413,7 @@ namespace FENVALIN.Commands
 
                 btr.Origin = new Point3d(0, 0, 0);
 
-                newBlockReference.LayerId = _ProjectAreaLayer;
+                newBlockReference.LayerId = layerZero;
 
                 addedBlockReferenceId = db.GetModelSpace(tr, true).AppendEntity(newBlockReference);
                 tr.AddNewlyCreatedDBObject(newBlockReference, true);

@@ -35,25 +35,25 @@ namespace FENVALIN.Commands
             {
                 var addedTables = new List<Table>();
                 var scheduleReq = e.ScheduleData;
-                var scheduleName = settings.LayerSettings.GetScheduleLayer(scheduleReq.Type);
-                var defaultScheduleName = settings.LayerSettings.GetDefaultScheduleLayer(scheduleReq.Type);
+                var scheduleLayerName = settings.LayerSettings.GetScheduleLayer(scheduleReq.Type);
+                var defaultScheduleLayerName = settings.LayerSettings.GetDefaultScheduleLayer(scheduleReq.Type);
 
-                var scheduleLayer = settings.LayerSettings.GetLayerOrCreateDefault(doc, scheduleName, defaultScheduleName, tr);
+                var scheduleLayer = settings.LayerSettings.GetLayerOrCreateDefault(doc, scheduleLayerName, defaultScheduleLayerName, tr);
                 // A locked or frozen layer stops the run before any table is touched, so nothing
                 // is written or committed.
                 if (scheduleLayer.IsLayerLockedOrFrozen(tr))
                 {
-                    AQDMessageBox.Show("The schedule layer (" + scheduleName + ") is currently locked or frozen.", "Schedule Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AQDMessageBox.Show("The schedule layer (" + scheduleLayerName + ") is currently locked or frozen.", "Schedule Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return true;
                 }
 
                 var localSettings = settings.NewScheduleSettings;
                 var typeSettings = localSettings.GetSettings(scheduleReq.Type, doc.IsMetric());
 
-                var dict = localSettings.GetSubTableDataRows(data, typeSettings, scheduleReq.Columns.Select(p => p.OriginalHeader).ToArray(), scheduleReq.Values);
+                var rowsBySubtable = localSettings.GetSubTableDataRows(data, typeSettings, scheduleReq.Columns.Select(p => p.OriginalHeader).ToArray(), scheduleReq.Values);
 
-                var subtableProcessTemp = new Dictionary<Guid, UtilityScheduleRequestData?>();
-                var subtableProcess = new Dictionary<Guid, long>();
+                var requestsBySubtable = new Dictionary<Guid, UtilityScheduleRequestData?>();
+                var tableHandlesBySubtable = new Dictionary<Guid, long>();
 
                 // Picks the sub-table marked as base. Failing that it takes the first non-null
                 // setting, and with no settings at all a new default instance.
@@ -63,17 +63,17 @@ namespace FENVALIN.Commands
                 // are ignored, so their sub-tables get new tables.
                 var previous = data.AdvancedScheduleDataDictionary.ReadOnlyDictionary.Where(p => p.Value.ScheduleType == scheduleReq.Type && !p.Value.IsDeleted).Select(p => p.Value);
 
-                foreach (var v in dict)
+                foreach (var v in rowsBySubtable)
                 {
                     var sub = typeSettings.GetSubtableSettingsOrClone(v.Key);
 
-                    subtableProcessTemp.Add(v.Key, GetSettingsAdjustedScheduleData(e, v.Value.Select(p => p.Item2).ToArray(), sub, settings));
+                    requestsBySubtable.Add(v.Key, GetSettingsAdjustedScheduleData(e, v.Value.Select(p => p.Item2).ToArray(), sub, settings));
                 }
 
                 // Every sub-table that has rows starts at -1, meaning no table is known yet.
-                foreach (var v in subtableProcessTemp)
+                foreach (var v in requestsBySubtable)
                 {
-                    subtableProcess.Add(v.Key, -1);
+                    tableHandlesBySubtable.Add(v.Key, -1);
                 }
 
                 // Stored handles overwrite the -1 markers. A sub-table known only from a stored
@@ -81,27 +81,27 @@ namespace FENVALIN.Commands
                 // below.
                 foreach (var sd in previous)
                 {
-                    if (!subtableProcess.ContainsKey(sd.SubtableId))
+                    if (!tableHandlesBySubtable.ContainsKey(sd.SubtableId))
                     {
-                        subtableProcess.Add(sd.SubtableId, -1);
+                        tableHandlesBySubtable.Add(sd.SubtableId, -1);
                     }
 
-                    subtableProcess[sd.SubtableId] = sd.Handle;
+                    tableHandlesBySubtable[sd.SubtableId] = sd.Handle;
                 }
 
-                foreach (var v in subtableProcess)
+                foreach (var v in tableHandlesBySubtable)
                 {
                     // A null request means this sub-table has no rows now.
-                    var req = subtableProcessTemp.GetOrDefault(v.Key, null);
+                    var req = requestsBySubtable.GetOrDefault(v.Key, null);
                     if (req != null)
                     {
                         var sub = typeSettings.GetSubtableSettingsOrClone(v.Key);
 
                         var handle = v.Value;
-                        // Stays true unless an existing table was updated in place. In every other
-                        // case a new table is generated: no handle, a handle that no longer
-                        // resolves, a non-table object, or an update that returned false.
-                        var updated = true;
+                        // Stays true, so a new table is generated, unless an existing table was
+                        // updated in place: no handle, a handle that no longer resolves, a
+                        // non-table object, or an update that returned false all need a new table.
+                        var needsNewTable = true;
 
                         if (handle != -1)
                         {
@@ -112,46 +112,46 @@ namespace FENVALIN.Commands
 
                                 if (table != null && DynamicScheduleGen.UpdateExistingSubtable(false, table, req.Columns, req.Values, data, settings, sub, doc, tr))
                                 {
-                                    updated = false;
+                                    needsNewTable = false;
                                     addedTables.Add(table);
                                 }
                             }
                         }
 
-                        if (updated)
+                        if (needsNewTable)
                         {
-                            var genTable = DynamicScheduleGen.GenerateTable(scheduleLayer, req, data, settings, sub, doc, tr);
+                            var newTable = DynamicScheduleGen.GenerateTable(scheduleLayer, req, data, settings, sub, doc, tr);
 
-                            if (genTable != null)
+                            if (newTable != null)
                             {
-                                addedTables.Add(genTable);
-                                var tableHandle = genTable.ObjectId;
+                                addedTables.Add(newTable);
+                                var newTableId = newTable.ObjectId;
                                 // A table whose handle cannot be read is kept in the drawing but
                                 // gets no UID or record, so a later run will not find it.
-                                handle = tableHandle.ToHandle() ?? -1;
+                                handle = newTableId.ToHandle() ?? -1;
                                 if (handle != -1)
                                 {
                                     // Each new table gets a fresh GUID stamped on the entity and a
                                     // map entry from GUID to handle. The link holds even if the
                                     // handle is looked up again later.
-                                    var g = Guid.NewGuid();
+                                    var uid = Guid.NewGuid();
 
-                                    var tableForWrite = tr.GetObject(tableHandle, OpenMode.ForWrite) as Table;
+                                    var tableForWrite = tr.GetObject(newTableId, OpenMode.ForWrite) as Table;
 
-                                    tableForWrite.SetUID(g, tr);
+                                    tableForWrite.SetUID(uid, tr);
 
                                     // Drops back to read access once the UID is written; the rest
                                     // of the work only reads the table.
                                     tableForWrite.DowngradeOpen();
 
-                                    data.UidToHandleDataDictionary.SetValue(doc, g, new BRANONOUidLinkData(g, handle), tr);
+                                    data.UidToHandleDataDictionary.SetValue(doc, uid, new BRANONOUidLinkData(uid, handle), tr);
 
-                                    var writeTemp = new BRANONOAdvancedScheduleData(handle, sub.ScheduleType, sub.SubtableId, null)
+                                    var scheduleRecord = new BRANONOAdvancedScheduleData(handle, sub.ScheduleType, sub.SubtableId, null)
                                     {
                                         NumberOfHeaderRows = req?.Columns?.Any(p => !string.IsNullOrWhiteSpace(p.GroupHeader)) == true ? 3 : 2
                                     };
 
-                                    data.AdvancedScheduleDataDictionary.SetValue(doc, handle, writeTemp, tr);
+                                    data.AdvancedScheduleDataDictionary.SetValue(doc, handle, scheduleRecord, tr);
                                 }
                             }
                         }
@@ -160,13 +160,13 @@ namespace FENVALIN.Commands
                     {
                         if (v.Value != -1)
                         {
-                            var repairId = v.Value.ToObjectId(doc);
+                            var staleTableId = v.Value.ToObjectId(doc);
 
                             // Erase failures are swallowed, for example for an object already
                             // erased. In that case the record is not removed and the loop goes on.
                             try
                             {
-                                tr.GetObject(repairId, OpenMode.ForWrite).Erase();
+                                tr.GetObject(staleTableId, OpenMode.ForWrite).Erase();
                                 data.RemoveKey(v.Value);
                             }
                             catch { }

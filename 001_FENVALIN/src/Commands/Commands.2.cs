@@ -236,7 +236,7 @@ namespace FENVALIN.Commands
                             dd = new BRANONODrawingData();
                             ds = new BRANONODrawingSettings();
 
-                            var vars = doc.LockAndDoTransaction($"DocumentManager_DocumentCreated: {doc.Name}", tr =>
+                            var loadResult = doc.LockAndDoTransaction($"DocumentManager_DocumentCreated: {doc.Name}", tr =>
                             {
                                 var success = new Tuple<bool, bool>(true, true);
                                 if (CheckDrawingVersion(doc, tr))
@@ -277,7 +277,7 @@ namespace FENVALIN.Commands
                                 return success;
                             });
 
-                            if (hasSettingsAlready && !vars.Item1)
+                            if (hasSettingsAlready && !loadResult.Item1)
                             {
                                 pwow?.SetToBackground();
                                 AQDMessageBox.Show("The drawing data will be set to default values.", "Error loading drawing data.", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -506,15 +506,15 @@ namespace FENVALIN.Commands
                 if (Autodesk.Windows.ComponentManager.Ribbon != null && Autodesk.Windows.ComponentManager.Ribbon.IsLoaded)
                 {
                     CUIRibbon.Instance.Init();
-                    var dd2 = BRANONODrawingDataController.Instance.GetDrawingDataByFileName(e.Document.Name);
-                    if (dd2 == null)
+                    var drawingData = BRANONODrawingDataController.Instance.GetDrawingDataByFileName(e.Document.Name);
+                    if (drawingData == null)
                     {
                         var drawingId = GetDrawingIdFromCommandContext(e.Document, "ipc_LinkProject");
-                        dd2 = BRANONODrawingDataController.DrawingData[drawingId];
+                        drawingData = BRANONODrawingDataController.DrawingData[drawingId];
                     }
 
                     __ribbonInitialized = true;
-                    CUIRibbon.Instance.UpdateChangeableButtons(dd2);
+                    CUIRibbon.Instance.UpdateChangeableButtons(drawingData);
                     Application.SystemVariableChanged += new SystemVariableChangedEventHandler(AcApp_SystemVariableChanged);
                 }
             }

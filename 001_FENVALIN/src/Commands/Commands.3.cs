@@ -59,7 +59,7 @@ namespace FENVALIN.Commands
             {
                 var id = (Guid)e.Data.BRANONOProjectId;
                 var d = e.Data!;
-                var dc = d.GetDrawingCount();
+                var drawingCounts = d.GetDrawingCount();
 
                 var needsPmReload = false;
 
@@ -106,7 +106,7 @@ namespace FENVALIN.Commands
 
                     if (pm != null)
                     {
-                        var dcreminder = dc.GetOrDefault(pm.SubLineItemId);
+                        var remainingCount = drawingCounts.GetOrDefault(pm.SubLineItemId);
 
                         // The added query is deferred, so each removal stacks another handle
                         // filter onto it, and all of them apply when the add loop below enumerates
@@ -116,9 +116,9 @@ namespace FENVALIN.Commands
                         // The remaining drawing count decides the fate of the line item: with
                         // blocks still present the quantity is set to that count, and with none
                         // left the item is removed from the project.
-                        if (dcreminder > 0)
+                        if (remainingCount > 0)
                         {
-                            pm.Quantity = dcreminder;
+                            pm.Quantity = remainingCount;
                             ipc.UpdateLineItem(pm);
                         }
                         else
@@ -134,14 +134,14 @@ namespace FENVALIN.Commands
 
                     if (pm != null)
                     {
-                        var dcadd = dc.GetOrDefault(pm.SubLineItemId);
+                        var drawingCount = drawingCounts.GetOrDefault(pm.SubLineItemId);
 
                         // Additions only raise the quantity. If the project already holds more
                         // than the drawing has, say 5 against 3 blocks, the project value of 5 is
                         // kept.
-                        if (dcadd >= pm.Quantity)
+                        if (drawingCount >= pm.Quantity)
                         {
-                            pm.Quantity = dcadd;
+                            pm.Quantity = drawingCount;
                             ipc.UpdateLineItem(pm);
                         }
                     }
@@ -308,11 +308,11 @@ namespace FENVALIN.Commands
 
                         _ = dd.BRANONOProjectId;
 
-                        LineItemLinkDialog liid = new(e.Items);
+                        LineItemLinkDialog dialog = new(e.Items);
 
-                        if ((bool)liid.ShowDialog())
+                        if ((bool)dialog.ShowDialog())
                         {
-                            var selected = liid.FullSelected;
+                            var selected = dialog.FullSelected;
 
                             if (selected != null)
                             {
@@ -410,11 +410,11 @@ namespace FENVALIN.Commands
 
                             _ = dd.BRANONOProjectId;
 
-                            LineItemLinkDialog liid = new(e.Items);
+                            LineItemLinkDialog dialog = new(e.Items);
 
-                            if ((bool)liid.ShowDialog())
+                            if ((bool)dialog.ShowDialog())
                             {
-                                var selected = liid.Selected;
+                                var selected = dialog.Selected;
 
                                 if (selected != null)
                                 {
@@ -480,9 +480,9 @@ namespace FENVALIN.Commands
                     {
                         var dd = BRANONODrawingDataController.DrawingData[id];
 
-                        var es = $"Item {e.Message.LineItemNumber}: {e.Message.Manufacturer} {e.Message.Model}";
+                        var itemText = $"Item {e.Message.LineItemNumber}: {e.Message.Manufacturer} {e.Message.Model}";
 
-                        var peo = new PromptEntityOptions($"\nSelect block to link to the selected item ({es})");
+                        var peo = new PromptEntityOptions($"\nSelect block to link to the selected item ({itemText})");
 
                         peo.SetRejectMessage("\nInvalid selection. FenviVia items can only be linked to a block on an unlocked layer");
                         peo.AddAllowedClass(typeof(BlockReference), true);
@@ -639,28 +639,28 @@ namespace FENVALIN.Commands
 
             ToAQ8IPC.__syncControl.Dispatcher.BeginInvoke(() =>
             {
-                var drawingEventArgs = e.Message;
+                var request = e.Message;
 
-                if (drawingEventArgs.IsValid && drawingEventArgs.ProjectId is not null)
+                if (request.IsValid && request.ProjectId is not null)
                 {
                     // The drawing of the request's project, else the active one, as ipc_DrawNewSchedule.
-                    var doc = BRANONODrawingDataController.Instance.GetDrawingDataByProjectId(drawingEventArgs.ProjectId.Value)?.GetDrawing() ?? AcApp.DocumentManager.MdiActiveDocument;
+                    var doc = BRANONODrawingDataController.Instance.GetDrawingDataByProjectId(request.ProjectId.Value)?.GetDrawing() ?? AcApp.DocumentManager.MdiActiveDocument;
                     var id = doc != null ? GetDrawingIdFromCommandContext(doc, "ipc_AddDrawing") : Guid.Empty;
                     var dd = BRANONODrawingDataController.DrawingData[id];
                     var settings = BRANONODrawingDataController.SettingsData[id];
 
-                    if (dd == null || settings == null || !File.Exists(drawingEventArgs.FilePath))
+                    if (dd == null || settings == null || !File.Exists(request.FilePath))
                     {
                         SendFailureConfirmation(e);
                         return;
                     }
 
-                    var bd = new BRANONOBlockData(ObjectId.Null, drawingEventArgs.ConvertedDrawingType.GetDrawingTypeFromAQConvertedDrawingType(), drawingEventArgs.ProdPkey, drawingEventArgs.Model, drawingEventArgs.Manufacturer, drawingEventArgs.Spec);
-                    var pd = new BRANONOProjectData(ObjectId.Null, drawingEventArgs.ProjectId, drawingEventArgs.LineItemId, drawingEventArgs.SubLineItemId, drawingEventArgs.LineItemNumber, drawingEventArgs.IsAccessory, true);
+                    var bd = new BRANONOBlockData(ObjectId.Null, request.ConvertedDrawingType.GetDrawingTypeFromAQConvertedDrawingType(), request.ProdPkey, request.Model, request.Manufacturer, request.Spec);
+                    var pd = new BRANONOProjectData(ObjectId.Null, request.ProjectId, request.LineItemId, request.SubLineItemId, request.LineItemNumber, request.IsAccessory, true);
 
                     doc.LockAndDoTransaction("ipc_AddDrawing", (tr) =>
                     {
-                        InsertDrawing(doc, dd, settings, drawingEventArgs.FilePath, bd, pd, sendConfirmation: true, tr);
+                        InsertDrawing(doc, dd, settings, request.FilePath, bd, pd, sendConfirmation: true, tr);
 
                         dd.Save(doc, tr, false);
 

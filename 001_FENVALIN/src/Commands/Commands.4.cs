@@ -1052,7 +1052,7 @@ namespace FENVALIN.Commands
 
 #endif
 
-        private void Ipc_GetAQDSessionInfo(object sender, AQDSessionInfoEventArgs e)
+        private void ipc_GetAQDSessionInfo(object sender, AQDSessionInfoEventArgs e)
         {
             // The session info is stored straight away on the calling thread. Only the message box
             // is sent to the dispatcher.

@@ -65,9 +65,9 @@ namespace FENVALIN.Commands
 
                             // Drawing details are refreshed only when the drawing is linked to a
                             // project, and only after the transaction has finished.
-                            if (dd.BRANONOProjectId is Guid projcetId)
+                            if (dd.BRANONOProjectId is Guid projectId)
                             {
-                                GetDrawingDetails(projcetId, true);
+                                GetDrawingDetails(projectId, true);
                             }
 
                         }
@@ -137,9 +137,9 @@ namespace FENVALIN.Commands
 
                     if (dd != null)
                     {
-                        if (dd.BRANONOProjectId is Guid projcetId)
+                        if (dd.BRANONOProjectId is Guid projectId)
                         {
-                            if (projcetId != Guid.Empty)
+                            if (projectId != Guid.Empty)
                             {
                                 List<Guid> uids = new List<Guid>();
 
@@ -150,9 +150,9 @@ namespace FENVALIN.Commands
                                 if (blocks?.Any() ?? false)
                                 {
 
-                                    List<(Guid lid, Point3d p)> posList = doc.LockAndDoOpenCloseTransaction( "GetElevations", (tr) =>
+                                    List<(Guid subLineItemId, Point3d position)> posList = doc.LockAndDoOpenCloseTransaction( "GetElevations", (tr) =>
                                     {
-                                        List<(Guid lid, Point3d p)> posList = new List<(Guid lid, Point3d p)>();
+                                        List<(Guid subLineItemId, Point3d position)> posList = new List<(Guid subLineItemId, Point3d position)>();
 
                                         foreach (ObjectId bid in blocks)
                                         {
@@ -173,7 +173,7 @@ namespace FENVALIN.Commands
                                                     {
                                                         var br = tr.GetObject(bid, OpenMode.ForRead) as BlockReference;
 
-                                                        (Guid lid, Point3d p) val = new(pd.SubLineItemId.Value, br.Position);
+                                                        (Guid subLineItemId, Point3d position) val = new(pd.SubLineItemId.Value, br.Position);
                                                         posList.Add(val);
                                                     }
                                                 }
@@ -189,13 +189,13 @@ namespace FENVALIN.Commands
                                         // The sort uses floored coordinates, top row first and
                                         // then left to right. Points whose floored Y is equal are
                                         // ordered by floored X.
-                                        var floatLists = posList.OrderByDescending(p => Math.Floor(p.p.Y)).ThenBy(p => Math.Floor(p.p.X));
+                                        var floatLists = posList.OrderByDescending(p => Math.Floor(p.position.Y)).ThenBy(p => Math.Floor(p.position.X));
 
-                                        List <(Guid lid, Point3d p) > orderedList = floatLists.ToList();
+                                        List <(Guid subLineItemId, Point3d position) > orderedList = floatLists.ToList();
 
-                                        List<(Guid lid, Point3d p)> currentPoints = new List<(Guid lid, Point3d p)>();
+                                        List<(Guid subLineItemId, Point3d position)> currentPoints = new List<(Guid subLineItemId, Point3d position)>();
 
-                                        foreach( (Guid lid, Point3d p) pt in orderedList)
+                                        foreach( (Guid subLineItemId, Point3d position) pt in orderedList)
                                         {
 
                                             if(currentPoints.Any())
@@ -210,13 +210,13 @@ namespace FENVALIN.Commands
                                                 // added point, so 80 + 10 < 88 is false and 80 joins
                                                 // the row; only a point at Y 77 or lower starts a
                                                 // new row.
-                                                if (pt.p.Y + 10 < currentPoints.Last().p.Y)
+                                                if (pt.position.Y + 10 < currentPoints.Last().position.Y)
                                                 {
 
                                                     // Within each finished row the ids are reordered by
                                                     // exact X, so elevations are requested row by row,
                                                     // left to right.
-                                                    uids.AddRange(currentPoints.OrderBy(p => p.p.X).Select(p => p.lid));
+                                                    uids.AddRange(currentPoints.OrderBy(p => p.position.X).Select(p => p.subLineItemId));
                                                     currentPoints.Clear();
                                                 }
                                             }
@@ -227,7 +227,7 @@ namespace FENVALIN.Commands
                                         // The last row never meets the split test inside the loop,
                                         // so it is flushed here. An empty currentPoints adds
                                         // nothing.
-                                        uids.AddRange(currentPoints.OrderBy(p => p.p.X).Select(p => p.lid));
+                                        uids.AddRange(currentPoints.OrderBy(p => p.position.X).Select(p => p.subLineItemId));
                                     } 
                                 }
 
@@ -239,9 +239,9 @@ namespace FENVALIN.Commands
 
                                     // The request is sent only after the project is reported open.
                                     // If the wait fails, the command ends without any message.
-                                    if (ipc.WaitForProjectToOpen(projcetId))
+                                    if (ipc.WaitForProjectToOpen(projectId))
                                     {
-                                        ipc.RequestElevations(projcetId, uids ); 
+                                        ipc.RequestElevations(projectId, uids ); 
 
                                     }
                                 }
@@ -272,9 +272,9 @@ namespace FENVALIN.Commands
 
                     if (dd != null)
                     {
-                        if (dd.BRANONOProjectId is Guid projcetId)
+                        if (dd.BRANONOProjectId is Guid projectId)
                         {
-                            if (projcetId != Guid.Empty)
+                            if (projectId != Guid.Empty)
                             {
                                 List<Guid> uids = new List<Guid>();
 
@@ -286,9 +286,9 @@ namespace FENVALIN.Commands
                                 if (blocks?.Any() ?? false)
                                 {
 
-                                    List<(Guid lid, Point3d p)> posList = doc.LockAndDoOpenCloseTransaction( "GetSideViews", (tr) =>
+                                    List<(Guid subLineItemId, Point3d position)> posList = doc.LockAndDoOpenCloseTransaction( "GetSideViews", (tr) =>
                                     {
-                                        List<(Guid lid, Point3d p)> posList = new List<(Guid lid, Point3d p)>();
+                                        List<(Guid subLineItemId, Point3d position)> posList = new List<(Guid subLineItemId, Point3d position)>();
 
                                         foreach (ObjectId bid in blocks)
                                         {
@@ -304,7 +304,7 @@ namespace FENVALIN.Commands
                                                     {
                                                         var br = tr.GetObject(bid, OpenMode.ForRead) as BlockReference;
 
-                                                        (Guid lid, Point3d p) val = new(pd.SubLineItemId.Value, br.Position);
+                                                        (Guid subLineItemId, Point3d position) val = new(pd.SubLineItemId.Value, br.Position);
                                                         posList.Add(val);
                                                     }
                                                 }
@@ -322,7 +322,7 @@ namespace FENVALIN.Commands
                                         // Side views use only the floored Y/X sort, with no
                                         // 10-unit row grouping, so points that are slightly offset
                                         // in Y can fall out of left-to-right order.
-                                        uids.AddRange(posList.OrderByDescending(p => Math.Floor(p.p.Y)).ThenBy(p => Math.Floor(p.p.X)).Select(p => p.lid));
+                                        uids.AddRange(posList.OrderByDescending(p => Math.Floor(p.position.Y)).ThenBy(p => Math.Floor(p.position.X)).Select(p => p.subLineItemId));
                                     }
                                 }
 
@@ -330,9 +330,9 @@ namespace FENVALIN.Commands
                                 {
                                     ToAQ8IPC ipc = ToAQ8IPC.GetInstance();
 
-                                    if (ipc.WaitForProjectToOpen(projcetId))
+                                    if (ipc.WaitForProjectToOpen(projectId))
                                     {
-                                        ipc.RequestSideViews(projcetId, uids);
+                                        ipc.RequestSideViews(projectId, uids);
 
                                     }
                                 }
@@ -388,11 +388,11 @@ namespace FENVALIN.Commands
                                 {
                                     cloudId = doc.LockAndDoTransaction("CloudId", tr =>
                                     {
-                                        Guid co = Guid.NewGuid();
-                                        dd.SetCloudId(doc, co, tr);
+                                        Guid newCloudId = Guid.NewGuid();
+                                        dd.SetCloudId(doc, newCloudId, tr);
                                         dd.Save(doc, tr, false);
                                         tr.Commit();
-                                        return co;
+                                        return newCloudId;
                                     });
                                 }
                                 // A copy is saved even when the cloud id already existed, so each

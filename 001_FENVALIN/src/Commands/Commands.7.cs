@@ -76,7 +76,7 @@ namespace FENVALIN.Commands
                 var itemDetails = ipc.GetLineItemStatusDetails(projectId);
                 doc.LockAndDoTransaction("_SyncProject", tr =>
                 {
-                    var handleDataToRemove = new Dictionary<long, BRANONOProjectData>();
+                    var projectDataToUpdate = new Dictionary<long, BRANONOProjectData>();
                     /// the key is the product id, the value is the number of block counts
                     var blockCounts = new Dictionary<Guid, int>();
                     // Obsolete data is pruned before the project data list is read, so entries for
@@ -122,9 +122,9 @@ namespace FENVALIN.Commands
                         /// products. This should happen with warnings off, but it can probably happen in
                         /// other ways in the future.
                         else if (itemDetails.Where(p => p.LineItemNumber == pd.LineItemNumber) is
-                                 { } noMatches && noMatches.Any())
+                                 { } numberMatches && numberMatches.Any())
                         {
-                            matches = noMatches;
+                            matches = numberMatches;
                         }
                         else
                         {
@@ -185,13 +185,13 @@ namespace FENVALIN.Commands
                         pd.SubLineItemId = match.SubLineItemId;
                         // This is keyed by handle, so each block's project data is written back at
                         // most once, after matching has finished for every entry.
-                        handleDataToRemove[pd.Handle] = pd;
+                        projectDataToUpdate[pd.Handle] = pd;
 
                     }
 
-                    foreach (var pdToUp in handleDataToRemove)
+                    foreach (var entry in projectDataToUpdate)
                     {
-                        dd.UpdateProjectData(doc, pdToUp.Value, tr);
+                        dd.UpdateProjectData(doc, entry.Value, tr);
                     }
 
                     // Saving comes before tagging so that the tags read the updated project data.
@@ -490,13 +490,13 @@ namespace FENVALIN.Commands
                 var br = dbObj as BlockReference;
                 var modelspace = br != null && br.BlockId == model.ObjectId;
 
-                var linkable = false;
+                var insertedInBlockEditor = false;
                 // A BLOCKEDITOR value of 1 means the insert happened inside the block editor. Such
                 // blocks, and those outside modelspace, are not recorded in the drawing data.
-                var va = AcadApp.GetSystemVariable("BLOCKEDITOR");
-                if (va is short lva && lva == 1)
+                var blockEditor = AcadApp.GetSystemVariable("BLOCKEDITOR");
+                if (blockEditor is short blockEditorValue && blockEditorValue == 1)
                 {
-                    linkable = true;
+                    insertedInBlockEditor = true;
                     AQDMessageBox.Show("The block was inserted inside the block editor, so it will not be linked to the project or tracked for quantity validation.");
                 }
                 else if (!modelspace)
@@ -514,7 +514,7 @@ namespace FENVALIN.Commands
 
                 var ipc = ToAQ8IPC.GetInstance();
 
-                if (handle != null && !linkable && modelspace)
+                if (handle != null && !insertedInBlockEditor && modelspace)
                 {
                     // Project data, block data, dynamic properties and the uid link are all keyed
                     // by the same handle. They must be written together so that later lookups by
@@ -531,8 +531,8 @@ namespace FENVALIN.Commands
                     {
                         dynProps[prop.Key] = $"{prop.Value}";
                     }
-                    var xdata = new BRANONODynamicPropertiesData(insertId, dynProps);
-                    data.DynamicDataDictionary.SetValue(doc, handle.Value, xdata, tr);
+                    var dynamicData = new BRANONODynamicPropertiesData(insertId, dynProps);
+                    data.DynamicDataDictionary.SetValue(doc, handle.Value, dynamicData, tr);
                     // The uid is written both to the lookup dictionary and onto the object itself,
                     // so the block can be traced back to its handle.
                     var uid = Guid.NewGuid();

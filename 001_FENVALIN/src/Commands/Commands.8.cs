@@ -118,31 +118,31 @@ namespace FENVALIN.Commands
                 BRANONODrawingSettings? settings = BRANONODrawingDataController.SettingsData[dd.BRANONODrawingId];
                 // This stores the new details and returns the block handles whose project data
                 // changed. Only leaders on those blocks get new tag text.
-                List<long>? details = dd.SetDrawingDetails(drawingDetails);
+                List<long>? changedBlockHandles = dd.SetDrawingDetails(drawingDetails);
                 // this is a crazy linq, reduces the blocks into leader data, then gets the handles for the
                 // leader data, then outputs the set as a list
-                List<long>? leadersToUpdate = details?.SelectMany((p) => dd.GetAllLeaderDataForBlock(p)).Select(p => p.Handle).Distinct().ToList();
+                List<long>? leadersToUpdate = changedBlockHandles?.SelectMany((p) => dd.GetAllLeaderDataForBlock(p)).Select(p => p.Handle).Distinct().ToList();
                 doc.LockAndDoTransaction(nameof(SetDrawingDetails),
                     (tr) =>
                     {
                         // update tags if needed
-                        foreach (Int64 lh in leadersToUpdate!)
+                        foreach (Int64 leaderHandle in leadersToUpdate!)
                         {
-                            AQXMLeaderData ld = dd.GetMLeaderData(lh);
+                            AQXMLeaderData ld = dd.GetMLeaderData(leaderHandle);
                             BRANONOProjectData pd = dd.GetProjectDataForLeader(ld.Handle);
                             // The tag text is built from the leader's own plan type, so each
                             // leader keeps its format after the project data changes.
                             string tagText = settings.PlanSettings[ld.LeaderPlanType].GenerateTagText(pd);
-                            ObjectId oid = lh.ToObjectId(doc);
+                            ObjectId oid = leaderHandle.ToObjectId(doc);
                             // A stored handle may no longer resolve to an object, for example
                             // after the leader was erased. Such entries are skipped rather than
                             // failing the transaction.
                             if (oid != ObjectId.Null)
                             {
-                                MLeader? l = tr.GetObject(oid, OpenMode.ForWrite) as MLeader;
-                                if (l is not null)
+                                MLeader? leader = tr.GetObject(oid, OpenMode.ForWrite) as MLeader;
+                                if (leader is not null)
                                 {
-                                    l.SetTagText(tagText, tr);
+                                    leader.SetTagText(tagText, tr);
                                 }
                             }
                         }

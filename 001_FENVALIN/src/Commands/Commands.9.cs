@@ -123,19 +123,19 @@ namespace FENVALIN.Commands
                         var settings = Controllers.BRANONODrawingDataController.SettingsData[drawingId];
                         if (settings is not null)
                         {
-                            var r = doc.LockAndDoTransaction("_NewNum", tr =>
+                            var keepNumbering = doc.LockAndDoTransaction("_NewNum", tr =>
                             {
-                                var lrs = Renumberer.Start(doc, settings, dd, tr);
+                                var hasNext = Renumberer.Start(doc, settings, dd, tr);
                                 // Drawing data is saved inside the same transaction before the
                                 // commit, so the new numbers and the stored data are written
                                 // together.
                                 dd.Save(doc, tr);
                                 tr.Commit();
 
-                                return lrs;
+                                return hasNext;
                             });
 
-                            if (r)
+                            if (keepNumbering)
                             {
                                 // This queues the next-number command to run after the current one
                                 // ends. The trailing space acts as Enter. Each step queues itself
@@ -164,18 +164,18 @@ namespace FENVALIN.Commands
 
                     if (dd is not null)
                     {
-                        var r = doc.LockAndDoTransaction("_NextNum", tr =>
+                        var keepNumbering = doc.LockAndDoTransaction("_NextNum", tr =>
                         {
-                            var lrs = Renumberer.Next(doc, tr);
+                            var hasNext = Renumberer.Next(doc, tr);
                             // The data is saved before the commit, so each step's number is stored
                             // with the change it made.
                             dd.Save(doc, tr);
                             tr.Commit();
 
-                            return lrs;
+                            return hasNext;
                         });
 
-                        if (r)
+                        if (keepNumbering)
                         {
                             // This re-queues the same command, which keeps the renumber loop
                             // going. The loop stops on the first step that returns false.
@@ -190,17 +190,17 @@ namespace FENVALIN.Commands
         {
             if (Validation.Validation.Instance.HasInitialized && doc.__ValidDoc())
             {
-                var toggledAndNiceLayers = CadUtil.GetToggledLayerState(doc, settings, tagType, planStates.GetToggleState(tagType), tr);
+                var layerVisibility = CadUtil.GetToggledLayerState(doc, settings, tagType, planStates.GetToggleState(tagType), tr);
                 
                 // Null or erased layer ids are skipped, so a layer that no longer exists does not
                 // stop the rest being set.
-                foreach (var layerId in toggledAndNiceLayers.Keys.Where(r => r.IsValid))
+                foreach (var layerId in layerVisibility.Keys.Where(r => r.IsValid))
                 {
                     if (tr.GetObject(layerId, OpenMode.ForWrite) is LayerTableRecord ltr)
                     {
                         // The dictionary value means "should be visible", so the layer is turned
                         // off when the value is false.
-                        ltr.IsOff = !toggledAndNiceLayers[layerId];
+                        ltr.IsOff = !layerVisibility[layerId];
                     }
                 }
             }
@@ -381,8 +381,8 @@ namespace FENVALIN.Commands
                                 {
                                     // This is also a snapshot, so the SetValue calls inside the
                                     // loop do not change the sequence being read.
-                                    var delinked3dBlockHandles = dd.Linked3dBlocksDictionary.ReadOnlyDictionary.Values.Where(p => p.IsValid && !p.IsDeleted && p.Is3dBlockVisible).ToList();
-                                    foreach (var data in delinked3dBlockHandles)
+                                    var visible3dBlockLinks = dd.Linked3dBlocksDictionary.ReadOnlyDictionary.Values.Where(p => p.IsValid && !p.IsDeleted && p.Is3dBlockVisible).ToList();
+                                    foreach (var data in visible3dBlockLinks)
                                     {
                                         // A handle that no longer resolves to a block reference
                                         // yields null and is skipped.
@@ -497,13 +497,13 @@ namespace FENVALIN.Commands
                                             // Null link records are treated as deleted. Only live
                                             // 3D blocks count as already present for a plan item.
                                             var linkedPlanAnd3dBlocks = dd.Linked3dBlocksDictionary.ReadOnlyDictionary.Values.Where(p => !(p?.IsDeleted ?? true)).Select(p => p.LinkedPlanHandle);
-                                            var joined = linkedToProjectTags.Join(linkedPlanAnd3dBlocks, pd => pd.Handle, p => p, (a, b) => a);
+                                            var tagsWith3dBlock = linkedToProjectTags.Join(linkedPlanAnd3dBlocks, pd => pd.Handle, p => p, (a, b) => a);
 
                                             // Only project-linked tags that have no live 3D block
                                             // are requested. For example, if tags A, B and C are
                                             // linked and B already has a 3D block, only the
                                             // sub-line items of A and C are sent.
-                                            var subLineItemIds = linkedToProjectTags.Except(joined).Select(p => p.SubLineItemId.Value).ToList();
+                                            var subLineItemIds = linkedToProjectTags.Except(tagsWith3dBlock).Select(p => p.SubLineItemId.Value).ToList();
                                             foreach (var handleToTag in __handlesTo3dTag)
                                             {
                                                 // This finds the live 3D block linked to each

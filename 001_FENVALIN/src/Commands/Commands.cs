@@ -172,7 +172,7 @@ namespace FENVALIN.Commands
         }
         public static bool UpdateVersion(Guid versionId)
         {
-            bool didDelay = false;
+            bool installerStarted = false;
             var file_bytes = FENVALIN.Validation.Validation.Instance.GetNewUpdater(versionId);
             if (file_bytes != null)
             {
@@ -182,7 +182,7 @@ namespace FENVALIN.Commands
                 try
                 {
                     File.WriteAllBytes(fn, file_bytes);
-                    didDelay = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(fn) { UseShellExecute = true }) != null;
+                    installerStarted = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(fn) { UseShellExecute = true }) != null;
                     DelayKillProgram();
                 }
                 catch
@@ -191,7 +191,7 @@ namespace FENVALIN.Commands
                 }
             }
 
-            return didDelay;
+            return installerStarted;
         }
         public static void RequiredUpdateCheck()
         {
@@ -428,7 +428,7 @@ namespace FENVALIN.Commands
             instance.RequestAQ8Update += ipc_RequestAQ8Update;
             instance.DrawSchedule += ipc_DrawNewSchedule;
             instance.Get3dReply += ipc_Get3dReply;
-            instance.GetAQDSessionInfo += Ipc_GetAQDSessionInfo;
+            instance.GetAQDSessionInfo += ipc_GetAQDSessionInfo;
             instance.ZoomToSchedule += ipc_ZoomToSchedule;
             if (instance.IsAq8Open())
             {
@@ -869,14 +869,14 @@ namespace FENVALIN.Commands
         }
         private static bool ListUpdates()
         {
-            bool launcheWindow = false;
+            bool accepted = false;
             var window = new UpdateWindow(FENVALIN.Validation.Validation.Instance.GetNewVersionInfo());
             new System.Windows.Interop.WindowInteropHelper(window).Owner = AcAp.MainWindow.Handle;
             try
             {
                 if (window.ShowDialog() ?? false)
                 {
-                    launcheWindow = true;
+                    accepted = true;
                     if (window.Selected is AQDSVersion v)
                     {
                         UpdateVersion(v.VersionId);
@@ -885,7 +885,7 @@ namespace FENVALIN.Commands
                 }
             }
             catch { } // ignored for now.
-            return launcheWindow;
+            return accepted;
         }
         private void __Migrate()
         {
