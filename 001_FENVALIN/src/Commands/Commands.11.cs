@@ -349,11 +349,10 @@ namespace FENVALIN.Commands
             dd.AdvancedTagDataDictionary.MarkChanged();
 
             var wallLayerIds = settings.LayerSettings.GetWallLayerIds(doc, tr);
-            var modelspace = doc.Database.GetModelSpace(tr, true);
             // UpdateMtagText reads the drawing and model space of the work in hand
             this.doc = doc;
             this.drawingData = dd;
-            this.modelspace = modelspace;
+            this.modelspace = doc.Database.GetModelSpace(tr, true);
 
             var structuralLeaderName = settings.PlanSettings[LeaderPlanTypes.Structural].LeaderLayerName;
             // Falls back to the default tag layer name when the configured structural leader layer

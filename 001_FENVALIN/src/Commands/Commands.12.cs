@@ -300,10 +300,8 @@ namespace FENVALIN.Commands
             Editor ed = doc.Editor;
             BRANONODrawingData dd = this.drawingData;
 
-            IEnumerable<BRANONONestedItemData> __nestedProjectData = this.__nestedProjectData;
-
             // With no pending nested items there is nothing to gather, so no block is created.
-            if (__nestedProjectData == null || __nestedProjectData.Count() == 0)
+            if (this.__nestedProjectData == null || this.__nestedProjectData.Count() == 0)
             {
                 return false;
             }
@@ -502,7 +500,7 @@ namespace FENVALIN.Commands
                                     // the UIDs of the nested items visible in it are captured
                                     // straight after, so the assignment must come before the
                                     // query.
-                                    foreach (var visState in (object[])item.GetAllowedValues())
+                                    foreach (var visState in item.GetAllowedValues())
                                     {
                                         BRANONOVisibilityProjectStateData vsd = new BRANONOVisibilityProjectStateData();
                                         item.Value = visState;
@@ -547,7 +545,7 @@ namespace FENVALIN.Commands
             // The editor command is queued with SendStringToExecute and runs after this method
             // returns, so success here only means the block was found by name and the command was
             // sent; the data is recorded later by the BCLOSE handler.
-            var returnVal = this.aqCadEvents.LockAndDoTransaction("BELVIVEL BEDIT", (tr) =>
+            return this.aqCadEvents.LockAndDoTransaction("BELVIVEL BEDIT", (tr) =>
             {
                 this.aqCadEvents.IsCreatingBlock = true;
                 ObjectId id = ObjectId.Null;
@@ -569,8 +567,6 @@ namespace FENVALIN.Commands
 
                 return id != ObjectId.Null;
             });
-
-            return returnVal;
         }
 
         /// <summary>

@@ -90,12 +90,11 @@ namespace FENVALIN.Commands
             if (doc.__ValidDoc())
             {
                 var drawingVersion = doc.GetBRANONODrawingVersion(tr);
-                const byte programVersion = 7;
-                success = (drawingVersion <= programVersion);
+                success = (drawingVersion <= BRANONODrawingDataController.DRAWING_VERSION);
                 if (!success)
                 {
                     AQDMessageBox.Show("This drawing was opened with a later version of AQ Designer and is incompatible with the current version. Please update.", "Incompatible drawing");
-                    DebugAQDLogging.Instance.Log($"HandleDocCreation: Incompatible drawing --> Drawing Version {drawingVersion} and Program Version {programVersion}");
+                    DebugAQDLogging.Instance.Log($"HandleDocCreation: Incompatible drawing --> Drawing Version {drawingVersion} and Program Version {BRANONODrawingDataController.DRAWING_VERSION}");
                 }
             }
             

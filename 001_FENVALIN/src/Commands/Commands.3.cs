@@ -58,13 +58,13 @@ namespace FENVALIN.Commands
             try
             {
                 var id = (Guid)e.Data.BRANONOProjectId;
-                var d = e.Data!;
+                var d = e.Data;
                 var drawingCounts = d.GetDrawingCount();
 
                 var needsPmReload = false;
 
                 var ipc = ToAQ8IPC.GetInstance();
-                var pmsOnProject = ipc.GetLineItemDetails((Guid)e.Data.BRANONOProjectId) ?? new List<LineItemDetails>();
+                var pmsOnProject = ipc.GetLineItemDetails(id) ?? new List<LineItemDetails>();
                 // Handles are resolved to their project data, or to the nested project data when
                 // there is any. Only AQ-managed entries are kept, and Distinct stops a block
                 // listed twice from being processed twice.
@@ -91,7 +91,7 @@ namespace FENVALIN.Commands
 
                         foreach (var removeItem in removeItems)
                         {
-                            ipc.RemoveLineItem((Guid)id, removeItem.LineItemId);
+                            ipc.RemoveLineItem(id, removeItem.LineItemId);
                         }
                     }
                 }
@@ -123,7 +123,7 @@ namespace FENVALIN.Commands
                         }
                         else
                         {
-                            ipc.RemoveLineItem((Guid)id, pm.SubLineItemId);
+                            ipc.RemoveLineItem(id, pm.SubLineItemId);
                         }
                     }
                 }
@@ -155,7 +155,7 @@ namespace FENVALIN.Commands
                 }
                 else
                 {
-                    GetDrawingDetails((Guid)id, true);
+                    GetDrawingDetails(id, true);
                 }
             }
             catch
@@ -293,7 +293,7 @@ namespace FENVALIN.Commands
                             return;
                         }
 
-                        var interProcessing = ToAQ8IPC.GetInstance();
+                        ToAQ8IPC.GetInstance();
                         // A block without a handle maps to the key -1.
                         var selectedHandle = blockIdToLink.ToHandle() ?? -1;
 
@@ -316,7 +316,7 @@ namespace FENVALIN.Commands
 
                             if (selected != null)
                             {
-                                var retVal = doc.LockAndDoTransaction("ipc_GetLineItemsForLink", (tr) =>
+                                doc.LockAndDoTransaction("ipc_GetLineItemsForLink", (tr) =>
                                 {
                                     // Tags, symbols and stored data from any earlier link are
                                     // cleared before the new data is written, so a block never
@@ -404,7 +404,7 @@ namespace FENVALIN.Commands
                     {
                         try
                         {
-                            var interProcessing = ToAQ8IPC.GetInstance();
+                            ToAQ8IPC.GetInstance();
                             var selectedHandle = blockIdToLink.ToHandle() ?? -1;
                             var dd = BRANONODrawingDataController.DrawingData[id];
 
@@ -418,7 +418,7 @@ namespace FENVALIN.Commands
 
                                 if (selected != null)
                                 {
-                                    var retVal = doc.LockAndDoTransaction("ipc_GetLineItemsForLink", (tr) =>
+                                    doc.LockAndDoTransaction("ipc_GetLineItemsForLink", (tr) =>
                                     {
                                         doc.DeleteAQTagsAndSymbols(dd, new List<ObjectId> { blockIdToLink }, tr); // Delete any AQ tags and symbols
                                         dd.RemoveKey(selectedHandle); // Clear out the old data
@@ -449,7 +449,7 @@ namespace FENVALIN.Commands
                                     // No need for the whole popup about recounting, just do it and update
                                     if (selected.ProjectId is not null)
                                     {
-                                        PostDrawingDetailsForValidation(selected.ProjectId!.Value, true);
+                                        PostDrawingDetailsForValidation(selected.ProjectId.Value, true);
                                     }
                                 }
                             }
@@ -504,7 +504,7 @@ namespace FENVALIN.Commands
                                 // tags are deleted only when this block was linked before.
                                 var oldPd = dd.GetProjectData(handle);
 
-                                var retVal = doc.LockAndDoTransaction("ipc_GetLineItemsForLink", (tr) =>
+                                doc.LockAndDoTransaction("ipc_GetLineItemsForLink", (tr) =>
                                 {
                                     var br = tr.GetObject(psr.ObjectId, OpenMode.ForWrite) as BlockReference;
 

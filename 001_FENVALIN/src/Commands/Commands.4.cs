@@ -139,7 +139,7 @@ namespace FENVALIN.Commands
                         if (e.Request.drawingIdType != DrawingIdType.Cloud)
                             drawingData.IsInitialized = false;
 
-                        var doc = drawingData.GetDrawing(true);
+                        drawingData.GetDrawing(true);
                     }
                     else
                     {

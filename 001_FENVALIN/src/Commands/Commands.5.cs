@@ -173,8 +173,7 @@ namespace FENVALIN.Commands
                                                     {
                                                         var br = tr.GetObject(bid, OpenMode.ForRead) as BlockReference;
 
-                                                        (Guid subLineItemId, Point3d position) val = new(pd.SubLineItemId.Value, br.Position);
-                                                        posList.Add(val);
+                                                        posList.Add((pd.SubLineItemId.Value, br.Position));
                                                     }
                                                 }
                                             }
@@ -189,9 +188,7 @@ namespace FENVALIN.Commands
                                         // The sort uses floored coordinates, top row first and
                                         // then left to right. Points whose floored Y is equal are
                                         // ordered by floored X.
-                                        var floatLists = posList.OrderByDescending(p => Math.Floor(p.position.Y)).ThenBy(p => Math.Floor(p.position.X));
-
-                                        List <(Guid subLineItemId, Point3d position) > orderedList = floatLists.ToList();
+                                        List <(Guid subLineItemId, Point3d position) > orderedList = posList.OrderByDescending(p => Math.Floor(p.position.Y)).ThenBy(p => Math.Floor(p.position.X)).ToList();
 
                                         List<(Guid subLineItemId, Point3d position)> currentPoints = new List<(Guid subLineItemId, Point3d position)>();
 
@@ -200,16 +197,12 @@ namespace FENVALIN.Commands
 
                                             if(currentPoints.Any())
                                             {
-                                                // Rows are split wherever the next point's Y lies
+                                                // A new row starts when the next point's Y lies
                                                 // more than 10 drawing units below the last point
-                                                // already in the current row. Example: Y values 100,
-                                                // 95 and 88 form one row, because 95 + 10 and 88 +
-                                                // 10 are both above the previous Y. A point at Y 80
-                                                // then starts a new row, since 80 + 10 = 90 is below
-                                                // 95... actually the test compares against the last
-                                                // added point, so 80 + 10 < 88 is false and 80 joins
-                                                // the row; only a point at Y 77 or lower starts a
-                                                // new row.
+                                                // added to the current row. Example: Y values 100,
+                                                // 95, 88 and 80 form one row, since each lies within
+                                                // 10 of the point before it (80 + 10 < 88 is false);
+                                                // a next point at Y 77 or lower starts a new row.
                                                 if (pt.position.Y + 10 < currentPoints.Last().position.Y)
                                                 {
 
@@ -280,9 +273,7 @@ namespace FENVALIN.Commands
 
                                 List<ObjectId> blocks;
 
-                                Editor ned = doc.Editor;
-
-                                blocks = CadUtil.GetBlocksFromSelection(ned, true, "\nSelect item(s) to get side views for", "", true, null);
+                                blocks = CadUtil.GetBlocksFromSelection(doc.Editor, true, "\nSelect item(s) to get side views for", "", true, null);
                                 if (blocks?.Any() ?? false)
                                 {
 
@@ -304,8 +295,7 @@ namespace FENVALIN.Commands
                                                     {
                                                         var br = tr.GetObject(bid, OpenMode.ForRead) as BlockReference;
 
-                                                        (Guid subLineItemId, Point3d position) val = new(pd.SubLineItemId.Value, br.Position);
-                                                        posList.Add(val);
+                                                        posList.Add((pd.SubLineItemId.Value, br.Position));
                                                     }
                                                 }
                                             }

@@ -47,7 +47,7 @@ namespace FENVALIN.Commands
 
                 // This list carries a Status per line item, and the non-active checks below depend
                 // on it. The no-status command uses GetLineItemDetails instead.
-                var lineItemDetails = ipc.GetLineItemStatusDetails((Guid)dd.BRANONOProjectId);
+                var lineItemDetails = ipc.GetLineItemStatusDetails(projectId);
 
                 // Sets keep each missing handle once, even when a block and a custom tag share it,
                 // or when one leader links to several missing blocks.
@@ -71,7 +71,7 @@ namespace FENVALIN.Commands
                     // below. It filters by sub line item id, so several line items may match one
                     // handle.
                     var checkItems = lineItemDetails.Where(p =>
-                        p.SubLineItemId == (Guid)pd.SubLineItemId!);
+                        p.SubLineItemId == (Guid)pd.SubLineItemId);
 
                     if (!checkItems.Any())
                     {
@@ -111,7 +111,7 @@ namespace FENVALIN.Commands
                     if (pd?.SubLineItemId == null) continue;
 
                     var checkItems = lineItemDetails.Where(p =>
-                        p.SubLineItemId == (Guid)pd.SubLineItemId!);
+                        p.SubLineItemId == (Guid)pd.SubLineItemId);
 
                     if (!checkItems.Any())
                     {
@@ -240,7 +240,7 @@ namespace FENVALIN.Commands
                 var projectId = (Guid)dd.BRANONOProjectId;
                 if (!ipc.WaitForProjectToOpen(projectId)) return;
 
-                var lineItemDetails = ipc.GetLineItemDetails((Guid)dd.BRANONOProjectId);
+                var lineItemDetails = ipc.GetLineItemDetails(projectId);
 
                 var blocksHandlesMissing = new HashSet<long>();
                 var leaderHandlesMissing = new HashSet<long>();
@@ -256,7 +256,7 @@ namespace FENVALIN.Commands
                     if (pd.SubLineItemId == null) continue;
 
                     if (!lineItemDetails.Any(p =>
-                            p.SubLineItemId == (Guid)pd.SubLineItemId!))
+                            p.SubLineItemId == (Guid)pd.SubLineItemId))
                     {
                         blocksHandlesMissing.Add(pd.Handle);
                         leaderHandlesMissing.UnionWith(
@@ -273,7 +273,7 @@ namespace FENVALIN.Commands
                     if (pd.SubLineItemId == null) continue;
 
                     if (!lineItemDetails.Any(p =>
-                            p.SubLineItemId == (Guid)pd.SubLineItemId!))
+                            p.SubLineItemId == (Guid)pd.SubLineItemId))
                     {
                         blocksHandlesMissing.Add(pd.Handle);
                         leaderHandlesMissing.UnionWith(

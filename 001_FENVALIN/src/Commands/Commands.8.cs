@@ -112,7 +112,7 @@ namespace FENVALIN.Commands
                 AppServ.DocumentManager.MdiActiveDocument = doc;
                 if (dd.BRANONOProjectId.HasValue)
                 {
-                    AQ8.ToAQ8IPC.GetInstance().RequestProjectName(dd.BRANONOProjectId!.Value);
+                    AQ8.ToAQ8IPC.GetInstance().RequestProjectName(dd.BRANONOProjectId.Value);
                 }
 
                 BRANONODrawingSettings? settings = BRANONODrawingDataController.SettingsData[dd.BRANONODrawingId];
@@ -242,7 +242,7 @@ namespace FENVALIN.Commands
                         // guard it again just in case
                         if (id.HasValue && id.Value != Guid.Empty)
                         {
-                            __sessionIDFromAQ8 = id!.Value;
+                            __sessionIDFromAQ8 = id.Value;
                             // The session id must be stored before activation is awaited. The
                             // recursive call relies on __isUserLoginValidated being set so that it
                             // takes the cached branch.
@@ -274,7 +274,7 @@ namespace FENVALIN.Commands
         /// <param name="act">The act.</param>
         private static void PostInitializationCommand(Action act)
         {
-            // move to the UI thread specifically to prevent deadlocks because of a bad race condition in ios2
+            // move to the UI thread specifically to prevent deadlocks because of a bad race condition
             AQ8.ToAQ8IPC.__syncControl.Dispatcher.Invoke(act);
         }
 
@@ -715,7 +715,6 @@ namespace FENVALIN.Commands
 
             List<LineItemStatusDetails>? details = new List<LineItemStatusDetails>();
             List<LineItemUtils>? utils = new List<LineItemUtils>();
-            Dictionary<Int64, List<BRANONOAdvancedConnectionTagData>>? connectionData = new Dictionary<long, List<BRANONOAdvancedConnectionTagData>>();
 
             // Without forcing, Structural alone does not trigger a symbol query; only other symbol
             // types do.
@@ -725,13 +724,13 @@ namespace FENVALIN.Commands
             // Passing more than two types, as AutoTagAll does, acts as a toggle: tags are added
             // while the all-layer toggle is off and removed while it is on. Forcing always tags
             // and never untags.
-            bool isTaggingAll = forceStatus ? forceStatus :
+            bool isTaggingAll = forceStatus ||
                 (tagTypes.Length > 2 && dd.PlanVisibility?.AllLayerToggle != true);
-            bool isUntaggingAll = forceStatus ? !forceStatus :
+            bool isUntaggingAll = !forceStatus &&
                 (tagTypes.Length > 2 && dd.PlanVisibility?.AllLayerToggle == true);
 
             // Details alone needs no line item data, so it skips the AQ8 query and runs offline.
-            bool requiresQuery = forceStatus ? forceStatus : tagTypes.Any((p) => p != LeaderPlanTypes.Details);
+            bool requiresQuery = forceStatus || tagTypes.Any((p) => p != LeaderPlanTypes.Details);
 
 
             if (requiresQuery)

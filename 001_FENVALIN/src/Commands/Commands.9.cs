@@ -85,9 +85,7 @@ namespace FENVALIN.Commands
                         var settings = Controllers.BRANONODrawingDataController.SettingsData[drawingId];
                         if (settings is not null)
                         {
-                            var ed = doc.Editor;
-
-                            var blocks = CadUtil.GetBlocksFromSelection(ed, true, "\nSelect item(s) to flip the tag(s)");
+                            var blocks = CadUtil.GetBlocksFromSelection(doc.Editor, true, "\nSelect item(s) to flip the tag(s)");
 
                             if (blocks.Any())
                             {
@@ -231,9 +229,7 @@ namespace FENVALIN.Commands
             if (!Validation.Validation.Instance.HasInitialized || !doc.__ValidDoc())
                 return Enumerable.Empty<ObjectId>().ToList();
 
-            var processedLayers = CadUtil.ProcessLayerChanges(doc, data, settings, tr, oldSettings, inserted, addedDefaultLayers);
-            
-            return processedLayers;
+            return CadUtil.ProcessLayerChanges(doc, data, settings, tr, oldSettings, inserted, addedDefaultLayers);
         }
 
         [CommandMethod("AQSL-Get3d")]

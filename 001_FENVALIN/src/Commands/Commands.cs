@@ -162,8 +162,7 @@ namespace FENVALIN.Commands
                 if (listUpdates)
                 {
                     // optionally list updates
-                    var isQA = qa;
-                    updateVersion = FENVALIN.UI.AQDMessageBox.Show($"A newer {(isQA ? "QA" : "beta")} version of {programName} is available. Would you like to install?", $"{(isQA ? "QA" : "Beta")} update available.", new List<FENVALIN.UI.AQDMessageBoxButton> { OK, Later }, System.Windows.MessageBoxImage.Information, Later) == OK;
+                    updateVersion = FENVALIN.UI.AQDMessageBox.Show($"A newer {(qa ? "QA" : "beta")} version of {programName} is available. Would you like to install?", $"{(qa ? "QA" : "Beta")} update available.", new List<FENVALIN.UI.AQDMessageBoxButton> { OK, Later }, System.Windows.MessageBoxImage.Information, Later) == OK;
 
                 }
             }
@@ -955,7 +954,7 @@ namespace FENVALIN.Commands
                     ProdPkey = e.Message.ProdPkey,
                     ProjectId = e.Message.ProjectId
                 };
-                ((IPCRequestBase)confirmation).IPCGuid = e.IPCGuid;
+                confirmation.IPCGuid = e.IPCGuid;
                 ipc.SendDrawingAddedConfirmation(confirmation);
             }
         }

@@ -21,7 +21,7 @@ namespace FENVALIN.Controllers
         /// <summary>
         /// The drawing version this program writes; older drawings are converted on opening.
         /// </summary>
-        private const byte DRAWING_VERSION = 7;
+        internal const byte DRAWING_VERSION = 7;
 
         private BRANONODrawingDataController() { }
 
