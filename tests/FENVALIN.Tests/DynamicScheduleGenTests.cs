@@ -6,7 +6,7 @@ using Shared.Cad;
 namespace FENVALIN.Tests;
 
 /// <summary>
-/// The DRAW_SCHEDULE work (Commands.13 DrawScheduleRequest.Draw, called by ipc_DrawNewSchedule) names AQDMessageBox
+/// The DRAW_SCHEDULE work (Commands.ScheduleRequest DrawScheduleRequest.Draw, called by ipc_DrawNewSchedule) names AQDMessageBox
 /// and runs on the WPF dispatcher, so it can't run here; the tests call the two DynamicScheduleGen
 /// steps it takes for each subtable.
 /// </summary>

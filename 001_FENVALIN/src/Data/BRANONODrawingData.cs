@@ -80,7 +80,7 @@ namespace FENVALIN.Data
         public string BRANONOProjectName { get; set; } = string.Empty;
 
         /// <summary>
-        /// Reset by ipc_ActivateDrawing (Commands.4.cs) for a project-id request; nothing reads it.
+        /// Reset by ipc_ActivateDrawing (Commands.ProjectHandlers.cs) for a project-id request; nothing reads it.
         /// </summary>
         [XmlIgnore]
         public bool IsInitialized { get; set; }

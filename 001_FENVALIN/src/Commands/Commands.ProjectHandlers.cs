@@ -494,7 +494,7 @@ namespace FENVALIN.Commands
         }
 
         /// <summary>
-        /// One schedule request, as the schedule builder (Draw, Commands.13) works on it.
+        /// One schedule request, as the schedule builder (Draw, Commands.ScheduleRequest) works on it.
         /// </summary>
         private sealed partial class DrawScheduleRequest
         {
@@ -805,7 +805,7 @@ namespace FENVALIN.Commands
 
         }
 
-#if OTHER_VERSION // left out of the build: ipc_ZoomToSelectedItems and ipc_Get3dReply stand once, in Commands.10; these bodies are from another version (README)
+#if OTHER_VERSION // left out of the build: ipc_ZoomToSelectedItems and ipc_Get3dReply stand once, in Commands.StateAnd3dReply; these bodies are from another version (README)
         private void ipc_ZoomToSelectedItems(object sender, ZoomToSelectedItemsEventArgs e)
         {
             if (Validation.Validation.Instance.HasValidLicense && e?.Request?.SelectedItems?.Any() == true)
