@@ -16,14 +16,14 @@ namespace FENVALIN.Lib
     public class AQCadItemEventArgs : EventArgs
     {
         public Autodesk.AutoCAD.DatabaseServices.Database Database { get; }
-        public ObjectId BlockReference { get; }
+        public ObjectId BlockReferenceId { get; }
         public string CommandName { get; }
 
         public AQCadItemEventArgs(string commandName, Autodesk.AutoCAD.DatabaseServices.Database db, ObjectId brId)
         {
             this.CommandName = commandName;
             this.Database = db;
-            this.BlockReference = brId;
+            this.BlockReferenceId = brId;
         }
     }
 
@@ -44,7 +44,7 @@ namespace FENVALIN.Lib
         /// Copies an added-item argument into the adding form, keeping the same references for
         /// block and project data.
         /// </summary>
-        public AQCadAddingItemsEventArgs(AQCadItemAddedEventArgs e) : this(e.CommandName, e.Database, e.BlockReference, e.BlockData, e.ProjectData) { }
+        public AQCadAddingItemsEventArgs(AQCadItemAddedEventArgs e) : this(e.CommandName, e.Database, e.BlockReferenceId, e.BlockData, e.ProjectData) { }
         public AQCadAddingItemsEventArgs(string commandName, Autodesk.AutoCAD.DatabaseServices.Database db, ObjectId brId, BRANONOBlockData bd, BRANONOProjectData pd) : base(commandName, db, brId, bd, pd)
         { }
     }
@@ -62,7 +62,7 @@ namespace FENVALIN.Lib
         public BRANONOProjectData ProjectData { get; }
 
         /// <summary>
-        /// Removed items have no live block reference, so BlockReference is always ObjectId.Null.
+        /// Removed items have no live block reference, so BlockReferenceId is always ObjectId.Null.
         /// </summary>
         public AQCadItemRemovedEventArgs(string commandName, Autodesk.AutoCAD.DatabaseServices.Database db, BRANONOBlockData bd, BRANONOProjectData pd) : base(commandName, db, ObjectId.Null)
         {
@@ -77,7 +77,7 @@ namespace FENVALIN.Lib
         public AQXMLeaderData MLeaderData { get; }
         public BRANONOProjectData ProjectData { get; }
 
-        public AQCadMLeaderItemAddedEventArgs(AQCadMLeaderItemAddedEventArgs e) : this(e.CommandName, e.Database, e.BlockReference, e.MLeaderId, e.MLeaderData, e.ProjectData) { }
+        public AQCadMLeaderItemAddedEventArgs(AQCadMLeaderItemAddedEventArgs e) : this(e.CommandName, e.Database, e.BlockReferenceId, e.MLeaderId, e.MLeaderData, e.ProjectData) { }
         public AQCadMLeaderItemAddedEventArgs(string commandName, Autodesk.AutoCAD.DatabaseServices.Database db, ObjectId brId, ObjectId mlId, AQXMLeaderData mld, BRANONOProjectData pd) : base(commandName, db, brId)
         {
             this.MLeaderId = mlId;

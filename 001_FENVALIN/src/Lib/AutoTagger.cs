@@ -42,13 +42,13 @@ namespace FENVALIN.Lib
         public LeaderPlanTypes LeaderPlanType { get { return PlanSettings?.PlanType ?? LeaderPlanTypes.Structural; } }
         #endregion
         #region Constructor
-        public AutoTagger(Document doc, BRANONOPlanSettings plansettings, BRANONODrawingData data, ObjectId structuralLeaderLayerHandle, List<ObjectId> wallLayerHandles, Transaction tr)
+        public AutoTagger(Document doc, BRANONOPlanSettings plansettings, BRANONODrawingData data, ObjectId structuralLeaderLayerId, List<ObjectId> wallLayerIds, Transaction tr)
         {
             __doc = doc;
             this.PlanSettings = plansettings;
             this.Data = data;
-            this.StructureLayer = structuralLeaderLayerHandle;
-            IntersectChecker = new IntersectionChecker(doc, tr, wallLayerHandles);
+            this.StructureLayer = structuralLeaderLayerId;
+            IntersectChecker = new IntersectionChecker(doc, tr, wallLayerIds);
             LeaderStyle = __db.GetAQMLeaderStyle(plansettings, tr);
             // 14 drawing units scaled by the unit conversion factor. Example: with a factor of 1
             // the leader is 14 units long.
@@ -184,16 +184,16 @@ namespace FENVALIN.Lib
         /// </summary>
         public MLeader CreateTag(BlockTableRecord modelSpace, BRANONOAdvancedConnectionTagData symbolToTag, Vector3d tagDirection, BRANONOProjectData pd, LineSegment3d front, MLeader structMleader, Transaction tr)
         {
-            MLeader MLeader = null;
+            MLeader mleader = null;
             if (pd != null && !tagDirection.IsZeroLength() && symbolToTag != null && modelSpace != null && modelSpace.IsWriteEnabled)
             {
                 Point3d midPoint = CadGeometryAndEntityExtensions.ErrorPoint, dogLegPoint = CadGeometryAndEntityExtensions.ErrorPoint;
                 var additionalSymbolPoints = new List<Point3d>();
                 tagDirection = tagDirection / tagDirection.Length;
-                double angle = tagDirection.GetAnglefromZero();
+                double angle = tagDirection.GetAngleFromXAxis();
                 // Directions beyond plus or minus 95 degrees point left, so the dogleg is flipped
                 // and the content is moved left by its width plus twice the dogleg length.
-                bool stealAngle = angle > GeometryUtils.ToRadian(95) || angle < GeometryUtils.ToRadian(-95);
+                bool pointsLeft = angle > GeometryUtils.ToRadian(95) || angle < GeometryUtils.ToRadian(-95);
                 if (front != null && (front).StartPoint != (front).EndPoint)
                 {
                     midPoint = symbolToTag.SymbolHandle == -1L ? (front).MidPoint : GetSymbolMidpoint(symbolToTag.SymbolHandle, tr) ?? (front).MidPoint;
@@ -220,57 +220,57 @@ namespace FENVALIN.Lib
 
                 if (!(midPoint.IsErrorPoint() || dogLegPoint.IsErrorPoint()))
                 {
-                    MLeader = new MLeader();
-                    modelSpace.AppendEntity(MLeader); tr.AddNewlyCreatedDBObject(MLeader, true);
-                    var index = MLeader.AddLeader();
-                    var leaderLineIndex = MLeader.AddLeaderLine(index);
+                    mleader = new MLeader();
+                    modelSpace.AppendEntity(mleader); tr.AddNewlyCreatedDBObject(mleader, true);
+                    var index = mleader.AddLeader();
+                    var leaderLineIndex = mleader.AddLeaderLine(index);
 
                     try
                     {
                         // A new leader line can come with default vertices, which are cleared so
                         // that the points below are its only ones.
-                        for (int vertexIndex = MLeader.VerticesCount(leaderLineIndex); vertexIndex > 0; vertexIndex--)
-                            MLeader.RemoveLastVertex(leaderLineIndex);
+                        for (int vertexIndex = mleader.VerticesCount(leaderLineIndex); vertexIndex > 0; vertexIndex--)
+                            mleader.RemoveLastVertex(leaderLineIndex);
                     }
                     catch
                     {
                     }
-                    MLeader.AddFirstVertex(leaderLineIndex, midPoint);
+                    mleader.AddFirstVertex(leaderLineIndex, midPoint);
                     foreach (var vert in additionalSymbolPoints)
-                        MLeader.AddLastVertex(leaderLineIndex, vert);
-                    MLeader.AddLastVertex(leaderLineIndex, dogLegPoint);
+                        mleader.AddLastVertex(leaderLineIndex, vert);
+                    mleader.AddLastVertex(leaderLineIndex, dogLegPoint);
                     try
                     {
-                        MLeader.MLeaderStyle = LeaderStyle;
-                        MLeader.LayerId = GetLeaderLayer(tr);
+                        mleader.MLeaderStyle = LeaderStyle;
+                        mleader.LayerId = GetLeaderLayer(tr);
                         if (PlanSettings.LollipopTag)
                         {
-                            MLeader.SetDoglegLength(index, 0.0);
-                            MLeader.LandingGap = 0.0;
+                            mleader.SetDoglegLength(index, 0.0);
+                            mleader.LandingGap = 0.0;
                         }
                         else
                         {
-                            MLeader.SetDogleg(index, new Vector3d((stealAngle ? -1 : 1), 0, 0));
+                            mleader.SetDogleg(index, new Vector3d((pointsLeft ? -1 : 1), 0, 0));
                             // The structural leader's dogleg length is reused when it is over 0.1,
                             // otherwise 2.0.
-                            MLeader.SetDoglegLength(index, structMleader?.DoglegLength is double len && len > 0.1 ? len : 2.0);
-                            if (stealAngle)
+                            mleader.SetDoglegLength(index, structMleader?.DoglegLength is double len && len > 0.1 ? len : 2.0);
+                            if (pointsLeft)
                             {
-                                var bbox = MLeader.GetContentGeomExtents();
-                                MLeader.MoveMLeader(new Vector3d(bbox.MinPoint.X - bbox.MaxPoint.X - 2 * MLeader.DoglegLength, 0, 0), MoveType.MoveContentAndDoglegPoints);
+                                var bbox = mleader.GetContentGeomExtents();
+                                mleader.MoveMLeader(new Vector3d(bbox.MinPoint.X - bbox.MaxPoint.X - 2 * mleader.DoglegLength, 0, 0), MoveType.MoveContentAndDoglegPoints);
                             }
                         }
 
                     }
                     catch { }
                     var uid = Guid.NewGuid();
-                    MLeader.SetUID(uid, tr);
+                    mleader.SetUID(uid, tr);
                     // Each tag gets a new GUID recorded against its handle so it can be found
                     // again later.
-                    Data.UidToHandleDataDictionary.SetValue(__doc, uid, new BRANONOUidLinkData(uid, MLeader.ObjectId.ToHandle() ?? -1L), tr);
+                    Data.UidToHandleDataDictionary.SetValue(__doc, uid, new BRANONOUidLinkData(uid, mleader.ObjectId.ToHandle() ?? -1L), tr);
                 }
             }
-            return MLeader;
+            return mleader;
         }
 
         /// <summary>
@@ -346,7 +346,7 @@ namespace FENVALIN.Lib
             var handleToMLeaderLookup = new Dictionary<long, MLeader>();
             var brsToRemoveFromTrans = new List<BlockReference>();
             var blocksWithoutFront = new List<BlockReference>();
-            var mldList2 = new Dictionary<Guid, MLeader>();
+            var firstTagBySubLineItem = new Dictionary<Guid, MLeader>();
 
             BlockReference getBlockReference(long handle)
             {
@@ -364,7 +364,7 @@ namespace FENVALIN.Lib
                 if (!handleToBlockReferenceLookup.ContainsKey(handle))
                 {
                     var id = handle.ToObjectId(__doc);
-                    handleToMLeaderLookup[handle] = id != ObjectId.Null && tr.GetObject(id, OpenMode.ForRead) is MLeader br ? br : null;
+                    handleToMLeaderLookup[handle] = id != ObjectId.Null && tr.GetObject(id, OpenMode.ForRead) is MLeader ml ? ml : null;
                 }
                 return handleToMLeaderLookup[handle];
             }
@@ -502,24 +502,24 @@ namespace FENVALIN.Lib
                     connectionHandlesToMatchingPds2.Clear();
                     connectionUtilityDetails2.Clear();
                     trackedConnectionPointsInOrder2.Clear();
-                    var closestPointInStack = handleSetInfo.Value;
+                    var front = handleSetInfo.Value;
                     // When tagging from the back, the tag direction is reversed while the ray used
                     // for symbol rotation still uses the front direction.
-                    var dir = PlanSettings.TagFromBack ? CalcFrontDirection(closestPointInStack).Negate() : CalcFrontDirection(closestPointInStack);
-                    var fromFrontRay = new Ray3d(closestPointInStack.PointOnLine.ZeroZ(), CalcFrontDirection(closestPointInStack));
+                    var dir = PlanSettings.TagFromBack ? CalcFrontDirection(front).Negate() : CalcFrontDirection(front);
+                    var fromFrontRay = new Ray3d(front.PointOnLine.ZeroZ(), CalcFrontDirection(front));
                     var br = getBlockReference(handle);
-                    var tagAtData = Data.BlockDataDictionary.GetOrDefault(handle, null);
+                    var blockData = Data.BlockDataDictionary.GetOrDefault(handle, null);
                     Point3d? firstPointFromSymbol = null;
                     var defaultConnectionPoint = br.GeometricExtents.Center();
                     connectionUtilityDetails2.AddRange(GetConnectionDetails(pd?.SubLineItemId, getAttribConnection, defaultConnectionPoint, br, tr));
                     if (tagBlocksWithoutConnections || connectionUtilityDetails2.Any())
-                        firstPointFromSymbol = closestPointInStack.MidPoint;
+                        firstPointFromSymbol = front.MidPoint;
 
                     SortConnections(connectionUtilityDetails2, connectionHandlesToMatchingPds2, trackedConnectionPointsInOrder2, pd, (cd) => GeometryUtils.Angle(fromFrontRay) ?? (fromFrontRay.Direction.GetAngleTo(new Vector3d(0, 1, 0)) - Math.PI / 2), (symbolBR) =>
                     {
                         // Blocks that already have symbols of this type get no new symbols, and
                         // the symbol just inserted is queued for erasure.
-                        if (tagAtData.AutoTaggedSymbolTypes.Contains(LeaderPlanType))
+                        if (blockData.AutoTaggedSymbolTypes.Contains(LeaderPlanType))
                         {
                             brsToRemoveFromTrans.Add(symbolBR);
                             return false;
@@ -527,7 +527,7 @@ namespace FENVALIN.Lib
                         return true;
                     }, modelSpace, tr);
 
-                    HandleCollisions(trackedConnectionPointsInOrder2, closestPointInStack, tr);
+                    HandleCollisions(trackedConnectionPointsInOrder2, front, tr);
 
 
                     bool addTag = connectionHandlesToMatchingPds2.Any() || tagBlocksWithoutConnections;
@@ -542,35 +542,35 @@ namespace FENVALIN.Lib
                         var structureMleader = structureLeaderData?.IsValid == true ? getMLeader(structureLeaderData.Handle) : null;
                         // With SingleTagForLineItem on, later blocks of the same sub line item add
                         // leader lines to the first tag instead of making a new one.
-                        if (AdvancedTagSettings.SingleTagForLineItem && mldList2.ContainsKey(pd.SubLineItemId ?? Guid.Empty))
+                        if (AdvancedTagSettings.SingleTagForLineItem && firstTagBySubLineItem.ContainsKey(pd.SubLineItemId ?? Guid.Empty))
                         {
                             var midPoint = GetSymbolMidpoint(symbolToTag.SymbolHandle, tr) ?? firstPointFromSymbol ?? defaultConnectionPoint;
                             var additionalPoints = new List<Point3d>() { midPoint };
                             if (AdvancedTagSettings.LineForEachSymbol)
                                 additionalPoints.AddRange(nextAdvancedData.Where(p => p.SymbolHandle != -1L && p.SymbolHandle != symbolToTag.SymbolHandle).Select(p => GetSymbolMidpoint(p.SymbolHandle, tr)).Where(p => p.HasValue).Select(p => p.Value));
-                            CreateMultilineTag(mldList2[pd.SubLineItemId ?? Guid.Empty], additionalPoints);
+                            CreateMultilineTag(firstTagBySubLineItem[pd.SubLineItemId ?? Guid.Empty], additionalPoints);
                             break;
                         }
                         else
                         {
-                            var newMLeader = CreateTag(modelSpace, symbolToTag, dir, pd, closestPointInStack, structureMleader, tr);
+                            var newMLeader = CreateTag(modelSpace, symbolToTag, dir, pd, front, structureMleader, tr);
                             if (newMLeader != null)
                             {
                                 // Only the first tag of each sub line item is recorded, so later
                                 // blocks of that item reach the branch above.
                                 if (AdvancedTagSettings.SingleTagForLineItem && pd.SubLineItemId is Guid g2)
-                                    mldList2.Add(g2, newMLeader);
+                                    firstTagBySubLineItem.Add(g2, newMLeader);
                                 var h = newMLeader.ObjectId.ToHandle() ?? -1L;
                                 var adtdata = new AQXMLeaderData() { BRANONODrawingId = pd.BRANONODrawingId, FileName = pd.FileName, Handle = h, LeaderPlanType = LeaderPlanType, MLeaderId = Guid.NewGuid(), ParentMLeaderId = structureLeaderData?.MLeaderId ?? Guid.Empty, TagDirection = PlanSettings.TagFromBack ? TagLocation.Back : TagLocation.Front };
                                 adtdata.AutoTaggedLeaderTypes.Add(LeaderPlanType);
                                 Data.MLeaderDataDictionary.SetValue(__doc, h, adtdata, tr);
                                 Data.AddBlockLeaderLink(pd.Handle, h, BlockLeaderLinkType.BlockHandleToLeaders, __doc, tr);
                                 Data.AddBlockLeaderLink(h, pd.Handle, BlockLeaderLinkType.LeaderHandleToBlocks, __doc, tr);
-                                if (tagAtData != null)
+                                if (blockData != null)
                                 {
-                                    tagAtData.AddTaggedLeaderType(LeaderPlanType);
-                                    tagAtData.AddTaggedSymbolType(LeaderPlanType);
-                                    Data.BlockDataDictionary.SetValue(__doc, tagAtData.Handle, tagAtData, tr);
+                                    blockData.AddTaggedLeaderType(LeaderPlanType);
+                                    blockData.AddTaggedSymbolType(LeaderPlanType);
+                                    Data.BlockDataDictionary.SetValue(__doc, blockData.Handle, blockData, tr);
                                 }
                                 if (afterMLeaderAdded != null)
                                     afterMLeaderAdded(newMLeader, tr);
@@ -589,11 +589,11 @@ namespace FENVALIN.Lib
                 connectionHandlesToMatchingPds2.Clear();
                 trackedConnectionPointsInOrder2.Clear();
                 var handle = br.ObjectId.ToHandle() ?? -1L;
-                var tagAtData = Data.BlockDataDictionary.GetOrDefault(handle, null);
+                var blockData = Data.BlockDataDictionary.GetOrDefault(handle, null);
                 var pd = Data.GetProjectData(handle);
                 // A block counts as already tagged if either its flag is set or leader data of
                 // this type exists for it.
-                var alreadyTagged = tagAtData?.AutoTaggedLeaderTypes?.Contains(LeaderPlanType) ?? false;
+                var alreadyTagged = blockData?.AutoTaggedLeaderTypes?.Contains(LeaderPlanType) ?? false;
                 if (!alreadyTagged)
                     alreadyTagged = Data.GetLeaderDataForBlockByLeaderType(handle, LeaderPlanType) != null;
                 if (!alreadyTagged)
@@ -609,7 +609,7 @@ namespace FENVALIN.Lib
                         var connectionDetails = GetConnectionDetails(pd?.SubLineItemId, getAttribConnection, center, br, tr);
                         SortConnections(connectionDetails, connectionHandlesToMatchingPds2, trackedConnectionPointsInOrder2, pd, (cd) => br.Rotation, (symbolBR) =>
                         {
-                            if (tagAtData.AutoTaggedSymbolTypes.Contains(LeaderPlanType))
+                            if (blockData.AutoTaggedSymbolTypes.Contains(LeaderPlanType))
                             {
                                 brsToRemoveFromTrans.Add(symbolBR);
                                 return false;
@@ -635,31 +635,31 @@ namespace FENVALIN.Lib
                         {
                             var structureLeaderData = LeaderPlanType.IsIn(LeaderPlanTypes.Structural, LeaderPlanTypes.Elevation) ? null : Data.GetLeaderDataForBlockByLeaderType(pd.Handle, LeaderPlanTypes.Structural);
                             var structureMleader = structureLeaderData != null ? getMLeader(structureLeaderData.Handle) : null;
-                            if (AdvancedTagSettings.SingleTagForLineItem && mldList2.ContainsKey(pd.SubLineItemId ?? Guid.Empty))
+                            if (AdvancedTagSettings.SingleTagForLineItem && firstTagBySubLineItem.ContainsKey(pd.SubLineItemId ?? Guid.Empty))
                             {
                                 var midPoint = GetSymbolMidpoint(symbolToTag.SymbolHandle, tr) ?? center;
                                 var additionalPoints = new List<Point3d>() { midPoint };
                                 if (AdvancedTagSettings.LineForEachSymbol)
                                     additionalPoints.AddRange(nextAdvancedData.Where(p => p.SymbolHandle != -1L && p.SymbolHandle != symbolToTag.SymbolHandle).Select(p => GetSymbolMidpoint(p.SymbolHandle, tr)).Where(p => p.HasValue).Select(p => p.Value));
-                                CreateMultilineTag(mldList2[pd.SubLineItemId ?? Guid.Empty], additionalPoints);
+                                CreateMultilineTag(firstTagBySubLineItem[pd.SubLineItemId ?? Guid.Empty], additionalPoints);
                                 break;
                             }
                             var newMLeader = CreateTag(modelSpace, symbolToTag, tagDirection, pd, front, structureMleader, tr);
                             if (newMLeader != null)
                             {
                                 if (AdvancedTagSettings.SingleTagForLineItem && pd.SubLineItemId is Guid g3)
-                                    mldList2.Add(g3, newMLeader);
+                                    firstTagBySubLineItem.Add(g3, newMLeader);
                                 var h = newMLeader.ObjectId.ToHandle() ?? -1L;
                                 var adtdata = new AQXMLeaderData() { BRANONODrawingId = pd.BRANONODrawingId, FileName = pd.FileName, Handle = h, LeaderPlanType = LeaderPlanType, MLeaderId = Guid.NewGuid(), ParentMLeaderId = structureLeaderData?.MLeaderId ?? Guid.Empty, TagDirection = PlanSettings.TagFromBack ? TagLocation.Back : TagLocation.Front };
                                 adtdata.AutoTaggedLeaderTypes.Add(LeaderPlanType);
                                 Data.MLeaderDataDictionary.SetValue(__doc, h, adtdata, tr);
                                 Data.AddBlockLeaderLink(pd.Handle, h, BlockLeaderLinkType.BlockHandleToLeaders, __doc, tr);
                                 Data.AddBlockLeaderLink(h, pd.Handle, BlockLeaderLinkType.LeaderHandleToBlocks, __doc, tr);
-                                if (tagAtData != null)
+                                if (blockData != null)
                                 {
-                                    tagAtData.AddTaggedLeaderType(LeaderPlanType);
-                                    tagAtData.AddTaggedSymbolType(LeaderPlanType);
-                                    Data.BlockDataDictionary.SetValue(__doc, tagAtData.Handle, tagAtData, tr);
+                                    blockData.AddTaggedLeaderType(LeaderPlanType);
+                                    blockData.AddTaggedSymbolType(LeaderPlanType);
+                                    Data.BlockDataDictionary.SetValue(__doc, blockData.Handle, blockData, tr);
                                 }
                                 if (afterMLeaderAdded != null)
                                     afterMLeaderAdded(newMLeader, tr);
@@ -675,8 +675,8 @@ namespace FENVALIN.Lib
             }
             // Rejected symbols were appended to model space but never added to the transaction, so
             // they are erased here.
-            foreach (var brId in brsToRemoveFromTrans)
-                brId.Erase(true);
+            foreach (var rejectedSymbol in brsToRemoveFromTrans)
+                rejectedSymbol.Erase(true);
         }
 
         /// <summary>
@@ -718,11 +718,11 @@ namespace FENVALIN.Lib
                                     var defaultConnectionPoint = Point3d.Origin;
                                     foreach (var a in br.GetAttributeDefinitions(tr).Where(r => r.Visible))
                                     {
-                                        foreach (var tag in getPlanConnSettings(a.Tag))
+                                        foreach (var connection in getPlanConnSettings(a.Tag))
                                         {
-                                            if (!attributeConnections.ContainsKey(tag))
-                                                attributeConnections.Add(tag, new List<AttributeDefinition>());
-                                            attributeConnections[tag].Add(a);
+                                            if (!attributeConnections.ContainsKey(connection))
+                                                attributeConnections.Add(connection, new List<AttributeDefinition>());
+                                            attributeConnections[connection].Add(a);
                                         }
                                     }
 
@@ -1004,8 +1004,8 @@ namespace FENVALIN.Lib
                                     bool usedIntersectionPoint = false;
                                     if (mld.LeaderPlanType != LeaderPlanTypes.Structural && mld.LeaderPlanType != LeaderPlanTypes.Elevation && fromStructuralLeader != null && structMleader != null)
                                     {
-                                        var nanis = structMleader.GetLeaderIndexes();
-                                        if (structMleader.GetLeaderLineIndexes((int)nanis[0]).Count > 0)
+                                        var structLeaderIndexes = structMleader.GetLeaderIndexes();
+                                        if (structMleader.GetLeaderLineIndexes((int)structLeaderIndexes[0]).Count > 0)
                                         {
                                             var structStart = structMleader.GetFirstVertex_SAFE(0).ZeroZ();
                                             var structSmallEnd = structMleader.GetVertex_SAFE(0, 1).ZeroZ();
@@ -1064,7 +1064,7 @@ namespace FENVALIN.Lib
                                         }
                                         var bbox = thisLeader.GetContentGeomExtents();
                                         dlVector = new Vector3d((bbox.MinPoint.X - bbox.MaxPoint.X) - thisLeader.DoglegLength, 0, 0);
-                                        var finalAngle = GeometryUtils.GetAnglefromZero(verticalDirection);
+                                        var finalAngle = GeometryUtils.GetAngleFromXAxis(verticalDirection);
                                         if (!useStraightLine)
                                             dlStructVector = new Vector3d(finalAngle > GeometryUtils.ToRadian(95.0) || finalAngle < GeometryUtils.ToRadian(-95.0) ? -1 : 1, 0.0, 0.0);
                                     }
@@ -1109,7 +1109,7 @@ namespace FENVALIN.Lib
                                                 }
                                                 else
                                                 {
-                                                    var structAngle = GeometryUtils.GetAnglefromZero(structStart.GetVectorTo(structLargeEnd));
+                                                    var structAngle = GeometryUtils.GetAngleFromXAxis(structStart.GetVectorTo(structLargeEnd));
                                                     if (structAngle > GeometryUtils.ToRadian(95.0) || structAngle < GeometryUtils.ToRadian(-95.0))
                                                     {
                                                         var structDogleg = structMleader.GetDogleg(newStartIndex);
@@ -1139,7 +1139,7 @@ namespace FENVALIN.Lib
                                         {
                                             var bbox = thisLeader.GetContentGeomExtents();
                                             dlVector = new Vector3d((bbox.MinPoint.X - bbox.MaxPoint.X) - thisLeader.DoglegLength, 0, 0);
-                                            var finalAngle = GeometryUtils.GetAnglefromZero(symbolStart.Value.GetVectorTo(verts.Last()));
+                                            var finalAngle = GeometryUtils.GetAngleFromXAxis(symbolStart.Value.GetVectorTo(verts.Last()));
                                             if (finalAngle > GeometryUtils.ToRadian(95.0) || finalAngle < GeometryUtils.ToRadian(-95.0))
                                             {
                                                 dlStructVector = new Vector3d(-1, 0, 0);
@@ -1255,16 +1255,16 @@ namespace FENVALIN.Lib
                     var closestPointOnFront = ((Line3d)frontLine).IntersectWith(new Line3d(symbol.ConnectionDetails.AttribPoint.ZeroZ(), dirOffset)).First();
                     sortVectors.Add(new CollisionDetails() { ConnectionDetails = symbol.ConnectionDetails, ClosestPointToFront = closestPointOnFront, SymbolBR = symbol.SymbolBR });
                 }
-                var secondaryAxis = GeometryUtils.ZeroZ(GeometryUtils.AveragePoint(sortVectors.Select(r => r.ClosestPointToFront)));
+                var averagePoint = GeometryUtils.ZeroZ(GeometryUtils.AveragePoint(sortVectors.Select(r => r.ClosestPointToFront)));
                 {
                     var angleFromY = dirOffset.GetAngleTo(new Vector3d(0, 1, 0));
                     if (dirOffset.X < 0)
                         angleFromY *= -1.0;
-                    var rollRot = Matrix3d.Rotation(angleFromY, new Vector3d(0, 0, 1), secondaryAxis);
-                    var infiniteCrossAxis = new Line3d(secondaryAxis, dirOffset);
+                    var rollRot = Matrix3d.Rotation(angleFromY, new Vector3d(0, 0, 1), averagePoint);
+                    var infiniteCrossAxis = new Line3d(averagePoint, dirOffset);
                     foreach (var connection in sortVectors)
                     {
-                        connection.DistanceFromCenter = secondaryAxis.DistanceTo(connection.ClosestPointToFront);
+                        connection.DistanceFromCenter = averagePoint.DistanceTo(connection.ClosestPointToFront);
                         // The sign says which side of the perpendicular through the average point
                         // the projection lies on. This lets the collision pass push symbols
                         // outward, away from the center.
@@ -1325,10 +1325,10 @@ namespace FENVALIN.Lib
                             // Caps the moves at 100 steps per symbol, so a symbol boxed in on both
                             // sides cannot loop forever. Example: 100 steps of 2.0 units is at
                             // most 200 units of travel.
-                            int iB = 100;
-                            while (collisions.Count > 0 && iB > 0)
+                            int remainingSteps = 100;
+                            while (collisions.Count > 0 && remainingSteps > 0)
                             {
-                                iB--;
+                                remainingSteps--;
                                 MoveConnection(frontLine.Direction, curCD, 2.0 * moveDir);
                                 // The bounds are read again after each move so the next overlap
                                 // test sees the new position.
@@ -1391,10 +1391,10 @@ namespace FENVALIN.Lib
                 // value such as an electrical type can override it with a symbol of the same
                 // ConnectionType, compared ignoring case, and falls back to the default when none
                 // resolves.
-                var anad = cd.Connection.Symbols.Where(r => GetSymbolId(r, tr) is var id && !id.IsNull).FirstOrDefault();
+                var symbolSettings = cd.Connection.Symbols.Where(r => GetSymbolId(r, tr) is var id && !id.IsNull).FirstOrDefault();
                 if (!string.IsNullOrWhiteSpace(cd.ConnectionValue))
-                    anad = cd.Connection.Symbols.Where(p => string.Equals(p.ConnectionType, cd.ConnectionValue, StringComparison.OrdinalIgnoreCase)).Where(p => !GetSymbolId(p, tr).IsNull).DefaultIfEmpty(anad).First();
-                var symbolId = GetSymbolId(anad, tr);
+                    symbolSettings = cd.Connection.Symbols.Where(p => string.Equals(p.ConnectionType, cd.ConnectionValue, StringComparison.OrdinalIgnoreCase)).Where(p => !GetSymbolId(p, tr).IsNull).DefaultIfEmpty(symbolSettings).First();
+                var symbolId = GetSymbolId(symbolSettings, tr);
                 if (!symbolId.IsNull)
                 {
                     symbolBR = new BlockReference(cd.AttribPoint, symbolId);
@@ -1408,14 +1408,14 @@ namespace FENVALIN.Lib
                     var symbolHandle = symbolBR.ObjectId.ToHandle() ?? -1L;
                     if (afterSymbolAdded(symbolBR))
                     {
-                        Data.InsertedSymbolDataDictionary.SetValue(__doc, symbolHandle, new BRANONOSymbolInsertData() { BRANONODrawingId = Data.BRANONODrawingId, FileName = Data.FileName, Handle = symbolHandle, ProjectDataHandle = pd.Handle, SymbolName = anad?.EditableName, SymbolType = cd.Connection?.Name ?? anad?.ConnectionType }, tr);
-                        Data.SymbolLinkDataDictionary.SetValue(__doc, symbolHandle, new BRANONOSymbolLinkData() { BRANONODrawingId = Data.BRANONODrawingId, ConnectionType = string.IsNullOrWhiteSpace(anad.ConnectionType) ? cd.Connection.Name : anad.ConnectionType, FileName = Data.FileName, Handle = symbolHandle, LinkedBlockHandle = pd.Handle }, tr);
+                        Data.InsertedSymbolDataDictionary.SetValue(__doc, symbolHandle, new BRANONOSymbolInsertData() { BRANONODrawingId = Data.BRANONODrawingId, FileName = Data.FileName, Handle = symbolHandle, ProjectDataHandle = pd.Handle, SymbolName = symbolSettings?.EditableName, SymbolType = cd.Connection?.Name ?? symbolSettings?.ConnectionType }, tr);
+                        Data.SymbolLinkDataDictionary.SetValue(__doc, symbolHandle, new BRANONOSymbolLinkData() { BRANONODrawingId = Data.BRANONODrawingId, ConnectionType = string.IsNullOrWhiteSpace(symbolSettings.ConnectionType) ? cd.Connection.Name : symbolSettings.ConnectionType, FileName = Data.FileName, Handle = symbolHandle, LinkedBlockHandle = pd.Handle }, tr);
                         Data.UidToHandleDataDictionary.SetValue(__doc, uid, new BRANONOUidLinkData(uid, symbolHandle), tr);
                         symbolBR.SetUID(uid, tr);
                         tr.AddNewlyCreatedDBObject(symbolBR, true);
                         var x = symbolBR.Position.X;
                         var y = symbolBR.Position.Y;
-                        if (!anad.DoNotRotateSymbol)
+                        if (!symbolSettings.DoNotRotateSymbol)
                         {
                             var newAngle = getAngleFunc(cd);
                             if (newAngle.HasValue)
@@ -1426,7 +1426,7 @@ namespace FENVALIN.Lib
                             }
                         }
 
-                        symbolBR.LayerId = __doc.GetLayerId(anad.LayerName, tr, () => { return __doc.Database.GetDefaultPlanOrTagLayer(tr, PlanSettings.PlanType, true); });
+                        symbolBR.LayerId = __doc.GetLayerId(symbolSettings.LayerName, tr, () => { return __doc.Database.GetDefaultPlanOrTagLayer(tr, PlanSettings.PlanType, true); });
                         // Scale is multiplied by the unit conversion factor so symbol size follows
                         // the drawing's insertion units.
                         symbolBR.ScaleFactors *= UnitOfMeasurementConversionLib.GetConversionFactor(symbolBR.Database.Insunits);

@@ -581,7 +581,7 @@ public static class CadUtil {
         Dictionary<string, object> dynamicProperties, string toolTipModelText, Transaction tr) {
         var db = doc.Database;
 
-        ObjectId blockref = ObjectId.Null;
+        ObjectId blockRefId = ObjectId.Null;
         try {
             var sourceunits = UnitsValue.Undefined;
 
@@ -597,19 +597,19 @@ public static class CadUtil {
                 sourceunits = GetUnitsValueForDWG(dwgPath);
             }
 
-            blockref = doc.InsertAndRotateBlockIntoDrawing(tr, blockSource, blockLayer, dynamicProperties, sourceunits,
+            blockRefId = doc.InsertAndRotateBlockIntoDrawing(tr, blockSource, blockLayer, dynamicProperties, sourceunits,
                 toolTipModelText);
         }
         catch { }
 
-        return blockref;
+        return blockRefId;
     }
 
     public static ObjectId Insert3dBlockForExisting(this Document doc, BRANONODrawingData dd, ObjectId threeDLayer,
         BRANONOProjectData pd, SubLineItem3dDrawing drawingInfo, Transaction tr) {
         var db = doc.Database;
 
-        ObjectId blockref = ObjectId.Null;
+        ObjectId blockRefId = ObjectId.Null;
         try {
             var projectDataId = (pd?.Handle ?? -1).ToObjectId(doc);
             if (projectDataId != ObjectId.Null) {
@@ -622,10 +622,10 @@ public static class CadUtil {
                     var blockSource = db.InsertBlockIntoDatabase(tr, drawingInfo.FilePath, Path.GetFileName(drawingInfo.FilePath), out var sourceunits, false);
 
                     var btr = tr.GetObject(db.BlockTableId, OpenMode.ForRead);
-                    var record = tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite) as BlockTableRecord;
-                    var space = tr.GetObject(blockSource, OpenMode.ForRead) as BlockTableRecord;
-                    var blockRef = new BlockReference(new Point3d(), space.ObjectId);
-                    blockref = record.AppendEntity(blockRef);
+                    var currentSpace = tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite) as BlockTableRecord;
+                    var blockDefinition = tr.GetObject(blockSource, OpenMode.ForRead) as BlockTableRecord;
+                    var blockRef = new BlockReference(new Point3d(), blockDefinition.ObjectId);
+                    blockRefId = currentSpace.AppendEntity(blockRef);
                     blockRef.BlockTransform = existingMatrix;
                     tr.AddNewlyCreatedDBObject(blockRef, true);
 
@@ -636,13 +636,13 @@ public static class CadUtil {
                     blockRef.SetUID(uid, tr);
 
                     var dddata = dd.UidToHandleDataDictionary;
-                    dddata.SetValue(doc, uid, new BRANONOUidLinkData(uid, blockref.ToHandle() ?? -1), tr);
+                    dddata.SetValue(doc, uid, new BRANONOUidLinkData(uid, blockRefId.ToHandle() ?? -1), tr);
                 }
             }
         }
         catch { }
 
-        return blockref;
+        return blockRefId;
     }
 
 
@@ -765,12 +765,12 @@ public static class CadUtil {
     public static void SetTagsToProjectData(this Document doc, BRANONODrawingData data, BRANONODrawingSettings settings, Transaction tr) {
         var modelSpace = doc.Database.GetModelSpace(tr);
 
-        List<AQXMLeaderData> cleaners = data.GetAllLeaderData(true);
+        List<AQXMLeaderData> leaders = data.GetAllLeaderData(true);
 
-        foreach (var leader in cleaners) {
+        foreach (var leader in leaders) {
             var actual_handle = leader.Handle;
             if (actual_handle != -1) {
-                var leaderData = data.GetProjectDataForLeader(actual_handle);
+                var projectData = data.GetProjectDataForLeader(actual_handle);
                 var leaderSettings = settings.PlanSettings[leader.LeaderPlanType];
 
                 var handleObject = actual_handle.ToObjectId(doc);
@@ -779,12 +779,12 @@ public static class CadUtil {
                         !aq_mleader.IsErased) {
                         try {
                             if (aq_mleader.BlockName == modelSpace.Name) {
-                                var correctTag = aq_mleader.GetTagText(tr) ?? "";
-                                var tagForComparison = leaderSettings.GenerateTagText(leaderData);
+                                var currentTag = aq_mleader.GetTagText(tr) ?? "";
+                                var expectedTag = leaderSettings.GenerateTagText(projectData);
 
-                                if (!correctTag.Equals(tagForComparison)) {
+                                if (!currentTag.Equals(expectedTag)) {
                                     aq_mleader.UpgradeOpen();
-                                    aq_mleader.SetTagText(tagForComparison, tr);
+                                    aq_mleader.SetTagText(expectedTag, tr);
                                     aq_mleader.DowngradeOpen();
                                 }
                             }
@@ -835,10 +835,10 @@ public static class CadUtil {
                     leaderData.TagDirection == TagLocation.Back ? TagLocation.Front : TagLocation.Back;
                 leaderData.TagDirection = newLocation;
 
-                var planType = settings.PlanSettings[leaderData.LeaderPlanType].LollipopTag;
+                var lollipopTag = settings.PlanSettings[leaderData.LeaderPlanType].LollipopTag;
 
                 data.UpdateMLeaderData(doc, leaderData, tr);
-                tagger.FlipTags(leaderhandle, newLocation, planType, tr);
+                tagger.FlipTags(leaderhandle, newLocation, lollipopTag, tr);
             }
         }
 
@@ -876,7 +876,7 @@ public static class CadUtil {
     /// maxColWidth as a wrap limit. Later rows wrap at a width already widened by those rows, and
     /// can widen a column further themselves.
     /// </summary>
-    public static void NewFitTableToContent(Table tab, TableStyle style, double maxColWidth, int skipRowsCount, double scale, IEnumerable<int> columnsWithFixedWith) {
+    public static void NewFitTableToContent(Table tab, TableStyle style, double maxColWidth, int skipRowsCount, double scale, IEnumerable<int> columnsWithFixedWidth) {
         var maxWidthForCol = new Dictionary<int, double>();
         var marginsizeh = style.HorizontalCellMargin;
         var marginsizev = style.VerticalCellMargin;
@@ -946,15 +946,14 @@ public static class CadUtil {
         }
 
         foreach (Column col in tab.Columns) {
-            if(!columnsWithFixedWith.Contains(col.LeftColumn)) {
+            if(!columnsWithFixedWidth.Contains(col.LeftColumn)) {
                 // Like a row, a column without a measured, non-merged cell keeps its current
                 // width.
                 var widths = cellRefToSizeDic.Where(p => p.Key.Column == col.LeftColumn && !p.Value.IsEmpty && !mergedCells.Contains(p.Key)).Select(p => p.Value.Width).ToList();
                 if (widths.Count == 0) continue;
-                var maximumHeight = widths.Max();
-                // The variable holds a width even though it is named as a height. Four horizontal
-                // margins are added on top of the four already added in NewCalcRotatedTextSize.
-                col.Width = maximumHeight + 4 * marginsizeh;
+                var maximumWidth = widths.Max();
+                // Four horizontal margins are added on top of the four already added in NewCalcRotatedTextSize.
+                col.Width = maximumWidth + 4 * marginsizeh;
             }
         }
     }
@@ -965,20 +964,20 @@ public static class CadUtil {
     /// maxWidth and the height is estimated as one text height per wrapped line.
     /// </summary>
     private static Lib.QuadTree.SizeD NewCalcRotatedTextSize(string text, ObjectId? textStyleId, double rotation, double textHeight, double maxWidth, double horizontalMargin, double verticalMargin) {
-        var db = new MText { TextHeight = textHeight, Contents = text, Width = maxWidth };
+        var mtext = new MText { TextHeight = textHeight, Contents = text, Width = maxWidth };
         if (textStyleId != null && textStyleId != ObjectId.Null)
-            db.TextStyleId = textStyleId.Value;
+            mtext.TextStyleId = textStyleId.Value;
 
-        var actualwidth = db.ActualWidth;
-        var actualHeight = db.ActualHeight;
+        var actualwidth = mtext.ActualWidth;
+        var actualHeight = mtext.ActualHeight;
 
         if (rotation == 0d) {
             // Measures again with almost no wrap limit to find text that would overflow unwrapped.
             // In that case the cell is reported at full maxWidth.
-            var db2 = new MText { Width = maxWidth * 1000, Contents = text, TextHeight = textHeight };
+            var unwrappedMText = new MText { Width = maxWidth * 1000, Contents = text, TextHeight = textHeight };
             if (textStyleId != null && textStyleId != ObjectId.Null)
-                db2.TextStyleId = textStyleId.Value;
-            if (db2.ActualWidth > maxWidth) {
+                unwrappedMText.TextStyleId = textStyleId.Value;
+            if (unwrappedMText.ActualWidth > maxWidth) {
                 actualwidth = maxWidth;
             }
         } else {
@@ -1187,13 +1186,13 @@ public static class CadUtil {
 
         var config = settings.LayerSettings;
         // Structural and elevation plans share the detail, door, clearance and hidden layers.
-        var is3d = tagType.IsIn(LeaderPlanTypes.Structural, LeaderPlanTypes.Elevation);
-        byname(config.DETAIL_LAYER_NAME, "AQSL-Detail", is3d);
-        byname(config.DOORS_DRAWERS_LAYER_NAME, "AQSL-Doors-Drawers", is3d);
-        byname(config.CLEARANCE_LAYER_NAME, "AQSL-Clearance", is3d);
-        byname(config.CLEARANCE_E_LAYER_NAME, "AQSL-Clearance-E", is3d);
-        byname(config.HIDDEN_E_LAYER_NAME, "AQSL-Hidden-E", is3d);
-        byname(config.HIDDEN_LAYER_NAME, "AQSL-Hidden", is3d);
+        var isStructuralOrElevation = tagType.IsIn(LeaderPlanTypes.Structural, LeaderPlanTypes.Elevation);
+        byname(config.DETAIL_LAYER_NAME, "AQSL-Detail", isStructuralOrElevation);
+        byname(config.DOORS_DRAWERS_LAYER_NAME, "AQSL-Doors-Drawers", isStructuralOrElevation);
+        byname(config.CLEARANCE_LAYER_NAME, "AQSL-Clearance", isStructuralOrElevation);
+        byname(config.CLEARANCE_E_LAYER_NAME, "AQSL-Clearance-E", isStructuralOrElevation);
+        byname(config.HIDDEN_E_LAYER_NAME, "AQSL-Hidden-E", isStructuralOrElevation);
+        byname(config.HIDDEN_LAYER_NAME, "AQSL-Hidden", isStructuralOrElevation);
 
         byname(settings.PlanSettings[LeaderPlanTypes.Elevation].LeaderLayerName, settings.PlanSettings[LeaderPlanTypes.Elevation].DefaultTagLayer, tagType == LeaderPlanTypes.Elevation);
         byname(settings.PlanSettings[LeaderPlanTypes.Conditions].LayerName, settings.PlanSettings[LeaderPlanTypes.Conditions].DefaultLayer(), tagType == LeaderPlanTypes.Conditions);
@@ -1202,7 +1201,7 @@ public static class CadUtil {
         byname(settings.PlanSettings[LeaderPlanTypes.Electrical].LeaderLayerName, settings.PlanSettings[LeaderPlanTypes.Electrical].DefaultTagLayer, tagType == LeaderPlanTypes.Electrical);
         byname(settings.PlanSettings[LeaderPlanTypes.PlumbingMechanical].LayerName, settings.PlanSettings[LeaderPlanTypes.PlumbingMechanical].DefaultLayer(), tagType == LeaderPlanTypes.PlumbingMechanical);
         byname(settings.PlanSettings[LeaderPlanTypes.PlumbingMechanical].LeaderLayerName, settings.PlanSettings[LeaderPlanTypes.PlumbingMechanical].DefaultTagLayer, tagType == LeaderPlanTypes.PlumbingMechanical);
-        byname(settings.PlanSettings[LeaderPlanTypes.Structural].LeaderLayerName, settings.PlanSettings[LeaderPlanTypes.Structural].DefaultTagLayer, is3d);
+        byname(settings.PlanSettings[LeaderPlanTypes.Structural].LeaderLayerName, settings.PlanSettings[LeaderPlanTypes.Structural].DefaultTagLayer, isStructuralOrElevation);
 
         foreach (var conn in settings.ConnectionSettings.ToList()) {
             var defaultLayer = settings.PlanSettings[conn.PlanType].DefaultLayer();
@@ -1233,17 +1232,17 @@ public static class CadUtil {
             if (data?.PlanVisibility != null) {
                 var layers = doc.Database.GetLayers(tr).Where(p => p != null).ToList();
 
-                foreach (var planType in settings.PlanSettings.ReadOnlyDictionary.Values) {
-                    var d = planType.PlanType == LeaderPlanTypes.Details ? planType.LayerName : planType.LeaderLayerName;
-                    if (layers.Any(p => p.Name == d) == false) {
-                        d = planType.PlanType == LeaderPlanTypes.Details
-                            ? planType.DefaultLayer()
-                            : planType.DefaultTagLayer;
+                foreach (var planSettings in settings.PlanSettings.ReadOnlyDictionary.Values) {
+                    var layerName = planSettings.PlanType == LeaderPlanTypes.Details ? planSettings.LayerName : planSettings.LeaderLayerName;
+                    if (layers.Any(p => p.Name == layerName) == false) {
+                        layerName = planSettings.PlanType == LeaderPlanTypes.Details
+                            ? planSettings.DefaultLayer()
+                            : planSettings.DefaultTagLayer;
                     }
 
-                    var state = !string.IsNullOrWhiteSpace(d)
-                                && layers.Any(p => p.Name == d && !p.IsOff);
-                    data.PlanVisibility.SetToggleState(planType.PlanType, state);
+                    var state = !string.IsNullOrWhiteSpace(layerName)
+                                && layers.Any(p => p.Name == layerName && !p.IsOff);
+                    data.PlanVisibility.SetToggleState(planSettings.PlanType, state);
                 }
             }
         }
@@ -1284,10 +1283,10 @@ public static class CadUtil {
         foreach (var planSettings in settings.PlanSettings.ReadOnlyDictionary.Values.OrderBy(p=>p.PlanType)) {
             // Default layer names are not checked, since the plug-in can create them on demand.
             if (planSettings.LayerName != planSettings.DefaultLayer()) {
-                CheckLayerName(planSettings.LayerName, planSettings.PlanType.GetPlanType());
+                CheckLayerName(planSettings.LayerName, planSettings.PlanType.GetDisplayName());
             }
             if (planSettings.LeaderLayerName != planSettings.DefaultTagLayer) {
-                CheckLayerName(planSettings.LeaderLayerName, planSettings.PlanType.GetPlanType() + " tag");
+                CheckLayerName(planSettings.LeaderLayerName, planSettings.PlanType.GetDisplayName() + " tag");
             }
         }
 
@@ -1393,8 +1392,8 @@ public static class CadUtil {
         Dictionary<ObjectId, bool> RetainLayer = new();
         // A layer stays retained once any entity on it was kept, because of the OR with the
         // earlier value. It only counts as unused if every entity seen on it was moved off.
-        void SetRetainValue(ObjectId handle, bool keep) {
-            RetainLayer[handle] = keep || RetainLayer.GetOrDefault(handle);
+        void SetRetainValue(ObjectId layerId, bool keep) {
+            RetainLayer[layerId] = keep || RetainLayer.GetOrDefault(layerId);
         }
 
         void SetLayer(Entity e, ObjectId newLayer, List<ObjectId>? mappable) {
@@ -1453,23 +1452,23 @@ public static class CadUtil {
                         if (!isChild && data.AnyDictionaryHasHandle(handle)) {
                             handleMatching = true;
                             // top-level entities may have new layers applied
-                            var blockPointInData = data.BlockDataDictionary.GetOrDefault(handle, null);
-                            if (blockPointInData != null) {
+                            var blockData = data.BlockDataDictionary.GetOrDefault(handle, null);
+                            if (blockData != null) {
                                 // Maps the drawing type to a plan type by its numeric enum value:
                                 // elevation gives 4, side gives 6, and everything else gives 0.
                                 // Changing the LeaderPlanTypes enum order changes which plan
                                 // settings are read here.
-                                var planType = (LeaderPlanTypes)(blockPointInData.DrawingType ==
+                                var planType = (LeaderPlanTypes)(blockData.DrawingType ==
                                                                  DrawingType.CadElevation
                                     ? 4
-                                    : blockPointInData.DrawingType ==
+                                    : blockData.DrawingType ==
                                       DrawingType.CadSide
                                         ? 6
                                         : 0);
-                                var currentLayer = blockPointInData.DrawingType == DrawingType.Cad3D
+                                var currentLayer = blockData.DrawingType == DrawingType.Cad3D
                                     ? settings.LayerSettings.THREE_D_BLOCKS_LAYER_NAME
                                     : settings.PlanSettings[planType].LayerName;
-                                var currentDefaultLayer = blockPointInData.DrawingType == DrawingType.Cad3D
+                                var currentDefaultLayer = blockData.DrawingType == DrawingType.Cad3D
                                     ? settings.LayerSettings.GetDefault3dBlocksLayer()
                                     : settings.PlanSettings[planType].DefaultLayer();
 
@@ -1730,10 +1729,10 @@ public static class CadUtil {
                     SingleOnly = false, SinglePickInSpace = false
                 };
 
-                var promptSingleResult = ed.GetSelection(opts);
-                if (promptSingleResult != null && promptSingleResult.Status == PromptStatus.OK &&
-                    promptSingleResult.Value.Count > 0) {
-                    selectedIds.AddRange(promptSingleResult.Value.GetObjectIds());
+                var selectionResult = ed.GetSelection(opts);
+                if (selectionResult != null && selectionResult.Status == PromptStatus.OK &&
+                    selectionResult.Value.Count > 0) {
+                    selectedIds.AddRange(selectionResult.Value.GetObjectIds());
                 }
             } else {
                 PromptEntityOptions promptEntityOptions = new PromptEntityOptions(optionsText) {

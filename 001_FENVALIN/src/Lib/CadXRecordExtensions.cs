@@ -542,11 +542,11 @@ public static class CadXRecordExtensions
 
 		if (isNewXRec)
 		{
-			// wasWritable is true when the dictionary was opened read-only; it is upgraded only to
+			// upgraded is true when the dictionary was opened read-only; it is upgraded only to
 			// add the new record and then downgraded, so a caller that opened it for write keeps
 			// write access.
-			bool wasWritable = !xdict.IsWriteEnabled;
-			if (wasWritable)
+			bool upgraded = !xdict.IsWriteEnabled;
+			if (upgraded)
 			{
 				xdict.UpgradeOpen();
 			}
@@ -554,7 +554,7 @@ public static class CadXRecordExtensions
 			xdict.SetAt(key, xrec);
 			tr.AddNewlyCreatedDBObject(xrec, true);
 
-			if (wasWritable)
+			if (upgraded)
 			{
 				xdict.DowngradeOpen();
 			}

@@ -96,8 +96,8 @@ namespace FENVALIN.Lib
 
             // A group header on any column switches the table to three header rows (title, group
             // header, column header) instead of two.
-            bool isa8ctProject = usrd?.Columns?.Any(p => !string.IsNullOrWhiteSpace(p.GroupHeader)) ?? false;
-            int gheaderOffset = isa8ctProject ? 3 : 2;
+            bool hasGroupHeaders = usrd?.Columns?.Any(p => !string.IsNullOrWhiteSpace(p.GroupHeader)) ?? false;
+            int gheaderOffset = hasGroupHeaders ? 3 : 2;
             // Rows are the data rows plus the header rows; for example 10 value rows with group
             // headers give 13 table rows.
             int rows = usrd.Values.Length + gheaderOffset;
@@ -140,7 +140,7 @@ namespace FENVALIN.Lib
                 {
                     var originalColumn = usrd.Columns[c];
                     var originalHeaderValue = usrd.Columns[c].OriginalHeader;
-                    BRANONOAdvancedScheduleColumnSettings branoNoAdvancedScheduleColumnSettings = new BRANONOAdvancedScheduleColumnSettings
+                    BRANONOAdvancedScheduleColumnSettings columnSettings = new BRANONOAdvancedScheduleColumnSettings
                     {
                         AQHeaderText = originalHeaderValue,
                         GroupHeaderText = (!string.IsNullOrWhiteSpace(originalColumn.GroupHeader)) ? originalColumn.GroupHeader :
@@ -149,7 +149,7 @@ namespace FENVALIN.Lib
                         HeaderText = string.IsNullOrWhiteSpace(originalColumn.Header?.Replace("*", "")) ? originalHeaderValue : originalColumn.Header,
                         UseFixedWidth = false
                     };
-                    subtableSettings.StyleSettings.ColumnSettings.Add(branoNoAdvancedScheduleColumnSettings);
+                    subtableSettings.StyleSettings.ColumnSettings.Add(columnSettings);
                     // Only columns with a real header change the running group header, so runs of
                     // "*" columns stay under one group.
                     if (originalColumn.Header != "*")
@@ -193,9 +193,9 @@ namespace FENVALIN.Lib
                 int startGroupHeaderCol = 0;
                 for (int i = 0; i < columns; i++)
                 {
-                    string checky = starCols.Contains(i) ? groupHeader
+                    string columnGroupHeader = starCols.Contains(i) ? groupHeader
                                     : i < usrd.Columns.Count ? usrd.Columns[i].GroupHeader : "";
-                    if (checky != groupHeader)
+                    if (columnGroupHeader != groupHeader)
                     {
                         // At i == 0 there is no earlier run to merge; the empty starting header is
                         // written to column 0 and is then overwritten by the first real run.
@@ -204,7 +204,7 @@ namespace FENVALIN.Lib
                             t.MergeCells(CellRange.Create(t, 1, startGroupHeaderCol, 1, i - 1));
                         }
                         t.Cells[1, startGroupHeaderCol].SetValue(groupHeader, ParseOption.ParseOptionNone);
-                        groupHeader = checky;
+                        groupHeader = columnGroupHeader;
                         startGroupHeaderCol = i;
                     }
                 }
@@ -232,10 +232,10 @@ namespace FENVALIN.Lib
             // The true flag applies the style settings to a newly built table, and the
             // default-settings flag tells it whether those settings were just generated.
             var fixedWidthIndexes = subtableSettings.StyleSettings.ApplyToTableAndGetFixedWidthColumnIndices(usrd.Type, t, tr, doc, true, makingDefaultColSettings);
-            var rs = tr.GetObject(t.TableStyle, OpenMode.ForRead) as TableStyle;
+            var tableStyle = tr.GetObject(t.TableStyle, OpenMode.ForRead) as TableStyle;
             // Fitting needs the header row count so it can tell header rows from data rows when
             // sizing columns; fixed-width columns are left as set.
-            CadUtil.NewFitTableToContent(t, rs, 5, gheaderOffset, CadUtil.GetTableScaleForDB(doc.Database), fixedWidthIndexes);
+            CadUtil.NewFitTableToContent(t, tableStyle, 5, gheaderOffset, CadUtil.GetTableScaleForDB(doc.Database), fixedWidthIndexes);
             t.Visible = true;
 
             // Tables placed in paper space are scaled down about their own centre before the user
@@ -292,8 +292,8 @@ namespace FENVALIN.Lib
                                 var scheduleHeaderOffset = schedule.NumberOfHeaderRows == 3 && columns.Any(p => !string.IsNullOrEmpty(p.GroupHeader)) ? 3 : 2;
                                 var tableColumnLookup = new Dictionary<string, List<int>>();
 
-                                var newColumnList = new List<string>();
                                 var removedColumns = new List<string>();
+                                var recountedColumns = new List<string>();
 
                                 var newColumns = new List<string>();
 
@@ -318,11 +318,11 @@ namespace FENVALIN.Lib
                                     {
                                         if (columns.Any(p => p.OriginalHeader == key))
                                         {
-                                            removedColumns.Add(key);
+                                            recountedColumns.Add(key);
                                         }
                                         else
                                         {
-                                            newColumnList.Add(key);
+                                            removedColumns.Add(key);
                                         }
                                     }
                                 }
@@ -338,7 +338,7 @@ namespace FENVALIN.Lib
 
                                 // A removed or re-counted column stops the in-place update, so the
                                 // caller inserts a new table or asks for a preview refresh.
-                                if (newColumnList.Any() || removedColumns.Any())
+                                if (removedColumns.Any() || recountedColumns.Any())
                                 {
                                     AQDMessageBox.Show("The schedule format has changed. " + (fromSettings ? "Please update the preview tables to see the change." : "A new schedule will be inserted."));
                                 }

@@ -94,7 +94,7 @@ namespace FENVALIN.Lib
             }
         }
 
-        public static string GetPlanType(this LeaderPlanTypes plan)
+        public static string GetDisplayName(this LeaderPlanTypes plan)
         {
             switch (plan)
             {

@@ -30,10 +30,10 @@ namespace FENVALIN.Lib
                 __folderPathDictionary[folder] = path;
             }
 
-            string AQDSVersion = FENVALIN.Validation.Validation.Instance.GetProgramName();
+            string programName = FENVALIN.Validation.Validation.Instance.GetProgramName();
 
-            Add(FoldersForAQDS.Roaming, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FenviVia", AQDSVersion));
-            Add(FoldersForAQDS.Local, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FenviVia", AQDSVersion));
+            Add(FoldersForAQDS.Roaming, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FenviVia", programName));
+            Add(FoldersForAQDS.Local, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FenviVia", programName));
             Add(FoldersForAQDS.ExecutingAssembly, Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
 
             Add(FoldersForAQDS.BackupPath, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FenviVia","Drawing Backups"));
@@ -97,11 +97,11 @@ namespace FENVALIN.Lib
             {
                 // Also checks AutoCAD's own temp prefix, which may differ from the system temp
                 // path used for the fixed entries.
-                var acPublishTemp = $"{AcAp.GetSystemVariable("TEMPPREFIX")}";
-                if (!string.IsNullOrWhiteSpace(acPublishTemp))
+                var acadTempPrefix = $"{AcAp.GetSystemVariable("TEMPPREFIX")}";
+                if (!string.IsNullOrWhiteSpace(acadTempPrefix))
                 {
-                    var acPubTemp = Path.Combine(acPublishTemp, "AcPublish").ToLower();
-                    var bgPlotTemp = Path.Combine(acPublishTemp, "BGPlot").ToLower();
+                    var acPubTemp = Path.Combine(acadTempPrefix, "AcPublish").ToLower();
+                    var bgPlotTemp = Path.Combine(acadTempPrefix, "BGPlot").ToLower();
 
                     isTempFileName |= fileName.IndexOf(acPubTemp, StringComparison.OrdinalIgnoreCase) > -1;
                     isTempFileName |= fileName.IndexOf(bgPlotTemp, StringComparison.OrdinalIgnoreCase) > -1;

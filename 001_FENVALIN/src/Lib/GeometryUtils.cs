@@ -85,17 +85,15 @@ namespace FENVALIN.Lib
             return angle == angle.Clamp(Math.Min(ToRadian(x), ToRadian(y)), Math.Max(ToRadian(x), ToRadian(y)));
         }
 
-        static readonly Vector3d __ZERO = new Vector3d(1, 0, 0);
-
         public static bool IsUp(this Vector3d v)
         {
-            double angle = v.GetAnglefromZero();
+            double angle = v.GetAngleFromXAxis();
             return __angleInDegreeSpan(angle, 45, 135);
         }
 
         public static bool IsDown(this Vector3d v)
         {
-            double angle = v.GetAnglefromZero();
+            double angle = v.GetAngleFromXAxis();
             return __angleInDegreeSpan(angle, -45, -135);
         }
 
@@ -105,13 +103,13 @@ namespace FENVALIN.Lib
         /// </summary>
         public static bool IsLeft(this Vector3d v)
         {
-            double angle = v.GetAnglefromZero();
+            double angle = v.GetAngleFromXAxis();
             return angle >= ToRadian(135) || angle <= ToRadian(-135);
         }
 
         public static bool IsRight(this Vector3d v)
         {
-            double angle = v.GetAnglefromZero();
+            double angle = v.GetAngleFromXAxis();
             return __angleInDegreeSpan(angle, 45, -45);
         }
 
@@ -119,9 +117,9 @@ namespace FENVALIN.Lib
         /// Signed angle from +X in radians, -pi..pi: GetAngleTo gives 0..pi, and a negative Y flips
         /// it, e.g. (0,-1) gives -pi/2.
         /// </summary>
-        public static double GetAnglefromZero(this Vector3d v)
+        public static double GetAngleFromXAxis(this Vector3d v)
         {
-            return (v.GetAngleTo(__ZERO) * ((v.Y < 0) ? -1 : 1));
+            return (v.GetAngleTo(Vector3d.XAxis) * ((v.Y < 0) ? -1 : 1));
         }
 
         public static Line3d ToLine(this LineSegment3d ls)

@@ -42,11 +42,11 @@ namespace FENVALIN.Lib
             // we need to add these to the quadtree too
             if (tr != null && e is BlockReference && (e as BlockReference).BlockTableRecord.IsValid)
             {
-                var bt = tr.GetObject((e as BlockReference).BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
-                if (bt != null && bt.IsFromExternalReference)
+                var btr = tr.GetObject((e as BlockReference).BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
+                if (btr != null && btr.IsFromExternalReference)
                 {
                     hasXrefEntities = true;
-                    foreach (Entity se in bt.GetEntities(tr))
+                    foreach (Entity se in btr.GetEntities(tr))
                     {
                         CheckForWallLayer(tr, se, wallLayers);
                     }
@@ -112,10 +112,10 @@ namespace FENVALIN.Lib
         /// </summary>
         public Dictionary<ObjectId, IEnumerable<Point3d>> GetIntersectingEntities(Transaction tr, Entity intersectsWith)
         {
-            List<TreeData> points = __quadTree.Query(new RectangleD(intersectsWith.GeometricExtents));
+            List<TreeData> candidates = __quadTree.Query(new RectangleD(intersectsWith.GeometricExtents));
             Dictionary<ObjectId, IEnumerable<Point3d>> results = new Dictionary<ObjectId, IEnumerable<Point3d>>();
 
-            foreach (TreeData td in points)
+            foreach (TreeData td in candidates)
             {
                 if (!results.ContainsKey(td.ObjectId))
                 {

@@ -151,13 +151,13 @@ namespace FENVALIN.Lib
                 // settings, so they follow the new number in their own format.
                 foreach (var ld in __data.GetNonStructuralLeaders(pd.Handle, false))
                 {
-                    tagBlock(ld, tr);
+                    retagLeader(ld, tr);
                 }
             }
 
             return set;
 
-            void tagBlock(AQXMLeaderData leaderData, Transaction trans)
+            void retagLeader(AQXMLeaderData leaderData, Transaction trans)
             {
                 var newTag = __settings.PlanSettings[leaderData.LeaderPlanType].GenerateTagText(pd);
                 var objectId = leaderData.Handle.ToObjectId(__doc);
@@ -239,10 +239,10 @@ namespace FENVALIN.Lib
         {
             // A fresh instance replaces any earlier one, so Start always resets the next and last
             // tags.
-            Renumberer renumbererBuffer = new Renumberer(doc, settings, data);
-            DocumentData.GetUserData(doc)[RENUMBERER_USER_DATA_KEY] = renumbererBuffer;
+            Renumberer renumberer = new Renumberer(doc, settings, data);
+            DocumentData.GetUserData(doc)[RENUMBERER_USER_DATA_KEY] = renumberer;
 
-            return renumbererBuffer.ReNumber(tr);
+            return renumberer.ReNumber(tr);
         }
 
         public static bool Next(Document doc, Transaction tr)
@@ -276,7 +276,7 @@ namespace FENVALIN.Lib
             curDb.DisableUndoRecording(true);
             try
             {
-                var ldbli = __data.GetLeaderDataBySubLineItemId(false);
+                var leadersBySubLineItem = __data.GetLeaderDataBySubLineItemId(false);
                 string nextTag;
 
                 // A resumed session continues from the tag saved by the previous round rather than
@@ -363,11 +363,11 @@ namespace FENVALIN.Lib
 
                             // A picked block is redirected to its structural leader, or elevation
                             // leader if none; with neither, a structural leader is created for it.
-                            var sLine = tr.GetObject(per.ObjectId, OpenMode.ForRead);
+                            var picked = tr.GetObject(per.ObjectId, OpenMode.ForRead);
 
-                            if (sLine is BlockReference)
+                            if (picked is BlockReference)
                             {
-                                var hnd = sLine.ObjectId.ToHandle();
+                                var hnd = picked.ObjectId.ToHandle();
                                 var blockLinkedLeaderData =
                                     __data.GetLeaderDataForBlockByLeaderType(hnd ?? -1, LeaderPlanTypes.Structural) ??
                                     __data.GetLeaderDataForBlockByLeaderType(hnd ?? -1, LeaderPlanTypes.Elevation);
@@ -375,7 +375,7 @@ namespace FENVALIN.Lib
                                 {
                                     try
                                     {
-                                        sLine = tr.GetObject(blockLinkedLeaderData.Handle.ToObjectId(__doc), OpenMode.ForRead);
+                                        picked = tr.GetObject(blockLinkedLeaderData.Handle.ToObjectId(__doc), OpenMode.ForRead);
                                     }
                                     catch
                                     {
@@ -383,15 +383,15 @@ namespace FENVALIN.Lib
                                 }
                                 else
                                 {
-                                    var newLeaderId = TagBlock(sLine.ObjectId, tr);
-                                    sLine = tr.GetObject(newLeaderId, OpenMode.ForRead) as MLeader;
+                                    var newLeaderId = TagBlock(picked.ObjectId, tr);
+                                    picked = tr.GetObject(newLeaderId, OpenMode.ForRead) as MLeader;
                                     // Tagging created a new leader, so the lookup by sub line item
                                     // is rebuilt to include it.
-                                    ldbli = __data.GetLeaderDataBySubLineItemId(false);
+                                    leadersBySubLineItem = __data.GetLeaderDataBySubLineItemId(false);
                                 }
                             }
 
-                            if (sLine is MLeader ml)
+                            if (picked is MLeader ml)
                             {
                                 var hnd = ml.ObjectId.ToHandle();
                                 var mld = __data.GetMLeaderData(hnd ?? -1);
@@ -448,7 +448,7 @@ namespace FENVALIN.Lib
                                                                 // on the current item, e.g. quantity 5 with 3
                                                                 // leaders leaves 2 and adds 3 to the match; if
                                                                 // quantity is 3 or less the item is removed.
-                                                                var currentNumInPrimary = ldbli[pd.SubLineItemId ?? Guid.Empty]?.Where(p => p.LeaderPlanType == LeaderPlanTypes.Structural)?.Count() ?? 0;
+                                                                var currentNumInPrimary = leadersBySubLineItem[pd.SubLineItemId ?? Guid.Empty]?.Where(p => p.LeaderPlanType == LeaderPlanTypes.Structural)?.Count() ?? 0;
                                                                 if (currentLineItem.Quantity <= currentNumInPrimary)
                                                                 {
                                                                     __ipc.RemoveLineItem(projectId.Value, currentLineItem.SubLineItemId);
@@ -472,15 +472,15 @@ namespace FENVALIN.Lib
 
                                                     // Every leader on the old sub line item is retagged
                                                     // and, when merged, relinked to the matching item.
-                                                    foreach (var id in ldbli[pd.SubLineItemId ?? Guid.Empty] ?? new List<AQXMLeaderData>())
+                                                    foreach (var leaderData in leadersBySubLineItem[pd.SubLineItemId ?? Guid.Empty] ?? new List<AQXMLeaderData>())
                                                     {
-                                                        var hndX = id.Handle.ToObjectId(__doc);
+                                                        var hndX = leaderData.Handle.ToObjectId(__doc);
                                                         var leaderX = tr.GetObject(hndX, OpenMode.ForRead) as MLeader;
                                                         if (leaderX != default)
                                                         {
-                                                            var pdX = __data.GetProjectDataForLeader(id.Handle);
+                                                            var pdX = __data.GetProjectDataForLeader(leaderData.Handle);
 
-                                                            if (SetTag(nextTag, leaderX, id, pdX, tr))
+                                                            if (SetTag(nextTag, leaderX, leaderData, pdX, tr))
                                                             {
                                                                 tagged = true;
                                                             }
@@ -507,7 +507,7 @@ namespace FENVALIN.Lib
                                                 {
                                                     // New-series mode moves only the picked leader, one
                                                     // unit at a time.
-                                                    LineItemDetails ali = null;
+                                                    LineItemDetails targetLineItem = null;
                                                     if (taggedWithSameNumber.Any(r => !r.IsSpare))
                                                     {
                                                         foreach (var match in taggedWithSameNumber.Where(r => !r.IsSpare).ToList())
@@ -535,7 +535,7 @@ namespace FENVALIN.Lib
                                                                     match.Quantity = match.Quantity + 1;
                                                                     __ipc.UpdateLineItem(match);
                                                                 }
-                                                                ali = match;
+                                                                targetLineItem = match;
 
                                                                 break;
                                                             }
@@ -552,28 +552,28 @@ namespace FENVALIN.Lib
                                                         }
                                                         else
                                                         {
-                                                            var old = __ipc.CopyLineItem(currentLineItem);
+                                                            var copy = __ipc.CopyLineItem(currentLineItem);
 
-                                                            old.Quantity = 1;
-                                                            old.ProjectId = currentLineItem.ProjectId;
-                                                            old.LineItemNumber = nextTag;
+                                                            copy.Quantity = 1;
+                                                            copy.ProjectId = currentLineItem.ProjectId;
+                                                            copy.LineItemNumber = nextTag;
 
-                                                            __ipc.UpdateLineItem(old);
+                                                            __ipc.UpdateLineItem(copy);
 
                                                             currentLineItem.Quantity = currentLineItem.Quantity - 1;
                                                             __ipc.UpdateLineItem(currentLineItem);
 
-                                                            ali = old;
+                                                            targetLineItem = copy;
                                                         }
                                                     }
                                                     tagged = SetTag(nextTag, ml, mld, pd, tr);
 
-                                                    if (ali != null)
+                                                    if (targetLineItem != null)
                                                     {
                                                         var npd = __data.GetProjectDataForLeader(mld.Handle);
 
-                                                        npd.LineItemId = ali.LineItemId;
-                                                        npd.SubLineItemId = ali.SubLineItemId;
+                                                        npd.LineItemId = targetLineItem.LineItemId;
+                                                        npd.SubLineItemId = targetLineItem.SubLineItemId;
 
                                                         __data.UpdateProjectData(__doc, pd, tr);
                                                     }

@@ -41,7 +41,7 @@ namespace FENVALIN.Lib
         /// </summary>
         private static ObjectId __CreateTextStyle(Transaction tr, Database db, string styleName, SetTextStyleTableRecord setTextStyleTableRecord)
         {
-            var newTableStyleId = ObjectId.Null;
+            var textStyleId = ObjectId.Null;
             var ts = tr.GetObject(db.TextStyleTableId,
                                       OpenMode.ForRead) as TextStyleTable;
 
@@ -49,7 +49,7 @@ namespace FENVALIN.Lib
             {
                 if (ts.Has(styleName))
                 {
-                    newTableStyleId = ts[styleName];
+                    textStyleId = ts[styleName];
                 }
                 else
                 {
@@ -60,7 +60,7 @@ namespace FENVALIN.Lib
 
                     var tsr = new TextStyleTableRecord();
                     tsr.Name = styleName;
-                    newTableStyleId = ts.Add(tsr);
+                    textStyleId = ts.Add(tsr);
                     // The record is added to the table and the transaction before the delegate
                     // runs, so the callback edits a database-resident object whose changes commit
                     // with the transaction.
@@ -73,7 +73,7 @@ namespace FENVALIN.Lib
                 }
             }
 
-            return newTableStyleId;
+            return textStyleId;
         }
 
 

@@ -120,21 +120,21 @@ namespace FENVALIN.Lib
         private static void DrawTableOutline(Transaction tr, BlockTableRecord blockTableRecord, Table tab)
         {
             //draw the table outline
-            var br = new Line(new Point3d(0, 0, 0), new Point3d(tab.Width, 0, 0));
-            blockTableRecord.AppendEntity(br);
-            tr.AddNewlyCreatedDBObject(br, true);
+            var line = new Line(new Point3d(0, 0, 0), new Point3d(tab.Width, 0, 0));
+            blockTableRecord.AppendEntity(line);
+            tr.AddNewlyCreatedDBObject(line, true);
 
-            br = new Line(new Point3d(tab.Width, 0, 0), new Point3d(tab.Width, tab.Height * -1, 0));
-            blockTableRecord.AppendEntity(br);
-            tr.AddNewlyCreatedDBObject(br, true);
+            line = new Line(new Point3d(tab.Width, 0, 0), new Point3d(tab.Width, tab.Height * -1, 0));
+            blockTableRecord.AppendEntity(line);
+            tr.AddNewlyCreatedDBObject(line, true);
 
-            br = new Line(new Point3d(tab.Width, tab.Height * -1, 0), new Point3d(0, tab.Height * -1, 0));
-            blockTableRecord.AppendEntity(br);
-            tr.AddNewlyCreatedDBObject(br, true);
+            line = new Line(new Point3d(tab.Width, tab.Height * -1, 0), new Point3d(0, tab.Height * -1, 0));
+            blockTableRecord.AppendEntity(line);
+            tr.AddNewlyCreatedDBObject(line, true);
 
-            br = new Line(new Point3d(0, tab.Height * -1, 0), new Point3d(0, 0, 0));
-            blockTableRecord.AppendEntity(br);
-            tr.AddNewlyCreatedDBObject(br, true);
+            line = new Line(new Point3d(0, tab.Height * -1, 0), new Point3d(0, 0, 0));
+            blockTableRecord.AppendEntity(line);
+            tr.AddNewlyCreatedDBObject(line, true);
 
 
             //draw the divider lines
@@ -145,9 +145,9 @@ namespace FENVALIN.Lib
             {
 
                 yVal -= tab.Rows[row].Height;
-                br = new Line(new Point3d(0, yVal, 0), new Point3d(tab.Width, yVal, 0));
-                blockTableRecord.AppendEntity(br);
-                tr.AddNewlyCreatedDBObject(br, true);
+                line = new Line(new Point3d(0, yVal, 0), new Point3d(tab.Width, yVal, 0));
+                blockTableRecord.AppendEntity(line);
+                tr.AddNewlyCreatedDBObject(line, true);
 
             }
 
@@ -156,9 +156,9 @@ namespace FENVALIN.Lib
             {
 
                 xVal += tab.Columns[col].Width;
-                br = new Line(new Point3d(xVal, 0, 0), new Point3d(xVal, tab.Height * -1, 0));
-                blockTableRecord.AppendEntity(br);
-                tr.AddNewlyCreatedDBObject(br, true);
+                line = new Line(new Point3d(xVal, 0, 0), new Point3d(xVal, tab.Height * -1, 0));
+                blockTableRecord.AppendEntity(line);
+                tr.AddNewlyCreatedDBObject(line, true);
 
             }
 

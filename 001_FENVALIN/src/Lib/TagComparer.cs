@@ -65,18 +65,18 @@ namespace FENVALIN.Lib
                         return returnVal;
                 }
 
-                private static int? GetTagSectionValue(string toIncremement)
+                private static int? GetTagSectionValue(string section)
                 {
                         // Support Values like A and a
-                        if (Char.IsLetter(toIncremement[0]))
+                        if (Char.IsLetter(section[0]))
                         {
-                                return ToNumFromAlpha(toIncremement);
+                                return ToNumFromAlpha(section);
                         }
 
                         int iVal;
                         // Fails for digit runs too long for an int, and the run is then left out
                         // of the parts.
-                        if (Int32.TryParse(toIncremement, out iVal))
+                        if (Int32.TryParse(section, out iVal))
                         {
                                 return iVal;
                         }

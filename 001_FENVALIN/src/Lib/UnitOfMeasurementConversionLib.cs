@@ -59,11 +59,11 @@ public static class UnitOfMeasurementConversionLib
         return conversionFactor;
     }
 
-    public static double Convert(UnitsValue FromImportedDrawing, UnitsValue ToModelSpace)
+    public static double Convert(UnitsValue fromUnits, UnitsValue toUnits)
     {
         // Ratio of per-inch factors, e.g. inches to millimeters is 25.4 / 1 = 25.4, and
         // millimeters to meters is 0.0254 / 25.4 = 0.001.
-        return ConversionFactorFromInches(ToModelSpace) / ConversionFactorFromInches(FromImportedDrawing);
+        return ConversionFactorFromInches(toUnits) / ConversionFactorFromInches(fromUnits);
     }
 
     public static double PaperSpaceToModelSpaceScaleFactor(UnitsValue targetUnit)

@@ -752,7 +752,7 @@ namespace FENVALIN.Settings
 
             if (newPlans.Any())
             {
-                list.Add("The following plan settings were missing and set to default values: " + string.Join(",", newPlans.Select(p => p.GetPlanType())));
+                list.Add("The following plan settings were missing and set to default values: " + string.Join(",", newPlans.Select(p => p.GetDisplayName())));
             }
             return new Tuple<bool, List<string>>(returnValue, list);
         }
