@@ -85,7 +85,7 @@ public class UiControllerTests
         Assert.Equal(new[] { "1" }, rows()[main.SubtableId].Select(p => p.Item2[0]));
         Assert.True(rows()[second.SubtableId].Single().Item1);
 
-        data.RemovePinnedrow(second.SubtableId, new ScheduleDataRowWrapper(true, values[1]).ToPinnedRow(headers));
+        data.RemovePinnedRow(second.SubtableId, new ScheduleDataRowWrapper(true, values[1]).ToPinnedRow(headers));
         Assert.Equal(new[] { "1", "2" }, rows()[main.SubtableId].Select(p => p.Item2[0]));
     }
 

@@ -315,7 +315,7 @@ namespace FENVALIN.Commands
             this.__SyncProject(false);
 
             List<long> pickedHandles = picked.Select(p => p.ToHandle() ?? -1).ToList();
-            List<long> unsyncedHandles = this.drawingData.GetUnsyncedProjectItemIds();
+            List<long> unsyncedHandles = this.drawingData.GetUnsyncedProjectDataHandles();
 
             foreach (long handle in pickedHandles)
             {

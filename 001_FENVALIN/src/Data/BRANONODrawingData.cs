@@ -8,7 +8,6 @@ using FENVALIN.Serialization;
 using FENVALIN.Settings;
 using Shared.Cad;
 using System.Collections.Generic;
-using Linq = System.Linq.Enumerable;
 using System;
 using System.IO;
 using System.Linq;
@@ -235,7 +234,7 @@ namespace FENVALIN.Data
 
         public bool CheckHandleConsistency(Document doc, Transaction tr)
         {
-            var someThingChanged = false;
+            var succeeded = false;
                        
             try
             {
@@ -267,16 +266,16 @@ namespace FENVALIN.Data
 
                 }
 
-                // This is set to true whenever the purge finishes without an exception, even if
-                // nothing was removed. Any exception is swallowed and the method returns false.
-                someThingChanged = true;
+                // The purge succeeded once it finishes without an exception, even if nothing was
+                // removed. Any exception is swallowed and the method returns false.
+                succeeded = true;
             }
             catch
             {
 
             }
 
-            return someThingChanged;
+            return succeeded;
         }
 
         public bool ConvertToNestedBlocks(Document doc, Transaction tr)
@@ -346,8 +345,6 @@ namespace FENVALIN.Data
                     return items;
                 }
 
-                var map = this;
-
                 foreach (var br in blockrefs)
                 {
                     var blockUid = br.GetUID(tr);
@@ -362,7 +359,7 @@ namespace FENVALIN.Data
                     if (blockUid == Guid.Empty && subReferences.Any())
                     {
                         blockUid = Guid.NewGuid();
-                        map.UidToHandleDataDictionary.SetValue(doc, blockUid, 
+                        UidToHandleDataDictionary.SetValue(doc, blockUid, 
                             new BRANONOUidLinkData(blockUid, br.Handle.Value), tr);
 
                         // The reference was opened for read, so it is upgraded just for the write
@@ -380,7 +377,7 @@ namespace FENVALIN.Data
                             var dynProps = new BRANONODynamicPropertiesData(
                                 br.ObjectId, br.GetNonAutodeskDynamicProps(tr)
                                 );
-                            map.DynamicDataDictionary.SetValue(doc, br.Handle.Value, dynProps, tr);
+                            DynamicDataDictionary.SetValue(doc, br.Handle.Value, dynProps, tr);
                         }
                         #endregion
                         // Dynamic blocks take the ID from their dynamic definition rather than the
@@ -389,12 +386,12 @@ namespace FENVALIN.Data
                         var def = getBlockDefId(br.IsDynamicBlock ? br.DynamicBlockTableRecord : br.BlockTableRecord);
 
                         var nestedBlockV2 = new AQXV2UidLinkData(br.Handle.Value, blockUid, def);
-                        map.V2UidDataDictionary.SetValue(doc, blockUid, nestedBlockV2, tr);
+                        V2UidDataDictionary.SetValue(doc, blockUid, nestedBlockV2, tr);
 
                         if (subReferences.Any())
                         {
                             // before clearing out grab the old stuff info in case needed to migrate
-                            var oldSubs = map.NestedBlocksDictionary.GetOrDefault(br.Handle.Value, null)?.NestedProjectData
+                            var oldSubs = NestedBlocksDictionary.GetOrDefault(br.Handle.Value, null)?.NestedProjectData
                                 ?? new List<BRANONONestedItemData>();
 
                             var nestedBlock = new BRANONONestedBlockData
@@ -445,7 +442,7 @@ namespace FENVALIN.Data
                             if (!hasVisibilityStates)
                                 nestedBlock.NestedProjectData = GetNestedItems(subReferences.Select(p => p.Uid), ref oldSubs);
 
-                            map.NestedBlocksDictionary.SetValue(doc, br.Handle.Value, nestedBlock, tr);
+                            NestedBlocksDictionary.SetValue(doc, br.Handle.Value, nestedBlock, tr);
                         }
                     }
                 }
@@ -478,7 +475,7 @@ namespace FENVALIN.Data
 
                 var UidHandlesDictionary = new Dictionary<Guid, List<long>>();
 
-                void addToDictionary(Guid cd, long handle)
+                void addToDictionary(Guid uid, long handle)
                 {
                     // skip if no handle
                     if (handle == -1)
@@ -486,44 +483,44 @@ namespace FENVALIN.Data
 
                     // Several handles can collect under one UID. That happens when an object
                     // carrying a UID is copied.
-                    if (!UidHandlesDictionary.ContainsKey(cd))
+                    if (!UidHandlesDictionary.ContainsKey(uid))
                     {
-                        UidHandlesDictionary.Add(cd, new List<long>());
+                        UidHandlesDictionary.Add(uid, new List<long>());
                     }
 
-                    UidHandlesDictionary[cd].Add(handle);
+                    UidHandlesDictionary[uid].Add(handle);
                 }
 
                 foreach (var br in blocks)
                 {
-                    var cd = br.GetUID(tr);
-                    if (cd != Guid.Empty)
-                        addToDictionary(cd, br.ObjectId.ToHandle() ?? -1);
+                    var uid = br.GetUID(tr);
+                    if (uid != Guid.Empty)
+                        addToDictionary(uid, br.ObjectId.ToHandle() ?? -1);
                 }
 
                 foreach (var ml in mleaders)
                 {
-                    var cd = ml.GetUID(tr);
-                    if (cd != Guid.Empty)
-                        addToDictionary(cd, ml.ObjectId.ToHandle() ?? -1);
+                    var uid = ml.GetUID(tr);
+                    if (uid != Guid.Empty)
+                        addToDictionary(uid, ml.ObjectId.ToHandle() ?? -1);
                 }
 
                 foreach (var pair in UidHandlesDictionary)
                 {
                     var pairUid = pair.Key;
                     var handlesForCount = pair.Value;
-                    var storedKey = UidToHandleDataDictionary.GetOrDefault(pairUid, null);
+                    var storedLink = UidToHandleDataDictionary.GetOrDefault(pairUid, null);
 
                     // if count is != 1 then the mleader was copied, dxf import etc
                     if (handlesForCount.Count > 1)
                     {
                         // Duplicates whose UID has no stored link, or whose link has a handle of 0
                         // or less, are left unchanged.
-                        if (storedKey != null && storedKey.Handle > 0)
+                        if (storedLink != null && storedLink.Handle > 0)
                         {
-                            var storedGuidInDictionary = storedKey.Handle;
+                            var storedHandle = storedLink.Handle;
                             // need to determine which of the guids is the one to keep
-                            var originalHandle = AnyDictionaryHasHandle(storedGuidInDictionary)? storedGuidInDictionary : -1;
+                            var originalHandle = AnyDictionaryHasHandle(storedHandle)? storedHandle : -1;
                             int i = 0;
                             while(originalHandle == -1 && i < handlesForCount.Count)
                             {
@@ -550,7 +547,7 @@ namespace FENVALIN.Data
                                 }
 
                                 // the handle the stored link names keeps the stored uid
-                                if (handle == storedGuidInDictionary)
+                                if (handle == storedHandle)
                                     continue;
 
                                 // blocks and leaders both carry uids
@@ -574,12 +571,11 @@ namespace FENVALIN.Data
 
                         // -2 can never equal a real handle, so a UID with no stored link always
                         // counts as a mismatch.
-                        if ((storedKey?.Handle ?? -2) != handleForCount)
+                        if ((storedLink?.Handle ?? -2) != handleForCount)
                         {
                             // block handle doesn't match
                             // need to update the uid link to point to the new block handle
 
-                            var storedLink = UidToHandleDataDictionary.GetOrDefault(pairUid, null);
                             // this is to catch situations where uids were automatically added
                             // and not foudn in dictionaries above, they have been copied, so need to 
                             // copy their data too
@@ -644,11 +640,11 @@ namespace FENVALIN.Data
             // This returns false only when the source drawing has no UID link for oldUid. Each
             // kind of data is then copied only if the source holds it.
             bool retval = false;
-            var kvp = source.UidToHandleDataDictionary.GetOrDefault(oldUid, null);
-            if (kvp != null)
+            var uidLink = source.UidToHandleDataDictionary.GetOrDefault(oldUid, null);
+            if (uidLink != null)
             {
                 retval = true;
-                long oldHandle = kvp.Handle;
+                long oldHandle = uidLink.Handle;
                 #region Blocks
                 // check block data
                 var bd = source.BlockDataDictionary.GetOrDefault(oldHandle, null);
@@ -902,7 +898,7 @@ namespace FENVALIN.Data
 
                         // When the current visibility state matches exactly one saved state, only
                         // that state's nested items are listed. Otherwise all nested items are.
-                        var runOnce = true;
+                        var listAllNestedItems = true;
                         if (nested.IsDynamic && !string.IsNullOrWhiteSpace(nested.VisibilityStateProperty))
                         {
                             var dynProps = DynamicDataDictionary.GetOrDefault(handle, null);
@@ -912,11 +908,11 @@ namespace FENVALIN.Data
                             {
                                 var prop = dynProps.PropertyValues[nested.VisibilityStateProperty];
                                 var current = prop.CurrentValue;
-                                var temp = nested.VisibilityStates.Where(p => p.VisibilityStateName == current);
-                                if (temp.Count() == 1)
+                                var matchingStates = nested.VisibilityStates.Where(p => p.VisibilityStateName == current);
+                                if (matchingStates.Count() == 1)
                                 {
-                                    runOnce = false;
-                                    subRefList.AddRange(temp.First()
+                                    listAllNestedItems = false;
+                                    subRefList.AddRange(matchingStates.First()
                                         .VisibleProjectDataUids.Join(nested.NestedProjectData,
                                         a => a, b => b.BlockUid, (a, b) => b)
                                         );
@@ -924,7 +920,7 @@ namespace FENVALIN.Data
                             }
                         }
 
-                        if (runOnce)
+                        if (listAllNestedItems)
                             subRefList.AddRange(nested.NestedProjectData);
 
                         foreach(var s in subRefList)
@@ -962,7 +958,7 @@ namespace FENVALIN.Data
                 return __sublineItemDictionary[sublineItemId];
             }
 
-            var dictionary = NestedBlocksDictionary.ReadOnlyDictionary
+            var nestedItemsByHandle = NestedBlocksDictionary.ReadOnlyDictionary
                 .ToDictionary(k => k.Key, v => v.Value.NestedProjectData);
 
             foreach (var detail in list)
@@ -984,27 +980,27 @@ namespace FENVALIN.Data
                         }
                     }
 
-                    if (dictionary.ContainsKey(key))
+                    if (nestedItemsByHandle.ContainsKey(key))
                     {
-                        var blockUid = dictionary[key];
+                        var nestedItems = nestedItemsByHandle[key];
 
                         // match by sub line item id first, then by product id
-                        var item = blockUid?.Where(p => p.ProjectData.SubLineItemId == detail.SubLineItemId)
-                            .DefaultIfEmpty(blockUid.Where(p => p.BlockData?.ProductId != null
+                        var item = nestedItems?.Where(p => p.ProjectData.SubLineItemId == detail.SubLineItemId)
+                            .DefaultIfEmpty(nestedItems.Where(p => p.BlockData?.ProductId != null
                                     && p.BlockData.ProductId == detail.ProdPkey)
                                 .DefaultIfEmpty(null).First())
                             .First();
 
-                        var sample = item?.ProjectData;
-                        if (sample != null)
+                        var nestedProjectData = item?.ProjectData;
+                        if (nestedProjectData != null)
                         {
                             // Entries are changed in place. The MarkChanged calls below are what
                             // flag them for saving.
-                            sample.LineItemNumber = detail.LineItemNumber;
-                            sample.IsAccessory = detail.IsAccessory;
-                            sample.LineItemId = detail.LineItemId;
-                            sample.ProjectId = detail.ProjectId;
-                            sample.SubLineItemId = detail.SubLineItemId;
+                            nestedProjectData.LineItemNumber = detail.LineItemNumber;
+                            nestedProjectData.IsAccessory = detail.IsAccessory;
+                            nestedProjectData.LineItemId = detail.LineItemId;
+                            nestedProjectData.ProjectId = detail.ProjectId;
+                            nestedProjectData.SubLineItemId = detail.SubLineItemId;
                         }
                     }
 
@@ -1132,10 +1128,10 @@ namespace FENVALIN.Data
 
             AdvancedTagDataDictionary.RemoveKey(key);
             // remove the link and its partners for the removed key
-            var temp = MLeaderToDescriptionLinkDictionary.GetOrDefault(key, null);
-            if (temp != null)
+            var descriptionLink = MLeaderToDescriptionLinkDictionary.GetOrDefault(key, null);
+            if (descriptionLink != null)
             {
-                var linked = temp.LinkedHandle;
+                var linked = descriptionLink.LinkedHandle;
                 MLeaderToDescriptionLinkDictionary.RemoveKey(key);
                 // Description links are stored in pairs, so the partner entry is removed as well.
                 MLeaderToDescriptionLinkDictionary.RemoveKey(linked);
@@ -1190,10 +1186,10 @@ namespace FENVALIN.Data
 
             AdvancedTagDataDictionary.HardRemoveKey(key);
             // remove the link and its partners for the removed key
-            var temp = MLeaderToDescriptionLinkDictionary.GetOrDefault(key, null);
-            if (temp != null)
+            var descriptionLink = MLeaderToDescriptionLinkDictionary.GetOrDefault(key, null);
+            if (descriptionLink != null)
             {
-                var linked = temp.LinkedHandle;
+                var linked = descriptionLink.LinkedHandle;
                 MLeaderToDescriptionLinkDictionary.HardRemoveKey(key);
                 MLeaderToDescriptionLinkDictionary.HardRemoveKey(linked);
             }
@@ -1248,10 +1244,10 @@ namespace FENVALIN.Data
 
             
             AdvancedTagDataDictionary.RestoreKey(key);
-            var temp = MLeaderToDescriptionLinkDictionary.GetOrDefault(key, null);
-            if (temp != null)
+            var descriptionLink = MLeaderToDescriptionLinkDictionary.GetOrDefault(key, null);
+            if (descriptionLink != null)
             {
-                var linked = temp.LinkedHandle;
+                var linked = descriptionLink.LinkedHandle;
                 MLeaderToDescriptionLinkDictionary.RestoreKey(key);
                 MLeaderToDescriptionLinkDictionary.RestoreKey(linked);
             }
@@ -1774,7 +1770,7 @@ namespace FENVALIN.Data
         {
             var customs = includeCustomTags
                 ? CustomTagMLeaderDataDictionary.ReadOnlyDictionary.Values
-                : Linq.Empty<AQXMLeaderData>();
+                : Enumerable.Empty<AQXMLeaderData>();
 
             return MLeaderDataDictionary.ReadOnlyDictionary.Values
                 .Union(customs)
@@ -1908,10 +1904,10 @@ namespace FENVALIN.Data
             {
                 if (IsAutoTagHandle(handle) || IsCustomTagHandle(handle))
                 {
-                    var temp = GetProjectDataForLeader(handle)?.Handle;
-                    if (temp != null && temp != -1)
+                    var projectDataHandle = GetProjectDataForLeader(handle)?.Handle;
+                    if (projectDataHandle != null && projectDataHandle != -1)
                     {
-                        var altRv = AdvancedTagDataDictionary.GetOrDefault(temp.Value, null);
+                        var altRv = AdvancedTagDataDictionary.GetOrDefault(projectDataHandle.Value, null);
                         if (altRv != null)
                             retval = altRv;
                     }
@@ -2018,7 +2014,7 @@ namespace FENVALIN.Data
         /// <summary>
         /// Handles of the blocks whose project data is not yet fully linked to the project.
         /// </summary>
-        public List<long> GetUnsyncedProjectItemIds()
+        public List<long> GetUnsyncedProjectDataHandles()
         {
             return ProjectDataDictionary.ToList().Where(p => p.NeedsRefresh).Select(p => p.Handle).ToList();
         }
@@ -2048,7 +2044,7 @@ namespace FENVALIN.Data
                 .Select(p => p.Value).ToList();
         }
 
-        public IEnumerable<long> GetPlanBlockHandlessWithout3dBlock()
+        public IEnumerable<long> GetPlanBlockHandlesWithout3dBlock()
         {
             // get dictionary of plan block handles with no 3D link
             return ProjectDataDictionary.ReadOnlyDictionary.Where(p => !p.Value.IsDeleted).Select(p => p.Key)
@@ -2075,7 +2071,7 @@ namespace FENVALIN.Data
         public void AddPinnedRow(Guid subtableId, PinnedDataRow row)
         {
             // The row is removed first, so adding it twice leaves one copy.
-            RemovePinnedrow(subtableId, row);
+            RemovePinnedRow(subtableId, row);
             if (!PinnedRowDataDictionary.HasKey(subtableId))
             {
                 // The entry is added straight into ReadOnlyDictionary, skipping SetValue, so
@@ -2087,7 +2083,7 @@ namespace FENVALIN.Data
             PinnedRowDataDictionary.MarkChanged();
         }
 
-        public void RemovePinnedrow(Guid subtableId, PinnedDataRow row)
+        public void RemovePinnedRow(Guid subtableId, PinnedDataRow row)
         {
             var toRemove = PinnedRowDataDictionary.GetOrDefault(subtableId, null);
             if (toRemove != null)
@@ -2139,11 +2135,11 @@ namespace FENVALIN.Data
         /// <param name="tr"></param>
         public void ProcessUtilityConnections(Dictionary<long, List<BRANONOAdvancedConnectionTagData>> connections, Document doc, Transaction tr)
         {
-            var purged = new Dictionary<string, int>();
+            var seenCountByType = new Dictionary<string, int>();
             // loop through it all and rebuild it all
             foreach (var kvp in connections)
             {
-                purged.Clear();
+                seenCountByType.Clear();
 
                 if (!AdvancedTagDataDictionary.HasKey(kvp.Key))
                 {
@@ -2163,24 +2159,24 @@ namespace FENVALIN.Data
                 if (info != null && kvp.Value.Any())
                 {
                     bool addedToList = false;
-                    var byCount = info.ConnectionSettings.GroupBy(p => p.ConnectionType)
+                    var storedCountByType = info.ConnectionSettings.GroupBy(p => p.ConnectionType)
                         .ToDictionary(k => k.Key, v => v.Count());
 
-                    foreach (var cd in kvp.Value)
+                    foreach (var connection in kvp.Value)
                     {
-                        var type = cd.ConnectionType;
+                        var type = connection.ConnectionType;
                         // The first occurrence of each connection type in the input scores 0 and
                         // each later one adds 1. An input connection is added only while its score
                         // is at least the number already stored. For example, with 2 stored and 3
                         // arriving, only the third is added.
-                        var purgedCount = purged.ContainsKey(type)
-                        ? purged[type] + 1 : 0;
-                        purged[type] = purgedCount;
+                        var occurrenceIndex = seenCountByType.ContainsKey(type)
+                        ? seenCountByType[type] + 1 : 0;
+                        seenCountByType[type] = occurrenceIndex;
 
-                        if (!byCount.ContainsKey(type) || byCount[type] <= purgedCount)
+                        if (!storedCountByType.ContainsKey(type) || storedCountByType[type] <= occurrenceIndex)
                         {
                             addedToList = true;
-                            info.ConnectionSettings.Add(cd);
+                            info.ConnectionSettings.Add(connection);
                         }
                     }
 

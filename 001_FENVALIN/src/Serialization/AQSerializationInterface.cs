@@ -70,7 +70,7 @@ namespace FENVALIN.Serialization
         /// </summary>
         private byte[] DecompressBytes(byte[] bytes)
         {
-            byte[] plainStr = null;
+            byte[] decompressedBytes = null;
 
             using (var ms = new MemoryStream())
             {
@@ -94,10 +94,10 @@ namespace FENVALIN.Serialization
                 }
 
                 // get the bytes from the memorystream
-                plainStr = ms.ToArray();
+                decompressedBytes = ms.ToArray();
             }
 
-            return plainStr;
+            return decompressedBytes;
         }
 
         private string DecodeBase64String(string encoded)

@@ -190,10 +190,10 @@ namespace FENVALIN.Serialization
 
             using (var stringWriter = new StringWriter())
             {
-                var xsd = new XmlSerializer(this.GetType());
+                var serializer = new XmlSerializer(this.GetType());
 
                 // convert to xml string blob
-                xsd.Serialize(stringWriter, this);
+                serializer.Serialize(stringWriter, this);
 
                 uncompressed = stringWriter.ToString();
             }
@@ -212,9 +212,9 @@ namespace FENVALIN.Serialization
 
                 if (string.IsNullOrWhiteSpace(uncompressed) == false)
                 {
-                    XmlSerializer xsd = new XmlSerializer(this.GetType());
+                    XmlSerializer serializer = new XmlSerializer(this.GetType());
 
-                    BRANONODictionary<K, V> copy = xsd.Deserialize(new StringReader(uncompressed)) as BRANONODictionary<K, V>;
+                    BRANONODictionary<K, V> copy = serializer.Deserialize(new StringReader(uncompressed)) as BRANONODictionary<K, V>;
 
                     // This is set before Clone runs, so the instance counts as changed even when
                     // Clone returns false.

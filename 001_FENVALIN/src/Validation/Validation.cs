@@ -331,16 +331,16 @@ public class Validation
     public int? GetDaysUntilExpiration(SerializableVersion version)
     {
         int? days = null;
-        var serViersion = GetAQDSVersion(version);
-        if (!serViersion.Version.IsValid())
+        var aqdsVersion = GetAQDSVersion(version);
+        if (!aqdsVersion.Version.IsValid())
         {
             days = int.MinValue;
         }
-        else if (serViersion.IsExpiring && serViersion.RequiredDate != DateTime.MaxValue)
+        else if (aqdsVersion.IsExpiring && aqdsVersion.RequiredDate != DateTime.MaxValue)
         {
-            days = (serViersion.RequiredDate - DateTime.Today).Days;
+            days = (aqdsVersion.RequiredDate - DateTime.Today).Days;
         }
-        else if (serViersion.IsExpiring)
+        else if (aqdsVersion.IsExpiring)
         {
             days = int.MaxValue;
         }
@@ -384,33 +384,33 @@ public class Validation
 
     public byte[] GetNewUpdater(Guid versionId)
     {
-        byte[] update_update = null;
+        byte[] installer = null;
         using (var client = GetValidationClient())
         {
             try
             {
-                update_update = client.GetVersion(versionId);
+                installer = client.GetVersion(versionId);
             }
             catch { }
         }
-        return update_update;
+        return installer;
     }
 
 
     public byte[] GetSettingsMigrator(short programType)
     {
-        byte[] update_update = null;
+        byte[] migrator = null;
         using (var client = GetValidationClient())
         {
             try
             {
-                update_update = client.GetAQDSettingsMigration(programType);
+                migrator = client.GetAQDSettingsMigration(programType);
             }
             catch
             {
             }
         }
-        return update_update;
+        return migrator;
     }
 
     public bool CheckReattachDrawingToProject()

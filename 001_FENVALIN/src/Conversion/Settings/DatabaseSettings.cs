@@ -147,8 +147,6 @@ namespace FENVALIN.Conversion.Settings
         {
             get
             {
-                const string STRUCTURE_PLAN_NAME = "Plan View";
-
                 // DefaultIfEmpty(null).First() yields null when no plan has this exact name, so
                 // callers must handle a null result.
                 PlanSettings setting = Plans.Where(r => r.Name == STRUCTURE_PLAN_NAME).DefaultIfEmpty(null).First();
@@ -164,8 +162,6 @@ namespace FENVALIN.Conversion.Settings
         {
             get
             {
-                const string ELECTRICAL_PLAN_NAME = "Electrical Plan";
-
                 PlanSettings setting = Plans.Where(r => r.Name == ELECTRICAL_PLAN_NAME).DefaultIfEmpty(null).First();
 
                 return setting;
@@ -179,8 +175,6 @@ namespace FENVALIN.Conversion.Settings
         {
             get
             {
-                const string PLUMBING_MECHANICAL_PLAN_NAME = "Plumbing/Mechanical Plan";
-
                 PlanSettings setting = Plans.Where(r => r.Name == PLUMBING_MECHANICAL_PLAN_NAME).DefaultIfEmpty(null).First();
 
                 return setting;
@@ -194,8 +188,6 @@ namespace FENVALIN.Conversion.Settings
         {
             get
             {
-                const string CONDITIONS_PLAN_NAME = "Conditions Plan";
-
                 PlanSettings setting = Plans.Where(r => r.Name == CONDITIONS_PLAN_NAME).DefaultIfEmpty(null).First();
 
                 return setting;
@@ -209,8 +201,6 @@ namespace FENVALIN.Conversion.Settings
         {
             get
             {
-                const string ELEVATION_PLAN_NAME = "Elevation Plan";
-
                 PlanSettings setting = Plans.Where(p => p.Name == ELEVATION_PLAN_NAME).DefaultIfEmpty(null).First();
                 return setting;
             }
@@ -396,25 +386,25 @@ namespace FENVALIN.Conversion.Settings
         /// </summary>
         internal void LoadLayerMapping(Document doc, Transaction tr)
         {
-            tk("AQSL-Clearance-Layers", ref this.ClearanceLayer, ref CLEARANCE_LAYER_NAME);
-            tk("AQSL-Clearance-E-Layers", ref this.Clearance_E_Layer, ref CLEARANCE_E_LAYER_NAME);
-            tk("AQSL-Detail-Layers", ref this.DetailLayer, ref DETAIL_LAYER_NAME);
-            tk("AQSL-Doors-Drawers-Layers", ref this.DoorsDrawersLayer, ref DOORS_DRAWERS_LAYER_NAME);
-            tk("AQSL-Mapped-Wall-Layers", ref this.MappedWallLayer, ref WALL_LAYER_NAME);
-            tk("AQSL-Mapped-Schedule-Layers", ref this.MappedScheduleLayer, ref SCHEDULE_LAYER_NAME);
-            tk("AQSL-Mapped-Electrical-Schedule-Layers", ref this.MappedElectricalScheduleLayer, ref ELECTRICAL_SCHEDULE_LAYER_NAME);
-            tk("AQSL-Mapped-Plumbing-Schedule-Layers", ref this.MappedPlumbingScheduleLayer, ref PLUMBING_SCHEDULE_LAYER_NAME);
-            tk("AQSL-Mapped-Conditions-Schedule-Layers", ref this.MappedConditionsScheduleLayer, ref CONDITIONS_SCHEDULE_LAYER_NAME);
-            tk("AQSL-Mapped-Equipment-Schedule-Layers", ref this.MappedEquipmentScheduleLayer, ref EQUIPMENT_SCHEDULE_LAYER_NAME);
-            tk("AQSL-Mapped-Utility-Schedule-Layers", ref this.MappedUtilityScheduleLayer, ref UTILITY_SCHEDULE_LAYER_NAME);
-            tk("AQSL-Hidden-Layers", ref this.HiddenLayer, ref HIDDEN_LAYER_NAME);
-            tk("AQSL-Hidden-E-Layers", ref this.Hidden_E_Layer, ref HIDDEN_E_LAYER_NAME);
-            tk("AQSL-Overhead-Layers", ref this.OverheadLayer, ref OVERHEAD_LAYER_NAME);
-            tk("AQSL-Elevation-Layers", ref this.ElevationLayer, ref ELEVATION_LAYER_NAME);
+            MapLayer("AQSL-Clearance-Layers", ref this.ClearanceLayer, ref CLEARANCE_LAYER_NAME);
+            MapLayer("AQSL-Clearance-E-Layers", ref this.Clearance_E_Layer, ref CLEARANCE_E_LAYER_NAME);
+            MapLayer("AQSL-Detail-Layers", ref this.DetailLayer, ref DETAIL_LAYER_NAME);
+            MapLayer("AQSL-Doors-Drawers-Layers", ref this.DoorsDrawersLayer, ref DOORS_DRAWERS_LAYER_NAME);
+            MapLayer("AQSL-Mapped-Wall-Layers", ref this.MappedWallLayer, ref WALL_LAYER_NAME);
+            MapLayer("AQSL-Mapped-Schedule-Layers", ref this.MappedScheduleLayer, ref SCHEDULE_LAYER_NAME);
+            MapLayer("AQSL-Mapped-Electrical-Schedule-Layers", ref this.MappedElectricalScheduleLayer, ref ELECTRICAL_SCHEDULE_LAYER_NAME);
+            MapLayer("AQSL-Mapped-Plumbing-Schedule-Layers", ref this.MappedPlumbingScheduleLayer, ref PLUMBING_SCHEDULE_LAYER_NAME);
+            MapLayer("AQSL-Mapped-Conditions-Schedule-Layers", ref this.MappedConditionsScheduleLayer, ref CONDITIONS_SCHEDULE_LAYER_NAME);
+            MapLayer("AQSL-Mapped-Equipment-Schedule-Layers", ref this.MappedEquipmentScheduleLayer, ref EQUIPMENT_SCHEDULE_LAYER_NAME);
+            MapLayer("AQSL-Mapped-Utility-Schedule-Layers", ref this.MappedUtilityScheduleLayer, ref UTILITY_SCHEDULE_LAYER_NAME);
+            MapLayer("AQSL-Hidden-Layers", ref this.HiddenLayer, ref HIDDEN_LAYER_NAME);
+            MapLayer("AQSL-Hidden-E-Layers", ref this.Hidden_E_Layer, ref HIDDEN_E_LAYER_NAME);
+            MapLayer("AQSL-Overhead-Layers", ref this.OverheadLayer, ref OVERHEAD_LAYER_NAME);
+            MapLayer("AQSL-Elevation-Layers", ref this.ElevationLayer, ref ELEVATION_LAYER_NAME);
 
             return;
 
-            void tk(string layerKey, ref ObjectId layerId, ref string layerName)
+            void MapLayer(string layerKey, ref ObjectId layerId, ref string layerName)
             {
                 var layerIds = doc.GetObjectIds(layerKey);
                 if (layerIds is not null && layerIds.Count == 1)

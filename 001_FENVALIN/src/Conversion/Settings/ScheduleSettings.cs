@@ -24,16 +24,16 @@ namespace FENVALIN.Conversion.Settings
         }
 
 
-        public ScheduleColumnSettings this[string index]
+        public ScheduleColumnSettings this[string columnHeaderName]
         {
             get
             {
                 // A blank header or a null column list gives null instead of throwing.
-                if (string.IsNullOrWhiteSpace(index) || this.Columns == null) return null;
+                if (string.IsNullOrWhiteSpace(columnHeaderName) || this.Columns == null) return null;
 
                 // Ordinal, case-sensitive header match; the first column wins, null when none
                 // matches.
-                var columnSettings = this.Columns.Where(p => string.Equals(p.ColumnHeaderName, index)).DefaultIfEmpty(null).First();
+                var columnSettings = this.Columns.Where(p => string.Equals(p.ColumnHeaderName, columnHeaderName)).DefaultIfEmpty(null).First();
 
                 return columnSettings;
             }

@@ -9,11 +9,11 @@ public class TagSettings
 
     public string Name { get; set; }
 
-    private const string STRUCTURE_PLAN_NAME = "Plan Tag";
-    private const string ELECTRICAL_PLAN_NAME = "Electrical Tag";
-    private const string PLUMBING_MECHANICAL_PLAN_NAME = "Plumbing/Mechanical Tag";
-    private const string CONDITIONS_PLAN_NAME = "Conditions Tag";
-    private const string ELEVATION_PLAN_NAME = "Elevation Tag";
+    private const string STRUCTURE_TAG_NAME = "Plan Tag";
+    private const string ELECTRICAL_TAG_NAME = "Electrical Tag";
+    private const string PLUMBING_MECHANICAL_TAG_NAME = "Plumbing/Mechanical Tag";
+    private const string CONDITIONS_TAG_NAME = "Conditions Tag";
+    private const string ELEVATION_TAG_NAME = "Elevation Tag";
 
     /// <summary>
     /// The parameterless form gives a structural oval tag without a lollipop.
@@ -28,11 +28,11 @@ public class TagSettings
         // name, so new plan types get it until added here.
         Name = plan switch
         {
-            LeaderPlanTypes.Conditions => CONDITIONS_PLAN_NAME,
-            LeaderPlanTypes.Electrical => ELECTRICAL_PLAN_NAME,
-            LeaderPlanTypes.Elevation => ELEVATION_PLAN_NAME,
-            LeaderPlanTypes.PlumbingMechanical => PLUMBING_MECHANICAL_PLAN_NAME,
-            _ => STRUCTURE_PLAN_NAME,
+            LeaderPlanTypes.Conditions => CONDITIONS_TAG_NAME,
+            LeaderPlanTypes.Electrical => ELECTRICAL_TAG_NAME,
+            LeaderPlanTypes.Elevation => ELEVATION_TAG_NAME,
+            LeaderPlanTypes.PlumbingMechanical => PLUMBING_MECHANICAL_TAG_NAME,
+            _ => STRUCTURE_TAG_NAME,
         };
     } //end constructor
 } //end class

@@ -2,7 +2,7 @@ namespace GARVEDOR.Configuration;
 
 public class Settings
 {
-    #region For VendorUpdateService
+    #region For AQDSUpdateService
 
     public string UpdateServiceUrl { get; set; } = "https://updates.example/UpdateService.svc";
 

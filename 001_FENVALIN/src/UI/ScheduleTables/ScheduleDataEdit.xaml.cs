@@ -272,7 +272,7 @@ namespace FENVALIN.UI.ScheduleTables
                         var row = q.ToPinnedRow(ColumnHeaders);//backup all data in case settings are byreferenced instead of cloned 
                         // Removal happens before adding so a row never sits pinned in two tables
                         // at once; when source and target are the same it ends pinned there again.
-                        DrawingData.RemovePinnedrow(p.Key, row);
+                        DrawingData.RemovePinnedRow(p.Key, row);
                         DrawingData.AddPinnedRow(targetTableId, row);
                     }
                 }
@@ -294,7 +294,7 @@ namespace FENVALIN.UI.ScheduleTables
                         foreach (var q in p.Value)
                         {
                             var row = q.ToPinnedRow(ColumnHeaders);//backup all data in case settings are byreferenced instead of cloned 
-                            DrawingData.RemovePinnedrow(p.Key, row);
+                            DrawingData.RemovePinnedRow(p.Key, row);
                             DrawingData.AddPinnedRow(g, row);
                         }
                     }
@@ -313,7 +313,7 @@ namespace FENVALIN.UI.ScheduleTables
                     foreach (var q in p.Value)
                     {
                         var row = q.ToPinnedRow(ColumnHeaders);//backup all data in case settings are byreferenced instead of cloned 
-                        DrawingData.RemovePinnedrow(p.Key, row);
+                        DrawingData.RemovePinnedRow(p.Key, row);
                     }
                 }
                 RefreshData();
