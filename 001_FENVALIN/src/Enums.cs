@@ -1,8 +1,7 @@
 namespace FENVALIN
 {
     /// <summary>
-    /// The plan kinds a tag or leader belongs to. The numbers matter: CadUtil casts 4 to
-    /// Elevation, 6 to SideView and 0 to Structural. Stored by name in the drawing's XML.
+    /// The plan kinds a tag or leader belongs to. Stored by name in the drawing's XML.
     /// </summary>
     public enum LeaderPlanTypes
     {

@@ -279,13 +279,12 @@ namespace FENVALIN.Lib
         /// </summary>
         public ObjectId TagBlockForRenumberer(ObjectId brId, Transaction tr)
         {
-            int dirId = PlanSettings.TagFromBack ? 1 : 0;
+            bool isBack = PlanSettings.TagFromBack;
             var br = tr.GetObject(brId, OpenMode.ForRead) as BlockReference;
             var handle = brId.ToHandle() ?? -1L;
             var bd = Data.BlockDataDictionary[handle];
             var pd = Data.GetProjectData(bd.Handle);
             var modelSpace = __doc.Database.GetModelSpace(tr, true);
-            bool isBack = dirId == 1;
 
             // ZeroZ is applied only to the plan branch of this expression.
             LineSegment3d front = (bd != null && bd.DrawingType == DrawingType.CadElevation) ? (isBack ? CalcBottom(br, tr) : CalcTop(br, tr)) : (isBack ? CalcBack(br, tr) : CalcFront(br, tr)).ZeroZ();
@@ -395,10 +394,9 @@ namespace FENVALIN.Lib
                     // of this plan type.
                     if (idsToReuse.ContainsKey(pd.SubLineItemId ?? Guid.Empty) && idsToReuse[pd.SubLineItemId ?? Guid.Empty].Any(p => p.LeaderPlanType == LeaderPlanType && p.ParentMLeaderId == Guid.Empty))
                         continue;
-                    var testPoint = leader.GetFirstVertex_SAFE(0);
                     var startPoint = leader.GetFirstVertex_SAFE(0);
                     var endPoint = leader.GetVertex_SAFE(0, 1);
-                    if (!testPoint.IsErrorPoint() && !startPoint.IsErrorPoint() && !endPoint.IsErrorPoint())
+                    if (!startPoint.IsErrorPoint() && !endPoint.IsErrorPoint())
                     {
                         var dir = endPoint - startPoint;
                         var fromFrontRay = new Ray3d(startPoint, endPoint);
@@ -1252,15 +1250,11 @@ namespace FENVALIN.Lib
                 {
                     // The projection is the point where a line through the symbol's point,
                     // perpendicular to the front, meets the front line.
-                    var closestPointOnFront = ((Line3d)frontLine).IntersectWith(new Line3d(symbol.ConnectionDetails.AttribPoint.ZeroZ(), dirOffset)).First();
+                    var closestPointOnFront = frontLine.IntersectWith(new Line3d(symbol.ConnectionDetails.AttribPoint.ZeroZ(), dirOffset)).First();
                     sortVectors.Add(new CollisionDetails() { ConnectionDetails = symbol.ConnectionDetails, ClosestPointToFront = closestPointOnFront, SymbolBR = symbol.SymbolBR });
                 }
                 var averagePoint = GeometryUtils.ZeroZ(GeometryUtils.AveragePoint(sortVectors.Select(r => r.ClosestPointToFront)));
                 {
-                    var angleFromY = dirOffset.GetAngleTo(new Vector3d(0, 1, 0));
-                    if (dirOffset.X < 0)
-                        angleFromY *= -1.0;
-                    var rollRot = Matrix3d.Rotation(angleFromY, new Vector3d(0, 0, 1), averagePoint);
                     var infiniteCrossAxis = new Line3d(averagePoint, dirOffset);
                     foreach (var connection in sortVectors)
                     {
@@ -1288,9 +1282,6 @@ namespace FENVALIN.Lib
                             comp = string.CompareOrdinal(x.ConnectionDetails.Connection.AttributePrefix, y.ConnectionDetails.Connection.AttributePrefix);
                         return comp;
                     });
-                    // ToList makes a copy of the already-sorted list. The order comes from Sort on
-                    // the line above.
-                    sortVectors = sortVectors.ToList();
                     if (sortVectors.Count > 1)
                         __HandleCollisionForConnection_V2(frontLine, sortVectors);
                 }

@@ -5,7 +5,6 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using ad = Autodesk.AutoCAD.ApplicationServices.Application;
 using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 using Exception = Autodesk.AutoCAD.Runtime.Exception;
 using Autodesk.AutoCAD.GraphicsInterface;

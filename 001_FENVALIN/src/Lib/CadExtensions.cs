@@ -6,7 +6,6 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using ad = Autodesk.AutoCAD.ApplicationServices.Application;
 using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 using Exception = Autodesk.AutoCAD.Runtime.Exception;
 using Autodesk.AutoCAD.GraphicsInterface;
@@ -33,15 +32,12 @@ namespace FENVALIN.Lib
             // database skips the save and the method returns an empty string.
             if (!(doc.Database?.IsPartiallyOpened ?? true))
             {
-                string sourceFilename = doc.Database.Filename;
                 FileInfo sourceFileInfo = new FileInfo(doc.Name);
-                string sourceDrawingName = sourceFileInfo.FullName;
                 string justName = sourceFileInfo.Name;
                 string folder = FileUtils.Instance.GetFolder(FoldersForAQDS.AttachToProject);
                 DirectoryInfo directoryInfo = new DirectoryInfo(folder);
                 directoryInfo.Create();
                 string fileName = Path.Combine(directoryInfo.FullName, justName);
-                FileInfo fileInfo2 = new FileInfo(fileName);
                 // Each pass makes a new subfolder named from the current tick count and keeps the
                 // original file name, so the copy name never gets a suffix.
                 while (File.Exists(fileName))
@@ -56,12 +52,10 @@ namespace FENVALIN.Lib
                             directoryInfo2.Create();
                         }
                         fileName = Path.Combine(directoryInfo2.FullName, justName);
-                        FileInfo fileInfo3 = new(fileName);
                     }
                     catch (System.Exception ex)
                     {
-                        DebugAQDLogging ins = DebugAQDLogging.Instance;
-                        ins.Log($"Exception in savecopy: {ex}");
+                        DebugAQDLogging.Instance.Log($"Exception in savecopy: {ex}");
                     }
                 }
                 try
@@ -76,8 +70,7 @@ namespace FENVALIN.Lib
                 }
                 catch (System.Exception ex)
                 {
-                    DebugAQDLogging ins = DebugAQDLogging.Instance;
-                    ins.Log($"Error saving drawing: {ex}");
+                    DebugAQDLogging.Instance.Log($"Error saving drawing: {ex}");
                 }
             }
             // Returns the full path of the saved copy, or an empty string when nothing was saved.

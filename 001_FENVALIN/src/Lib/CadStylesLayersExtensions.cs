@@ -185,7 +185,7 @@ namespace FENVALIN.Lib
             if (doc.__ValidDoc())
             {
                 // Stores a single byte 1, which GetWallLayerCreated reads back as true.
-                doc.SetBRANONOData("AQSL-WallLayerCreated", new byte[] { 1 }.ToArray(), tr);
+                doc.SetBRANONOData("AQSL-WallLayerCreated", new byte[] { 1 }, tr);
             }
         }
     }

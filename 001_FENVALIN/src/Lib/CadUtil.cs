@@ -236,7 +236,7 @@ public static class CadUtil {
                 Justify = AttachmentPoint.BaseCenter,
                 AlignmentPoint = new Point3d(0, (convertedsize / 0.5) * -0.0469 * UnitOfMeasurementConversionLib.GetConversionFactor(db.Insunits), 0),
                 Height = (convertedsize / 0.5) * 0.0938 * UnitOfMeasurementConversionLib.GetConversionFactor(db.Insunits),
-                Color = Color.FromColorIndex(ColorMethod.ByBlock, 0),
+                Color = ColorByBlock,
                 Layer = "0"
             };
             btr.AppendEntity(att1);
@@ -281,9 +281,9 @@ public static class CadUtil {
         var btrId = ReadOrCreateBlockTableRecord(db, $"AQSL-NewTagRectangle_{tagSize.GetDBText(db.IsMetric())}", tr, btr => {
             var convertedsize = tagSize.GetSize(db.IsMetric());
             var heightOfBubble = (convertedsize / 0.5) * 0.375 * UnitOfMeasurementConversionLib.GetConversionFactor(db.Insunits);
-            // This equals heightOfBubble, so the rectangle spans twice its height. For example, a
+            // Half the width is heightOfBubble, so the rectangle spans twice its height. For example, a
             // height of 0.375 gives vertices at x ±0.375 and y ±0.1875.
-            var widthOfBubble = heightOfBubble * 2 / 2;
+            var widthOfBubble = heightOfBubble;
             var halfHeight = heightOfBubble / 2;
 
             var pl = new Polyline();
@@ -613,7 +613,7 @@ public static class CadUtil {
         try {
             var projectDataId = (pd?.Handle ?? -1).ToObjectId(doc);
             if (projectDataId != ObjectId.Null) {
-                if (tr.GetObject(pd.Handle.ToObjectId(doc), OpenMode.ForRead) is BlockReference br) {
+                if (tr.GetObject(projectDataId, OpenMode.ForRead) is BlockReference br) {
                     var units = GetUnitsValueForDWG(drawingInfo.FilePath);
                     var existingMatrix = br.BlockTransform;
 
@@ -621,7 +621,6 @@ public static class CadUtil {
                     // existing project block, so it lines up with it.
                     var blockSource = db.InsertBlockIntoDatabase(tr, drawingInfo.FilePath, Path.GetFileName(drawingInfo.FilePath), out var sourceunits, false);
 
-                    var btr = tr.GetObject(db.BlockTableId, OpenMode.ForRead);
                     var currentSpace = tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite) as BlockTableRecord;
                     var blockDefinition = tr.GetObject(blockSource, OpenMode.ForRead) as BlockTableRecord;
                     var blockRef = new BlockReference(new Point3d(), blockDefinition.ObjectId);
@@ -635,8 +634,7 @@ public static class CadUtil {
                     // in the drawing data.
                     blockRef.SetUID(uid, tr);
 
-                    var dddata = dd.UidToHandleDataDictionary;
-                    dddata.SetValue(doc, uid, new BRANONOUidLinkData(uid, blockRefId.ToHandle() ?? -1), tr);
+                    dd.UidToHandleDataDictionary.SetValue(doc, uid, new BRANONOUidLinkData(uid, blockRefId.ToHandle() ?? -1), tr);
                 }
             }
         }
@@ -1353,8 +1351,6 @@ public static class CadUtil {
         BRANONODrawingSettings? oldSettings,
         IEnumerable<ObjectId>? idsToCheck, List<ObjectId>? addedDefaultLayers) {
 
-        bool result = true;
-
         List<Entity> changingEnts = new List<Entity>();
 
         if (idsToCheck != null && idsToCheck.Any()) {
@@ -1454,17 +1450,16 @@ public static class CadUtil {
                             // top-level entities may have new layers applied
                             var blockData = data.BlockDataDictionary.GetOrDefault(handle, null);
                             if (blockData != null) {
-                                // Maps the drawing type to a plan type by its numeric enum value:
-                                // elevation gives 4, side gives 6, and everything else gives 0.
-                                // Changing the LeaderPlanTypes enum order changes which plan
-                                // settings are read here.
-                                var planType = (LeaderPlanTypes)(blockData.DrawingType ==
-                                                                 DrawingType.CadElevation
-                                    ? 4
+                                // Maps the drawing type to a plan type: elevation gives
+                                // Elevation, side gives SideView, and everything else gives
+                                // Structural.
+                                var planType = blockData.DrawingType ==
+                                               DrawingType.CadElevation
+                                    ? LeaderPlanTypes.Elevation
                                     : blockData.DrawingType ==
                                       DrawingType.CadSide
-                                        ? 6
-                                        : 0);
+                                        ? LeaderPlanTypes.SideView
+                                        : LeaderPlanTypes.Structural;
                                 var currentLayer = blockData.DrawingType == DrawingType.Cad3D
                                     ? settings.LayerSettings.THREE_D_BLOCKS_LAYER_NAME
                                     : settings.PlanSettings[planType].LayerName;
@@ -1636,7 +1631,7 @@ public static class CadUtil {
         }
 
         for (var i = 0; i < changingEnts.Count; i++) {
-            result &= ApplyLayerChanges(changingEnts[i], false);
+            ApplyLayerChanges(changingEnts[i], false);
         }
 
         // Restores the lock state only after every entity has been reassigned. Entities on locked

@@ -217,7 +217,7 @@ public static class CadXRecordExtensions
 	/// Stores the version as a single byte. The default of 7 is above 6, the version that
 	/// NeedsNestedBlockDictionaryUpgrade checks for.
 	/// </summary>
-	public static void SetBRANONODrawingVersion(this Document doc, Transaction tr, byte version = (byte)7)
+	public static void SetBRANONODrawingVersion(this Document doc, Transaction tr, byte version = Controllers.BRANONODrawingDataController.DRAWING_VERSION)
 	{
 		if (doc.__ValidDoc())
 		{
@@ -271,8 +271,7 @@ public static class CadXRecordExtensions
 			{
 				// Any nonzero byte reads as true; null is returned when the flag was never set or
 				// was removed.
-				bool val = encodedBytes[0] != 0;
-				return (bool?)val;
+				return encodedBytes[0] != 0;
 			}
 		}
 
@@ -312,7 +311,7 @@ public static class CadXRecordExtensions
 
 		byte drawingVersion = doc.GetBRANONODrawingVersion(tr);
 		// Version 0 also covers drawings that have never had a version written.
-		return drawingVersion == (byte)0;
+		return drawingVersion == 0;
 	}
 
 	public static bool NeedsScheduleUpgrade(this Document doc, Transaction tr)
@@ -323,7 +322,7 @@ public static class CadXRecordExtensions
 		}
 
 		byte drawingVersion = doc.GetBRANONODrawingVersion(tr);
-		return drawingVersion == (byte)1;
+		return drawingVersion == 1;
 	}
 
 	public static bool NeedsSymbolCacheCreation(this Document doc, Transaction tr)
@@ -336,7 +335,7 @@ public static class CadXRecordExtensions
 		byte drawingVersion = doc.GetBRANONODrawingVersion(tr);
 		// Versions 0 through 4 all count as lacking the symbol cache, so this overlaps
 		// NeedsConversion and NeedsScheduleUpgrade.
-		return drawingVersion < (byte)5;
+		return drawingVersion < 5;
 	}
 	/// <summary>
 	/// Unlike the other Needs checks, an invalid document reports true here.
@@ -349,7 +348,7 @@ public static class CadXRecordExtensions
 		}
 
 		byte drawingVersion = doc.GetBRANONODrawingVersion(tr);
-		return drawingVersion == (byte)6;
+		return drawingVersion == 6;
 	}
 
 	public static void RemoveBRANONOData(this Document doc, string key, Transaction tr)

@@ -13,18 +13,18 @@ namespace FENVALIN.Lib
         {
             switch (i)
             {
-                case 0:
+                case MessageTypes.PLAN_DRAWING:
                 default:
                     return DrawingType.CadFloor;
-                case 1:
+                case MessageTypes.ELEVATION_DRAWING:
                     return DrawingType.CadElevation;
                 case 2:
                     return DrawingType.Cad3D;
-                case 3:
+                case MessageTypes.REVIT_FAMILY:
                     return DrawingType.Revit;
-                case 4:
+                case MessageTypes.ELEVATION2_DRAWING:
                     return DrawingType.CadElevation;
-                case 6:
+                case MessageTypes.REVIT_FAMILY2:
                     return DrawingType.Revit;
                 case 7:
                     return DrawingType.CadSide;

@@ -42,11 +42,10 @@ namespace FENVALIN.Lib
             Add(FoldersForAQDS.BackupOnClose, Path.Combine(GetFolderPath(FoldersForAQDS.BackupPath), "DrawingClose"));
             Add(FoldersForAQDS.DWGsToInsert, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FenviVia", "InsertedDrawings"));
 
-            var folderTagTemplate = FoldersForAQDS.TagTemplate;
             var templatePath = Conversion.Lib.RegistryUtils.GetScheduleTemplatePath();
             // A registry path is used only when it names an existing folder; otherwise the roaming
             // CAD folder is used.
-            Add(folderTagTemplate, templatePath!=null && !string.IsNullOrWhiteSpace(templatePath) && Directory.Exists(templatePath) ? templatePath : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FenviVia", "CAD"));
+            Add(FoldersForAQDS.TagTemplate, templatePath!=null && !string.IsNullOrWhiteSpace(templatePath) && Directory.Exists(templatePath) ? templatePath : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FenviVia", "CAD"));
             
             // GetFolder creates the base directory on disk as a side effect of building these
             // child paths.

@@ -40,9 +40,9 @@ namespace FENVALIN.Lib
             bool hasXrefEntities = false;
             // if we're looking for doors, windows or walls we're going to be referencing in xrefs
             // we need to add these to the quadtree too
-            if (tr != null && e is BlockReference && (e as BlockReference).BlockTableRecord.IsValid)
+            if (tr != null && e is BlockReference blockRef && blockRef.BlockTableRecord.IsValid)
             {
-                var btr = tr.GetObject((e as BlockReference).BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
+                var btr = tr.GetObject(blockRef.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
                 if (btr != null && btr.IsFromExternalReference)
                 {
                     hasXrefEntities = true;
@@ -87,7 +87,7 @@ namespace FENVALIN.Lib
                         var br = tr.GetObject(xref_id, OpenMode.ForRead) as BlockReference;
                         if (br != null)
                         {
-                            i_insbase = new Point3d(br.Position.X, br.Position.Y, br.Position.Z);
+                            i_insbase = br.Position;
                         }
                     }
 
@@ -132,7 +132,7 @@ namespace FENVALIN.Lib
                             var br = tr.GetObject(xref_id, OpenMode.ForRead) as BlockReference;
                             if (br != null)
                             {
-                                i_insbase = new Point3d(br.Position.X, br.Position.Y, br.Position.Z);
+                                i_insbase = br.Position;
                             }
                         }
 

@@ -39,9 +39,8 @@ namespace FENVALIN.Lib
 
         public void End()
         {
-            var logger = DebugAQDLogging.Instance;
             // Total runs from construction, so it includes time after the last mark.
-            logger.Log($"{__scope}: total {__total.ElapsedMilliseconds} ms ({string.Join(", ", __phases.Select(p => $"{p.Key} {p.Value}"))})");
+            DebugAQDLogging.Instance.Log($"{__scope}: total {__total.ElapsedMilliseconds} ms ({string.Join(", ", __phases.Select(p => $"{p.Key} {p.Value}"))})");
         }
     }
 }

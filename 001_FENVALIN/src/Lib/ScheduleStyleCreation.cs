@@ -5,7 +5,6 @@ using Autodesk.AutoCAD.Windows;
 using Shared.Cad;
 using System;
 using System.Linq;
-using AcAp = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace FENVALIN.Lib
 {
@@ -132,7 +131,6 @@ namespace FENVALIN.Lib
                 // Metric text is a fixed 100 rather than 25 * 4.5 = 112.5.
                 var scheduletextHeight = isMetricSF ? 100d : conversionfactor * 4.5;
                 
-                var tablestyleDict = tr.GetObject(db.TableStyleDictionaryId, OpenMode.ForRead) as DBDictionary;
                 tableStyle.SetTextHeight(6 * conversionfactor, (int)RowType.TitleRow);
                 tableStyle.SetTextHeight(scheduletextHeight, (int)RowType.HeaderRow);
                 tableStyle.SetTextHeight(scheduletextHeight, (int)RowType.DataRow);
