@@ -1283,7 +1283,7 @@ namespace FENVALIN.Lib
                         return comp;
                     });
                     if (sortVectors.Count > 1)
-                        __HandleCollisionForConnection_V2(frontLine, sortVectors);
+                        __HandleCollisionForConnection(frontLine, sortVectors);
                 }
             }
         }
@@ -1294,7 +1294,7 @@ namespace FENVALIN.Lib
         /// given by the sign of DistanceFromCenter, until it no longer overlaps any other symbol's
         /// extents expanded by symbolSpacing.
         /// </summary>
-        private void __HandleCollisionForConnection_V2(Line3d frontLine, List<CollisionDetails> cds)
+        private void __HandleCollisionForConnection(Line3d frontLine, List<CollisionDetails> cds)
         {
             if ((cds?.Count ?? -1) > 1)
             {

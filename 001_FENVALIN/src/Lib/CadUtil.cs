@@ -874,7 +874,7 @@ public static class CadUtil {
     /// maxColWidth as a wrap limit. Later rows wrap at a width already widened by those rows, and
     /// can widen a column further themselves.
     /// </summary>
-    public static void NewFitTableToContent(Table tab, TableStyle style, double maxColWidth, int skipRowsCount, double scale, IEnumerable<int> columnsWithFixedWidth) {
+    public static void FitTableToContent(Table tab, TableStyle style, double maxColWidth, int skipRowsCount, double scale, IEnumerable<int> columnsWithFixedWidth) {
         var maxWidthForCol = new Dictionary<int, double>();
         var marginsizeh = style.HorizontalCellMargin;
         var marginsizev = style.VerticalCellMargin;
@@ -892,7 +892,7 @@ public static class CadUtil {
                 var cell = tab.Cells[cellRange.Row, cellRange.Column];
                 if (cell.ContentTypes == CellContentTypes.Value) {
                     if (cell.TextHeight.HasValue) {
-                        Lib.QuadTree.SizeD size = NewCalcRotatedTextSize(cell.TextString, cell.TextStyleId, cell.GetRotation(), cell.TextHeight.Value, maxColWidth, marginsizeh, marginsizev);
+                        Lib.QuadTree.SizeD size = CalcRotatedTextSize(cell.TextString, cell.TextStyleId, cell.GetRotation(), cell.TextHeight.Value, maxColWidth, marginsizeh, marginsizev);
                         cellRefToSizeDic[cellRange] = size;
                         // Merged cells span several columns, so their width must not drive a
                         // single column's width. They are still recorded for the row-height pass.
@@ -916,7 +916,7 @@ public static class CadUtil {
                 var cell = tab.Cells[cellRange.Row, cellRange.Column];
                 if (cell.ContentTypes == CellContentTypes.Value) {
                     if (cell.TextHeight.HasValue) {
-                        Lib.QuadTree.SizeD size = NewCalcRotatedTextSize(cell.TextString, cell.TextStyleId, cell.GetRotation(), cell.TextHeight.Value, maxWidthForCol.ContainsKey(cell.Column) ? maxWidthForCol[cell.Column] : maxColWidth, marginsizeh, marginsizev);
+                        Lib.QuadTree.SizeD size = CalcRotatedTextSize(cell.TextString, cell.TextStyleId, cell.GetRotation(), cell.TextHeight.Value, maxWidthForCol.ContainsKey(cell.Column) ? maxWidthForCol[cell.Column] : maxColWidth, marginsizeh, marginsizev);
                         cellRefToSizeDic[cellRange] = size;
                         if (!(cell.IsMerged ?? false) && size.Width > maxColWidth) {
                             if (!maxWidthForCol.ContainsKey(cell.Column) || size.Width > maxWidthForCol[cell.Column]) {
@@ -950,7 +950,7 @@ public static class CadUtil {
                 var widths = cellRefToSizeDic.Where(p => p.Key.Column == col.LeftColumn && !p.Value.IsEmpty && !mergedCells.Contains(p.Key)).Select(p => p.Value.Width).ToList();
                 if (widths.Count == 0) continue;
                 var maximumWidth = widths.Max();
-                // Four horizontal margins are added on top of the four already added in NewCalcRotatedTextSize.
+                // Four horizontal margins are added on top of the four already added in CalcRotatedTextSize.
                 col.Width = maximumWidth + 4 * marginsizeh;
             }
         }
@@ -961,7 +961,7 @@ public static class CadUtil {
     /// bounding box of the rotated rectangle. If the result reaches maxWidth, it is clamped to
     /// maxWidth and the height is estimated as one text height per wrapped line.
     /// </summary>
-    private static Lib.QuadTree.SizeD NewCalcRotatedTextSize(string text, ObjectId? textStyleId, double rotation, double textHeight, double maxWidth, double horizontalMargin, double verticalMargin) {
+    private static Lib.QuadTree.SizeD CalcRotatedTextSize(string text, ObjectId? textStyleId, double rotation, double textHeight, double maxWidth, double horizontalMargin, double verticalMargin) {
         var mtext = new MText { TextHeight = textHeight, Contents = text, Width = maxWidth };
         if (textStyleId != null && textStyleId != ObjectId.Null)
             mtext.TextStyleId = textStyleId.Value;

@@ -235,7 +235,7 @@ namespace FENVALIN.Lib
             var tableStyle = tr.GetObject(t.TableStyle, OpenMode.ForRead) as TableStyle;
             // Fitting needs the header row count so it can tell header rows from data rows when
             // sizing columns; fixed-width columns are left as set.
-            CadUtil.NewFitTableToContent(t, tableStyle, 5, gheaderOffset, CadUtil.GetTableScaleForDB(doc.Database), fixedWidthIndexes);
+            CadUtil.FitTableToContent(t, tableStyle, 5, gheaderOffset, CadUtil.GetTableScaleForDB(doc.Database), fixedWidthIndexes);
             t.Visible = true;
 
             // Tables placed in paper space are scaled down about their own centre before the user
