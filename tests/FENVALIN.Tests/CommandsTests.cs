@@ -116,6 +116,37 @@ public class CommandsTests
     }
 
     [Fact]
+    public void An_electrical_tag_branched_off_a_placed_tag_is_linked_to_it()
+    {
+        doc.LockAndDoTransaction("test", tr =>
+        {
+            // The symbol line item 1's electrical connection names.
+            var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForWrite);
+            var symbol = new BlockTableRecord { Name = "AQSL-EDR" };
+            bt.Add(symbol);
+            tr.AddNewlyCreatedDBObject(symbol, true);
+            var line = new Line(Point3d.Origin, new Point3d(1, 1, 0));
+            symbol.AppendEntity(line);
+            tr.AddNewlyCreatedDBObject(line, true);
+            tr.Commit();
+        });
+        Answers("10,10", "40,30", "1");
+        new Commands.Commands().AddTag();
+        var placed = Assert.Single(dd.CustomTagProjectDataDictionary.ReadOnlyDictionary.Values).Handle;
+        // The placed tag's connection record, as a drawing tagged before holds one.
+        doc.LockAndDoTransaction("test", tr =>
+        {
+            dd.AdvancedTagDataDictionary.SetValue(doc, placed, new BRANONOAdvancedTagData(placed) { SublineItemId = Item1 }, tr);
+            tr.Commit();
+        });
+
+        new Commands.Commands().AutoTagElectrical();
+
+        var branch = Assert.Single(dd.GetLinkedBlocksOrLeaders(placed, BlockLeaderLinkType.BlockHandleToLeaders));
+        Assert.Equal(LeaderPlanTypes.Electrical, dd.GetMLeaderData(branch)?.LeaderPlanType);
+    }
+
+    [Fact]
     public void Auto_tagging_a_second_plan_keeps_the_first_plans_entries_in_the_blocks_record()
     {
         var block = LinkedBlock(0, 0);

@@ -448,7 +448,7 @@ namespace FENVALIN.Lib
                                             Data.CustomTagLeaderLinkDataDictionary.SetValue(__doc, link.Handle, link, tr);
 
                                             link = Data.CustomTagLeaderLinkDataDictionary.HasKey(pd.Handle) ? Data.CustomTagLeaderLinkDataDictionary[pd.Handle] : new BRANONOBlockLeaderLink(pd.Handle, BlockLeaderLinkType.BlockHandleToLeaders, new List<long>());
-                                            link.LinkedHandles.Add(symbolToTag.SymbolHandle);
+                                            link.LinkedHandles.Add(h);
 
                                             Data.CustomTagLeaderLinkDataDictionary.SetValue(__doc, pd.Handle, link, tr);
 
@@ -594,7 +594,7 @@ namespace FENVALIN.Lib
                 var alreadyTagged = blockData?.AutoTaggedLeaderTypes?.Contains(LeaderPlanType) ?? false;
                 if (!alreadyTagged)
                     alreadyTagged = Data.GetLeaderDataForBlockByLeaderType(handle, LeaderPlanType) != null;
-                if (!alreadyTagged)
+                if (!alreadyTagged && pd != null)
                 {
                     var center = CadGeometryAndEntityExtensions.ErrorPoint;
                     try
@@ -730,10 +730,9 @@ namespace FENVALIN.Lib
                                         {
                                             if (!tagConnectionDetails.ContainsKey(plan))
                                                 tagConnectionDetails.Add(plan, new List<ConnectionDetails>());
-                                            // The loop starts at 1, so a count of n adds n-1
-                                            // entries and a count of 1 adds none. Electrical
-                                            // entries start at 0 and add one per ElectricalCount.
-                                            for (int x = 1; x < count; x++)
+                                            // One entry per connection, as for the electrical
+                                            // entries below.
+                                            for (int x = 0; x < count; x++)
                                                 tagConnectionDetails[plan].Add(new ConnectionDetails(br, defaultConnectionPoint, plan));
                                         }
                                     }
@@ -861,7 +860,7 @@ namespace FENVALIN.Lib
                     {
                         if (!connectionUtilityDetails2.ContainsKey(plan))
                             connectionUtilityDetails2.Add(plan, new List<ConnectionDetails>());
-                        for (int x = 1; x < count; x++)
+                        for (int x = 0; x < count; x++)
                             connectionUtilityDetails2[plan].Add(new ConnectionDetails(br, defaultConnectionPoint, plan));
                     }
                 }
@@ -957,9 +956,9 @@ namespace FENVALIN.Lib
                             }
 
                             LineSegment3d front = EnumExtensions.IsIn(bd.DrawingType, DrawingType.CadElevation, DrawingType.CadSide) ? (isBack ? CalcBottom(br, tr) : CalcTop(br, tr)) : (isBack ? CalcBack(br, tr) : CalcFront(br, tr));
-                            if (mld.LeaderPlanType == LeaderPlanTypes.Structural || mld.LeaderPlanType == LeaderPlanTypes.Elevation)
+                            fromStructuralLeader = EnumExtensions.IsIn(mld.LeaderPlanType, LeaderPlanTypes.Structural, LeaderPlanTypes.Elevation) ? null : Data.GetLeaderDataForBlockByLeaderType(pd.Handle, LeaderPlanTypes.Structural);
+                            if (fromStructuralLeader != null)
                             {
-                                fromStructuralLeader = mld;
                                 handle = fromStructuralLeader.Handle;
                                 structMleader = GetMLeader(handle);
                             }
@@ -1061,7 +1060,7 @@ namespace FENVALIN.Lib
                                             verts.Add(newEndPt);
                                         }
                                         var bbox = thisLeader.GetContentGeomExtents();
-                                        dlVector = new Vector3d((bbox.MinPoint.X - bbox.MaxPoint.X) - thisLeader.DoglegLength, 0, 0);
+                                        dlVector = new Vector3d((bbox.MinPoint.X - bbox.MaxPoint.X) - originalDoglegLength, 0, 0);
                                         var finalAngle = GeometryUtils.GetAngleFromXAxis(verticalDirection);
                                         if (!useStraightLine)
                                             dlStructVector = new Vector3d(finalAngle > GeometryUtils.ToRadian(95.0) || finalAngle < GeometryUtils.ToRadian(-95.0) ? -1 : 1, 0.0, 0.0);
@@ -1136,7 +1135,7 @@ namespace FENVALIN.Lib
                                         if (!PlanSettings.LollipopTag)
                                         {
                                             var bbox = thisLeader.GetContentGeomExtents();
-                                            dlVector = new Vector3d((bbox.MinPoint.X - bbox.MaxPoint.X) - thisLeader.DoglegLength, 0, 0);
+                                            dlVector = new Vector3d((bbox.MinPoint.X - bbox.MaxPoint.X) - originalDoglegLength, 0, 0);
                                             var finalAngle = GeometryUtils.GetAngleFromXAxis(symbolStart.Value.GetVectorTo(verts.Last()));
                                             if (finalAngle > GeometryUtils.ToRadian(95.0) || finalAngle < GeometryUtils.ToRadian(-95.0))
                                             {
@@ -1166,8 +1165,9 @@ namespace FENVALIN.Lib
                                 if (leaderLineIndex > -1)
                                 {
                                     var vertsCount = thisLeader.VerticesCount(leaderLineIndex);
-                                    // Existing vertices are overwritten in place and extra ones
-                                    // appended. Surplus old vertices are left as they are.
+                                    // Existing vertices are overwritten in place, extra ones
+                                    // appended and, when a new path was found, surplus old ones
+                                    // removed.
                                     for (int x = 0; x < verts.Count; x++)
                                     {
                                         if (x >= vertsCount)
@@ -1178,6 +1178,10 @@ namespace FENVALIN.Lib
                                         {
                                             thisLeader.SetVertex(leaderLineIndex, x, verts[x]);
                                         }
+                                    }
+                                    for (int x = vertsCount; x > verts.Count && verts.Any(); x--)
+                                    {
+                                        thisLeader.RemoveLastVertex(leaderLineIndex);
                                     }
                                 }
 
