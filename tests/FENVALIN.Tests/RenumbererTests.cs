@@ -1,6 +1,7 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using FENVALIN.AQ8;
+using FENVALIN.Data;
 using FENVALIN.Lib;
 using Shared.Cad;
 
@@ -71,6 +72,19 @@ public class RenumbererTests
             Assert.Equal(new[] { "10", "B2", "B1" }, leaders.Select(p => p.GetTagText(tr)));
             Assert.Equal(new[] { "10", "B2", "B1" }, leaders.Select(p => d.Data.GetProjectDataForLeader(p.ObjectId.ToHandle().Value).LineItemNumber));
         });
+    }
+
+    [Fact]
+    public void A_leader_whose_block_data_is_gone_is_not_numbered()
+    {
+        var d = new Drawing();
+        var leaders = TaggedProducts(d);
+        // The first product's data is cleared, as when its block is relinked; its tag stays.
+        d.Data.RemoveKey(d.Data.GetLinkedBlocksOrLeaders(leaders[0].ObjectId.Handle.Value, BlockLeaderLinkType.LeaderHandleToBlocks).Single());
+
+        Renumber(d, leaders[0].ObjectId.Handle.ToString(), leaders[1].ObjectId.Handle.ToString(), "");
+
+        d.Doc.LockAndDoTransaction("check", tr => Assert.Equal(new[] { "1", "4", "3" }, leaders.Select(p => p.GetTagText(tr))));
     }
 
     [Fact]

@@ -400,7 +400,9 @@ namespace FENVALIN.Lib
                                 // unlinked.
                                 var bd = __data.BlockDataDictionary[pd?.Handle ?? -1];
 
-                                if (mld != null)
+                                // A leader without project data has no number to change, so it is
+                                // skipped as a leader that is not the plug-in's.
+                                if (mld != null && pd != null)
                                 {
                                     if (mld.LeaderPlanType == LeaderPlanTypes.Structural)
                                     {
