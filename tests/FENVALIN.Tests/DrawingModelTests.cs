@@ -144,6 +144,23 @@ public class DrawingModelTests
     }
 
     [Fact]
+    public void A_removed_block_restored_is_again_the_block_of_its_tag()
+    {
+        var dd = new BRANONODrawingData();
+        dd.ProjectDataDictionary.SetValue(null, 1, new BRANONOProjectData { Handle = 1, LineItemNumber = "4" });
+        dd.MLeaderDataDictionary.SetValue(null, 2, new AQXMLeaderData { Handle = 2, LeaderPlanType = LeaderPlanTypes.Structural });
+        dd.AddBlockLeaderLink(1, 2, BlockLeaderLinkType.BlockHandleToLeaders, null, null);
+        dd.AddBlockLeaderLink(2, 1, BlockLeaderLinkType.LeaderHandleToBlocks, null, null);
+
+        dd.RemoveKey(1);
+        Assert.Null(dd.GetProjectDataForLeader(2));
+        dd.RestoreKey(1);
+
+        Assert.Equal("4", dd.GetProjectDataForLeader(2)?.LineItemNumber);
+        Assert.Equal(new[] { 2L }, dd.GetLinkedBlocksOrLeaders(1, BlockLeaderLinkType.BlockHandleToLeaders));
+    }
+
+    [Fact]
     public void A_copied_block_gets_its_own_uid_and_link_while_the_linked_one_keeps_the_stored_uid()
     {
         var d = new Drawing();

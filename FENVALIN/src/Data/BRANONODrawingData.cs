@@ -1216,11 +1216,13 @@ namespace FENVALIN.Data
             SymbolLinkDataDictionary.RestoreKey(key);
             BlockDataDictionary.RestoreKey(key);
             BlockLeaderLinkDataDictionary.RestoreKey(key);
-            GetBaseHandlesForLinkedHandle(key).ForEach(linkedBlock =>
+            // The key goes back into the links of the handles its own restored link lists, from
+            // which RemoveKey took it.
+            BlockLeaderLinkDataDictionary.GetOrDefault(key, null)?.LinkedHandles?.ForEach(linkedBlock =>
             {
-                // Restoring a key still removes it from the base leader links. It is not added
-                // back.
-                BlockLeaderLinkDataDictionary[linkedBlock].RemoveLinkedHandle(key);
+                var link = BlockLeaderLinkDataDictionary.GetOrDefault(linkedBlock, null);
+                if (link != null && !link.LinkedHandles.Contains(key))
+                    link.LinkedHandles.Add(key);
             });
 
             UidToHandleDataDictionary.ReadOnlyDictionary.Where(p => p.Value.Handle == key)
