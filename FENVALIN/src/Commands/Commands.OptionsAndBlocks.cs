@@ -170,6 +170,7 @@ namespace FENVALIN.Commands
 
             if (!isCurrentVersion)
             {
+                this.ipc.LinkProject += this.ipc_LinkProject;
                 return false;
             }
 

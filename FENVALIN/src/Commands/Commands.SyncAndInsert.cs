@@ -148,9 +148,7 @@ namespace FENVALIN.Commands
                         {
                             /// if we have 1 match than has a matching lineitemnumber, use that
                             var linNumMatches = matches.Where(p => p.LineItemNumber == pd.LineItemNumber);
-                            // Any candidate with the same line item number wins over the
-                            // count-based pick, and the first such candidate is taken.
-                            if (linNumMatches.Count() > 0)
+                            if (linNumMatches.Count() == 1)
                             {
                                 match = linNumMatches.First();
                             }
@@ -294,7 +292,7 @@ namespace FENVALIN.Commands
 
             // The placeholder is built in a separate database and saved to filePath. The active
             // document is not modified.
-            var db = new Database(true, true)
+            using var db = new Database(true, true)
             {
                 Insunits = isUK ? UnitsValue.Millimeters : UnitsValue.Inches
             };
@@ -351,7 +349,7 @@ namespace FENVALIN.Commands
                 return;
             }
 
-            var db = new Database(true, true)
+            using var db = new Database(true, true)
             {
                 Insunits = isUK ? UnitsValue.Millimeters : UnitsValue.Inches
             };
@@ -519,9 +517,12 @@ namespace FENVALIN.Commands
                     // Project data, block data, dynamic properties and the uid link are all keyed
                     // by the same handle. They must be written together so that later lookups by
                     // handle stay consistent.
-                    pd.Handle = handle.Value;
                     bd.Handle = handle.Value;
-                    data.ProjectDataDictionary.SetValue(doc, pd.Handle, pd, tr);
+                    if (pd != null)
+                    {
+                        pd.Handle = handle.Value;
+                        data.ProjectDataDictionary.SetValue(doc, pd.Handle, pd, tr);
+                    }
                     data.BlockDataDictionary.SetValue(doc, bd.Handle, bd, tr);
 
                     var dynProps = insertId.GetNonAutodeskDynamicProps(tr);
@@ -592,9 +593,10 @@ namespace FENVALIN.Commands
                 }
 
             }
-            catch
+            catch (System.Exception ex)
             {
-                // crickets
+                DebugAQDLogging.Instance.Log($"InsertDrawing: {ex}");
+                insertedId = ObjectId.Null;
             }
 
             return insertedId;

@@ -794,10 +794,12 @@ namespace FENVALIN.Commands
                             return true;
                         });
 
-                        doc.CommandEnded += (s, ea) =>
+                        CommandEventHandler onBlockEdited = null;
+                        onBlockEdited = (s, ea) =>
                         {
                             if (ea.GlobalCommandName == "_BEDIT")
                             {
+                                doc.CommandEnded -= onBlockEdited;
                                 foreach (var nData in __nestedProjectData)
                                 {
                                     if (nData.ProjectData != null)
@@ -836,6 +838,7 @@ namespace FENVALIN.Commands
 
 
                         };
+                        doc.CommandEnded += onBlockEdited;
                         ed.Command("-bedit", blockName, "\\");
 #else
                         // the block of this version: CreateNestedBlock reads these
