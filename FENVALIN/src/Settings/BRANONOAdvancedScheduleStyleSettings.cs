@@ -248,10 +248,12 @@ namespace FENVALIN.Settings {
                 this.LineType = sCopy.LineType;
                 this.StyleName = sCopy.StyleName;
                 // The title and group header settings objects are shared with the copy, and columns
-                // and overrides are appended to any already present.
+                // and overrides replace any already present.
                 this.TitleRowStyle = sCopy.TitleRowStyle;
                 this.GroupHeaderSettings = sCopy.GroupHeaderSettings;
+                this.ColumnSettings.Clear();
                 this.ColumnSettings.AddRange(sCopy.ColumnSettings);
+                this.OverrideSettings.Clear();
                 this.OverrideSettings.AddRange(sCopy.OverrideSettings);
                 result = true;
             }

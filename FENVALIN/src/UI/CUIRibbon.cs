@@ -224,15 +224,24 @@ namespace FENVALIN.UI
 						}
 					}
 
-					if (__cuiCreated && !__oldCuiUnloaded)
+					// A failure to open or save a customization file leaves the stage's flag
+					// false, so the next tick tries that stage again.
+					try
 					{
-						//  old cui not unloaded
-						__oldCuiUnloaded = UnloadCUI();
+						if (__cuiCreated && !__oldCuiUnloaded)
+						{
+							//  old cui not unloaded
+							__oldCuiUnloaded = UnloadCUI();
+						}
+						if (__oldCuiUnloaded &&
+							!__newCuiLoaded)
+						{
+							__newCuiLoaded = LoadCUI();
+						}
 					}
-					if (__oldCuiUnloaded &&
-						!__newCuiLoaded)
+					catch (Exception ex)
 					{
-						__newCuiLoaded = LoadCUI();
+						DebugAQDLogging.Instance.Log($"Error loading cui file: {ex}");
 					}
 					bool bInitialized = false;
 					lock (__initialize_lock)
@@ -304,10 +313,9 @@ namespace FENVALIN.UI
 			}
 		}
 		/// <summary>
-		/// Returns true only when the main customization section lists at least one partial file,
-		/// whether or not anything was removed. It returns false when the main section cannot be
-		/// opened. It always clears every cached panel and button, so they must be resolved again
-		/// after the menu is reloaded.
+		/// Returns true when the main customization section could be opened, whether or not anything
+		/// was removed. It returns false when the main section cannot be opened. It always clears
+		/// every cached panel and button, so they must be resolved again after the menu is reloaded.
 		/// </summary>
 		private bool UnloadCUI()
 		{
@@ -315,13 +323,13 @@ namespace FENVALIN.UI
 			var currentCustSec = GetMainCUI();
 			if (currentCustSec is not null)
 			{
+				bret = true;
 				//  candidates for removal
 				List<string> partialToRemove = new List<string>();
 				string toMatch = Path.GetFileNameWithoutExtension(__cuixFileName).ToUpper();
 				string otherCuiName = "CQ";
 				foreach (string partialCuiFile in currentCustSec.PartialCuiFiles)
 				{
-					bret = true;
 					var fn = Path.GetFileNameWithoutExtension(partialCuiFile);
 					if (fn is not null)
 					{

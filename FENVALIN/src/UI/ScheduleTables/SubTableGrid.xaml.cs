@@ -58,7 +58,8 @@ namespace FENVALIN.UI.ScheduleTables
     {
       SubTableId = subtableId;
 
-      gridData?.Items?.Clear();
+      // Items can't be cleared while ItemsSource is set: the source is let go instead.
+      gridData.ItemsSource = null;
       // Old columns must go before BindData adds new ones, or each Init would append another full
       // set of headers.
       gridData?.Columns?.Clear();
